@@ -1,0 +1,256 @@
+using System;
+using System.Windows;
+using System.IO;
+using DataControllers;
+using DalmeTro;
+using DataObjects.Model;
+using GVSecurity;
+using Utils;
+using Application;
+using DorriNor.Controls.ProgressBars;
+using DorriNor.Common;
+using DorriNor.Common.Popups;
+
+namespace DorriNor.Model
+{
+    /// <summary>
+    /// Downloads files from the server proxy into local files, reports progress to the shared
+    /// progress dialog and logs or locks on success.
+    /// </summary>
+    public class FileManager
+    {
+        /// <summary>
+        /// Writes into the caller's folder under the file name part of SecuredFileName, so any
+        /// directory part of that name is dropped. Any exception is logged and turned into Error,
+        /// and destinationPath is set even then.
+        /// </summary>
+        public RequestStatus DownloadFileToLocalFolder(ref IEvviTia serverProxy, int folderId, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, string destinationFolder, out string destinationPath)
+        {
+            RequestStatus stat = RequestStatus.Error;
+
+            destinationPath = Path.Combine(destinationFolder, Path.GetFileName(projectListFileItem.SecuredFileName));
+
+            try
+            {
+
+                // FileMode.Create truncates a file of the same name already in the folder, so a
+                // failed download can leave a partial or empty file behind.
+                using (var fs = new FileStream(destinationPath, FileMode.Create))
+                {
+                    var source = serverProxy.GetFileFromServer(projectListFileItem.Id,
+                                                               projectListFileItem.SecuredFileName,
+                                                               Context.Instance.UserContext.User.Name,
+                                                               fileHistoryEventType, Environment.MachineName,
+                                                               eventHistory);
+
+                    var bytes = new byte[16384];
+                    int numread;
+
+                    double byteswritten = 0;
+                    string title = ResourceStringManager.Instance.ResourceManager.GetString("DownloadingPercent");
+
+                    while ((numread = source.Read(bytes, 0, bytes.Length)) > 0)
+                    {
+                        fs.Write(bytes, 0, numread);
+
+                        byteswritten += numread;
+
+                        // update progress bar
+
+                        if (ProgressDialog.Current == null) continue;
+
+                        // Files of 1024 bytes or less show no progress. The check also keeps a
+                        // Filesize of zero from being used as a divisor below.
+                        if (projectListFileItem.Filesize <= 1024) continue;
+
+                        // Worked example: after 32768 of 65536 bytes, progress is 0.5 and the
+                        // report is 50. If Filesize is smaller than the bytes actually sent, the
+                        // percentage can go above 100.
+                        double progress = (byteswritten / projectListFileItem.Filesize);
+
+                        var perc = Convert.ToInt32(100.0 * progress);
+
+                        ProgressDialog.Current.Report(perc, title, perc);
+                    }
+                }
+
+                // The history event is added only when the file exists after the stream is closed.
+                // A zero-length file still counts as success.
+                if (File.Exists(destinationPath))
+                {
+                    // log this event...
+                    serverProxy.AddUserHistoryEvent(new UserHistory()
+                                                        {
+                                                            ClientComputer = Environment.MachineName,
+                                                            EventType =
+                                                                UserHistory.UserHistoryEventType.DownloadLocalProjectFile,
+                                                            UserId = Context.Instance.UserContext.User.Id,
+                                                            Notes = projectListFileItem.Filepath
+                                                        });
+
+                    return RequestStatus.Success;
+                }
+
+                return RequestStatus.Error;
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.Log(e);
+
+                return stat;
+            }
+        }
+
+        /// <summary>
+        /// Downloads into a new hidden, system-flagged folder named by a GUID under the client
+        /// repository, so each call gets its own folder. The folder is created before the access
+        /// check and is left in place when the check fails.
+        /// </summary>
+        public RequestStatus DownloadFile(ref IEvviTia serverProxy, FolderItem folder, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, bool shouldCheckAccess, out string destinationPath)
+        {
+            var stat = RequestStatus.Error;
+
+            string subDir = Guid.NewGuid().ToString();
+
+            string tempInputFolder = Path.Combine(Context.Instance.ProgramInfo.ClientRepositoryLocation, subDir);
+
+            Directory.CreateDirectory(tempInputFolder);
+
+            File.SetAttributes(tempInputFolder, FileAttributes.Hidden | FileAttributes.System);
+
+            destinationPath = Path.Combine(tempInputFolder, Path.GetFileName(projectListFileItem.SecuredFileName));
+
+            if (shouldCheckAccess)
+            {
+                // With the access check on, the server decides from the user name, the PBKDF2
+                // string of the password and the folder id. Any status other than Success is
+                // returned as it stands, with no download.
+                stat = serverProxy.CanDownloadFile(Context.Instance.UserContext.User.Name, ((SecureItem)Context.Instance.UserContext.Password).ToPBKDF2_String(), folder.ID, projectListFileItem, fileHistoryEventType);
+
+            }
+            else
+                stat = RequestStatus.Success;
+
+            if (stat == RequestStatus.Success)
+            {
+                // The repository directory goes through CreateLimitedAccessDirectory only after
+                // access is granted. If that fails, the caller gets TemporaryFilesAccessDenied and
+                // no file is written.
+                if (!DirectoryManager.CreateLimitedAccessDirectory(Context.Instance.ProgramInfo.ClientRepositoryLocation, true))
+                    return RequestStatus.TemporaryFilesAccessDenied;
+
+                try
+                {
+                    using (var fs = new FileStream(destinationPath, FileMode.Create))
+                    {
+                        var source = serverProxy.GetFileFromServer(projectListFileItem.Id,
+                                                                   projectListFileItem.SecuredFileName,
+                                                                   Context.Instance.UserContext.User.Name, fileHistoryEventType,
+                                                                   Environment.MachineName, eventHistory);
+
+                        long bufferSize = (128 * 1024);
+                        var bytes = new byte[bufferSize];
+                        int numread;
+
+                        double bytesread = 0;
+                        string title = ResourceStringManager.Instance.ResourceManager.GetString("DownloadingPercent");
+
+                        while ((numread = source.Read(bytes, 0, (int)bufferSize)) > 0)
+                        {
+                            fs.Write(bytes, 0, numread);
+
+                            bytesread += numread;
+
+                            // update progress bar
+
+                            if (projectListFileItem.Filesize > bufferSize)
+                            {
+                                double progress = (bytesread / projectListFileItem.Filesize);
+
+                                var perc = Convert.ToInt32(100.0 * progress);
+
+                                if (ProgressDialog.Current != null)
+                                {
+                                    ProgressDialog.Current.Report(perc, title, perc);
+                                }
+                            }
+                        }
+                    }
+
+                    if (File.Exists(destinationPath))
+                    {
+                        stat = RequestStatus.Success;
+
+                        //// set a lock on the file...
+                        if (fileHistoryEventType == FileHistory.FileHistoryEventType.CopyFileStart ||
+                            fileHistoryEventType == FileHistory.FileHistoryEventType.LockFile)
+                        {
+                            serverProxy.LockFileToUser(projectListFileItem.Id,
+                                                       Context.Instance.UserContext.User.Name);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Instance.Log(e);
+
+                    // An exception after the access check is logged and returns the status already
+                    // set. That status is still Success when the failure happens while writing, so
+                    // the caller gets Success even without a complete file.
+                    return stat;
+                }
+            }
+            else
+            {
+                return stat;
+            }
+
+            return stat;
+        }
+
+        /// <summary>
+        /// Copies the server database file into the given folder under ServerDatabaseFileName and
+        /// returns the full path through destinationFileName. Exceptions are swallowed without
+        /// logging and return Error.
+        /// </summary>
+        public RequestStatus DownloadServerDatabase(ref IEvviTia serverProxy, string destinationFile, out string destinationFileName)
+        {
+            var stat = RequestStatus.Error;
+
+            // create a temporary directory in the local repository.
+            destinationFileName = string.Empty;
+
+            if (!DirectoryManager.CreateLimitedAccessDirectory(Context.Instance.ProgramInfo.ClientRepositoryLocation, true))
+                return RequestStatus.TemporaryFilesAccessDenied;
+
+            string sourceFile = Context.Instance.ProgramInfo.ServerDatabasePath;
+
+            string destination = Path.Combine(destinationFile, Context.Instance.ProgramInfo.ServerDatabaseFileName);
+
+            destinationFileName = destination;
+
+            try
+            {
+                using (var fs = new FileStream(destination, FileMode.Create))
+                {
+                    var source = serverProxy.GetDatabaseFromServer(sourceFile, Context.Instance.UserContext.User);
+
+                    // CopyTo reads the stream to its end with no progress reporting, unlike the
+                    // file downloads above.
+                    source.CopyTo(fs);
+                }
+
+                if (File.Exists(destination))
+                {
+                    stat = RequestStatus.Success;
+                }
+            }
+            catch
+            {
+                return stat;
+            }
+
+            return stat;
+        }
+    }
+}

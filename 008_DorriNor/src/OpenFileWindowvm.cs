@@ -1,0 +1,108 @@
+using DataObjects.Model;
+using DorriNor.ProjectList;
+
+namespace DorriNor
+{
+
+    internal static class OpenFilesStatusExtensions
+    {
+        /// <summary>
+        /// Maps a status to its display label. Missing and BereavedMissingFile share a label, as do
+        /// UploadError and UploadError1. Any status not listed yields an empty string.
+        /// </summary>
+        public static string AsString(this OpenFileStatus.Status me)
+        {
+            string returnValue = string.Empty;
+
+            switch ((OpenFileStatus.Status)me)
+            {
+                case OpenFileStatus.Status.BeingEdited:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("Editing");
+                    break;
+                case OpenFileStatus.Status.EditingClosed:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("EditingClosed");
+                    break;
+                case OpenFileStatus.Status.BeingViewed:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("Viewing");
+                    break;
+                case OpenFileStatus.Status.Uploading:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("UploadingToServer");
+                    break;
+                case OpenFileStatus.Status.Bereaved:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ShutdownDetectedEdit");
+                    break;
+                case OpenFileStatus.Status.ViewerExited:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ShutdownDetected");
+                    break;
+                case OpenFileStatus.Status.Missing:
+                case OpenFileStatus.Status.BereavedMissingFile:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("FileDoesNotExist");
+                    break;
+                case OpenFileStatus.Status.UploadError:
+                case OpenFileStatus.Status.UploadError1:
+                    returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ManualActionRequired");
+                    break;
+            }
+            return returnValue;
+        }
+    }
+
+
+    /// <summary>
+    /// One row of the open-files list. Status and OpenTime are display strings, and DataObject is
+    /// the underlying OpenFile record.
+    /// </summary>
+    public class OpenFilesWindowItem
+    {
+        public OpenFilesWindowItem()
+        {
+            IsMissing = false;
+        }
+
+        public string Filename
+        {
+            get;
+            set;
+        }
+        public string OpenTime
+        {
+            get;
+            set;
+        }
+        public string Status
+        {
+            get;
+            set;
+        }
+        public OpenFile DataObject
+        {
+            get;
+            set;
+        }
+
+        public bool IsMissing
+        {
+            get;
+            set;
+        }
+
+        public bool Bereaved
+        {
+            get;
+            set;
+        }
+
+        public string ToolTip
+        {
+            get;
+            set;
+        }
+
+        public string Process
+        {
+            get; set;
+        }
+    }
+
+
+}

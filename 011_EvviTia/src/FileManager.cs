@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Linq;
+using System.IO;
+using System.Collections;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using DataControllers;
+using DataObjects.Model;
+using DalmeTro;
+using GVSecurity;
+using DataObjects;
+using Utils;
+
+namespace EvviTia
+{
+    public class FileManager
+    {
+        private const int FileStatusShredded = 8;
+        private const int FileStatusMissingFromHardDisk = 9;
+        private const double RepoValidationPeriodInHours = 2;
+
+        public void PromoteRotatedFilesToLive(string folder)
+        {
+            string extension = ".gv_rotate";
+            if (Directory.Exists(folder))
+            {
+                IEnumerable<string> filepaths = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly).Where(s => s.Contains(extension));
+                foreach (string s in filepaths)
+                {
+                    string newFilePath = Path.Combine(folder, Path.GetFileNameWithoutExtension(s));
+                    FileShredder.DeleteFile(newFilePath);
+                    File.Move(s, newFilePath);
+                }
+            }
+        }
+
+        public void DestroyRotatedFiles(string folder)
+        {
+            string extension = ".gv_rotate";
+            if (Directory.Exists(folder))
+            {
+                IEnumerable<string> filepaths = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly).Where(s => s.Contains(extension));
+                foreach (string s in filepaths)
+                {
+                    FileShredder.DeleteFile(s);
+                }
+            }
+        }
+
+        public RequestStatus CreateExplorerFolderAndProjectItem(ref FolderItem newFolder, string parentPath, string childPath, string userName)
+        {
+            RequestStatus result = RequestStatus.RS_OK;
+            try
+            {
+                if (!Directory.Exists(newFolder.RelativeSource))
+                {
+                    Directory.CreateDirectory(newFolder.RelativeSource);
+                }
+
+                result = new FolderItemController().Add(newFolder, userName, true);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log(ex);
+                result = RequestStatus.RS_AccessDenied;
+            }
+
+            return result;
+        }
+
+        public RequestStatus CheckFolderExists(string folder)
+        {
+            RequestStatus status = RequestStatus.RS_OK;
+            try
+            {
+                if (!Directory.Exists(folder))
+                {
+                    status = RequestStatus.RS_FolderDoesNotExist;
+                }
+            }
+            catch (DriveNotFoundException ex)
+            {
+                Logger.Instance.Log(ex);
+                status = RequestStatus.RS_FolderDoesNotExist;
+            }
+            catch (DirectoryNotFoundException ex)
+            {
+                Logger.Instance.Log(ex);
+                status = RequestStatus.RS_FolderDoesNotExist;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                Logger.Instance.Log(ex);
+                status = RequestStatus.RS_FolderAccessDenied;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log(ex);
+                status = RequestStatus.RS_DriveNotReady;
+            }
+            return status;
+        }
+
+        public RequestStatus CanDownloadFile(string username, string passwordHash, int folderId, FileItem fileItem, FileHistory.FileHistoryEventType fileHistoryEventType)
+        {
+            UserController userController = new UserController();
+            User user = userController.GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
+            if (user == null)
+                return RequestStatus.RS_AccessDenied;
+
+            FolderItemAccessController folderItemAccessController = new FolderItemAccessController();
+            if (!folderItemAccessController.UserHasAccess(user.Id, folderId))
+                return RequestStatus.RS_AccessDenied;
+
+            try
+            {
+                if (!File.Exists(fileItem.SecuredFileName))
+                {
+                    return RequestStatus.RS_DoesNotExist;
+                }
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                Logger.Instance.Log(ex);
+                return RequestStatus.RS_AccessDenied;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log(ex);
+                return RequestStatus.RS_Error;
+            }
+
+            FileItemController fileItemController = new FileItemController();
+            RequestStatus lockResult = fileItemController.FileIsReadyForDownload(fileItem, fileHistoryEventType);
+            if (lockResult != RequestStatus.RS_OK)
+                return lockResult;
+
+            return RequestStatus.RS_OK;
+        }
+
+        public RequestStatus CanUploadFileToServer(string username, string passwordHash, int folderId, FileItem fileItem)
+        {
+            RequestStatus result = RequestStatus.RS_OK;
+
+            try
+            {
+                if (File.Exists(fileItem.SecuredFileName))
+                {
+                    result = RequestStatus.RS_AlreadyExists;
+                    return result;
+                }
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                Logger.Instance.Log(ex);
+                return RequestStatus.RS_AccessDenied;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log(ex);
+                return RequestStatus.RS_Error;
+            }
+
+            return result;
+        }
+
+        public void AddFileToServer(UploadFileRequest uploadData)
+        {
+            try
+            {
+                using (FileStream outputFileStream = new FileStream(uploadData.Path, FileMode.Create))
+                {
+                    uploadData.Stream.CopyTo(outputFileStream);
+                }
+            }
+            catch (Exception error)
+            {
+                Logger.Instance.Log(error);
+                throw;
+            }
+        }
+
+        public void UpdateFileToServer(UploadFileRequest uploadData)
+        {
+            try
+            {
+                bool isFileRotation = uploadData.Path.Contains(".gv_rotate");
+                string path = uploadData.Path;
+                string tempPath = uploadData.Path + ".GV_temp_data";
+
+                if (isFileRotation)
+                    tempPath = uploadData.Path;
+
+                using (FileStream outputFileStream = new FileStream(tempPath, FileMode.Create))
+                {
+                    uploadData.Stream.CopyTo(outputFileStream);
+                }
+
+                if (!isFileRotation)
+                {
+                    try
+                    {
+                        if (File.Exists(path) && File.Exists(tempPath))
+                        {
+                            FileShredder.DeleteFile(path);
+                            File.Move(tempPath, path);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Instance.Log(ex);
+                        Logger.Instance.Warning(string.Format("An attempt to update file {0} failed during a move operation.", path));
+                    }
+                }
+            }
+            catch (Exception error)
+            {
+                Logger.Instance.Log(error);
+                Logger.Instance.Warning(string.Format("An attempt to update file {0} failed.", uploadData.Path));
+                throw;
+            }
+        }
+
+        public Stream GetFileFromServer(string filePath)
+        {
+            try
+            {
+                Stream file = File.OpenRead(filePath);
+                return file;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log(ex);
+                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Error", 1));
+            }
+        }
+
+        public RepoInformation GetRepoInformation(string repoRoot)
+        {
+            DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(repoRoot));
+
+            RepoInformation repoInformation = new RepoInformation
+            {
+                Path = repoRoot,
+                Folders = Directory.GetDirectories(repoRoot, "*", SearchOption.AllDirectories).Length,
+                Files = Directory.GetFiles(repoRoot, "*", SearchOption.AllDirectories).Length,
+                Size = DirSize(new DirectoryInfo(repoRoot)),
+                Available = driveInfo.AvailableFreeSpace
+            };
+
+            return repoInformation;
+        }
+
+        public long DirSize(DirectoryInfo d)
+        {
+            long size = 0;
+            FileInfo[] fis = d.GetFiles();
+            foreach (FileInfo fi in fis)
+            {
+                size += fi.Length;
+            }
+
+            DirectoryInfo[] dis = d.GetDirectories();
+            foreach (DirectoryInfo di in dis)
+            {
+                size += DirSize(di);
+            }
+
+            return size;
+        }
+
+        public RequestStatus ValidateRepo(
+            bool immediate,
+            string username,
+            string passwordHash,
+            ref List<FileItem> errors)
+        {
+            ApplicationInfoController appInfoController = new ApplicationInfoController();
+            long lastValidationFileTime = appInfoController.GetlastRepoValidationDate();
+            if (lastValidationFileTime <= 0)
+            {
+                appInfoController.SetlastRepoValidationDate();
+            }
+
+            DateTime lastValidationDate = DateTime.FromFileTimeUtc(lastValidationFileTime);
+            if ((DateTime.UtcNow - lastValidationDate).TotalHours > RepoValidationPeriodInHours || immediate)
+            {
+                appInfoController.SetlastRepoValidationDate();
+                UserController userController = new UserController();
+                User user = userController.GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
+                if (user == null)
+                    return RequestStatus.RS_AccessDenied;
+
+                FileItemController fileItemController = new FileItemController();
+                List<FileItem> fileItems = fileItemController.GetAllFiles();
+                foreach (FileItem fileItem in fileItems)
+                {
+                    if (fileItem.Status == FileStatusShredded)
+                        continue;
+
+                    if (!File.Exists(fileItem.SecuredFileName))
+                    {
+                        fileItem.Status = FileStatusMissingFromHardDisk;
+                        fileItemController.UpdateFile(fileItem, username);
+                        errors.Add(fileItem);
+                    }
+                }
+            }
+
+            return RequestStatus.RS_OK;
+        }
+    }
+}

@@ -1,0 +1,175 @@
+using DataControllers;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.ServiceModel;
+using DataObjects.Model;
+using DalmeTro;
+using Utils;
+
+namespace EvviTia
+{
+    public class ServerApi
+    {
+        public DataControllers.RequestStatus ValidateRepo(bool immediate, string username, string passwordHash, ref List<FileItem> results)
+        {
+            var log = new Utils.Log("Starting repo check...");
+            var fileManager = new FileManager();
+            var requestStatus = fileManager.ValidateRepo(immediate, username, passwordHash, ref results);
+            log.Finished();
+            return requestStatus;
+        }
+
+        public DataControllers.RequestStatus RepositoryExists()
+        {
+            var log = new Utils.Log("Checking repo status");
+            var retVal = DataControllers.RequestStatus.Success;
+            var mgr = new FileManager();
+            var repo = new RepoController().GetOrNull();
+            if (repo != null)
+            {
+                var rootStr = repo.Path;
+                retVal = mgr.CheckFolderExists(rootStr);
+            }
+            else
+            {
+                retVal = DataControllers.RequestStatus.DoesNotExist;
+            }
+
+            return retVal;
+        }
+
+        private bool MakeSureDatabaseIsReady()
+        {
+            return DataObjects.ServerDatabase.Instance.Exists;
+        }
+
+        private void UpdateDatabaseIfRequired()
+        {
+            var databaseApi = new DatabaseApi();
+            databaseApi.UpdateDatabaseIfRequired();
+        }
+
+        public DataControllers.RequestStatus CompleteLogon(User user, string username)
+        {
+            var log = new Utils.Log($"Completing logon for user {user.Name}");
+            var retVal = new DataControllers.UserController().CompleteLogon(user, username);
+            log.Finished();
+            return retVal;
+        }
+
+        public RequestStatus AttemptLogon(string username, string password, string version, out User user)
+        {
+            if (!MakeSureDatabaseIsReady())
+            {
+                user = null;
+                return RequestStatus.DatabaseNotReady;
+            }
+
+            var server = new ServerApi();
+            var retVal = server.CheckVersionAgainsClient(version);
+            if (retVal != RequestStatus.Success)
+            {
+                user = null;
+                return retVal;
+            }
+
+            UpdateDatabaseIfRequired();
+
+            var log = new Utils.Log("Logon");
+
+
+            try
+            {
+                user = null;
+                var serverStatus = GetServerStatus();
+
+                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.Normal)
+                {
+                    user = null;
+                    return new DataControllers.UserController().AttemptLogon(username, password, ref user);
+                }
+
+                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.Maintainence)
+                {
+                    return RequestStatus.ServerInMaintenenceMode;
+                }
+                                
+                return RequestStatus.GeneralFailure;
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.Log(e);
+                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Invalid logon creds", (int)RequestStatus.InvalidAccess));
+            }
+        }
+
+        public RequestStatus CheckVersionAgainsClient(string clientVersion)
+        {
+            RequestStatus retVal = RequestStatus.InvalidVersion;
+            string verString = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var clientVersionStr = Version.Parse(clientVersion);
+            var serverVersion = Version.Parse(verString);
+            if (clientVersionStr == serverVersion)
+            {
+                retVal = RequestStatus.Success;
+            }
+            else if (clientVersionStr > serverVersion)
+            {
+                retVal = RequestStatus.ServerMustUpdate;
+            }
+            else
+            {
+                retVal = RequestStatus.InvalidVersion;
+            }
+            return retVal;
+        }
+
+        public bool IsSetupOnThisServer()
+        {
+            var log = new Utils.Log("Is setup on this server");
+            var retVal = false;
+            //check if db exists
+
+            if (File.Exists(SystemInfo.SystemInfo.Instance.ServerDatabasePath))
+            {
+                User user = null;
+                try
+                {
+                    //check if any account has been made, if we can't run a non-internal query 
+                    //it will throw an exception
+                    var userApi = new UserApi();
+                    user = userApi.GetUserOrNull(1);
+                    if (user != null)
+                    {
+                        retVal = true;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Instance.Log(e);
+                    retVal = false;
+                }
+            }
+            
+            log.Finished();
+            return retVal;
+        }
+
+        public void SetServerStatus(ApplicationInfo.ServerStatus status)
+        {
+            var log = new Utils.Log($"Set server status ({status})");
+            new DataControllers.ApplicationInfoController().SetServerStatus(status);
+            log.Finished();
+        }
+
+        public ApplicationInfo.ServerStatus GetServerStatus()
+        {
+            var log = new Utils.Log($"Get server status");
+            var status = new DataControllers.ApplicationInfoController().GetServerStatus();
+            log.Finished();
+            return status;
+        }
+    }
+}

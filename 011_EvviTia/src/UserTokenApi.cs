@@ -1,0 +1,60 @@
+using System;
+using DataObjects.Model;
+using GVSecurity.Tokens;
+
+namespace EvviTia
+{
+    public class UserTokenApi
+    {
+        public TokenValidationStatus ValidateUsersEmail(User user, string token)
+        {
+            var log = new Utils.Log($"validate users email ({user}) with a token");
+            var tokenMgr = new TokenManager();
+            var tContcroller = new DataControllers.TokenController();
+            var theToken = tContcroller.GetOrNull(token);
+            new TokenValidation();
+            if (theToken == null)
+            {
+                log.Failed();
+                return TokenValidationStatus.RejectedNullToken;
+            }
+
+            if (theToken.Used)
+            {
+                log.Failed();
+                return TokenValidationStatus.UserVerifiedUsedToken;
+            }
+            var validationStatus = tokenMgr.ValidateToken(user.UID, user.Id, token, 1, true);
+            if (validationStatus == TokenValidationStatus.UserVerified)
+            {
+                //invalidate the token
+                theToken.Used = true;
+                tContcroller.Expire(theToken);
+            }
+            return validationStatus;
+        }
+
+        public string CreateUserValidationToken(User user)
+        {
+            var log = new Utils.Log("Create user validation token");
+            var tokenMgr = new TokenManager();
+            var tokenController = new DataControllers.TokenController();
+            var theToken = new DataObjects.Model.Token()
+            {
+                Used = false,
+                Type = 0,
+                User = user.Id,
+                TheToken = tokenMgr.GenerateToken(user.UID, user.Id, true)
+            };
+
+            if (tokenController.Add(theToken) != DataControllers.RequestStatus.Success)
+            {
+                log.Failed();
+                return null;
+            }
+
+            log.Finished();
+            return theToken.TheToken;
+        }
+    }
+}
