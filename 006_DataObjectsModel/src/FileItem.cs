@@ -72,13 +72,13 @@ namespace DataObjects.Model
             }
         }
         /// <summary>
-        /// Destroys the file with the MFDD_5015 method, then removes its whole folder.
+        /// Destroys the file with the DeepShred method, then removes its whole folder.
         /// </summary>
         public static void DestoryFile(string filename)
         {
             // Folder is taken first, since the file is gone after destruction.
             string path = System.IO.Path.GetDirectoryName(filename);
-            FileDestoyer.Instance.Destroy(filename, FileDestoyer.DestructionType.MFDD_5015);
+            FileDestoyer.Instance.Destroy(filename, FileDestoyer.DestructionType.DeepShred);
             // Recursive delete removes anything else in that folder too, destroyed or not.
             Directory.Delete(path, true);
         }

@@ -66,10 +66,10 @@ namespace DataObjects.Model
                 var securedName = Path.GetFullPath(Filepath);
                 string tempFolder = System.IO.Path.GetDirectoryName(Filepath);
                 // The file itself is destroyed before the remaining files in its folder.
-                FileDestoyer.Instance.Destroy(Filepath, FileDestoyer.DestructionType.MFDD_5015);
+                FileDestoyer.Instance.Destroy(Filepath, FileDestoyer.DestructionType.DeepShred);
                 foreach (string file in Directory.GetFiles(tempFolder))
                 {
-                    FileDestoyer.Instance.Destroy(file, FileDestoyer.DestructionType.MFDD_5015);
+                    FileDestoyer.Instance.Destroy(file, FileDestoyer.DestructionType.DeepShred);
                 }
                 // Non-recursive delete, so it fails if a subfolder remains.
                 Directory.Delete(tempFolder);
