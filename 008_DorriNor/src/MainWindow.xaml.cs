@@ -12,6 +12,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using System.Resources;
+using DorriNor.Common;
+using DorriNor.Controls;
 using DorriNor.Assets;
 using DataObjects;
 using DataObjects.Model;
@@ -32,6 +35,190 @@ namespace DorriNor
     /// </summary>
     public partial class MainWindow : Window, IDisposable
     {
+        #region Fields and Properties
+
+        private JobBoard JobBoard { get; set; }
+        private ResourceManager StringManager { get; set; }
+        private ToastManager ToastManager { get; set; }
+        private ProgressWindow ProgressWindow { get; set; }
+        private SliderMessageWindow SliderMessageWindow { get; set; }
+        private OpenFilesWindow OpenFilesWindow { get; set; }
+
+        /// <summary>
+        /// The folder tree on the left and the file list of the selected folder.
+        /// </summary>
+        private ProjectTreeController ProjectFolderController { get; set; }
+        private ProjectListController ProjectFileController { get; set; }
+        private ProjectTreeFolderItem CurrentProjectFolder { get; set; }
+
+        private bool CurrentlyTouringTheApp { get; set; }
+        private TourStarter.TourType WhatTour { get; set; }
+
+        /// <summary>
+        /// Folder drags: set on a left press over a tree item when folder moves are allowed. The
+        /// lists are fields because the tree controller fills them by ref.
+        /// </summary>
+        private bool DragDropEnabledForFolderMove { get; set; }
+        private bool PerformingDragOperation { get; set; }
+        private List<ProjectTreeFolderItem> SelectedFoldersDragItem = new List<ProjectTreeFolderItem>();
+        private List<ProjectTreeFolderItem> SelectedDragFolderChildren = new List<ProjectTreeFolderItem>();
+        private Point treeViewDragStartPoint;
+
+        #endregion Fields and Properties
+
+        #region Constructor
+
+        /// <summary>
+        /// Builds the drivers of the panels the window holds. The tree and file list are loaded
+        /// once the window is shown, for the user who is logged on.
+        /// </summary>
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            JobBoard = JobBoard.Instance;
+            StringManager = ResourceStringManager.Instance.ResourceManager;
+            ToastManager = new ToastManager(this);
+
+            ProgressWindow = new ProgressWindow()
+            {
+                Resources = Resources,
+                ProgressPanel = ProgressPanel,
+                OverallProgressBar = OverallProgressBar,
+                OverallProgressLabel = OverallProgressLabel,
+                CurrentProcessProgressBar = CurrentProcessProgressBar,
+                CurrentProcessProgressLabel = CurrentProcessProgressLabel,
+                LongRunningProgressBar = LongRunningProgressBar,
+                SlideIcon = SlideIcon
+            };
+
+            SliderMessageWindow = new SliderMessageWindow()
+            {
+                Resources = Resources,
+                SliderPanel = SliderPanel,
+                SlideIcon = SliderSlideIcon,
+                MessageText = SliderMessageText,
+                MessageIcon = SliderMessageIcon,
+                ActionButton1 = SliderActionButton1,
+                ActionButton2 = SliderActionButton2,
+                Title = SliderTitle
+            };
+            SliderActionButton2.Click += SliderMessageWindow.SliderButtonHandler;
+
+            OpenFilesWindow = new OpenFilesWindow(OpenFilesPlaceholderLabel, OpenFilesListView)
+            {
+                DiscardChangesButton = DiscardChangesButton,
+                AcceptChangesButton = AcceptChangesButton,
+                SaveChangesButton = SaveChangesButton,
+                SaveAndUnlockChangesButton = SaveAndUnlockChangesButton,
+                InformationPanel = OpenFilesInformationPanel
+            };
+
+            ProjectFolderController = new ProjectTreeController(projectTree) { ToastManager = ToastManager };
+            ProjectFileController = new ProjectListController(projectListView, PrimaryProgress) { ToastManager = ToastManager };
+        }
+
+        #endregion Constructor
+
+        #region Window
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            MakeEdition();
+            ArrangeWindowForCurrentUser();
+            OpenFilesWindow.Populate();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            ProjectFolderController.SaveTreeViewState();
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            ToastManager.Dispose();
+        }
+
+        /// <summary>
+        /// Shows the licensed edition in the title, and offers activation or deactivation to
+        /// match the licence.
+        /// </summary>
+        private void MakeEdition()
+        {
+            var claim = Application.Context.Instance.LicenceClaim;
+            Title = $"{StringManager.GetString("Title")} {claim.LicencedEdition.ToLabel()} ({(claim.IsTrialMode ? StringManager.GetString("Trial") : StringManager.GetString("Licenced"))})";
+            ActivateButton.Visibility = claim.IsActivated ? Visibility.Collapsed : Visibility.Visible;
+            DeactivateServerButton.Visibility = claim.IsActivated ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Shows the users and manager tabs to managers only, sets who may move folders
+        /// (administrators) and files (everyone but readers), and loads the folder tree afresh.
+        /// </summary>
+        private void ArrangeWindowForCurrentUser()
+        {
+            DataObjects.Model.User user = Application.Context.Instance.UserContext.User;
+
+            UsersRibbonTab.Visibility = user.IsManager() ? Visibility.Visible : Visibility.Collapsed;
+            ManagerTab.Visibility = user.IsManager() ? Visibility.Visible : Visibility.Collapsed;
+
+            DragDropEnabledForFolderMove = user.IsAdministrator();
+            projectListView.DragDropEnabledForFileMove = !DataObjects.Model.User.IsReader(user.UserRole);
+
+            CurrentProjectFolder = null;
+            projectListView.ItemsSource = null;
+            ProjectFileController.ResetFiles();
+            ProjectFolderController.Load(DPI.DpiAsPath(this));
+            UpdateFolderCount();
+        }
+
+        private void ProjectTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            ProjectFolderWasChanged(projectTree.SelectedItem as ProjectTreeFolderItem, false);
+        }
+
+        /// <summary>
+        /// Shows the files of folder. After the tree has been reloaded, folder is an item of the
+        /// old tree, so its counterpart in the new one takes its place. A folder the user has no
+        /// access to shows no files.
+        /// </summary>
+        private void ProjectFolderWasChanged(ProjectTreeFolderItem folder, bool forceRefresh)
+        {
+            if (folder == null || (!forceRefresh && folder == CurrentProjectFolder))
+            {
+                return;
+            }
+
+            CurrentProjectFolder = ProjectFolderController.ProjectFolderCollection.Find(x => x.DataObject.ID == folder.DataObject.ID) ?? folder;
+
+            if (CurrentProjectFolder.DataObject.Enabled)
+            {
+                ProjectFileController.LoadOrRefresh(CurrentProjectFolder.DataObject);
+            }
+            else
+            {
+                projectListView.ItemsSource = null;
+            }
+
+            UpdateFolderCount();
+        }
+
+        /// <summary>
+        /// Shows how many files the current folder holds.
+        /// </summary>
+        private void UpdateFolderCount()
+        {
+            FolderCountLabel.Content = string.Format(StringManager.GetString("FolderFileCount"), ProjectFileController.CurrentFolderItemCount());
+        }
+
+        private void SlideIcon_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            ProgressWindow.Minimize();
+        }
+
+        #endregion Window
+
         #region Methods
        
         /// <summary>
