@@ -56,7 +56,7 @@ namespace FileShredder
             }
         }
 
-        private bool IsFileLocked(string filePath)
+        public bool IsFileLocked(string filePath)
         {
             try
             {

@@ -1,0 +1,82 @@
+using System.IO;
+using GVSecurity;
+using GVSecurity.Tokens;
+using Licencing;
+using Xunit;
+
+namespace Common.Tests
+{
+    public class SecurityTests
+    {
+        private static SecurityContext Security => SecurityContext.Instance;
+
+        [Fact]
+        public void StringAndFileDecryptOnlyWithTheirPassword()
+        {
+            var right = new Password("correct horse");
+            var wrong = new Password("correct horsE");
+
+            string cipher = Security.EncryptString("folder key", right);
+            Assert.Equal("folder key", Security.DecryptString(cipher, right));
+            Assert.Null(Security.DecryptString(cipher, wrong));
+
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            string plain = Path.Combine(folder, "plan.txt");
+            File.WriteAllText(plain, "site plan");
+            Assert.Equal(SecurityResponse.Type.Success, Security.EncryptFile(right, plain, out string cipherPath));
+            File.Delete(plain);
+
+            string plainPath = null;
+            Assert.Equal(SecurityResponse.Type.DecryptionFailed, Security.DecryptFile(wrong, cipherPath, "plan.txt", ref plainPath));
+            Assert.False(File.Exists(plain));
+            Assert.Equal(SecurityResponse.Type.Success, Security.DecryptFile(right, cipherPath, "plan.txt", ref plainPath));
+            Assert.Equal("site plan", File.ReadAllText(plainPath));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void MasterKeyOpensThroughKeyPairOnlyWithUserPassword()
+        {
+            var password = new Password("user password");
+            var keys = Security.CreateKeyPair(password);
+            string masterKey = Security.EncryptStringRSA("master key", keys.Item2);
+
+            Assert.Equal("master key", Security.DecryptMasterKey(masterKey, keys.Item1, password).Plaintext);
+            Assert.Null(Security.DecryptMasterKey(masterKey, keys.Item1, new Password("other password")));
+        }
+
+        [Fact]
+        public void ServerHashMatchesClientPbkdf2String()
+        {
+            Assert.Equal(Security.PasswordHash("secret one"), new Password("secret one").ToPBKDF2_String());
+            Assert.NotEqual(Security.PasswordHash("secret one"), new Password("secret two").ToPBKDF2_String());
+        }
+
+        [Fact]
+        public void TokenHoldsOnlyForItsUserAndItsTime()
+        {
+            var manager = new TokenManager();
+            string token = manager.GenerateToken("uid-1", 1, true);
+
+            Assert.Equal(TokenValidationStatus.VALID, manager.ValidateToken("uid-1", 1, token, 1, true));
+            Assert.Equal(TokenValidationStatus.INVALID, manager.ValidateToken("uid-2", 2, token, 1, true));
+            string old = manager.GenerateToken("uid-1", 1, true, System.DateTime.UtcNow.AddDays(-2));
+            Assert.Equal(TokenValidationStatus.EXPIRED, manager.ValidateToken("uid-1", 1, old, 1, true));
+        }
+
+        [Fact]
+        public void RefusedLicenceGivesExpiredTrialAndRejectsKeys()
+        {
+            var manager = new LicenceManager();
+            manager.RefreshLicence();
+            Claim claim = manager.LoadClaims();
+
+            Assert.True(claim.IsTrialMode && claim.TrialHasExpired);
+            Assert.False(claim.IsActivated);
+            Assert.Equal(0u, claim.NumberOfDaysRemainingOnTrial);
+            Assert.False(manager.Activate("ANY-KEY", out string reason));
+            Assert.NotEmpty(reason);
+        }
+    }
+}
