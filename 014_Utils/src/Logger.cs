@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace Utils
 {
@@ -49,24 +50,30 @@ namespace Utils
         /// <summary>
         /// With withCaller the calling method's name is written before the message.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Log(string message, Severity severity, bool withCaller)
         {
             Write(severity.ToString(), withCaller ? CallerName() + ": " + message : message);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Error(string message, bool withCaller)
         {
-            Log(message, Severity.ERROR, withCaller);
+            Write(Severity.ERROR.ToString(), withCaller ? CallerName() + ": " + message : message);
         }
 
         public void Warning(string message)
         {
-            Log(message, Severity.WARNING, false);
+            Write(Severity.WARNING.ToString(), message);
         }
 
+        /// <summary>
+        /// The method that called the public Log or Error method.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string CallerName()
         {
-            var method = new StackTrace().GetFrame(3)?.GetMethod();
+            var method = new StackTrace(2).GetFrame(0)?.GetMethod();
             return method == null ? "?" : method.DeclaringType?.Name + "." + method.Name;
         }
 
