@@ -1,5 +1,4 @@
 using System;
-using DataObjects.Attributes;
 using System.Resources;
 using System.Windows;
 using System.Diagnostics;

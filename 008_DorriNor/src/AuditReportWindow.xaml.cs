@@ -1,4 +1,3 @@
-using Common;
 using Dto;
 using DorriNor.Common;
 using DorriNor.Controls.Toast;

@@ -1,5 +1,3 @@
-using DorriNor.DataObjectExtensions;
-using DorriNor.Resources;
 using System.Collections.Generic;
 using System.Windows;
 

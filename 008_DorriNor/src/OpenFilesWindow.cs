@@ -11,6 +11,7 @@ using DataObjects.Model;
 using DalmeTro;
 using EvviTia;
 using Utils;
+using ByteSizeLib;
 using GVSecurity;
 using DorriNor.ProjectList;
 using FileController = DorriNor.Model.FileController;

@@ -4,6 +4,7 @@ using System.Windows.Media;
 using DataObjects;
 using DataObjects.Model;
 using Utils;
+using ByteSizeLib;
 
 namespace DorriNor
 {

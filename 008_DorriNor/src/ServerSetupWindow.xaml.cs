@@ -43,7 +43,7 @@ namespace DorriNor
 
     using Utils;
 
-    using ByteSize = Utils.ByteSize;
+    using ByteSize = ByteSizeLib.ByteSize;
     using Password = Common.Password;
 
     /// <summary>

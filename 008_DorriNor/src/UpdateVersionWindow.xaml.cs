@@ -9,7 +9,6 @@ using EvviTia;
 using Utils;
 using Logger = Utils.Logger;
 using MessageBox = System.Windows.MessageBox;
-using ResourceStringManager = Utils.ResourceStringManager;
 
 namespace DorriNor
 {

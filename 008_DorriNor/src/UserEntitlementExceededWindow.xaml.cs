@@ -9,8 +9,6 @@ using DalmeTro;
 using DorriNor.Common;
 using DataObjects.Model;
 using DataControllers;
-using DataObjects.Types.Extensions;
-using ResourceStringManager = Utils.ResourceStringManager;
 using MessageBox = System.Windows.MessageBox;
 
 namespace DorriNor

@@ -3,7 +3,6 @@ using System.ServiceModel;
 using System.Windows;
 using System.Windows.Controls;
 using Application;
-using DorriNor.Common.Popups;
 using DorriNor.Help;
 using DorriNor.Common;
 using DalmeTro;

@@ -9,7 +9,6 @@ using Utils;
 using Application;
 using DorriNor.Controls.ProgressBars;
 using DorriNor.Common;
-using DorriNor.Common.Popups;
 
 namespace DorriNor.Model
 {

@@ -500,7 +500,7 @@ namespace DorriNor.ProjectList
                         SecuredFileName = Path.Combine(folder.DataObject.RelativeSource, Path.GetFileName(fileRef) + Context.Instance.ProgramInfo.EncryptedFileExension),
                         LastEditDate = String.Format("{0:g}", DateTime.Now),
                         Filesize = numFileSize,
-                        FilesizeLabel = Utils.ByteSize.FromBytes(numFileSize).ToString()
+                        FilesizeLabel = ByteSizeLib.ByteSize.FromBytes(numFileSize).ToString()
                     };
 
                     RequestStatus result = serverProxy.AddFileToDatabase(ref fi, username);

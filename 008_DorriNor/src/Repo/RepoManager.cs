@@ -25,6 +25,7 @@ using DalmeTro;
 
 using GVSecurity;
 using Utils;
+using ByteSizeLib;
 
 namespace DorriNor.Repo
 {

@@ -12,10 +12,8 @@ using DataObjects.Model;
 
 
 using Utils;
-using DorriNor.Common.Extensions;
 
 using DorriNor.Common;
-using DorriNor.Common.Popups;
 
 namespace DorriNor.Reports
 {

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows;
 using DorriNor.MessageWindows;
-using DorriNor.Localize;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 
@@ -28,8 +27,8 @@ namespace DorriNor.Reports
         /// </summary>
         String GetDocumentFileName() {
             string filename = string.Format("{0}_audit_{1}.xlsx", Path.GetFileNameWithoutExtension(AssetName), DateTime.Now.ToString("yyyyMMddss"));
-            Directory.CreateDirectory(DorriNor.Application.Context.Instance.ProgramInfo.ClientReportFolder);
-            return Path.Combine(DorriNor.Application.Context.Instance.ProgramInfo.ClientReportFolder, filename);
+            Directory.CreateDirectory(Application.Context.Instance.ProgramInfo.ClientReportFolder);
+            return Path.Combine(Application.Context.Instance.ProgramInfo.ClientReportFolder, filename);
         }
 
         /// <summary>

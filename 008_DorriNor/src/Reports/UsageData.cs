@@ -1,4 +1,4 @@
-using Dto.Model;
+using Dto;
 using System;
 using System.Runtime.CompilerServices;
 

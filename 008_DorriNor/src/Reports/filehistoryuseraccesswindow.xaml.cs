@@ -11,7 +11,6 @@ using DorriNor.Common;
 using DorriNor.Help;
 using DalmeTro;
 using LiveCharts;
-using STCommon;
 using Application = System.Windows.Application;
 
 namespace DorriNor.Reports

@@ -15,8 +15,7 @@ using DataControllers;
 using DataObjects.Model;
 using DorriNor.Controls.ProgressBars;
 using DorriNor.Controls.Toast;
-using DorriNor.Users;
-using DorriNor.Utils;
+using Utils;
 using DalmeTro;
 using GVSecurity;
 using DorriNor.ProjectList;
@@ -40,7 +39,7 @@ namespace DorriNor.Controls.ProjectTree
             this.TreeView = treeView;
             _resourceManager  = new System.Resources.ResourceManager("DorriNor.Properties.Resources", System.Reflection.Assembly.GetExecutingAssembly());
             ProjectFolderCollection = new List<ProjectTreeFolderItem>();
-            this.UserContext = DorriNor.Application.Context.Instance.UserContext;
+            this.UserContext = Application.Context.Instance.UserContext;
             CollapseAllState = false;
         }
 
@@ -48,7 +47,7 @@ namespace DorriNor.Controls.ProjectTree
         {
             _resourceManager = new System.Resources.ResourceManager("DorriNor.Properties.Resources", System.Reflection.Assembly.GetExecutingAssembly());
             ProjectFolderCollection = new List<ProjectTreeFolderItem>();
-            this.UserContext = DorriNor.Application.Context.Instance.UserContext;
+            this.UserContext = Application.Context.Instance.UserContext;
             CollapseAllState = false;
         }
 
@@ -742,7 +741,7 @@ namespace DorriNor.Controls.ProjectTree
             RequestStatus requestStatus = serverProxy.DeleteDirectoryAndAllChildAssets(path, UserContext.CurrentUserName());
             if (requestStatus == RequestStatus.FileNotFoundOnDisk)
             {
-                if (MessageBox.Show(string.Format(_resourceManager.GetString("RemoveProjectFolderAssetDoesNotExitOnDisk"), DorriNor.Application.Context.Instance.ProgramInfo.ServerName, path),
+                if (MessageBox.Show(string.Format(_resourceManager.GetString("RemoveProjectFolderAssetDoesNotExitOnDisk"), Application.Context.Instance.ProgramInfo.ServerName, path),
                     _resourceManager.GetString("Title"),
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question) == MessageBoxResult.Yes)
@@ -762,9 +761,9 @@ namespace DorriNor.Controls.ProjectTree
                 folders.Add(item.DataObject);
             
 
-            RequestStatus requestStatus = serverProxy.MarkFilesAsDeleteDFromFolders(folders, shouldDeleteRecords, DorriNor.Application.Context.Instance.UserContext.User.Name,
-                                                      DorriNor.Application.Context.Instance.UserContext.User.Password,
-                                                      DorriNor.Application.Context.Instance.UserContext.User.Id);
+            RequestStatus requestStatus = serverProxy.MarkFilesAsDeleteDFromFolders(folders, shouldDeleteRecords, Application.Context.Instance.UserContext.User.Name,
+                                                      Application.Context.Instance.UserContext.User.Password,
+                                                      Application.Context.Instance.UserContext.User.Id);
 
             return requestStatus;
         }
@@ -1363,7 +1362,7 @@ namespace DorriNor.Controls.ProjectTree
                 {
                     IEvviTia proxy = _serverChannefactory.CreateChannel();
                     string lockOwner = string.Empty;
-                    RequestStatus rs = proxy.LockProjectFolder(projectTreeFolderItem.DataObject, DorriNor.Application.Context.Instance.UserContext.User.Id, ref lockOwner);
+                    RequestStatus rs = proxy.LockProjectFolder(projectTreeFolderItem.DataObject, Application.Context.Instance.UserContext.User.Id, ref lockOwner);
 
                     ((ICommunicationObject)proxy).Close();
 
