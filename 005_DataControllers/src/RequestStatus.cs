@@ -73,5 +73,20 @@ namespace DataControllers
         Lime_NoMoreTrialsAllowedException,
         Lime_MustSpecifyTrialTypeException,
         Lime_MustUseTrialException,
+        /// <summary>
+        /// Failures of the signed licence token check, each shown with its own error code.
+        /// </summary>
+        ErrorDataNotRecognised,
+        ErrorInvalidTokenSignature,
+        ErrorPublicTokenKeyMissing,
+        ErrorPublicTokenMismatch,
+        ErrorSignatureMismatch,
+        ErrorTokenIdMismatch,
+        ErrorTokenMalformed,
+        ErrorTokenTemplateMissing,
+        ErrorTokenTemplateMismatch,
+        ErrorTokenTemplateVersionMismatch,
+        ErrorTokenWithheld,
+        ErrorTokenExpired,
     }
 }

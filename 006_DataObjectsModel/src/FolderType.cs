@@ -19,7 +19,15 @@ namespace DataObjects.Model
             Project = 7,
             Disabled = 8,
             Monitored = 9,
-            Deleted=10
+            Deleted=10,
+            /// <summary>
+            /// A folder a user made inside the repository.
+            /// </summary>
+            Group = 11,
+            /// <summary>
+            /// A folder that exists only on the client, so the server never lists it.
+            /// </summary>
+            Search = 12
         }
 
         /// <summary>

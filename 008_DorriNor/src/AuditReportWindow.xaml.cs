@@ -303,7 +303,7 @@ namespace DorriNor
                 using (var proxy = EvviTia.EvviTia.GetServerChannelFactory())
                 {
                     var serviceChannel                = proxy.CreateChannel();
-                    DataControllers.RequestStatus status = DataControllers.RequestStatus.SUCCESS;
+                    DataControllers.RequestStatus status = DataControllers.RequestStatus.OK;
 
                     Dto.AuditEvents auditEventsDto    = CreateAuditEvents();
 
@@ -335,7 +335,7 @@ namespace DorriNor
 
                     // An access-denied status only shows a message. The method still returns true,
                     // so the caller goes on to build rows from whatever list the service returned.
-                    if (status == DataControllers.RequestStatus.ACCESS_DENIED)
+                    if (status == DataControllers.RequestStatus.AccessDenied)
                     {
                         MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("ReportingAccessDenied"),
                             ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);

@@ -112,7 +112,7 @@ namespace DorriNor
                 // name of "keys" in C:\Backup gives C:\Backup\keys followed by that extension.
                 keyStoreManager.KeyStorePath = Path.Combine(BackupLocationEdit.Text, BackupNameEdit.Text + Application.Context.Instance.ProgramInfo.KeyfileExtension);
 
-                RequestStatus status = RequestStatus.Success;
+                RequestStatus status = RequestStatus.OK;
                 // CollectKeys runs inside the progress dialog, and status is read only after
                 // Execute returns. The code below assumes Execute blocks until the lambda has
                 // finished; otherwise it would see the preset Success.
@@ -122,13 +122,13 @@ namespace DorriNor
                     status = keyStoreManager.CollectKeys(Application.Context.Instance.UserContext.MasterKey, Application.Context.Instance.ProgramInfo.ServerName, Application.Context.Instance.ProgramInfo.ServerPort, Application.Context.Instance.UserContext.User);
                 });
 
-                if (status == RequestStatus.Success)
+                if (status == RequestStatus.OK)
                 {
                     // The password is set only after collection has succeeded, and it is needed
                     // before SaveToFile, which writes the password-protected file.
                     keyStoreManager.Password = basePassword;
                     RequestStatus saveStatus = keyStoreManager.SaveToFile();
-                    if (saveStatus == RequestStatus.Success)
+                    if (saveStatus == RequestStatus.OK)
                     {
                         System.Windows.MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("BackupFileSaveTo"), BackupLocationEdit.Text), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
@@ -146,7 +146,7 @@ namespace DorriNor
                                 proxy.AddUserHistoryEvent(new UserHistory
                                 {
                                     ClientComputer = Environment.MachineName,
-                                    EventType = UserHistory.UserHistoryEventType.BackupRestoreKeyStoreBackup,
+                                    EventType = UserHistory.UserHistoryEventType.BackedUpEncryptionkeys,
                                     UserId = Application.Context.Instance.UserContext.User.Id
                                 });
 
@@ -165,7 +165,7 @@ namespace DorriNor
                     }
                     else
                     {
-                        if (saveStatus == RequestStatus.NoAccess)
+                        if (saveStatus == RequestStatus.AccessDenied)
                         {
                             System.Windows.MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToExplorerFolderError"), BackupLocationEdit.Text, ResourceStringManager.Instance.ResourceManager.GetString("Title")), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
@@ -177,7 +177,7 @@ namespace DorriNor
                 }
                 else
                 {
-                    if (status == RequestStatus.NoAccess)
+                    if (status == RequestStatus.AccessDenied)
                     {
                         System.Windows.MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToBackupKeys"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Hand);
                     }

@@ -74,7 +74,7 @@ namespace DorriNor
             ProjectTreeController fc = new ProjectTreeController();
             DataControllers.RequestStatus result = fc.UpdateFolder(ParentItem, nameHasChanged, originalSource);
 
-            if (result == DataControllers.RequestStatus.Success)
+            if (result == DataControllers.RequestStatus.OK)
             {
                 ToastManager.ShowSuccess(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("ProjectFolderNameUpdated"));
                 // Raised only after the server accepted the rename, so the tree shows the new
@@ -83,11 +83,11 @@ namespace DorriNor
 
                 this.Close();
             }
-            else if (result == DataControllers.RequestStatus.PermissionDenied)
+            else if (result == DataControllers.RequestStatus.AccessDenied)
             {
                 MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("AccessDeniedFolderCreation"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            else if (result == DataControllers.RequestStatus.DuplicateFolderName)
+            else if (result == DataControllers.RequestStatus.AssetAlreadyExists)
             {
                 MessageBox.Show(string.Format(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("DuplicateFolderName"), name, DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title")), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 folderNameEdit.Focus();

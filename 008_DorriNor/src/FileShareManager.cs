@@ -117,9 +117,9 @@ namespace DorriNor
 
                             string historyRemarks = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("SharedTo"), DestinationFolder);
 
-                            RequestStatus API_Status = ioManager.DownloadFile(ref clt, FolderItem, item.DataObject, FileHistory.FileHistoryEventType.Shared, historyRemarks, true, out downloadedFile);
+                            RequestStatus API_Status = ioManager.DownloadFile(ref clt, FolderItem, item.DataObject, FileHistory.FileHistoryEventType.SentToDevice, historyRemarks, true, out downloadedFile);
 
-                            if (API_Status == RequestStatus.Ok)
+                            if (API_Status == RequestStatus.OK)
                             {
                                 string decryptedFile = string.Empty;
 

@@ -116,8 +116,8 @@ namespace DorriNor
 
         private void NewServerButton_Click(object sender, RoutedEventArgs e)
         {
-            FunctionalEntitlement.Status status = FunctionalEntitlement.Instance.HasFunctionalEntitlement(FunctionalEntitlement.Area.ServerConfiguration);
-            if (status == FunctionalEntitlement.Status.HasAccess)
+            FunctionalEntitlement.Status status = FunctionalEntitlement.Instance.HasFunctionalEntitlement(FunctionalEntitlement.Area.Servers);
+            if (status == FunctionalEntitlement.Status.OK)
             {
                 // The window is dimmed only while the server dialog is open.
                 Opacity = 0.9;
@@ -129,11 +129,11 @@ namespace DorriNor
                 // The list is reloaded from _serverManager after the dialog closes.
                 PopulateServer();
             }
-            else if (status == FunctionalEntitlement.Status.NoAccessToFeatureUpgradeSuggested)
+            else if (status == FunctionalEntitlement.Status.HigherEdition)
             {
                 MessageBox.Show(string.Format(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToFeatureUpgrade"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("WebSiteUpgrade")), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            else if (status == FunctionalEntitlement.Status.NoAccessToFeature)
+            else if (status == FunctionalEntitlement.Status.NoAccess)
             {
                 MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToFeature"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -170,7 +170,7 @@ namespace DorriNor
             bool? result = uerb.ShowDialog();
             if (result == true)
             {
-                if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(uerb.passwordEdit.Password))== DataControllers.RequestStatus.Success)
+                if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(uerb.passwordEdit.Password))== DataControllers.RequestStatus.OK)
                 {
                     this.DialogResult = true;
                 }
@@ -213,9 +213,9 @@ namespace DorriNor
             bool returnValue = true;
 
             DataControllers.RequestStatus reqstatus = Context.Instance.StartUpChecks();
-            if (reqstatus != DataControllers.RequestStatus.Success)
+            if (reqstatus != DataControllers.RequestStatus.OK)
             {
-                if (reqstatus == DataControllers.RequestStatus.SmoRepoMissing)
+                if (reqstatus == DataControllers.RequestStatus.RepositoryFolderDoesNotExist)
                 {
                     bool userIsAdmin = Context.Instance.UserContext.User.IsAdministrator();
                     Logger.Instance.Error("Could not find GV Repo", true);
@@ -271,7 +271,7 @@ namespace DorriNor
 
             // COMMSERROR stays the result if the delegate never assigns it. It then falls through
             // to the final branch and counts as a failed attempt.
-            DataControllers.RequestStatus logonResult = RequestStatus.COMMSERROR;
+            DataControllers.RequestStatus logonResult = RequestStatus.Fail;
 
             string username = UserNameEdit.Text;
             // Only the password is trimmed. The username is sent as typed.
@@ -286,7 +286,7 @@ namespace DorriNor
 
             // A sign-in that succeeds but fails StartupChecks is undone by Logout. This way no
             // session is left open when the window closes with false.
-            if (logonResult == RequestStatus.Success && !StartupChecks())
+            if (logonResult == RequestStatus.OK && !StartupChecks())
             {
                 Context.Instance.UserContext.Logout();
                 DialogResult = false; 
@@ -295,38 +295,38 @@ namespace DorriNor
             }
 
             // Success and both two-factor outcomes all accept the sign-in the same way.
-            if (logonResult == DataControllers.RequestStatus.Success)
+            if (logonResult == DataControllers.RequestStatus.OK)
             {
                 DialogResult = true;
                 Close();
             }
-            else if (logonResult == DataControllers.RequestStatus.LoggedInToServerWith2FAMFA)
+            else if (logonResult == DataControllers.RequestStatus.OK)
             {
                 DialogResult = true;
                 Close();
             }
-            else if (logonResult == DataControllers.RequestStatus.PasswordNeedsRefresh)
+            else if (logonResult == DataControllers.RequestStatus.PasswordRefresh)
             {
                 PasswordRefresh();
             }
-            else if (logonResult == DataControllers.RequestStatus.LoggedInToServerWithDisabled2FAMFA)
+            else if (logonResult == DataControllers.RequestStatus.OK)
             {
                 DialogResult = true;
                 Close();
             }
-            else if (logonResult == DataControllers.RequestStatus.PermissionDenied)
+            else if (logonResult == DataControllers.RequestStatus.AccessDenied)
             { 
                 MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("NoLogonPrivilage"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 // Setting DialogResult closes a window opened with ShowDialog. These two outcomes
                 // therefore end the sign-in window as well.
                 DialogResult = false; 
             }
-            else if (logonResult == DataControllers.RequestStatus.AccountHasBeenDeactivated)
+            else if (logonResult == DataControllers.RequestStatus.AccountDeactivated)
             {
                 MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("AccountDeactivatedContactAdmin"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 DialogResult = false;
             }
-            else if (logonResult == DataControllers.RequestStatus.APPEXEPIRED || logonResult == DataControllers.RequestStatus.APPINVALID || logonResult == DataControllers.RequestStatus.APPNOTREGISTERED)
+            else if (logonResult == DataControllers.RequestStatus.Lime_TrialExpiredException || logonResult == DataControllers.RequestStatus.Lime_InvalidProductKeyException || logonResult == DataControllers.RequestStatus.Lime_NotActivatedException)
             {
                 // The status name itself is passed as the message key.
                 MessageWindows.ServiceError.ShowMessage(this, (logonResult.ToString()));
@@ -339,23 +339,23 @@ namespace DorriNor
             {
                 MessageBox.Show(string.Format(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("DatabaseBusyMessage"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title")), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            else if (logonResult == DataControllers.RequestStatus.ClientIsOutOfDate)
+            else if (logonResult == DataControllers.RequestStatus.ServerVersionIsHigher)
             {
                 MessageWindows.UpdateClientWindow win = new MessageWindows.UpdateClientWindow();
                 win.Owner = this;
                 win.ShowDialog();
             }
-            else if (logonResult == DataControllers.RequestStatus.DatabaseOutOfDate)
+            else if (logonResult == DataControllers.RequestStatus.ServerVersionIsLower)
             {
                 MessageWindows.UpdateServerWindow win = new MessageWindows.UpdateServerWindow();
                 win.Owner = this;
                 win.ShowDialog();
             }
-            else if (logonResult == DataControllers.RequestStatus.DatabaseFileIsMissing)
+            else if (logonResult == DataControllers.RequestStatus.AssetDoesNotExist)
             {
                 MessageBox.Show(string.Format(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("DatabaseFileIsMissing"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), Context.Instance.ProgramInfo.ServerName), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            else if (logonResult == DataControllers.RequestStatus.UserEmailNotValidated)
+            else if (logonResult == DataControllers.RequestStatus.ValidateEmailRequired)
             {
             }
             else
@@ -404,7 +404,7 @@ namespace DorriNor
                             using (ChannelFactory<IEvviTia> cf = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                             {
                                 IEvviTia service = cf.CreateChannel();
-                                service.SetServerStatus(ApplicationInfo.ServerStatus.Offline);
+                                service.SetServerStatus(ApplicationInfo.ServerStatus.OK);
                                 MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("ServerStatusWasUpdated"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Information);
                                 // The retry runs while the channel is still open. If the server
                                 // still reports key rotation, this handler runs again.

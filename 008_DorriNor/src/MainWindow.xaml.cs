@@ -341,7 +341,7 @@ namespace DorriNor
 
                         // Starts as Failed, so if the call throws inside the dialog, the catch
                         // shows the error and nothing is treated as deactivated.
-                        var serverWasDeactivated = DataControllers.RequestStatus.Failed;
+                        var serverWasDeactivated = DataControllers.RequestStatus.Fail;
 
                         ProgressDialog.Execute(this, StringManager.GetString("DeactivatingProgressMessage"), () =>
                         {
@@ -360,7 +360,7 @@ namespace DorriNor
                                 MakeEdition();
                                 proxy.AddUserHistoryEvent(new UserHistory()
                                 {
-                                    EventType = UserHistory.UserHistoryEventType.ClientDeactivated,
+                                    EventType = UserHistory.UserHistoryEventType.SoftwareDeactivated,
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     User = string.Empty,
                                     ClientComputer = Environment.MachineName

@@ -203,7 +203,7 @@ namespace DorriNor
                 settings.InactivityTimeout = info.Minutes;
                 settings.UsersShouldValidateEmailAddress = validateUserEmailCheck.IsChecked ?? false;
                 
-                if (proxy.AddOrUpdateManagerSettings(settings) == DataControllers.RequestStatus.Success)
+                if (proxy.AddOrUpdateManagerSettings(settings) == DataControllers.RequestStatus.OK)
                 {
                     // A history event is recorded only when the value actually changed, for
                     // example "FromTo" filled with 5, 10 and the minutes label.
@@ -215,7 +215,7 @@ namespace DorriNor
                         proxy.AddUserHistoryEvent(new DataObjects.Model.UserHistory()
                         {
                             ClientComputer = System.Environment.MachineName,
-                            EventType = DataObjects.Model.UserHistory.UserHistoryEventType.ModifiedInactivityTimeout,
+                            EventType = DataObjects.Model.UserHistory.UserHistoryEventType.ChangeAutoLogoutSettings,
                             UserId = Application.Context.Instance.UserContext.User.Id,
                             User = Application.Context.Instance.UserContext.CurrentUserName(),
                             Notes = message
@@ -237,7 +237,7 @@ namespace DorriNor
             var rotationInfo = KeyRotationCombo.SelectedItem as ManagerSettings.KeyRotationInfo;
             // Short-circuit evaluation means nothing is sent to the server when no item is
             // selected. A history entry is written only when the server reports Success.
-            if (rotationInfo != null && proxy.SetDaysBeforeRotationRequest(rotationInfo.Days) == DataControllers.RequestStatus.Success)
+            if (rotationInfo != null && proxy.SetDaysBeforeRotationRequest(rotationInfo.Days) == DataControllers.RequestStatus.OK)
             {
                 if (CurrentRotation != rotationInfo.Days)
                 {
@@ -248,7 +248,7 @@ namespace DorriNor
                     proxy.AddUserHistoryEvent(new DataObjects.Model.UserHistory()
                     {
                         ClientComputer = System.Environment.MachineName,
-                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.ModifiedRotationTimeout,
+                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.CahngeKeyRotationTime,
                         UserId = Application.Context.Instance.UserContext.User.Id,
                         User = Application.Context.Instance.UserContext.CurrentUserName(),
                         Notes = message
@@ -262,7 +262,7 @@ namespace DorriNor
             var passwordInfo = PasswordExpireyCombo.SelectedItem as ManagerSettings.KeyRotationInfo;
             // Same rule as rotation: the server is called only with a selection, and the change is
             // logged only on Success when the value differs.
-            if (passwordInfo != null && proxy.SetDaysBeforeUsersMustRefreshPasswords(passwordInfo.Days) == DataControllers.RequestStatus.Success)
+            if (passwordInfo != null && proxy.SetDaysBeforeUsersMustRefreshPasswords(passwordInfo.Days) == DataControllers.RequestStatus.OK)
             {
                 if (CurrentPasswordRefresh != passwordInfo.Days)
                 {
@@ -272,7 +272,7 @@ namespace DorriNor
                     proxy.AddUserHistoryEvent(new DataObjects.Model.UserHistory()
                     {
                         ClientComputer = System.Environment.MachineName,
-                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.ModifiedPasswordExpirey,
+                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.ChangePasswordExpireSettings,
                         UserId = Application.Context.Instance.UserContext.User.Id,
                         User = Application.Context.Instance.UserContext.CurrentUserName(),
                         Notes = message

@@ -418,7 +418,7 @@ namespace DorriNor
             // Folder and file rotation runs only once the master password change has been
             // committed. It relies on folder keys already being encrypted under the new master
             // password.
-            if (UpdateMasterEncryptionPassword(ref worker) == RequestStatus.Ok)
+            if (UpdateMasterEncryptionPassword(ref worker) == RequestStatus.OK)
             {
                 RotateFolderKeysAndRequestUserPasswordReset(ref worker, NewMasterPassword, shouldForceUserPasswordChange);
             }
@@ -443,7 +443,7 @@ namespace DorriNor
                     {
                         MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToKeyRotation"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK,
                             MessageBoxImage.Stop);
-                        return RequestStatus.InsufficientPrivileges;
+                        return RequestStatus.AccessDenied;
                     }
 
                     var status = RequestStatus.Fail;
@@ -529,7 +529,7 @@ namespace DorriNor
 
                     //Commit changes to the server
                     if (proxy.UpdateProjectFoldersKey(foldersToUpdate, Context.Instance.UserContext.User.Name) ==
-                        RequestStatus.Ok)
+                        RequestStatus.OK)
                     {
                         status = proxy.UpdateUsers(ref usersToUpdate, Context.Instance.UserContext.CurrentUserName());
                         // The cached master key is refreshed so later decryption in this session
@@ -543,7 +543,7 @@ namespace DorriNor
                         {
                             proxy.AddFolderEvent(new FolderHistory()
                             {
-                                EventType = FolderHistory.FolderHistoryEventType.FolderKeyRotated,
+                                EventType = FolderHistory.FolderHistoryEventType.FolderKeyChanged,
                                 FolderName = u.Name,
                                 User = Context.Instance.UserContext.CurrentUserName(),
                                 ClientComputer = Environment.MachineName,
@@ -555,7 +555,7 @@ namespace DorriNor
 
                     // The rollback restores the old master password hash and resubmits the cached
                     // folders and users.
-                    if (status != RequestStatus.Ok)
+                    if (status != RequestStatus.OK)
                     {
                         // Something went wrong, roll back to previous state
                         UpdateManagerSettings(ref proxy, OldMasterPassword);
@@ -584,7 +584,7 @@ namespace DorriNor
                 var newKeyHash = (SecurityContext.Instance.PasswordHash(newMasterPassword.Plaintext));
                 settings.MasterKeyHash = newKeyHash;
 
-                if (proxy.AddOrUpdateManagerSettings(settings) == RequestStatus.Ok)
+                if (proxy.AddOrUpdateManagerSettings(settings) == RequestStatus.OK)
                 {
                     return true;
                 }
@@ -604,8 +604,8 @@ namespace DorriNor
                     // The server is marked as rotating for the whole folder loop and set back to
                     // Ready afterwards. Both calls sit in the same try block, so an exception
                     // skips the reset.
-                    proxy.SetServerStatus(ApplicationInfo.ServerStatus.KeyRotationInProgress);
-                    var overallRotationStatus = RequestStatus.Ok;
+                    proxy.SetServerStatus(ApplicationInfo.ServerStatus.RotatingKeys);
+                    var overallRotationStatus = RequestStatus.OK;
                     // Get each project folder and its files
                     var folders = proxy.GetAllProjectFolders(false);
                     foreach (var folder in folders)
@@ -627,7 +627,7 @@ namespace DorriNor
                             // A folder's key is replaced only when every one of its files was
                             // rotated. Otherwise the folder keeps its current key and the failure
                             // is reported to the user.
-                            if (rotationStatus == RequestStatus.Ok)
+                            if (rotationStatus == RequestStatus.OK)
                             {
                                 // Share keys are re-wrapped with each sharing user's RSA public
                                 // key before the folder key itself is saved.
@@ -648,7 +648,7 @@ namespace DorriNor
                         worker.ReportProgress(0);
                     }
 
-                    proxy.SetServerStatus(ApplicationInfo.ServerStatus.Ready);
+                    proxy.SetServerStatus(ApplicationInfo.ServerStatus.OK);
                     // Users are forced to reset their passwords even if some folders failed to
                     // rotate.
                     if (shouldForceUserPasswordChange)
@@ -659,14 +659,14 @@ namespace DorriNor
 
                     // The rotation date and central history entry are recorded only when every
                     // folder succeeded.
-                    if (overallRotationStatus == RequestStatus.Ok)
+                    if (overallRotationStatus == RequestStatus.OK)
                     {
                         proxy.SetlastRotationDate();
 
                         proxy.AddUserHistoryEvent(new UserHistory()
                         {
                             ClientComputer = Environment.MachineName,
-                            EventType = UserHistory.UserHistoryEventType.KeyRotation,
+                            EventType = UserHistory.UserHistoryEventType.RotatedMasterKeys,
                             UserId = Context.Instance.UserContext.User.Id
                         }); // Central history log
                     }
@@ -683,7 +683,7 @@ namespace DorriNor
                 Utils.Logger.Instance.Log(e);
                 // Errors here are logged and returned as Error rather than thrown, and RotateKeys
                 // discards the result.
-                return RequestStatus.Error;
+                return RequestStatus.Fail;
             }
         }
 
@@ -704,7 +704,7 @@ namespace DorriNor
                     newMasterPassword);
 
                 // We should abort early if we're already experiencing failures
-                if (rotationStatus != RequestStatus.Ok)
+                if (rotationStatus != RequestStatus.OK)
                 {
                     anyFileFailedToEncrypt = true;
                     break;
@@ -721,7 +721,7 @@ namespace DorriNor
                 proxyServer.PromoteRotatedFilesToLive(folder.RelativeSource);
             }
 
-            return !anyFileFailedToEncrypt ? RequestStatus.Ok : RequestStatus.Fail;
+            return !anyFileFailedToEncrypt ? RequestStatus.OK : RequestStatus.Fail;
         }
 
         private void StepFileProgress(ref BackgroundWorker worker, string filename)

@@ -93,7 +93,7 @@ namespace DorriNor
 
             // The title is only changed for a monitored parent. Every other folder type keeps the
             // title from the markup.
-            if (item.DataObject.Type == (int)FolderItem.FolderType.Monitored)
+            if (item.DataObject.Type == (int)FolderType.Type.Monitored)
             {
                 WindowTitleLabel.Content = _resourceManager.GetString("NewMonitoredWindowsFolderLabel");
             }
@@ -222,7 +222,7 @@ namespace DorriNor
                 }
             }
 
-            RequestStatus status = RequestStatus.eOK;
+            RequestStatus status = RequestStatus.OK;
             NewFolderProgress.Visibility = Visibility.Visible;
 
             asyncRequest.DoWork += (ds, e1) =>
@@ -249,7 +249,7 @@ namespace DorriNor
 
                             FolderHistory fh = new FolderHistory()
                             {
-                                EventType = FolderHistory.FolderHistoryEventType.GrantAccess,
+                                EventType = FolderHistory.FolderHistoryEventType.AccessRightGranted,
                                 FolderName = folder.Name,
                                 User = Application.Context.Instance.UserContext.CurrentUserName(),
                                 ClientComputer = Environment.MachineName,
@@ -286,7 +286,7 @@ namespace DorriNor
             asyncRequest.RunWorkerAsync();
             // RunWorkerAsync returns immediately, so this line reads status before the completion
             // handler has run.
-            return status == RequestStatus.eOK;
+            return status == RequestStatus.OK;
 
 
         }
@@ -330,7 +330,7 @@ namespace DorriNor
 
             // Create folder on server
             newFolder = TreeController.AddFolder(ref serverProxy, name, ParentItem, out result, ptVersion);
-            if (result == RequestStatus.eOK)
+            if (result == RequestStatus.OK)
             {
                 // The tree node is added before access is granted, so the folder appears even if
                 // the grants then fail.
@@ -348,12 +348,12 @@ namespace DorriNor
                 
             }
 
-            else if (result == RequestStatus.eAccessDenied)
+            else if (result == RequestStatus.AccessDenied)
             {
                 MessageBox.Show(_resourceManager.GetString("AccessDeniedFolderCreation"), _resourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 folderNameEdit.Focus();
             }
-            else if (result == RequestStatus.eExists) // duplicate name
+            else if (result == RequestStatus.AssetAlreadyExists) // duplicate name
             {
                 // The format string receives the name as {0} and the title as {1}.
                 MessageBox.Show(string.Format(_resourceManager.GetString("DuplicateFolderName"), name, _resourceManager.GetString("Title")), _resourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);

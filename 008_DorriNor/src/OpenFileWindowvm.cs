@@ -16,30 +16,30 @@ namespace DorriNor
 
             switch ((OpenFileStatus.Status)me)
             {
-                case OpenFileStatus.Status.BeingEdited:
+                case OpenFileStatus.Status.OpenForEditing:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("Editing");
                     break;
                 case OpenFileStatus.Status.EditingClosed:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("EditingClosed");
                     break;
-                case OpenFileStatus.Status.BeingViewed:
+                case OpenFileStatus.Status.OpenForViewing:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("Viewing");
                     break;
-                case OpenFileStatus.Status.Uploading:
+                case OpenFileStatus.Status.EditingUploadToServer:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("UploadingToServer");
                     break;
-                case OpenFileStatus.Status.Bereaved:
+                case OpenFileStatus.Status.BereavedWhilstEditing:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ShutdownDetectedEdit");
                     break;
-                case OpenFileStatus.Status.ViewerExited:
+                case OpenFileStatus.Status.BereavedWhilstViewing:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ShutdownDetected");
                     break;
-                case OpenFileStatus.Status.Missing:
-                case OpenFileStatus.Status.BereavedMissingFile:
+                case OpenFileStatus.Status.OpenForViewingAssetMissing:
+                case OpenFileStatus.Status.OpenForEditingMissingAsset:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("FileDoesNotExist");
                     break;
-                case OpenFileStatus.Status.UploadError:
-                case OpenFileStatus.Status.UploadError1:
+                case OpenFileStatus.Status.CloseError:
+                case OpenFileStatus.Status.OpenForEditingNoParentProcess:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("ManualActionRequired");
                     break;
             }

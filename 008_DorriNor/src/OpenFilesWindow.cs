@@ -322,14 +322,14 @@ namespace DorriNor
                             // The FileController version of EncryptFile is used here, not the
                             // private method of this class. On failure the method returns false
                             // without a message from this code.
-                            if (fileController.EncryptFile(ref proxy, openFile.DataObject, out cipherFilename) == RequestStatus.success)
+                            if (fileController.EncryptFile(ref proxy, openFile.DataObject, out cipherFilename) == RequestStatus.OK)
                             {
                                 try
                                 {
                                     // Upload goes ahead only if the server still marks the file as
                                     // being edited by the current user. Otherwise the lock was
                                     // taken away and the local edit is not pushed.
-                                    if (fileItem.Status == (int)FileItem.StatusType.Editing && fileItem.CurrentUser == Application.Context.Instance.UserContext.CurrentUserName())
+                                    if (fileItem.Status == (int)FileItem.FileStatus.Locked && fileItem.CurrentUser == Application.Context.Instance.UserContext.CurrentUserName())
                                     {
                                         // The reported size is that of the encrypted file, because
                                         // that is what is stored on the server.
@@ -357,14 +357,14 @@ namespace DorriNor
 
                                             proxy.AddFileEvent(new FileHistory()
                                             {
-                                                EventType = (int)FileHistory.FileHistoryEventType.FileChanged,
+                                                EventType = (int)FileHistory.FileHistoryEventType.Changed,
                                                 FileID = fileItem.Id,
                                                 User = openFile.DataObject.UserName
                                             });
                                             proxy.AddUserHistoryEvent(new UserHistory()
                                             {
                                                 ClientComputer = System.Environment.MachineName,
-                                                EventType = UserHistory.UserHistoryEventType.FileChanged,
+                                                EventType = UserHistory.UserHistoryEventType.ChangeFileContents,
                                                 Notes = fileItem.SecuredFileName,
                                                 UserId = openFile.DataObject.UserId
                                             });
@@ -477,7 +477,7 @@ namespace DorriNor
                         {
                             // A file caught mid-upload with no process can only be cleaned up, so
                             // the discard button changes label and the other actions are hidden.
-                            if (item.DataObject.Status == (int)OpenFileStatus.Status.UploadingChanges)
+                            if (item.DataObject.Status == (int)OpenFileStatus.Status.EditingUploadToServer)
                             {
                                 DiscardChangesButton.Content = "Cleanup";
                                 DiscardChangesButton.ToolTip = "Remove file lock and delete any temporary files";
@@ -511,7 +511,7 @@ namespace DorriNor
             // The out value stays null unless encryption ran, so callers must check the status
             // before using it.
             cipherFilename = null;
-            RequestStatus status = RequestStatus.success;
+            RequestStatus status = RequestStatus.OK;
 
             // With no share key the status stays success and cipherFilename stays null, so a
             // caller sees success with nothing to upload.
@@ -527,27 +527,27 @@ namespace DorriNor
 
                     if (SecurityContext.Instance.EncryptFile(new Password(plainTextFolderPassword, true), openFile.DataObject.Filepath, out cipherFilename) != SecurityResponse.Type.Success)
                     {
-                        status = RequestStatus.fileEncryptFailed;
+                        status = RequestStatus.CouldNotEncryptFile;
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.Log(ex, true);
-                    status = RequestStatus.fileEncryptFailed;
+                    status = RequestStatus.CouldNotEncryptFile;
                 }
             }
 
             // Any failure shows one warning here, so callers should not show a second one.
-            if (status != RequestStatus.success)
+            if (status != RequestStatus.OK)
             {
                 string message = string.Empty;
                 // Nothing in this method sets invalidFolderAccess, so only the encryption failure
                 // message is ever reached.
-                if (status == RequestStatus.invalidFolderAccess)
+                if (status == RequestStatus.AccessDenied)
                 {
                     message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("UploadFileErrorNoAccess"), openFile.Filename, Application.Context.Instance.ProgramInfo.ServerName);
                 }
-                else if (status == RequestStatus.fileEncryptFailed)
+                else if (status == RequestStatus.CouldNotEncryptFile)
                 {
                     message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("SecureFileError"), openFile.Filename);
                 }

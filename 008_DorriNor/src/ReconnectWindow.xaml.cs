@@ -210,7 +210,7 @@ namespace DorriNor
                 // ResetUserAccount receives.
                 string masterkey = GVSecurity.SecurityContext.Instance.PasswordHash(masterKeyEdit.Text);
                 DataObjects.Model.User user = null;
-                DataControllers.RequestStatus passwordResetResult = DataControllers.RequestStatus.Failed;
+                DataControllers.RequestStatus passwordResetResult = DataControllers.RequestStatus.Fail;
                 string masterkeyP = masterKeyEdit.Text;
 
 
@@ -248,7 +248,7 @@ namespace DorriNor
                                                                 string newPassword = null;
 
                                                                 passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterkeyP, subject, body, out newPassword);
-                                                                if (passwordResetResult == DataControllers.RequestStatus.Success)
+                                                                if (passwordResetResult == DataControllers.RequestStatus.OK)
                                                                 {
                                                                     // Only a full Success marks the reset. Partial
                                                                     // leaves PasswordHasBeenReset false, so the window
@@ -274,13 +274,13 @@ namespace DorriNor
                 // Success closes the window. Partial means the password changed but the e-mail
                 // failed, and the window stays open. Failed shows nothing more, because any
                 // validation message was already shown inside the work.
-                if (passwordResetResult == DataControllers.RequestStatus.Success)
+                if (passwordResetResult == DataControllers.RequestStatus.OK)
                 {
                     MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ManagerAccountPasswordSChangedAndSent"), user.Email),
                                      ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     Close();
                 }
-                else if (passwordResetResult == DataControllers.RequestStatus.Partial)
+                else if (passwordResetResult == DataControllers.RequestStatus.CouldNotSendEmail)
                 {
                     MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ManagerAccountPasswordChangedEmailFail"),
                                      user.Email), ResourceStringManager.Instance.ResourceManager.GetString("Title"),

@@ -609,11 +609,11 @@ namespace DorriNor
             var requestStatus = proxy.SetWorkingDiskAndPath(
                 diskInformation.DriveInfo.Name,
                 Application.Context.Instance.ProgramInfo.ApplicationName);
-            if (requestStatus != RequestStatus.PROCESSED)
+            if (requestStatus != RequestStatus.OK)
             {
                 string text;
 
-                if (requestStatus == RequestStatus.NO_PERMISSION)
+                if (requestStatus == RequestStatus.AccessDenied)
                 {
                     text = string.Format(
                         this.ResourceManager.GetString("AccessDeniedWhenCrestingFolderOnServer"),
@@ -669,7 +669,7 @@ namespace DorriNor
                     // The server database is created first. Only if it then reports as existing
                     // are the server repository, local client database and manager account
                     // created.
-                    if (proxy.CreateServerDatabase() != RequestStatus.PROCESSED)
+                    if (proxy.CreateServerDatabase() != RequestStatus.OK)
                     {
                         MessageBox.Show(
                             string.Format(
@@ -740,9 +740,9 @@ namespace DorriNor
 
                                 ProjectTreeController projectTreeController = new ProjectTreeController();
 
-                                if (requestStatus == RequestStatus.PROCESSED)
+                                if (requestStatus == RequestStatus.OK)
                                 {
-                                    if (requestStatus == RequestStatus.PROCESSED)
+                                    if (requestStatus == RequestStatus.OK)
                                     {
                                         proxy.AddUserAccessRight(accessRight, manager.Name);
 

@@ -118,7 +118,7 @@ namespace DorriNor
                     // The product code comes back through the ref argument; the return value only
                     // reports the request status.
                     var status = httpChannel.GetLicenceProductCode(ref productCode);
-                    if (status == RequestStatus.Success)
+                    if (status == RequestStatus.OK)
                     {
                         CurrentProductCode = productCode;
                     }
@@ -167,11 +167,11 @@ namespace DorriNor
                 {
                     var httpChannel = httpChannelFactory.CreateChannel();
                     var error = string.Empty;
-                    if (httpChannel.UpgradeServer(NewProductCode, out error) == RequestStatus.Success)
+                    if (httpChannel.UpgradeServer(NewProductCode, out error) == RequestStatus.OK)
                     {
                         // Passing the channel by ref lets the refresh reuse this open connection.
                         var status = Application.Context.Instance.RefreshLicenceClaims(ref httpChannel);
-                        if (status == RequestStatus.Success)
+                        if (status == RequestStatus.OK)
                         {
                             SetCurrentLicenceClaims();
                             // This assignment comes after SetCurrentLicenceClaims, so a failure
@@ -185,7 +185,7 @@ namespace DorriNor
                     
                            httpChannel.AddUserHistoryEvent(new DataObjects.Model.UserHistory()
                            {
-                               EventType = DataObjects.Model.UserHistory.UserHistoryEventType.UpgradeApplication,
+                               EventType = DataObjects.Model.UserHistory.UserHistoryEventType.SoftwareUpgraded,
                                UserId = Application.Context.Instance.UserContext.User.Id,
                                User = string.Empty,
                                ClientComputer = Environment.MachineName
@@ -205,7 +205,7 @@ namespace DorriNor
                         // empty or differs from the key this window started with, the previous key
                         // is activated again.
                         var status = httpChannel.GetLicenceProductCode(ref existingProductCode);
-                        if (status == RequestStatus.Success)
+                        if (status == RequestStatus.OK)
                         {
                             if (string.IsNullOrEmpty(existingProductCode) || existingProductCode != CurrentProductCode)
                             {
@@ -213,7 +213,7 @@ namespace DorriNor
                                 // When the server never returned a code, CurrentProductCode is
                                 // null here and that null is what gets sent.
                                 status = httpChannel.ActivateServer(CurrentProductCode, out errorValue);
-                                if (status != RequestStatus.Success)
+                                if (status != RequestStatus.OK)
                                 {
                                     MessageBox.Show(error, ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                                 }

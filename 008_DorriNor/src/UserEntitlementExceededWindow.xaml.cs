@@ -188,7 +188,7 @@ namespace DorriNor
                             var user = httpChannel.GetUserOrNull(usr.User.Id);
                             user.Deactivated = true;
                             user.Notes = ResourceStringManager.Instance.ResourceManager.GetString("Deactivated");
-                            if (httpChannel.UpdateUser(user, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.Success)
+                            if (httpChannel.UpdateUser(user, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.OK)
                             {
                                 var formatString = ResourceStringManager.Instance.ResourceManager.GetString("DeactivatedUser");
                                 var message = string.Format(formatString, user.Name);
@@ -198,7 +198,7 @@ namespace DorriNor
                                 httpChannel.AddUserHistoryEvent(new UserHistory
                                 {
                                     ClientComputer = Environment.MachineName,
-                                    EventType = UserHistory.UserHistoryEventType.Deactivation,
+                                    EventType = UserHistory.UserHistoryEventType.Deactivated,
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
                                     Notes = message
@@ -207,7 +207,7 @@ namespace DorriNor
                                 httpChannel.AddUserHistoryEvent(new UserHistory
                                 {
                                     ClientComputer = Environment.MachineName,
-                                    EventType = UserHistory.UserHistoryEventType.Deactivation,
+                                    EventType = UserHistory.UserHistoryEventType.Deactivated,
                                     UserId = user.Id,
                                     User = Application.Context.Instance.UserContext.CurrentUserName()
                                 });

@@ -98,7 +98,7 @@ namespace DorriNor.Licencing
 
                     string message;
 
-                    if (serverProxy.ActivateServer(ProductCode, out message) == DataControllers.RequestStatus.Success)
+                    if (serverProxy.ActivateServer(ProductCode, out message) == DataControllers.RequestStatus.OK)
                     {
                         // The success layout is shown before the claims are refreshed, so if the
                         // refresh fails the window shows the success view together with an error
@@ -107,7 +107,7 @@ namespace DorriNor.Licencing
 
                         var reult = Context.Instance.RefreshLicenceClaims(ref serverProxy);
 
-                        if (reult == DataControllers.RequestStatus.Success)
+                        if (reult == DataControllers.RequestStatus.OK)
                         {
                             ShowClaims();
 
@@ -119,7 +119,7 @@ namespace DorriNor.Licencing
                                                               {
                                                                   EventType =
                                                                       DataObjects.Model.UserHistory.UserHistoryEventType
-                                                                                                   .ProductActivated,
+                                                                                                   .SoftwareActivated,
                                                                   UserId = Context.Instance.UserContext.User.Id,
                                                                   User = String.Empty,
                                                                   ClientComputer = Environment.MachineName

@@ -60,7 +60,7 @@ namespace DorriNor.MessageWindows
                     {
                         var channel = channelFactory.CreateChannel();
                         if (channel.DeleteFileRecord(selectedFileItem, Context.Instance.UserContext.CurrentUserName()) ==
-                            RequestStatus.Success)
+                            RequestStatus.OK)
                         {
                             // List<T> raises no change events, so ItemsSource is cleared and
                             // reassigned to redraw.
@@ -115,7 +115,7 @@ namespace DorriNor.MessageWindows
                         var items = new List<FileItem>();
                         items.Add(selectedFileItem);
                         if (channel.DeleteFileRecords(items, Context.Instance.UserContext.User.Name, Context.Instance.UserContext.User.Password)
-                            == RequestStatus.Success)
+                            == RequestStatus.OK)
                         {
                             FilesWithIssues.Remove(selectedFileItem);
                             FileList.ItemsSource = null;
@@ -129,7 +129,7 @@ namespace DorriNor.MessageWindows
                             {
                                 channel.AddUserHistoryEvent(new UserHistory()
                                 {
-                                    ClientComputer = Environment.MachineName, EventType = UserHistory.UserHistoryEventType.RepositoryDeleteRecord,
+                                    ClientComputer = Environment.MachineName, EventType = UserHistory.UserHistoryEventType.PurgeFileRecord,
                                     UserId = Context.Instance.UserContext.User.Id, Notes = item.Filepath
                                 });
                             }

@@ -46,7 +46,7 @@ namespace DorriNor.Model
 
                     RequestStatus status = FileManager.DownloadServerDatabase(ref proxyServer, backupLocation, out destinationFileName);
                     ((IClientChannel)proxyServer).Close();
-                    if (status != RequestStatus.ReturnSuccessfully)
+                    if (status != RequestStatus.OK)
                     {
                         return status;
                     }
@@ -56,7 +56,7 @@ namespace DorriNor.Model
             {
                 return RequestStatus.AccessDenied;
             }
-            return RequestStatus.ReturnSuccessfully;
+            return RequestStatus.OK;
         }
 
         /// <summary>
@@ -67,9 +67,9 @@ namespace DorriNor.Model
         /// </summary>
         public RequestStatus MoveFile(ref IEvviTia proxyServer, FolderItem sourceFolder, FolderItem destinationFolder, FileItem file, string sourceFolderKey, string destinationFolderKey)
         {
-            RequestStatus result = RequestStatus.ReturnFailure;
+            RequestStatus result = RequestStatus.Fail;
             string downloadNotes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("MovedFromTo"), sourceFolder.Name, destinationFolder.Name);
-            if (FileManager.DownloadFile(ref proxyServer, sourceFolder, file, FileHistoryEventType.MoveCopyFile, downloadNotes, false, out string downloadLocation) == RequestStatus.ReturnSuccessfully)
+            if (FileManager.DownloadFile(ref proxyServer, sourceFolder, file, FileHistoryEventType.Moved, downloadNotes, false, out string downloadLocation) == RequestStatus.OK)
             {
                 if (DecryptFileWithFolderKey(sourceFolderKey, downloadLocation, file.Filename, out string decryptedFilename) == SecurityResponse.Type.Success)
                 {
@@ -103,7 +103,7 @@ namespace DorriNor.Model
                                     file.SecuredFileName = destinationPath;
                                     file.ParentFolder = destinationFolder.ID;
                                     file.CurrentUser = string.Empty;
-                                    file.Status = (int)FileItem.FileStatus.Checkedin;
+                                    file.Status = (int)FileItem.FileStatus.Ready;
 
                                     UploadFileRequest request = new UploadFileRequest()
                                     {
@@ -120,9 +120,9 @@ namespace DorriNor.Model
                                         // The old copy is deleted and the events are written only
                                         // after the record points at the new path. Until then, the
                                         // original file remains reachable.
-                                        if (proxyServer.UpdateFile(file, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.ReturnSuccessfully)
+                                        if (proxyServer.UpdateFile(file, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.OK)
                                         {
-                                            result = RequestStatus.ReturnSuccessfully;
+                                            result = RequestStatus.OK;
 
                                             // Delete the old file and write events
                                             proxyServer.DeleteFileFromServer(oldPath, Application.Context.Instance.UserContext.User.Name, Application.Context.Instance.UserContext.Password.ToPBKDF2_String());
@@ -130,7 +130,7 @@ namespace DorriNor.Model
                                             {
                                                 FolderId = sourceFolder.ID,
                                                 User = Application.Context.Instance.UserContext.CurrentUserName(),
-                                                EventType = FolderHistory.FolderHistoryEventType.MoveCopyFile,
+                                                EventType = FolderHistory.FolderHistoryEventType.FileMoved,
                                                 FolderName = sourceFolder.Name,
                                                 ClientComputer = Environment.MachineName,
                                                 Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("MovedToFolder"), file.Filename, destinationFolder.Name)
@@ -139,7 +139,7 @@ namespace DorriNor.Model
                                             {
                                                 FolderId = destinationFolder.ID,
                                                 User = Application.Context.Instance.UserContext.CurrentUserName(),
-                                                EventType = FolderHistory.FolderHistoryEventType.MoveCopyFile,
+                                                EventType = FolderHistory.FolderHistoryEventType.FileMoved,
                                                 FolderName = string.Empty,
                                                 ClientComputer = Environment.MachineName,
                                                 Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("MovedFromFolder"), file.Filename, sourceFolder.Name)
@@ -151,7 +151,7 @@ namespace DorriNor.Model
                         }
                         catch
                         {
-                            result = RequestStatus.CantAccessRemoteServer;
+                            result = RequestStatus.EndpointNotFoundException;
                         }
                         finally
                         {
@@ -164,18 +164,18 @@ namespace DorriNor.Model
                     else
                     {
                         FileItem.DestoryFile(decryptedFilename);
-                        result = RequestStatus.UploadFailed;
+                        result = RequestStatus.CouldNotUploadFile;
                     }
                 }
                 else
                 {
                     FileItem.DestoryFile(downloadLocation);
-                    result = RequestStatus.DecryptionFailed;
+                    result = RequestStatus.CouldNotDecryptFile;
                 }
             }
             else
             {
-                result = RequestStatus.DownloadFailed;
+                result = RequestStatus.CouldNotDownloadFile;
             }
 
             return result;
@@ -188,8 +188,8 @@ namespace DorriNor.Model
         /// </summary>
         public RequestStatus ChangeFilePassword(ref IEvviTia proxyServer, FolderItem folder, FileItem file, string currentFolderKey, string newFolderKey, Password newMasterPassword)
         {
-            RequestStatus result = RequestStatus.ReturnSuccessfully;
-            if (FileManager.DownloadFile(ref proxyServer, folder, file, FileHistoryEventType.ChangeFolderKey, "", false, out string downloadLocation) == RequestStatus.ReturnSuccessfully)
+            RequestStatus result = RequestStatus.OK;
+            if (FileManager.DownloadFile(ref proxyServer, folder, file, FileHistoryEventType.ChangedPassword, "", false, out string downloadLocation) == RequestStatus.OK)
             {
                 if (DecryptFileWithFolderKey(currentFolderKey, downloadLocation, file.Filename, out string decryptedFilename) == SecurityResponse.Type.Success)
                 {
@@ -214,7 +214,7 @@ namespace DorriNor.Model
                         }
                         catch
                         {
-                            result = RequestStatus.CantAccessRemoteServer;
+                            result = RequestStatus.EndpointNotFoundException;
                         }
                         finally
                         {
@@ -225,18 +225,18 @@ namespace DorriNor.Model
                     else
                     {
                         FileItem.DestoryFile(decryptedFilename);
-                        result = RequestStatus.UploadFailed;
+                        result = RequestStatus.CouldNotUploadFile;
                     }
                 }
                 else
                 {
                     FileItem.DestoryFile(downloadLocation);
-                    result = RequestStatus.DecryptionFailed;
+                    result = RequestStatus.CouldNotDecryptFile;
                 }
             }
             else
             {
-                result = RequestStatus.DownloadFailed;
+                result = RequestStatus.CouldNotDownloadFile;
             }
 
             return result;
@@ -251,7 +251,7 @@ namespace DorriNor.Model
         public RequestStatus EncryptFile(ref IEvviTia proxy, OpenFile openFile, out string cipherFilename)
         {
             cipherFilename = null;
-            RequestStatus result = RequestStatus.ReturnSuccessfully;
+            RequestStatus result = RequestStatus.OK;
 
             // Get the sharekey
             FolderShareKey folderShareKey = proxy.GetFolderShareKeyOrNull(openFile.FolderId, openFile.UserId);
@@ -267,17 +267,17 @@ namespace DorriNor.Model
 
                     if (SecurityContext.Instance.EncryptFile(new Password(folderKeyPlaintext, true), openFile.Filepath, out cipherFilename) != SecurityResponse.Type.Success)
                     {
-                        result = RequestStatus.UploadFailed;
+                        result = RequestStatus.CouldNotUploadFile;
                     }
                 }
                 catch (Exception ex)
                 {
                     Utils.Logger.Instance.Log(ex);
-                    result = RequestStatus.UploadFailed;
+                    result = RequestStatus.CouldNotUploadFile;
                 }
             }
 
-            if (result != RequestStatus.ReturnSuccessfully)
+            if (result != RequestStatus.OK)
             {
                 string message = string.Empty;
 
@@ -285,7 +285,7 @@ namespace DorriNor.Model
                 {
                     message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("UploadFileErrorNoAccess"), openFile.Filepath, Application.Context.Instance.ProgramInfo.ServerName);
                 }
-                else if (result == RequestStatus.UploadFailed)
+                else if (result == RequestStatus.CouldNotUploadFile)
                 {
                     message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("SecureFileError"), openFile.Filepath);
                 }
@@ -313,13 +313,13 @@ namespace DorriNor.Model
                     IEvviTia proxy = channelFactory.CreateChannel();
 
                     FileItem remoteFile = proxy.GetFileItemOrNull(selectedFile.DataObject);
-                    if (remoteFile == null || (remoteFile.Status == (int)FileItem.FileStatus.Edit && remoteFile.CurrentUser != Application.Context.Instance.UserContext.CurrentUserName()))
+                    if (remoteFile == null || (remoteFile.Status == (int)FileItem.FileStatus.Locked && remoteFile.CurrentUser != Application.Context.Instance.UserContext.CurrentUserName()))
                     {
                         return RequestStatus.AccessDenied;
                     }
 
                     // Check to see if the file has been changed since last closed. If so upload it.
-                    if (existingOpenFile.Status == (int)OpenFile.OpenFileStatus.Edit)
+                    if (existingOpenFile.Status == (int)OpenFileStatus.Status.OpenForEditing)
                     {
                         string currentFileHash = SecurityContext.Instance.GetFileHash(existingOpenFile.Filepath);
                         // The file is uploaded only if the local content hash differs from the
@@ -329,7 +329,7 @@ namespace DorriNor.Model
                             FileItem currentRemoteFile = proxy.GetFileItemOrNull(new FileItem() { Id = existingOpenFile.FileId });
                             if (currentRemoteFile != null)
                             {
-                                if (EncryptFile(ref proxy, existingOpenFile, out string cipherFilename) == RequestStatus.ReturnSuccessfully)
+                                if (EncryptFile(ref proxy, existingOpenFile, out string cipherFilename) == RequestStatus.OK)
                                 {
                                     try
                                     {
@@ -344,7 +344,7 @@ namespace DorriNor.Model
                                             proxy.UpdateFileToServer(request);
                                             proxy.AddFileEvent(new FileHistory()
                                             {
-                                                EventType = (int)FileHistory.FileHistoryEventType.FileNameKeyChange,
+                                                EventType = (int)FileHistory.FileHistoryEventType.ChangedPassword,
                                                 FileID = currentRemoteFile.Id,
                                                 User = existingOpenFile.UserName,
                                             });
@@ -352,7 +352,7 @@ namespace DorriNor.Model
                                             proxy.AddUserHistoryEvent(new UserHistory()
                                             {
                                                 ClientComputer = Environment.MachineName,
-                                                EventType = UserHistoryEventType.AutoSaveFile,
+                                                EventType = UserHistoryEventType.ChangeFileContents,
                                                 Notes = currentRemoteFile.SecuredFileName,
                                                 UserId = existingOpenFile.UserId
                                             });
@@ -376,28 +376,28 @@ namespace DorriNor.Model
 
                     // Status is written locally before the server record changes, and the file is
                     // started regardless of whether the upload happened.
-                    existingOpenFile.Status = isEditing ? (int)OpenFile.OpenFileStatus.Edit : (int)OpenFile.OpenFileStatus.View;
+                    existingOpenFile.Status = isEditing ? (int)OpenFileStatus.Status.OpenForEditing : (int)OpenFileStatus.Status.OpenForViewing;
                     openFileController.Update(existingOpenFile);
 
                     if (isEditing)
                     {
-                        selectedFile.DataObject.Status = (int)FileItem.FileStatus.Edit;
+                        selectedFile.DataObject.Status = (int)FileItem.FileStatus.Locked;
                         selectedFile.DataObject.CurrentUser = Application.Context.Instance.UserContext.CurrentUserName();
                     }
                     else
                     {
-                        selectedFile.DataObject.Status = (int)FileItem.FileStatus.Checkedin;
+                        selectedFile.DataObject.Status = (int)FileItem.FileStatus.Ready;
                         selectedFile.DataObject.CurrentUser = string.Empty;
                     }
 
                     proxy.UpdateFile(selectedFile.DataObject, Application.Context.Instance.UserContext.CurrentUserName());
                     Process.Start(existingOpenFile.Filepath);
-                    return RequestStatus.ReturnSuccessfully;
+                    return RequestStatus.OK;
                 }
             }
             else
             {
-                return RequestStatus.ReturnFailure;
+                return RequestStatus.Fail;
             }
         }
 
@@ -405,7 +405,7 @@ namespace DorriNor.Model
         {
             try
             {
-                RequestStatus status = RequestStatus.ReturnSuccessfully;
+                RequestStatus status = RequestStatus.OK;
                 using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                 {
                     IEvviTia proxy = channelFactory.CreateChannel();
@@ -437,9 +437,9 @@ namespace DorriNor.Model
                     {
                         string destination = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DownlloadedTo"), destinationFolder);
                         string destinationPath = string.Empty;
-                        Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("DownloadingFile"), () => { status = FileManager.DownloadFileToLocalFolder(ref proxy, item.DataObject.ParentFolder, item.DataObject, FileHistory.FileHistoryEventType.FileDownload, destination, destinationFolder, out destinationPath); }, new Controls.ProgressBars.ProgressDialogSettings(true, false, false, 100));
+                        Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("DownloadingFile"), () => { status = FileManager.DownloadFileToLocalFolder(ref proxy, item.DataObject.ParentFolder, item.DataObject, FileHistory.FileHistoryEventType.Downloaded, destination, destinationFolder, out destinationPath); }, new Controls.ProgressBars.ProgressDialogSettings(true, false, false, 100));
 
-                        if (status == RequestStatus.ReturnSuccessfully)
+                        if (status == RequestStatus.OK)
                         {
                             Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("Decrypting"), () =>
                             {
@@ -448,7 +448,7 @@ namespace DorriNor.Model
                                 if (DecryptFileWithShareKey(folderKey.Key, destinationPath, item.DataObject.Filename, out string plaintextFilename) != SecurityResponse.Type.Success)
                                 {
                                     // If status is good but we couldn't decrypt, mess with the return code
-                                    status = RequestStatus.DecryptionFailed;
+                                    status = RequestStatus.CouldNotDecryptFile;
                                     downloadFailuresLocal.Add(item.DataObject.Filename);
                                 }
                             }, new Controls.ProgressBars.ProgressDialogSettings(false, false, true, 0));
@@ -468,7 +468,7 @@ namespace DorriNor.Model
             }
             catch
             {
-                return RequestStatus.ReturnFailure;
+                return RequestStatus.Fail;
             }
         }
 
@@ -482,7 +482,7 @@ namespace DorriNor.Model
         {
             try
             {
-                RequestStatus status = RequestStatus.ReturnSuccessfully;
+                RequestStatus status = RequestStatus.OK;
                 using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                 {
                     IEvviTia proxy = channelFactory.CreateChannel();
@@ -496,7 +496,7 @@ namespace DorriNor.Model
                     string destinationPath = string.Empty;
                     Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("DownloadingFile"), () => { status = FileManager.DownloadFile(ref proxy, projectTreeFolderItem.DataObject, projectListFileItem.DataObject, fileHistoryEvent, "", true, out destinationPath); }, new Controls.ProgressBars.ProgressDialogSettings(true, false, false, 100));
 
-                    if (status == RequestStatus.ReturnSuccessfully)
+                    if (status == RequestStatus.OK)
                     {
                         Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("Decrypting"), () =>
                         {
@@ -508,28 +508,28 @@ namespace DorriNor.Model
                                 proxy.AddUserHistoryEvent(new UserHistory()
                                 {
                                     ClientComputer = Environment.MachineName,
-                                    EventType = (fileHistoryEvent == FileHistoryEventType.CheckoutFile ? UserHistoryEventType.DownloadFileForEdit : UserHistoryEventType.DownloadFileForViewing),
+                                    EventType = (fileHistoryEvent == FileHistoryEventType.Edited ? UserHistoryEventType.OpenFileForEditing : UserHistoryEventType.OpenFileForViewing),
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     Notes = projectListFileItem.DataObject.SecuredFileName,
                                 });
                             }
                             else
                             {
-                                status = RequestStatus.DecryptionFailed;
+                                status = RequestStatus.CouldNotDecryptFile;
                             }
                         }, new Controls.ProgressBars.ProgressDialogSettings(false, false, true, 0));
                     }
 
-                    if (status == RequestStatus.ReturnSuccessfully)
+                    if (status == RequestStatus.OK)
                     {
-                        if (fileHistoryEvent == FileHistoryEventType.CheckoutFile)
+                        if (fileHistoryEvent == FileHistoryEventType.Edited)
                         {
-                            projectListFileItem.DataObject.Status = (int)FileItem.FileStatus.Edit;
+                            projectListFileItem.DataObject.Status = (int)FileItem.FileStatus.Locked;
                             projectListFileItem.DataObject.CurrentUser = Application.Context.Instance.UserContext.CurrentUserName();
                             projectListController.UpdateProjectFileItem(projectTreeFolderItem.DataObject.ID, projectListFileItem);
                         }
                     }
-                    else if (fileHistoryEvent == FileHistoryEventType.CheckoutFile && status == RequestStatus.AlreadyCheckedOut)
+                    else if (fileHistoryEvent == FileHistoryEventType.Edited && status == RequestStatus.AssetIsLocked)
                     {
                         FileItem remoteFile = proxy.GetFileItemOrNull(projectListFileItem.DataObject);
                         string message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileStatusMessageLocked"), projectListFileItem.DataObject.Filename);
@@ -544,7 +544,7 @@ namespace DorriNor.Model
                     {
                         MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("NoAccessToSelectedFile"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                     }
-                    else if (status == RequestStatus.FileDoesNotExist)
+                    else if (status == RequestStatus.AssetDoesNotExist)
                     {
                         // Only managers are offered removal of a record whose file is missing on
                         // the server. The project list is updated only if the server delete
@@ -555,7 +555,7 @@ namespace DorriNor.Model
                             if (MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DownloadFileDoesNotExist_Admin"), ResourceStringManager.Instance.ResourceManager.GetString("Title")), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                             {
                                 RequestStatus deleteStatus = proxy.DeleteFile(projectListFileItem.DataObject, Application.Context.Instance.UserContext.CurrentUserName(), true, false, true);
-                                if (deleteStatus == RequestStatus.ReturnSuccessfully)
+                                if (deleteStatus == RequestStatus.OK)
                                 {
                                     // Remove the file from the project list
                                     projectListController.RemoveProjectFileItem(projectTreeFolderItem.DataObject.ID, projectListFileItem);
@@ -708,7 +708,7 @@ namespace DorriNor.Model
             // Start the process
             string fileToOpen = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), Application.Context.Instance.ProgramInfo.DorriNorFileControllerName);
             Process newProcess = new Process();
-            string args = GetCommandArgsForFileOpen(plaintextFilename, fileId, folderId, fileHistoryEvent == FileHistoryEventType.CheckoutFile);
+            string args = GetCommandArgsForFileOpen(plaintextFilename, fileId, folderId, fileHistoryEvent == FileHistoryEventType.Edited);
             newProcess.StartInfo.FileName = fileToOpen;
             newProcess.StartInfo.Arguments = args;
             newProcess.StartInfo.Verb = "Open";

@@ -25,7 +25,7 @@ namespace DorriNor.Model
         /// </summary>
         public RequestStatus DownloadFileToLocalFolder(ref IEvviTia serverProxy, int folderId, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, string destinationFolder, out string destinationPath)
         {
-            RequestStatus stat = RequestStatus.Error;
+            RequestStatus stat = RequestStatus.Fail;
 
             destinationPath = Path.Combine(destinationFolder, Path.GetFileName(projectListFileItem.SecuredFileName));
 
@@ -82,15 +82,15 @@ namespace DorriNor.Model
                                                         {
                                                             ClientComputer = Environment.MachineName,
                                                             EventType =
-                                                                UserHistory.UserHistoryEventType.DownloadLocalProjectFile,
+                                                                UserHistory.UserHistoryEventType.DownloadedFileToLocal,
                                                             UserId = Context.Instance.UserContext.User.Id,
                                                             Notes = projectListFileItem.Filepath
                                                         });
 
-                    return RequestStatus.Success;
+                    return RequestStatus.OK;
                 }
 
-                return RequestStatus.Error;
+                return RequestStatus.Fail;
             }
             catch (Exception e)
             {
@@ -107,7 +107,7 @@ namespace DorriNor.Model
         /// </summary>
         public RequestStatus DownloadFile(ref IEvviTia serverProxy, FolderItem folder, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, bool shouldCheckAccess, out string destinationPath)
         {
-            var stat = RequestStatus.Error;
+            var stat = RequestStatus.Fail;
 
             string subDir = Guid.NewGuid().ToString();
 
@@ -128,15 +128,15 @@ namespace DorriNor.Model
 
             }
             else
-                stat = RequestStatus.Success;
+                stat = RequestStatus.OK;
 
-            if (stat == RequestStatus.Success)
+            if (stat == RequestStatus.OK)
             {
                 // The repository directory goes through CreateLimitedAccessDirectory only after
                 // access is granted. If that fails, the caller gets TemporaryFilesAccessDenied and
                 // no file is written.
                 if (!DirectoryManager.CreateLimitedAccessDirectory(Context.Instance.ProgramInfo.ClientRepositoryLocation, true))
-                    return RequestStatus.TemporaryFilesAccessDenied;
+                    return RequestStatus.AssessToRepositoryFolderIsDenied;
 
                 try
                 {
@@ -178,11 +178,11 @@ namespace DorriNor.Model
 
                     if (File.Exists(destinationPath))
                     {
-                        stat = RequestStatus.Success;
+                        stat = RequestStatus.OK;
 
                         //// set a lock on the file...
-                        if (fileHistoryEventType == FileHistory.FileHistoryEventType.CopyFileStart ||
-                            fileHistoryEventType == FileHistory.FileHistoryEventType.LockFile)
+                        if (fileHistoryEventType == FileHistory.FileHistoryEventType.Moved ||
+                            fileHistoryEventType == FileHistory.FileHistoryEventType.Edited)
                         {
                             serverProxy.LockFileToUser(projectListFileItem.Id,
                                                        Context.Instance.UserContext.User.Name);
@@ -214,13 +214,13 @@ namespace DorriNor.Model
         /// </summary>
         public RequestStatus DownloadServerDatabase(ref IEvviTia serverProxy, string destinationFile, out string destinationFileName)
         {
-            var stat = RequestStatus.Error;
+            var stat = RequestStatus.Fail;
 
             // create a temporary directory in the local repository.
             destinationFileName = string.Empty;
 
             if (!DirectoryManager.CreateLimitedAccessDirectory(Context.Instance.ProgramInfo.ClientRepositoryLocation, true))
-                return RequestStatus.TemporaryFilesAccessDenied;
+                return RequestStatus.AssessToRepositoryFolderIsDenied;
 
             string sourceFile = Context.Instance.ProgramInfo.ServerDatabasePath;
 
@@ -241,7 +241,7 @@ namespace DorriNor.Model
 
                 if (File.Exists(destination))
                 {
-                    stat = RequestStatus.Success;
+                    stat = RequestStatus.OK;
                 }
             }
             catch

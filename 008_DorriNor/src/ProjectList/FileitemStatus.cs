@@ -14,10 +14,10 @@ namespace DorriNor.ProjectList
                 case FileItem.FileStatus.Locked:
                     statusString = resourceManager.GetString("FileStatusMessageLocked");
                     break;
-                case FileItem.FileStatus.PendingEncryption:
+                case FileItem.FileStatus.ReadyToSecure:
                     statusString = "Pending encryption";
                     break;
-                case FileItem.FileStatus.FinialisingEncryption:
+                case FileItem.FileStatus.SecurityCleanup:
                     statusString = "Finialising encryption";
                     break;
                 case FileItem.FileStatus.Secured:
@@ -49,10 +49,10 @@ namespace DorriNor.ProjectList
                 case FileItem.FileStatus.Ready:
                     statusString = resourceManager.GetString("FileStatusReady");
                     break;
-                case FileItem.FileStatus.PendingEncryption:
+                case FileItem.FileStatus.ReadyToSecure:
                     statusString = resourceManager.GetString("FileStatusPendingEncryption");
                     break;
-                case FileItem.FileStatus.FinialisingEncryption:
+                case FileItem.FileStatus.SecurityCleanup:
                     statusString = resourceManager.GetString("FileStatusFinialisingEncryption");
                     break;
                 case FileItem.FileStatus.Secured:

@@ -119,7 +119,7 @@ namespace DorriNor.ProjectList
                             serverProxy.AddUserHistoryEvent(new UserHistory
                             {
                                 ClientComputer = Environment.MachineName,
-                                EventType = UserHistory.UserHistoryEventType.FileDeleted,
+                                EventType = UserHistory.UserHistoryEventType.PurgeFileRecord,
                                 UserId = Context.Instance.UserContext.User.Id,
                                 Notes = item.DataObject.Filepath
                             });
@@ -129,7 +129,7 @@ namespace DorriNor.ProjectList
                             _projectItems[folder.DataObject.ID].Remove(item);
                         }
                     }
-                    else if (status == RequestStatus.NoAccess)
+                    else if (status == RequestStatus.AccessDenied)
                     {
                         System.Windows.MessageBox.Show(
                             ResourceStringManager.Instance.ResourceManager.GetString("RecordPurgeAccessDenied"),
@@ -248,7 +248,7 @@ namespace DorriNor.ProjectList
                         serverProxy.AddUserHistoryEvent(new UserHistory
                         {
                             ClientComputer = Environment.MachineName,
-                            EventType = UserHistory.UserHistoryEventType.FileDeletionMarked,
+                            EventType = UserHistory.UserHistoryEventType.FileDeletedFromFolder,
                             UserId = Context.Instance.UserContext.User.Id,
                             Notes = item.DataObject.SecuredFileName
                         });
@@ -321,13 +321,13 @@ namespace DorriNor.ProjectList
             ref List<string> failures,
             ProjectListFileItem pi, RequestStatus status)
         {
-            if (status == RequestStatus.NoAccess)
+            if (status == RequestStatus.AccessDenied)
             {
                 string message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileDeleteAccessDenied"),
                     pi.DataObject.Filename);
                 failures.Add(message);
             }
-            else if (status == RequestStatus.NOEXIST)
+            else if (status == RequestStatus.AssetDoesNotExist)
             {
                 string messageForMessageBox = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileDeleteAssetDoesNotExist"),
                      pi.DataObject.Filename, Context.Instance.ProgramInfo.ServerName);
@@ -494,7 +494,7 @@ namespace DorriNor.ProjectList
                     {
                         Filepath = fileRef,
                         Filename = Path.GetFileName(fileRef),
-                        Status = (int)FileItem.FileStatus.NotStaged,
+                        Status = (int)FileItem.FileStatus.Uploading,
                         ParentFolder = folder.DataObject.ID,
                         CurrentUser = username,
                         SecuredFileName = Path.Combine(folder.DataObject.RelativeSource, Path.GetFileName(fileRef) + Context.Instance.ProgramInfo.EncryptedFileExension),
@@ -509,7 +509,7 @@ namespace DorriNor.ProjectList
                     // Both collision flags are set before any dialog so that the branches below
                     // know the record predates this upload. That means the file is not added to
                     // the list again, and no issue message is added if the user declines.
-                    if (result == RequestStatus.FileRecordExists)
+                    if (result == RequestStatus.AssetAlreadyExists)
                     {
                         serverCollision = true;
                         databaseCollision = true;
@@ -563,7 +563,7 @@ namespace DorriNor.ProjectList
                                 serverProxy.AddUserHistoryEvent(new UserHistory
                                 {
                                     ClientComputer = Environment.MachineName,
-                                    EventType = UserHistory.UserHistoryEventType.FileAdded,
+                                    EventType = UserHistory.UserHistoryEventType.FileAddedToFolder,
                                     UserId = Context.Instance.UserContext.User.Id,
                                     Notes = loggedPath
                                 });
@@ -590,7 +590,7 @@ namespace DorriNor.ProjectList
                     else if (!serverCollision)
                     {
                         string message = string.Empty;
-                        if (result == RequestStatus.FileRecordExists)
+                        if (result == RequestStatus.AssetAlreadyExists)
                         {
                             message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileAlreadyExistsOnDb"), pfi.DataObject.Filename, ResourceStringManager.Instance.ResourceManager.GetString("Title"));
                         }
@@ -783,7 +783,7 @@ namespace DorriNor.ProjectList
                     System.Collections.Generic.IEnumerable<FileItem> files = null;
                     // Personal and MyDocuments folders use the personal query, which takes no
                     // deleted-files flag.
-                    if ((ActiveFolder.Type == (int)FolderItem.ProjectFolderType.UserPersonal) || (ActiveFolder.Type == (int)FolderItem.ProjectFolderType.MyDocuments))
+                    if ((ActiveFolder.Type == (int)FolderType.Type.Personal) || (ActiveFolder.Type == (int)FolderType.Type.PersonalRoot))
                     {
                        files = serverProxy.GetAllFilesForPersonalFolderWithFilter(
                          ActiveFolder.ID, Context.Instance.UserContext.CurrentUserName(), searchText);
@@ -1043,7 +1043,7 @@ namespace DorriNor.ProjectList
 
                             // The Recent folder is built from the local recent-file records, not
                             // from a folder query.
-                            if (ActiveFolder.Type == (int)FolderItem.ProjectFolderType.Recent)
+                            if (ActiveFolder.Type == (int)FolderType.Type.Recent)
                             {
                                 files = GetRecentFiles(ref serverProxy);
                             }
@@ -1101,7 +1101,7 @@ namespace DorriNor.ProjectList
         private RequestStatus SecureAndUploadFileToServer(ref DalmeTro.IEvviTia serverProxy, ref Password userShareKey, ref FolderShareKey folderShareKey, ref ProjectTreeFolderItem folder, ref FileItem fi,
             ref ProjectListFileItem projectListFileItem, ref List<String> reportableItems, string username, string passwordHash, bool canOverwrite, ref ProgressWindow ProgressWindow, ref BackgroundWorker backgroundWorker)
         {
-            RequestStatus result = RequestStatus.GeneralFailure;
+            RequestStatus result = RequestStatus.Fail;
             try
             {
                 result = serverProxy.CanUploadFileToServer(username, passwordHash, folder.DataObject.ID, fi);
@@ -1109,7 +1109,7 @@ namespace DorriNor.ProjectList
                 // The single & evaluates both sides, but the effect is plain: an existing server
                 // file counts as uploadable only when the user agreed to overwrite it. Every other
                 // status passes through unchanged.
-                if (result == RequestStatus.FileRecordExists & canOverwrite)
+                if (result == RequestStatus.AssetAlreadyExists & canOverwrite)
                 {
                     result = RequestStatus.OK;
                 }
@@ -1154,7 +1154,7 @@ namespace DorriNor.ProjectList
 
                             FileID = fi.Id,
                             User = Context.Instance.UserContext.CurrentUserName(),
-                            EventType = (int)FileHistory.FileHistoryEventType.FileUploaded,
+                            EventType = (int)FileHistory.FileHistoryEventType.Added,
                             FileName = fi.Filepath,
                             ClientComputer = Environment.MachineName
                         });
@@ -1180,15 +1180,15 @@ namespace DorriNor.ProjectList
                 if (result != RequestStatus.OK) //not else - result might have been updated above to ok.
                 {
                     string message = string.Empty;
-                    if (result == RequestStatus.NoAccess)
+                    if (result == RequestStatus.AccessDenied)
                     {
                         message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("UploadFileErrorNoAccess"), fi.Filename, Context.Instance.ProgramInfo.ServerName);
                     }
-                    else if (result == RequestStatus.FileRecordExists)
+                    else if (result == RequestStatus.AssetAlreadyExists)
                     {
                         message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileAlreadyExistsOnServer"), fi.Filename, Context.Instance.ProgramInfo.ServerName);
                     }
-                    else if (result == RequestStatus.SecurityIssue)
+                    else if (result == RequestStatus.CouldNotEncryptFile)
                     {
                         reportableItems.Add(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("SecureFileError"), projectListFileItem.DataObject.Filename));
                     }
@@ -1203,7 +1203,7 @@ namespace DorriNor.ProjectList
             catch (Exception ex)
             {
                 Utils.Logger.Instance.Log(ex, true, 0);
-                return RequestStatus.GeneralFailure;
+                return RequestStatus.Fail;
             }
             return result;
         }
@@ -1237,7 +1237,7 @@ namespace DorriNor.ProjectList
             }
             else
             {
-                return RequestStatus.SecurityIssue;
+                return RequestStatus.CouldNotEncryptFile;
             }
 
             return RequestStatus.OK;
@@ -1342,12 +1342,12 @@ namespace DorriNor.ProjectList
                                                     }
                                                 }
 
-                                                else if (moveResult == RequestStatus.BadFolderTransition || moveResult == RequestStatus.FileMoveFailure)
+                                                else if (moveResult == RequestStatus.EndpointNotFoundException || moveResult == RequestStatus.CouldNotDownloadFile)
                                                 {
                                                     string message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileCannotBeMovedServerMoveIssue"), file.DataObject.Filename);
                                                     filesThatCanNotBeMoved.Add(message);
                                                 }
-                                                else if (moveResult == RequestStatus.SecurityIssue || moveResult == RequestStatus.BadFileSize)
+                                                else if (moveResult == RequestStatus.CouldNotEncryptFile || moveResult == RequestStatus.CouldNotDecryptFile)
                                                 {
                                                     string message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileCannotBeMovedSecurity"), file.DataObject.Filename);
                                                     filesThatCanNotBeMoved.Add(message);

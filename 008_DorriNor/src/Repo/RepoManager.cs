@@ -103,7 +103,7 @@ namespace DorriNor.Repo
             // Cancel or closing the location dialog maps to Cancelled so callers can tell it apart
             // from a failure.
             if (!GetClientLocation(touringTheApp))
-                return RequestStatus.Cancelled;
+                return RequestStatus.Canceled;
 
             var localPath = CloneLocation;
             if (localPath == null)
@@ -189,7 +189,7 @@ namespace DorriNor.Repo
                                             // Every file in a folder shares that folder's share
                                             // key; the history event type follows BackupMode so
                                             // server history records a local backup or a clone.
-                                            if (DownloadFile(ref serverProxy, fileItem, clientFolder, fsk != null ? fsk.Key : null, BackupMode ? FileHistory.FileHistoryEventType.BackupLocal : FileHistory.FileHistoryEventType.Clone) != RequestStatus.Success)
+                                            if (DownloadFile(ref serverProxy, fileItem, clientFolder, fsk != null ? fsk.Key : null, BackupMode ? FileHistory.FileHistoryEventType.BackedUp : FileHistory.FileHistoryEventType.ClonedToLocal) != RequestStatus.OK)
                                             {
                                                 filesThatFailedToClone.Add(fileItem.Filepath);
                                             }
@@ -207,7 +207,7 @@ namespace DorriNor.Repo
                                 // for the completion message.
                                 if (CloneDatabaseFile)
                                 {
-                                    if (CloneServerDatabaseToLocal() != RequestStatus.Success)
+                                    if (CloneServerDatabaseToLocal() != RequestStatus.OK)
                                     {
                                         serverDbWasCloned = false;
                                     }
@@ -225,7 +225,7 @@ namespace DorriNor.Repo
                             serverProxy.AddUserHistoryEvent(new UserHistory
                             {
                                 ClientComputer = System.Environment.MachineName,
-                                EventType = UserHistory.UserHistoryEventType.CreateClone,
+                                EventType = UserHistory.UserHistoryEventType.BackedUpProject,
                                 UserId = Context.Instance.UserContext.User.Id,
                             });
 
@@ -397,7 +397,7 @@ namespace DorriNor.Repo
         /// </summary>
         public RequestStatus DownloadFile(ref IEvviTia serverProxy, FileItem fileItem, DirectoryInfo directoryInfo, string folderShareKey, FileHistory.FileHistoryEventType fileHistoryEventType)
         {
-            var retVal = RequestStatus.FileDownloadFail;
+            var retVal = RequestStatus.CouldNotDownloadFile;
             var clientPath = directoryInfo.FullName;
             var encryptedFileName = Path.GetFileName(fileItem.SecuredFileName);
 
@@ -407,9 +407,9 @@ namespace DorriNor.Repo
             {
                 var fileHistoryNote = string.Empty;
 
-                if (fileHistoryEventType == FileHistory.FileHistoryEventType.BackupLocal)
+                if (fileHistoryEventType == FileHistory.FileHistoryEventType.BackedUp)
                     fileHistoryNote = String.Format(ResourceStringManager.Instance.ResourceManager.GetString("BackedUpTo"), CloneLocation);
-                else if (fileHistoryEventType == FileHistory.FileHistoryEventType.Clone)
+                else if (fileHistoryEventType == FileHistory.FileHistoryEventType.ClonedToLocal)
                     fileHistoryNote = String.Format(ResourceStringManager.Instance.ResourceManager.GetString("ClonedTo"), CloneLocation);
 
 
@@ -420,13 +420,13 @@ namespace DorriNor.Repo
                         System.Environment.MachineName, fileHistoryNote).CopyTo(outStream);
                 }
 
-                retVal = RequestStatus.Success;
+                retVal = RequestStatus.OK;
 
                 if (DecryptRepo)
                 {
                     // Success is reset so any failure in decryption or the move reports
                     // FileDownloadFail even though the encrypted copy exists.
-                    retVal = RequestStatus.FileDownloadFail;
+                    retVal = RequestStatus.CouldNotDownloadFile;
 
                     if (File.Exists(localFile))
                     {
@@ -455,7 +455,7 @@ namespace DorriNor.Repo
                                         FileDestoyer.Instance.Destroy(decryptedTarget);
 
                                     File.Move(decryptedFilename, decryptedTarget);
-                                    retVal = RequestStatus.Success;
+                                    retVal = RequestStatus.OK;
                                 }
                             }
                             catch (Exception ex)
@@ -518,7 +518,7 @@ namespace DorriNor.Repo
 
                 // Returns true only when issues were found and shown; a failed call, or a clean
                 // repo, returns false.
-                if (status == RequestStatus.Success)
+                if (status == RequestStatus.OK)
                 {
                     if (filesWithIssues.Count > 0)
                     {

@@ -34,42 +34,42 @@ namespace DorriNor.Reports
                 case FileHistory.FileHistoryEventType.Deleted:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
                 break;
-                case FileHistory.FileHistoryEventType.OpenForView:
+                case FileHistory.FileHistoryEventType.Viewed:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForView");
                 break;
-                case FileHistory.FileHistoryEventType.OpenForEdit:
+                case FileHistory.FileHistoryEventType.Edited:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForEdit");
                 break;
                 case FileHistory.FileHistoryEventType.Closed:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClosed");
                 break;
-                case FileHistory.FileHistoryEventType.Shared:
+                case FileHistory.FileHistoryEventType.SentToDevice:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditShared");
                 break;
-                case FileHistory.FileHistoryEventType.CloudShare:
+                case FileHistory.FileHistoryEventType.SentToCloud:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditCloudShare");
                 break;
-                case FileHistory.FileHistoryEventType.ManagerClosed:
+                case FileHistory.FileHistoryEventType.ForceClose:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditManagerClosed");
                 break;
-                case FileHistory.FileHistoryEventType.ChangedWhilstEditing:
+                case FileHistory.FileHistoryEventType.Changed:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditChangedWhilstEditing");
                 break;
-                case FileHistory.FileHistoryEventType.PasswordChanged:
+                case FileHistory.FileHistoryEventType.ChangedPassword:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditPasswordChanged");
                 break;
-                case FileHistory.FileHistoryEventType.ViewedWhilstPasswordChanged:
+                case FileHistory.FileHistoryEventType.Transient:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("");
                 break;
                 case FileHistory.FileHistoryEventType.ClonedToLocal:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClonedToLocal");
                 break;
-                case FileHistory.FileHistoryEventType.Backup:
+                case FileHistory.FileHistoryEventType.BackedUp:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditBackup");
                 break;
                 // These two keys ("Download", "Moved") are generic and not "FileAudit"-prefixed.
                 // Folder events also use "Moved", so editing that resource changes both reports.
-                case FileHistory.FileHistoryEventType.FileDownload:
+                case FileHistory.FileHistoryEventType.Downloaded:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("Download");
                 break;
             case FileHistory.FileHistoryEventType.Moved:
@@ -93,20 +93,20 @@ namespace DorriNor.Reports
             // Resource keys mostly carry the "UserAuditReport" prefix, but the folder and purge
             // cases use bare keys. Match key names exactly when adding entries.
             switch (userHistoryEventType) {
-                case UserHistory.UserHistoryEventType.ReportCreated:
+                case UserHistory.UserHistoryEventType.Created:
                     
                     Event = resourceManager.GetString("UserAuditReportCreated");
                     break;
-                case UserHistory.UserHistoryEventType.ReportDeleted:
+                case UserHistory.UserHistoryEventType.Deleted:
                     Event = resourceManager.GetString("UserAuditReportDeleted");
                     break;
-                case UserHistory.UserHistoryEventType.AccountLocked:
+                case UserHistory.UserHistoryEventType.Locked:
                     Event = resourceManager.GetString("UserAuditReportAccountLocked");
                     break;
-                case UserHistory.UserHistoryEventType.AccountUnlocked:
+                case UserHistory.UserHistoryEventType.Unlocked:
                     Event = resourceManager.GetString("UserAuditReportAccountUnlocked");
                     break;
-                case UserHistory.UserHistoryEventType.PasswordResetByManager:
+                case UserHistory.UserHistoryEventType.PasswordManagerReset:
                     Event = resourceManager.GetString("UserAuditReportPasswordResetByManager");
                     break;
                 case UserHistory.UserHistoryEventType.PasswordChanged:
@@ -115,31 +115,31 @@ namespace DorriNor.Reports
                 case UserHistory.UserHistoryEventType.PasswordExpired:
                     Event = resourceManager.GetString("UserAuditReportPasswordExpired");
                     break;
-                case UserHistory.UserHistoryEventType.UnExpired:
+                case UserHistory.UserHistoryEventType.PasswordUnExpired:
                     Event = resourceManager.GetString("UserAuditReportUnExpired");
                     break;
-                case UserHistory.UserHistoryEventType.ChangedEmail:
+                case UserHistory.UserHistoryEventType.EmailAddressChanged:
                     Event = resourceManager.GetString("UserAuditReportChangedEmail");
                     break;
-                case UserHistory.UserHistoryEventType.LoggedOn:
+                case UserHistory.UserHistoryEventType.Loggon:
                     Event = resourceManager.GetString("UserAuditReportLoggedOn");
                     break;
-                case UserHistory.UserHistoryEventType.LoggedOff:
+                case UserHistory.UserHistoryEventType.Logoff:
                     Event = resourceManager.GetString("UserAuditReportLoggedOff");
                     break;
-                case UserHistory.UserHistoryEventType.LoggedOffSystem:
+                case UserHistory.UserHistoryEventType.LogonTimedOut:
                     Event = resourceManager.GetString("UserAuditReportLoggedOffSystem");
                     break;
-                case UserHistory.UserHistoryEventType.RotatedKeys:
+                case UserHistory.UserHistoryEventType.RotatedMasterKeys:
                     Event = resourceManager.GetString("UserAuditReportRotatedKeys");
                     break;
-                case UserHistory.UserHistoryEventType.BackedUpKeys:
+                case UserHistory.UserHistoryEventType.BackedUpEncryptionkeys:
                     Event = resourceManager.GetString("UserAuditReportBackedUpKeys");
                     break;
-                case UserHistory.UserHistoryEventType.BackedUpServer:
+                case UserHistory.UserHistoryEventType.BackedUpProject:
                     Event = resourceManager.GetString("UserAuditReportBackedUpServer");
                     break;
-                case UserHistory.UserHistoryEventType.CreatedUser:
+                case UserHistory.UserHistoryEventType.CreatedNewUser:
                     Event = resourceManager.GetString("UserAuditReportCreatedUser");
                     break;
                 case UserHistory.UserHistoryEventType.Deactivated:
@@ -148,49 +148,49 @@ namespace DorriNor.Reports
                 case UserHistory.UserHistoryEventType.Reactivated:
                     Event = resourceManager.GetString("UserAuditReportReactivated");
                     break;
-                case UserHistory.UserHistoryEventType.ChangedPasswordExpireryPeriod:
+                case UserHistory.UserHistoryEventType.ChangePasswordExpireSettings:
                     Event = resourceManager.GetString("UserAuditReportChangedPasswordExpireryPeriod");
                     break;
-                case UserHistory.UserHistoryEventType.ChangedAutoLogoutPeriod:
+                case UserHistory.UserHistoryEventType.ChangeAutoLogoutSettings:
                     Event = resourceManager.GetString("UserAuditReportChangedAutoLogoutPeriod");
                     break;
-                case UserHistory.UserHistoryEventType.ChangedRotationPerid:
+                case UserHistory.UserHistoryEventType.CahngeKeyRotationTime:
                     Event = resourceManager.GetString("UserAuditReportChangedRotationPerid");
                     break;
-                case UserHistory.UserHistoryEventType.ActivatedApp:
+                case UserHistory.UserHistoryEventType.SoftwareActivated:
                     Event = resourceManager.GetString("UserAuditReportActivatedApp");
                     break;
-                case UserHistory.UserHistoryEventType.DeactivatedApp:
+                case UserHistory.UserHistoryEventType.SoftwareDeactivated:
                     Event = resourceManager.GetString("UserAuditReportDeactivatedApp");
                     break;
-                case UserHistory.UserHistoryEventType.UpgradedTheApp:
+                case UserHistory.UserHistoryEventType.SoftwareUpgraded:
                     Event = resourceManager.GetString("UserAuditReportUpgradedTheApp");
                     break;
-                case UserHistory.UserHistoryEventType.AddedFile:
+                case UserHistory.UserHistoryEventType.FileAddedToFolder:
                     Event = resourceManager.GetString("UserAuditReportAddedFile");
                     break;
-                case UserHistory.UserHistoryEventType.RemovedFile:
+                case UserHistory.UserHistoryEventType.FileDeletedFromFolder:
                     Event = resourceManager.GetString("UserAuditReportRemovedFile");
                     break;
-                case UserHistory.UserHistoryEventType.OpenFileForEdit:
+                case UserHistory.UserHistoryEventType.OpenFileForEditing:
                     Event = resourceManager.GetString("UserAuditReportOpenFileForEdit");
                     break;
-                case UserHistory.UserHistoryEventType.OpenFileForEditChanged:
+                case UserHistory.UserHistoryEventType.ChangeFileContents:
                     Event = resourceManager.GetString("UserAuditReportOpenFileForEditChanged");
                     break;
-                case UserHistory.UserHistoryEventType.OpenFileForReading:
+                case UserHistory.UserHistoryEventType.OpenFileForViewing:
                     Event = resourceManager.GetString("UserAuditReportOpenFileForReading");
                     break;
-                case UserHistory.UserHistoryEventType.NewFolderAdded:
+                case UserHistory.UserHistoryEventType.FolderAddedToProject:
                     Event = resourceManager.GetString("UserAuditReportNewFolderAdded");
                     break;
-                case UserHistory.UserHistoryEventType.FolderDeleted:
+                case UserHistory.UserHistoryEventType.FolderDeletedFromProject:
                     Event = resourceManager.GetString("UserAuditReportFolderDeleted");
                     break;
-                case UserHistory.UserHistoryEventType.DownloadFileToLocal:
+                case UserHistory.UserHistoryEventType.DownloadedFileToLocal:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("UserAuditReportDownloadFileToLocal");
                 break;
-            case UserHistory.UserHistoryEventType.MovedProjectFolder:
+            case UserHistory.UserHistoryEventType.MovedFolder:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("MovedProjectFolder");
                 break;
             case UserHistory.UserHistoryEventType.RenamedFolder:
@@ -201,13 +201,13 @@ namespace DorriNor.Reports
             case UserHistory.UserHistoryEventType.InvitedUserToFolder:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("InvitedUserToFolderLabel");
                 break;
-            case UserHistory.UserHistoryEventType.DeniedFolderAccessToUser:
+            case UserHistory.UserHistoryEventType.DeniedUserFromFolder:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("DeniedFolderAccessToUser");
                 break;
             case UserHistory.UserHistoryEventType.RanAuditReport:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("RanAuditReport");
                 break;
-            case UserHistory.UserHistoryEventType.PurgedFileRecord:
+            case UserHistory.UserHistoryEventType.PurgeFileRecord:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("PurgedFileRecord");
                 break;
             case UserHistory.UserHistoryEventType.PurgeFolderRecord:
@@ -237,16 +237,16 @@ namespace DorriNor.Reports
                 case FolderHistory.FolderHistoryEventType.Deleted:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
                 break;
-                case FolderHistory.FolderHistoryEventType.ChangedName:
+                case FolderHistory.FolderHistoryEventType.Changed:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventChangedName");
                 break;
-                case FolderHistory.FolderHistoryEventType.KeyChanged:
+                case FolderHistory.FolderHistoryEventType.FolderKeyChanged:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventKeyChanged");
                 break;
-                case FolderHistory.FolderHistoryEventType.KeyAccessGranted:
+                case FolderHistory.FolderHistoryEventType.AccessRightGranted:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessGranted");
                 break;
-                case FolderHistory.FolderHistoryEventType.KeyAccessRemoved:
+                case FolderHistory.FolderHistoryEventType.AccessRightRemoved:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessRemoved");
                 break;
                 case FolderHistory.FolderHistoryEventType.FileAdded:

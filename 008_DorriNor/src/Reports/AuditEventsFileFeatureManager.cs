@@ -52,15 +52,15 @@ namespace DorriNor.Reports
               return;
           }
 
-          if (mode == AuditMode.Files)
+          if (mode == AuditMode.File)
           {
-              Add(FileHistory.FileHistoryEventType.Default);
+              Add(FileHistory.FileHistoryEventType.Added);
               return;
           }
 
           if (mode == AuditMode.Folders)
           {
-             Add(FolderHistory.FolderHistoryEventType.Default);
+             Add(FolderHistory.FolderHistoryEventType.Added);
              return;
           }
        }

@@ -29,7 +29,7 @@ namespace DorriNor.Reports
                     {
                         UserId = Application.Context.Instance.UserContext.User.Id,
                         User = Application.Context.Instance.UserContext.CurrentUserName(),
-                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.RanReport,
+                        EventType = DataObjects.Model.UserHistory.UserHistoryEventType.RanAuditReport,
                         ClientComputer = Environment.MachineName,
                         Notes = note,
                     });

@@ -406,7 +406,7 @@ namespace DorriNor.UserWindows
                         // Rights and folder access are saved only after the user record is
                         // accepted. If the update fails, neither is sent and the window stays
                         // open.
-                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new Password(newPasswordString)) == RequestStatus.ReturnedNoError)
+                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new Password(newPasswordString)) == RequestStatus.OK)
                         {
                             var accessRights = GetSelectedAccessRights();
                             // Rights are stored against the user's id, so it is set before
@@ -492,15 +492,15 @@ namespace DorriNor.UserWindows
                             // Notes are cleared along with the deactivated flag.
                             newUser.Notes = string.Empty;
 
-                            if (channel.UpdateUser(newUser, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.ReturnedNoError)
+                            if (channel.UpdateUser(newUser, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.OK)
                             {
                                 //Log the users reactivation.
-                                var history = new UserHistory() { ClientComputer = System.Environment.MachineName, EventType = UserHistory.UserHistoryEventType.UserEventActivated, UserId = Application.Context.Instance.UserContext.User.Id, User = Application.Context.Instance.UserContext.CurrentUserName(), Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ReactivatedUser"), newUser.Name) };
+                                var history = new UserHistory() { ClientComputer = System.Environment.MachineName, EventType = UserHistory.UserHistoryEventType.Reactivated, UserId = Application.Context.Instance.UserContext.User.Id, User = Application.Context.Instance.UserContext.CurrentUserName(), Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ReactivatedUser"), newUser.Name) };
                                 // Two history entries are written: one under the acting manager's
                                 // id, with a note naming the reactivated user, and one under the
                                 // reactivated user's own id.
                                 channel.AddUserHistoryEvent(history);
-                                channel.AddUserHistoryEvent(new UserHistory() { ClientComputer = System.Environment.MachineName, EventType = UserHistory.UserHistoryEventType.UserEventActivated, UserId = newUser.Id, User = Application.Context.Instance.UserContext.CurrentUserName() });
+                                channel.AddUserHistoryEvent(new UserHistory() { ClientComputer = System.Environment.MachineName, EventType = UserHistory.UserHistoryEventType.Reactivated, UserId = newUser.Id, User = Application.Context.Instance.UserContext.CurrentUserName() });
 
                                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("SuccessfullyDeactivated"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
 

@@ -68,7 +68,7 @@ namespace DorriNor.UserWindows
             userRoleCombo.ItemsSource = userRoles;
 
             // Set the default selection to Regular
-            var selected = (int)User.EUserRoles.Regular;
+            var selected = (int)User.EUserRoles.Contributor;
             // Setting the selection runs userRoleCombo_SelectionChanged, which applies the Regular
             // role's permissions to the check boxes. If no role has the Regular type, Find returns
             // null and nothing is selected.
@@ -294,7 +294,7 @@ namespace DorriNor.UserWindows
 
                             var newUser = new User
                             {
-                                UserRole = selecteditem != null ? selecteditem.Type : (int) User.EUserRoles.Regular,
+                                UserRole = selecteditem != null ? selecteditem.Type : (int) User.EUserRoles.Contributor,
                                 Name = username,
                                 Password = password,
                                 PasswordHint = String.Empty,
@@ -380,7 +380,7 @@ namespace DorriNor.UserWindows
                             {
                                 hasErrors = true;
 
-                                if (status == RequestStatus.DuplicateEntry)
+                                if (status == RequestStatus.AssetAlreadyExists)
                                 {
                                     MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("DuplicateUserName"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                                 }

@@ -29,13 +29,13 @@ namespace DorriNor.UserWindows
                 case DataObjects.Model.User.EUserRoles.Reader:
                     this.Role = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleReader");
                     break;
-                case DataObjects.Model.User.EUserRoles.ReadWriter:
+                case DataObjects.Model.User.EUserRoles.Contributor:
                     this.Role = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleContributer");
                     break;
-                case DataObjects.Model.User.EUserRoles.ReadWriterDelete:
+                case DataObjects.Model.User.EUserRoles.Editor:
                     this.Role = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleOwner");
                     break;
-                case DataObjects.Model.User.EUserRoles.ReadWriterDeleteAdmin:
+                case DataObjects.Model.User.EUserRoles.Administrator:
                     this.Role = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleAdmin");
                     break;
                 case DataObjects.Model.User.EUserRoles.Manager:
@@ -85,19 +85,19 @@ namespace DorriNor.UserWindows
                 new UserRoleType
                 {
                     Label = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleContributer"),
-                    Type = (int)DataObjects.Model.User.EUserRoles.ReadWriter
+                    Type = (int)DataObjects.Model.User.EUserRoles.Contributor
                 },
 
                 new UserRoleType
                 {
                     Label = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleOwner"),
-                    Type = (int)DataObjects.Model.User.EUserRoles.ReadWriterDelete
+                    Type = (int)DataObjects.Model.User.EUserRoles.Editor
 
                 },
                 new UserRoleType
                 {
                     Label = ResourceStringManager.Instance.ResourceManager.GetString("UserRoleAdmin"),
-                    Type = (int)DataObjects.Model.User.EUserRoles.ReadWriterDeleteAdmin
+                    Type = (int)DataObjects.Model.User.EUserRoles.Administrator
 
                 }
             };

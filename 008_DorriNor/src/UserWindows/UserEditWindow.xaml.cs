@@ -28,7 +28,7 @@ namespace DorriNor.UserWindows
 
             User _user;
             DataControllers.RequestStatus result = Application.Context.Instance.UserContext.GetUser(userName, userPassword, out _user);
-            if (result == DataControllers.RequestStatus.Success)
+            if (result == DataControllers.RequestStatus.OK)
             {
                 this.User = _user;
                 this.SetupWindow();
@@ -244,7 +244,7 @@ namespace DorriNor.UserWindows
                 }
             });
 
-            if (updateResult == DataControllers.RequestStatus.Success)
+            if (updateResult == DataControllers.RequestStatus.OK)
             {
                 // Built before the refresh so the context can switch to the new password even if
                 // the refresh throws.

@@ -107,10 +107,10 @@ namespace DorriNor.Controls.ProjectTree
                             {
                                 Enabled = true,
                                 Expanded = true,
-                                Type = (int)FolderType.Type.Repo,
+                                Type = (int)FolderType.Type.ProjectRoot,
                                 Name = _resourceManager.GetString("Repository"),
                                 Parent = homeFolderDO.ID,
-                                Icon = FolderType.ToIcon(FolderType.Type.Repo),
+                                Icon = FolderType.ToIcon(FolderType.Type.ProjectRoot),
                                 FolderKey = CreateFolderEncryptionKey(out rawFolderKey),
                                 RelativeSource = location
                             }
@@ -126,7 +126,7 @@ namespace DorriNor.Controls.ProjectTree
                         proxy.AddFolderShareKey(new FolderShareKey()
                         {
                             User = idOfRepo,
-                            FolderID = (int)FolderType.Type.Repo,
+                            FolderID = (int)FolderType.Type.ProjectRoot,
                             Key = SecurityContext.Instance.EncryptStringRSA(rawFolderKey, publicKey)
                         });
 
@@ -136,12 +136,12 @@ namespace DorriNor.Controls.ProjectTree
 
                         ((ICommunicationObject)proxy).Close();
 
-                        return RequestStatus.Ok;
+                        return RequestStatus.OK;
                     }
                     else
                     {
                         ((ICommunicationObject)proxy).Close();
-                        return RequestStatus.HandledError;
+                        return RequestStatus.Fail;
                     }
                 }
             }
@@ -266,7 +266,7 @@ namespace DorriNor.Controls.ProjectTree
                     foreach (ProjectTreeFolderItem child in root1.Items)
                     {
                         ProjectTreeFolderItem childLocal = child;
-                        if (child != null && childLocal.DataObject.Type == (int)FolderType.Type.Repo)
+                        if (child != null && childLocal.DataObject.Type == (int)FolderType.Type.ProjectRoot)
                         {
                             root = childLocal;
                         }
@@ -477,7 +477,7 @@ namespace DorriNor.Controls.ProjectTree
                 else
                 {
                     pa.DataObject.Enabled = false;
-                    pa.IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Locked);
+                    pa.IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Disabled);
                     pa.DataObject.Expanded = false;
                 }
 
@@ -529,7 +529,7 @@ namespace DorriNor.Controls.ProjectTree
                     {
                         ProjectFolderCollection.RemoveAll(n => n.DataObject.Type == (int)FolderType.Type.Project);
                         ProjectFolderCollection.RemoveAll(n => n.DataObject.Type == (int)FolderType.Type.Recent);
-                        ProjectFolderCollection.RemoveAll(n => n.DataObject.Type == (int)FolderType.Type.DeletedFiles);
+                        ProjectFolderCollection.RemoveAll(n => n.DataObject.Type == (int)FolderType.Type.Deleted);
                     }
 
                     List<ProjectTreeFolderItem> root = BuildTree();
@@ -575,18 +575,18 @@ namespace DorriNor.Controls.ProjectTree
                 EncryptionKeyPT = folderKey
             };
 
-            status = RequestStatus.HandledError;
+            status = RequestStatus.Fail;
 
             string root = parent.DataObject.RelativeSource;
             if (root != null)
             {                
-                if (serverProxy.CanAddProjectFolder(parent.DataObject.ID, name, UserContext.CurrentUserName()) == RequestStatus.Ok)
+                if (serverProxy.CanAddProjectFolder(parent.DataObject.ID, name, UserContext.CurrentUserName()) == RequestStatus.OK)
                 {
-                if (serverProxy.CreateExplorerFolderAndProjectItem(ref newItem, root, name, UserContext.CurrentUserName()) == RequestStatus.Ok)
+                if (serverProxy.CreateExplorerFolderAndProjectItem(ref newItem, root, name, UserContext.CurrentUserName()) == RequestStatus.OK)
                 {
                     serverProxy.AddFolderEvent(new FolderHistory()
                     {
-                        EventType = FolderHistory.FolderHistoryEventType.Create,
+                        EventType = FolderHistory.FolderHistoryEventType.Added,
                         FolderName = name,
                         User = UserContext.CurrentUserName(),
                         ClientComputer = Environment.MachineName,
@@ -595,7 +595,7 @@ namespace DorriNor.Controls.ProjectTree
 
                     serverProxy.AddUserHistoryEvent(new UserHistory()
                     {
-                        EventType = UserHistory.UserHistoryEventType.ProjectFolderCreate,
+                        EventType = UserHistory.UserHistoryEventType.FolderAddedToProject,
                         ClientComputer = Environment.MachineName,
                         UserId = Application.Context.Instance.UserContext.User.Id,
                         Notes = newItem.RelativeSource
@@ -611,14 +611,14 @@ namespace DorriNor.Controls.ProjectTree
                         // tree view. The item is not added to parent.Items here.
                         System.Windows.Application.Current.Dispatcher.Invoke(() => { ProjectFolderCollection.Add(newProjectFolder); });
 
-                        status = RequestStatus.Ok;
+                        status = RequestStatus.OK;
                         return newProjectFolder;
                     }
                 }
                 }
                 else
                 {
-                    status = RequestStatus.AlreadyExists;
+                    status = RequestStatus.AssetAlreadyExists;
                 }   
             }
             return newProjectFolder;
@@ -636,7 +636,7 @@ namespace DorriNor.Controls.ProjectTree
             // job posted.
             int id = JobBoard.Instance.Post(new JobBoard.Job { AssetId = folder.DataObject.ID, Type = JobBoard.JobType.RemovingFolders });
 
-            RequestStatus requestStatus = RequestStatus.HandledError;
+            RequestStatus requestStatus = RequestStatus.Fail;
             var foldersToRemove = new List<ProjectTreeFolderItem>();
             // This list is filled without clearing children. It is gathered before
             // CollectAndRemoveChildren empties every Items list below.
@@ -648,12 +648,12 @@ namespace DorriNor.Controls.ProjectTree
 
                 requestStatus = DeleteFolderFromServerDisk(ref serverProxy, folder.DataObject.RelativeSource, shouldDeleteRecords);
 
-                if (requestStatus == RequestStatus.Ok)
+                if (requestStatus == RequestStatus.OK)
                 {
 
                     serverProxy.AddUserHistoryEvent(new UserHistory()
                     {
-                        EventType = UserHistory.UserHistoryEventType.ProjectFolderDelete,
+                        EventType = UserHistory.UserHistoryEventType.FolderDeletedFromProject,
                         ClientComputer = Environment.MachineName,
                         UserId = Application.Context.Instance.UserContext.User.Id,
                         Notes = folder.DataObject.RelativeSource
@@ -671,22 +671,22 @@ namespace DorriNor.Controls.ProjectTree
                         foldersToRemoveDO.Add(item.DataObject);
                     
 
-                    if (serverProxy.DeleteProjectFolders(foldersToRemoveDO, UserContext.CurrentUserName(), shouldDeleteRecords) == RequestStatus.Ok)
+                    if (serverProxy.DeleteProjectFolders(foldersToRemoveDO, UserContext.CurrentUserName(), shouldDeleteRecords) == RequestStatus.OK)
                     {
                         requestStatus = DeleteFilesFromFolders(ref serverProxy, ref foldersForRemoveFiles, shouldDeleteRecords);
-                        if (requestStatus == RequestStatus.Ok)
+                        if (requestStatus == RequestStatus.OK)
                         {
                             foreach (var item in foldersForRemoveFiles)
                             {
                                 // A non-short-circuit & is used here, and requestStatus is always
                                 // Ok inside this loop, so the test is the same as
                                 // shouldDeleteRecords alone.
-                                if (shouldDeleteRecords & requestStatus == RequestStatus.Ok)
+                                if (shouldDeleteRecords & requestStatus == RequestStatus.OK)
                                 {
                                     serverProxy.AddUserHistoryEvent(new UserHistory()
                                     {
                                         ClientComputer = Environment.MachineName,
-                                        EventType = UserHistory.UserHistoryEventType.PurgedProjectFolder,
+                                        EventType = UserHistory.UserHistoryEventType.PurgeFolderRecord,
                                         UserId = Application.Context.Instance.UserContext.User.Id,
                                         Notes = item.DataObject.RelativeSource
                                     });
@@ -704,7 +704,7 @@ namespace DorriNor.Controls.ProjectTree
 
                                 serverProxy.AddFolderEvent(new FolderHistory()
                                 {
-                                    EventType = FolderHistory.FolderHistoryEventType.Delete,
+                                    EventType = FolderHistory.FolderHistoryEventType.Deleted,
                                     FolderName = item.DataObject.Name,
                                     User = UserContext.CurrentUserName(),
                                     ClientComputer = Environment.MachineName,
@@ -715,13 +715,13 @@ namespace DorriNor.Controls.ProjectTree
                     }
                     else
                     {
-                        requestStatus = RequestStatus.DatabaseFault;
+                        requestStatus = RequestStatus.Fail;
                     }
                 }
             }
             else
             {
-                requestStatus = RequestStatus.FileLocked;
+                requestStatus = RequestStatus.AssetIsLocked;
             }
 
             JobBoard.Instance.Remove(id);
@@ -736,17 +736,17 @@ namespace DorriNor.Controls.ProjectTree
         private RequestStatus DeleteFolderFromServerDisk(ref IEvviTia serverProxy, string path, bool shouldDeleteRecords)
         {
             if (shouldDeleteRecords)
-                return RequestStatus.Ok;
+                return RequestStatus.OK;
 
             RequestStatus requestStatus = serverProxy.DeleteDirectoryAndAllChildAssets(path, UserContext.CurrentUserName());
-            if (requestStatus == RequestStatus.FileNotFoundOnDisk)
+            if (requestStatus == RequestStatus.AssetDoesNotExist)
             {
                 if (MessageBox.Show(string.Format(_resourceManager.GetString("RemoveProjectFolderAssetDoesNotExitOnDisk"), Application.Context.Instance.ProgramInfo.ServerName, path),
                     _resourceManager.GetString("Title"),
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    requestStatus = RequestStatus.Ok;
+                    requestStatus = RequestStatus.OK;
                 }
             }
 
@@ -816,7 +816,7 @@ namespace DorriNor.Controls.ProjectTree
         /// </summary>
         public RequestStatus AddFolderAccess(User user)
         {
-            RequestStatus requestStatus = RequestStatus.Ok;
+            RequestStatus requestStatus = RequestStatus.OK;
 
             List<ProjectTreeFolderItem> nodes = ProjectFolderCollection;
             List<FolderItemAccess> accessToAdd = new List<FolderItemAccess>();
@@ -860,9 +860,9 @@ namespace DorriNor.Controls.ProjectTree
 
                     proxy.AddFolderShareKeys(shareKeysForUser);
 
-                    if (proxy.AddProjectFoldersAccess(accessToAdd, UserContext.CurrentUserName()) != RequestStatus.Ok)
+                    if (proxy.AddProjectFoldersAccess(accessToAdd, UserContext.CurrentUserName()) != RequestStatus.OK)
                     {
-                        requestStatus = RequestStatus.HandledError;
+                        requestStatus = RequestStatus.Fail;
                     }
 
                     foreach (FolderShareKey folderKey in shareKeysForUser)
@@ -870,7 +870,7 @@ namespace DorriNor.Controls.ProjectTree
 
                         proxy.AddFolderEvent(new FolderHistory()
                         {
-                            EventType = FolderHistory.FolderHistoryEventType.UserAccessGranted,
+                            EventType = FolderHistory.FolderHistoryEventType.AccessRightGranted,
                             FolderName = string.Empty,
                             User = Application.Context.Instance.UserContext.CurrentUserName(),
                             ClientComputer = Environment.MachineName,
@@ -890,7 +890,7 @@ namespace DorriNor.Controls.ProjectTree
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.HandledError;
+                return RequestStatus.Fail;
             }
         }
 
@@ -901,7 +901,7 @@ namespace DorriNor.Controls.ProjectTree
         /// </summary>
         public RequestStatus UpdateFolderAccess(ref IEvviTia serverProxy, User user)
         {
-            RequestStatus requestStatus = RequestStatus.Ok;
+            RequestStatus requestStatus = RequestStatus.OK;
 
             List<ProjectTreeFolderItem> nodes = ProjectFolderCollection;
             List<FolderItemAccess> removeReadAccess = new List<FolderItemAccess>();
@@ -962,9 +962,9 @@ namespace DorriNor.Controls.ProjectTree
                 }
             }
 
-            if (serverProxy.DeleteProjectFoldersAcccess(removeReadAccess, UserContext.CurrentUserName()) != RequestStatus.Ok)
+            if (serverProxy.DeleteProjectFoldersAcccess(removeReadAccess, UserContext.CurrentUserName()) != RequestStatus.OK)
             {
-                requestStatus = RequestStatus.HandledError;
+                requestStatus = RequestStatus.Fail;
             }
 
             // The event types are paired to match that model: removing a record logs access
@@ -973,7 +973,7 @@ namespace DorriNor.Controls.ProjectTree
             {
                 serverProxy.AddFolderEvent(new FolderHistory()
                 {
-                    EventType = FolderHistory.FolderHistoryEventType.UserAccessGranted,
+                    EventType = FolderHistory.FolderHistoryEventType.AccessRightGranted,
                     FolderName = string.Empty,
                     User = Application.Context.Instance.UserContext.CurrentUserName(),
                     ClientComputer = Environment.MachineName,
@@ -982,16 +982,16 @@ namespace DorriNor.Controls.ProjectTree
                 });
             }
 
-            if (serverProxy.AddProjectFoldersAccess(grantReadAccess, UserContext.CurrentUserName()) != RequestStatus.Ok)
+            if (serverProxy.AddProjectFoldersAccess(grantReadAccess, UserContext.CurrentUserName()) != RequestStatus.OK)
             {
-                requestStatus = RequestStatus.HandledError;
+                requestStatus = RequestStatus.Fail;
             }
 
             foreach (var access in grantReadAccess)
             {
                 serverProxy.AddFolderEvent(new FolderHistory()
                 {
-                    EventType = FolderHistory.FolderHistoryEventType.UserAccessRemoved,
+                    EventType = FolderHistory.FolderHistoryEventType.AccessRightRemoved,
                     FolderName = string.Empty,
                     User = Application.Context.Instance.UserContext.CurrentUserName(),
                     ClientComputer = Environment.MachineName,           
@@ -1016,7 +1016,7 @@ namespace DorriNor.Controls.ProjectTree
                 {
                     IEvviTia proxy = _serverChannefactory.CreateChannel();
 
-                    RequestStatus requestStatus = RequestStatus.Ok;
+                    RequestStatus requestStatus = RequestStatus.OK;
                     List<FolderItemAccess> removeReadAccess = new List<FolderItemAccess>();
                     List<FolderItemAccess> grantReadAccess = new List<FolderItemAccess>();
                     Password masterkeyP = UserContext.MasterKey;
@@ -1040,7 +1040,7 @@ namespace DorriNor.Controls.ProjectTree
 
                                 proxy.AddFolderEvent(new FolderHistory()
                                 {
-                                    EventType = FolderHistory.FolderHistoryEventType.UserAccessGranted,
+                                    EventType = FolderHistory.FolderHistoryEventType.AccessRightGranted,
                                     FolderName = parent.DataObject.Name,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
                                     ClientComputer = Environment.MachineName,
@@ -1052,7 +1052,7 @@ namespace DorriNor.Controls.ProjectTree
                                 {
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
-                                    EventType = UserHistory.UserHistoryEventType.UserInvitedFolderAccess,
+                                    EventType = UserHistory.UserHistoryEventType.InvitedUserToFolder,
                                     ClientComputer = Environment.MachineName,
                                     Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("InvitedUserToFolder"), user.User.Name, parent.DataObject.RelativeSource)
                                 });
@@ -1069,7 +1069,7 @@ namespace DorriNor.Controls.ProjectTree
 
                                 proxy.AddFolderEvent(new FolderHistory()
                                 {
-                                    EventType = FolderHistory.FolderHistoryEventType.UserAccessRemoved,
+                                    EventType = FolderHistory.FolderHistoryEventType.AccessRightRemoved,
                                     FolderName = parent.DataObject.Name,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
                                     ClientComputer = Environment.MachineName,
@@ -1081,7 +1081,7 @@ namespace DorriNor.Controls.ProjectTree
                                 {
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
-                                    EventType = UserHistory.UserHistoryEventType.UserDenoedFolderAccess,
+                                    EventType = UserHistory.UserHistoryEventType.DeniedUserFromFolder,
                                     ClientComputer = Environment.MachineName,
                                     Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DenoedUserFromFolder"), user.User.Name, parent.DataObject.RelativeSource)
                                 });
@@ -1091,14 +1091,14 @@ namespace DorriNor.Controls.ProjectTree
                     // Only this local reference is cleared. UserContext.MasterKey itself is left
                     // unchanged.
                     masterkeyP = null;
-                    if (proxy.DeleteProjectFoldersAcccess(removeReadAccess, UserContext.CurrentUserName()) != RequestStatus.Ok)
+                    if (proxy.DeleteProjectFoldersAcccess(removeReadAccess, UserContext.CurrentUserName()) != RequestStatus.OK)
                     {
-                        requestStatus = RequestStatus.HandledError;
+                        requestStatus = RequestStatus.Fail;
                     }
 
-                    if (proxy.AddUserAccessToNewProjectFolder(grantReadAccess, UserContext.CurrentUserName()) != RequestStatus.Ok)
+                    if (proxy.AddUserAccessToNewProjectFolder(grantReadAccess, UserContext.CurrentUserName()) != RequestStatus.OK)
                     {
-                        requestStatus = RequestStatus.HandledError;
+                        requestStatus = RequestStatus.Fail;
                     }
 
                     ((ICommunicationObject)proxy).Close();
@@ -1138,7 +1138,7 @@ namespace DorriNor.Controls.ProjectTree
                         FolderItem newFolderItem = folderItem.DataObject;
                         // DataObject is passed by ref through a local, so the refreshed object is
                         // written back on purpose into the matching collection entry.
-                        if (proxy.RefreshFolderItem(ref newFolderItem) == RequestStatus.Ok)
+                        if (proxy.RefreshFolderItem(ref newFolderItem) == RequestStatus.OK)
                         {
                             var id = folderItem.DataObject.ID;
                             ProjectTreeFolderItem _folderItem = ProjectFolderCollection.Where(x => x.DataObject.ID == id).FirstOrDefault();
@@ -1168,7 +1168,7 @@ namespace DorriNor.Controls.ProjectTree
 
                     var tempFolderItem = projectTreeFolderItem.DataObject.Enabled;
                     FolderItem newFolderItem = projectTreeFolderItem.DataObject;
-                    if (proxy.RefreshFolderItem(ref newFolderItem) == RequestStatus.Ok)
+                    if (proxy.RefreshFolderItem(ref newFolderItem) == RequestStatus.OK)
                     {
                         var id = projectTreeFolderItem.DataObject.ID;
                         ProjectTreeFolderItem _parentFolderItem = ProjectFolderCollection.Where(x => x.DataObject.ID == id).FirstOrDefault();
@@ -1193,10 +1193,10 @@ namespace DorriNor.Controls.ProjectTree
         /// </summary>
         public RequestStatus UpdateFolder(ProjectTreeFolderItem folder, bool folderWasrenamed, string oldName)
         {
-            RequestStatus requestStatus = RequestStatus.HandledError;
+            RequestStatus requestStatus = RequestStatus.Fail;
 
             if (folder.CanEditOrDelete() == false)
-                return RequestStatus.Ok;
+                return RequestStatus.OK;
 
             if (folder != null)
             {
@@ -1208,16 +1208,16 @@ namespace DorriNor.Controls.ProjectTree
 
                         FolderItem item = folder.DataObject;
                         requestStatus = proxy.UpdateProjectFolder(ref item, UserContext.CurrentUserName());
-                        if (requestStatus == RequestStatus.Ok)
+                        if (requestStatus == RequestStatus.OK)
                         {
                             folder.DataObject = item;
-                            requestStatus = RequestStatus.Ok;
+                            requestStatus = RequestStatus.OK;
 
                             if (folderWasrenamed)
                             {
                                 proxy.AddFolderEvent(new FolderHistory()
                                 {
-                                    EventType = FolderHistory.FolderHistoryEventType.Rename,
+                                    EventType = FolderHistory.FolderHistoryEventType.Changed,
                                     FolderName = oldName,
                                     User = UserContext.CurrentUserName(),
                                     ClientComputer = Environment.MachineName,
@@ -1229,7 +1229,7 @@ namespace DorriNor.Controls.ProjectTree
                                 {
                                     UserId = Application.Context.Instance.UserContext.User.Id,
                                     User = Application.Context.Instance.UserContext.CurrentUserName(),
-                                    EventType = UserHistory.UserHistoryEventType.ProjectFolderChanges,
+                                    EventType = UserHistory.UserHistoryEventType.RenamedFolder,
                                     ClientComputer = Environment.MachineName,
                                     Notes = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FolderRenamedTo"), oldName, folder.DataObject.RelativeSource)
                                 });
@@ -1291,7 +1291,7 @@ namespace DorriNor.Controls.ProjectTree
                 foreach (ProjectTreeFolderItem child in item as List<ProjectTreeFolderItem>)
                 {
                     ProjectTreeFolderItem childLocal = child;
-                    if (child != null && childLocal.DataObject.Type == (int)FolderType.Type.Repo)
+                    if (child != null && childLocal.DataObject.Type == (int)FolderType.Type.ProjectRoot)
                     {
                         root = childLocal;
                     }
@@ -1366,7 +1366,7 @@ namespace DorriNor.Controls.ProjectTree
 
                     ((ICommunicationObject)proxy).Close();
 
-                    if (rs == RequestStatus.FileLocked)
+                    if (rs == RequestStatus.AssetIsLocked)
                     {
                         MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FolderCanNotBeEditedLocked"), lockOwner),
                                         ResourceStringManager.Instance.ResourceManager.GetString("Title"),
@@ -1438,11 +1438,11 @@ namespace DorriNor.Controls.ProjectTree
 
         public RequestStatus MoveFolderToNewDestination(ProjectTreeFolderItem sourceFolder, ProjectTreeFolderItem destinationFolder, ref List<ProjectTreeFolderItem> SelectedDragFolderChildren)
         {
-            RequestStatus requestStatus = RequestStatus.HandledError;
+            RequestStatus requestStatus = RequestStatus.Fail;
             // The guard stops the move only when the destination refuses drops and the source is
             // editable. Every other combination goes on to the server.
             if (!destinationFolder.CanDropFolders() && sourceFolder.CanEditOrDelete())
-                return RequestStatus.HandledError;
+                return RequestStatus.Fail;
 
             try
             {
@@ -1459,12 +1459,12 @@ namespace DorriNor.Controls.ProjectTree
                     }
                     requestStatus = proxy.MoveFolder(UserContext.CurrentUserName(), sourceFolder.DataObject, destinationFolder.DataObject, children);
 
-                    if (requestStatus == RequestStatus.Ok)
+                    if (requestStatus == RequestStatus.OK)
                     {
                         proxy.AddUserHistoryEvent(new UserHistory()
                         {
                             ClientComputer = Environment.MachineName,
-                            EventType = UserHistory.UserHistoryEventType.ProjectFolderMoved,
+                            EventType = UserHistory.UserHistoryEventType.MovedFolder,
                             UserId = Application.Context.Instance.UserContext.User.Id,
                             User = Application.Context.Instance.UserContext.CurrentUserName(),
                             Notes = string.Format(_resourceManager.GetString("MovedFolderFormatString"), sourceFolder.DataObject.RelativeSource, destinationFolder.DataObject.RelativeSource)
@@ -1472,7 +1472,7 @@ namespace DorriNor.Controls.ProjectTree
 
                         proxy.AddFolderEvent(new FolderHistory()
                         {
-                            EventType = FolderHistory.FolderHistoryEventType.MovedFolder,
+                            EventType = FolderHistory.FolderHistoryEventType.Moved,
                             FolderName = sourceFolder.DataObject.Name,
                             User = UserContext.CurrentUserName(),
                             ClientComputer = Environment.MachineName,
@@ -1490,7 +1490,7 @@ namespace DorriNor.Controls.ProjectTree
                         RefreshItemsChildren(ref destinationFolder);
                         RefreshItem(ref destinationFolder);
                     }
-                    else if (requestStatus == RequestStatus.ProjectFilesLocked)
+                    else if (requestStatus == RequestStatus.AssetIsLocked)
                     {
                         MessageBox.Show(_resourceManager.GetString("CantMoveFolderFileLocked"), _resourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Stop);
                     }

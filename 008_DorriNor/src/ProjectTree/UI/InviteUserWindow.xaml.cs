@@ -82,7 +82,7 @@ namespace DorriNor.ProjectTree.UI
                 usersToInvite.Add(toInvite);
             }
 
-            if (controller.UpdateFolderAccess(ParentItem, usersToInvite) == RequestStatus.Success)
+            if (controller.UpdateFolderAccess(ParentItem, usersToInvite) == RequestStatus.OK)
             {
                 ToastManager.ShowSuccess(ResourceStringManager.Instance.ResourceManager.GetString("Title"),
                     ResourceStringManager.Instance.ResourceManager.GetString("ProjectFolderUpdated"));
