@@ -108,7 +108,7 @@ namespace DataControllers
                         {
                             Username = username,
                             Source = String.Format("Access rights updated for user {0}", accessRight.UserId),
-                            Type = (int)EventType.AccessRightUpdated
+                            Type = (int)EventType.AccesssRightUpdated
                         };
                         sqlCon.Insert(newEvent);
                     }

@@ -92,21 +92,21 @@ namespace DataControllers
         public ApplicationInfo.ServerStatus GetServerStatus()
         {
             // An empty table makes First() throw and lands in the catch. So a missing row yields
-            // Fail, not On.
-            var serverStatus = ApplicationInfo.ServerStatus.On;
+            // DatabaseBusy, not OK.
+            var serverStatus = ApplicationInfo.ServerStatus.OK;
 
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
                 {
                     serverStatus = connection.Table<ApplicationInfo>().First()?.Status ??
-                                   ApplicationInfo.ServerStatus.On;
+                                   ApplicationInfo.ServerStatus.OK;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                serverStatus = ApplicationInfo.ServerStatus.Fail;
+                serverStatus = ApplicationInfo.ServerStatus.DatabaseBusy;
             }
 
             return serverStatus;

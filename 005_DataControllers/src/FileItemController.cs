@@ -27,7 +27,7 @@ namespace DataControllers
                 {
                     // There is not yet an entry in the database for this asset
                     var sql_check = string.Format("select * from FileItem where Filepath = ? and Status != {0} and ParentFolder == {1}",
-                        (int)FileItem.AssetStatus.Deleted, fileItem.ParentFolder);
+                        (int)FileItem.FileStatus.Deleted, fileItem.ParentFolder);
                     // Deleted records are excluded from the check, so a path that was deleted
                     // earlier can be added again in the same folder.
                     var results = connection.Query<FileItem>(sql_check, fileItem.Filepath);
@@ -51,7 +51,7 @@ namespace DataControllers
                         {
                             Username = username,
                             Source = string.Format("File was added to the project. File = \"{0}\"", fileItem.Filepath),
-                            Type = (int)Event.EventType.Add
+                            Type = (int)EventType.AddFile
                         };
 
                         connection.Insert(eve);
@@ -104,7 +104,7 @@ namespace DataControllers
                                 Username = username,
                                 Source =
                                     string.Format("File was added to the project. File = \"{0}\"", fileItem.Filepath),
-                                Type = (int)Event.EventType.Add
+                                Type = (int)EventType.AddFile
                             };
 
                             connection.Insert(eve);
@@ -186,7 +186,7 @@ namespace DataControllers
                 {
                     // The argument may match either Filepath or SecuredFileName. A record found
                     // both ways, or two live records sharing the value, gives null.
-                    var results = connection.Table<FileItem>().Where(v => (v.Filepath == filepath || v.SecuredFileName == filepath) && v.Status != (int)FileItem.AssetStatus.Deleted);
+                    var results = connection.Table<FileItem>().Where(v => (v.Filepath == filepath || v.SecuredFileName == filepath) && v.Status != (int)FileItem.FileStatus.Deleted);
                     if (results.Count() == 1)
                     {
                         return results.FirstOrDefault();
@@ -215,7 +215,7 @@ namespace DataControllers
             var asset = GetFileOrNull(fileId);
             if (asset != null)
             {
-                asset.Status = (int)FileItem.AssetStatus.Locked;
+                asset.Status = (int)FileItem.FileStatus.Locked;
                 asset.CurrentUser = username;
                 UpdateFile(asset, username);
                 result = RequestStatus.OK;
@@ -234,7 +234,7 @@ namespace DataControllers
             var asset = GetFileOrNull(filePath);
             if (asset != null)
             {
-                asset.Status = (int)FileItem.AssetStatus.Ready;
+                asset.Status = (int)FileItem.FileStatus.Ready;
                 asset.CurrentUser = string.Empty;
                 UpdateFile(asset, username);
                 result = RequestStatus.OK;
@@ -256,7 +256,7 @@ namespace DataControllers
             }
             else
             {
-                if (fileHistoryEventType == FileHistory.FileHistoryEventType.Download)
+                if (fileHistoryEventType == FileHistory.FileHistoryEventType.Downloaded)
                 {
                     // The Locked property is checked before Status. A locked file therefore
                     // reports AssetIsLocked, not AssetIsNotReady.
@@ -264,7 +264,7 @@ namespace DataControllers
                     {
                         result = RequestStatus.AssetIsLocked;
                     }
-                    else if (asset.Status != (int)FileItem.AssetStatus.Ready)
+                    else if (asset.Status != (int)FileItem.FileStatus.Ready)
                     {
                         result = RequestStatus.AssetIsNotReady;
                     }
@@ -343,7 +343,7 @@ namespace DataControllers
                     // Deleted records are excluded by default. The shouldIncludeDeleted flag swaps
                     // in a query with no status condition.
                     var sql = String.Format("select * from FileItem where ParentFolder = {0} and Status != {1}",
-                        folderId, (int)FileItem.AssetStatus.Deleted);
+                        folderId, (int)FileItem.FileStatus.Deleted);
                     if (shouldIncludeDeleted)
                     {
                         sql = String.Format("select * from FileItem where ParentFolder = {0}", folderId);
@@ -366,7 +366,7 @@ namespace DataControllers
                     // Only the Locked status counts here. Ready or other statuses are not
                     // returned.
                     var sql = String.Format("select * from FileItem where ParentFolder = {0} and Status == {1}",
-                        folderId, (int)FileItem.AssetStatus.Locked);
+                        folderId, (int)FileItem.FileStatus.Locked);
                     return connection.Query<FileItem>(sql);
                 }
             }
@@ -384,7 +384,7 @@ namespace DataControllers
                 using (var connection = DataObjects.ServerDatabase.Instance.Connection)
                 {
                     var sql = String.Format("select * from FileItem where ParentFolder = {0} and Status != {1} and FilePath like ?",
-                        folderId, (int)FileItem.AssetStatus.Deleted);
+                        folderId, (int)FileItem.FileStatus.Deleted);
                     if (shouldIncludeDeleted)
                     {
                         sql = String.Format("select * from FileItem where ParentFolder = {0} and FilePath like ?",
@@ -416,7 +416,7 @@ namespace DataControllers
                     // filled only in the branches that add "FilePath like ?".
                     var args = new object[0];
                     var sql = String.Format("select * from FileItem where ParentFolder = {0} and Status != {1}", folderId,
-                        (int)FileItem.AssetStatus.Deleted);
+                        (int)FileItem.FileStatus.Deleted);
                     if (shouldIncludeDeletedFiles)
                     {
                         if (string.IsNullOrEmpty(filter))
@@ -424,7 +424,7 @@ namespace DataControllers
                             // The status argument is unused in this format string. It is still
                             // accepted because String.Format ignores extra arguments.
                             sql = String.Format("select * from FileItem where ParentFolder = {0}", folderId,
-                                (int)FileItem.AssetStatus.Deleted);
+                                (int)FileItem.FileStatus.Deleted);
                         }
                         else
                         {
@@ -436,7 +436,7 @@ namespace DataControllers
                     else if (!string.IsNullOrEmpty(filter))
                     {
                         sql = String.Format("select * from FileItem where ParentFolder = {0} and Status != {1} and FilePath like ?",
-                            folderId, (int)FileItem.AssetStatus.Deleted);
+                            folderId, (int)FileItem.FileStatus.Deleted);
                         args = new object[] { "%" + filter + "%" };
                     }
                     var results = connection.Query<FileItem>(sql, args);
@@ -495,7 +495,7 @@ namespace DataControllers
                         {
                             var userHistory = new UserHistory()
                             {
-                                EventType = UserHistory.UserHistoryEventType.UserDeletesFile,
+                                EventType = UserHistory.UserHistoryEventType.FileDeletedFromFolder,
                                 Notes = item.Filepath,
                                 User = username,
                                 UserId = userId,
@@ -551,7 +551,7 @@ namespace DataControllers
                     {
                         foreach (var result in results)
                         {
-                            result.Status = (int)FileItem.AssetStatus.Deleted;
+                            result.Status = (int)FileItem.FileStatus.Deleted;
                             connection.Update(result);
                         }
                     });
@@ -563,13 +563,13 @@ namespace DataControllers
                         {
                             FileID = result.Id,
                             User = username,
-                            EventType = (int)FileHistory.FileHistoryEventType.Delete,
+                            EventType = (int)FileHistory.FileHistoryEventType.Deleted,
                             FileName = result.Filepath
                         };
                         FileHistoryController.Add(deleteHistory);
                         var userHistory = new UserHistory()
                         {
-                            EventType = UserHistory.UserHistoryEventType.UserDeletesFolder,
+                            EventType = UserHistory.UserHistoryEventType.FolderDeletedFromProject,
                             UserId = userId,
                             Notes = result.Filepath
                         };
@@ -676,7 +676,7 @@ namespace DataControllers
                                 {
                                     Username = username,
                                     Source = string.Format("File was added to the project. File = \"{0}\"", item.Filepath),
-                                    Type = (int)Event.EventType.Add
+                                    Type = (int)EventType.AddFile
                                 };
                                 connection.Insert(eve);
                             }
@@ -712,14 +712,14 @@ namespace DataControllers
                         {
                             // Setting the status has no effect on the row, since the row is
                             // removed. Only the in-memory item keeps the Deleted status.
-                            fileItem.Status = (int)FileItem.AssetStatus.Deleted;
+                            fileItem.Status = (int)FileItem.FileStatus.Deleted;
                             connection.Delete(fileItem);
 
                             var history = new FileHistory
                             {
                                 FileID = fileItem.Id,
                                 User = username,
-                                EventType = (int)FileHistory.FileHistoryEventType.Delete,
+                                EventType = (int)FileHistory.FileHistoryEventType.Deleted,
                                 FileName = fileItem.Filepath
                             };
                             FileHistoryController.Add(history);
@@ -759,12 +759,12 @@ namespace DataControllers
                     }
                     else
                     {
-                        results = connection.Table<FileItem>().Where(v => v.Id == fileItem.Id && v.Status != (int)FileItem.AssetStatus.Locked);
+                        results = connection.Table<FileItem>().Where(v => v.Id == fileItem.Id && v.Status != (int)FileItem.FileStatus.Locked);
                     }
 
                     if (results.Count() == 1)
                     {
-                        fileItem.Status = (int)FileItem.AssetStatus.Deleted;
+                        fileItem.Status = (int)FileItem.FileStatus.Deleted;
 
                         // Writes the caller's whole object, not the row just read, so any other
                         // field changes the caller made are saved too.
@@ -776,7 +776,7 @@ namespace DataControllers
                             {
                                 FileID = fileItem.Id,
                                 User = username,
-                                EventType = (int)FileHistory.FileHistoryEventType.Delete,
+                                EventType = (int)FileHistory.FileHistoryEventType.Deleted,
                                 FileName = fileItem.Filepath
                             };
                             FileHistoryController.Add(history);
@@ -784,7 +784,7 @@ namespace DataControllers
                             var folderHistory = new FolderHistory()
                             {
                                 FolderId = fileItem.ParentFolder,
-                                EventType = FolderHistory.FolderHistoryEventType.DeletedFile,
+                                EventType = FolderHistory.FolderHistoryEventType.FileRemoved,
                                 User = username,
                                 FolderName = String.Empty,
                                 Notes = fileItem.Filename
@@ -843,7 +843,7 @@ namespace DataControllers
                                         Timestamp = string.Format("{0:f}", DateTime.Now),
                                         FileID = item.Id,
                                         User = username,
-                                        EventType = (int)FileHistory.FileHistoryEventType.UpdateFileMoved,
+                                        EventType = (int)FileHistory.FileHistoryEventType.Moved,
                                         FileName = item.Filepath,
                                         Notes = string.Format("{0} -> {1}", oldPath, newPath)
                                     };

@@ -124,7 +124,7 @@ namespace DataControllers
                                 Username = username,
                                 Source =
                                     string.Format("Access to folder {0} was revoked for user {1}", item.Folder, item.User),
-                                Type = (int)Event.EventType.Admin
+                                Type = (int)EventType.ProjectFolderAccessRemoved
                             };
                             connection.Insert(eve);
                         }
@@ -162,7 +162,7 @@ namespace DataControllers
                                     Source =
                                         string.Format("Access to folder {0} was granted to user {1}", item.Folder,
                                             item.User),
-                                    Type = (int)Event.EventType.Admin
+                                    Type = (int)EventType.ProjectFolderAccessGranted
                                 };
                                 connection.Insert(eve);
                             }

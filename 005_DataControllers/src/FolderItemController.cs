@@ -1,5 +1,4 @@
 using DataObjects;
-using DataObjects.Dto;
 using DataObjects.Model;
 using System;
 using System.Collections.Generic;
@@ -70,7 +69,7 @@ namespace DataControllers
                         // Both values are ints formatted into the SQL, so no user text reaches the
                         // query string.
                         string query = string.Format("select * from FileItem where Status == {0} and ParentFolder == {1}",
-                                (int)FileItem.Status.Saved, folder.ID);
+                                (int)FileItem.FileStatus.Locked, folder.ID);
 
                         if (connection.Query<FileItem>(query).Count == 0)
                         {
@@ -116,7 +115,7 @@ namespace DataControllers
                                 {
                                     Username = username,
                                     Source = string.Format("Project folder '{0}' was added to the project", item.Name),
-                                    Type = (int)Event.EventType.FolderAdded
+                                    Type = (int)EventType.AddProjectFolder
                                 };
 
                                 connection.Insert(evt);
@@ -189,7 +188,7 @@ namespace DataControllers
                         {
                             Username = username,
                             Source = string.Format("Project folder '{0}' was added to the project", folder.Name),
-                            Type = (int)Event.EventType.FolderAdded
+                            Type = (int)EventType.AddProjectFolder
                         };
 
                         connection.Insert(evt);
@@ -311,7 +310,7 @@ namespace DataControllers
                             {
                                 Username = username,
                                 Source = string.Format("Project folder '{0}' was deleted", folder.Name),
-                                Type = (int)Event.EventType.FolderDeleted
+                                Type = (int)EventType.RemoveProjectFolder
                             };
 
                             connection.Insert(evt);
@@ -428,7 +427,7 @@ namespace DataControllers
                         {
                             Username = username,
                             Source = string.Format("Project folder '{0}' encryption key updated", folder.Name),
-                            Type = (int)Event.EventType.FolderEncryptionKeyUpdated
+                            Type = (int)EventType.ProjectFolderKeyChanged
                         };
 
                         connection.Insert(evt);
@@ -595,7 +594,7 @@ namespace DataControllers
                     // An unknown caller cannot take the lock, so the result is Fail.
                     if (user != null)
                     {
-                        result = UpdateFolder(folderFromData, user.Name, FolderHistory.FolderHistoryEventType.FolderLocked);
+                        result = UpdateFolder(folderFromData, user.Name, FolderHistory.FolderHistoryEventType.Locked);
                     }
                     else
                     {
@@ -617,9 +616,9 @@ namespace DataControllers
         /// </summary>
         public RequestStatus UnlockFolder(FolderItem folderItem, string username)
         {
-            folderItem.FolderStatus = DataObjects.Model.FolderItem.Status.UnLocked;
+            folderItem.FolderStatus = DataObjects.Model.FolderItem.Status.OK;
             folderItem.User = 0;
-            return UpdateFolder(folderItem, username, FolderHistory.FolderHistoryEventType.FolderUnlocked);
+            return UpdateFolder(folderItem, username, FolderHistory.FolderHistoryEventType.Unlocked);
         }
         #endregion
     }

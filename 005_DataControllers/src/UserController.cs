@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DataObjects;
 using DataObjects.Model;
-using AlroLio;
+using GVSecurity;
 using SQLite.Net;
 using Utils;
 
@@ -95,7 +95,7 @@ namespace DataControllers
                                 {
                                     Username = username,
                                     Source = string.Format("User account {0} updated", user.Name),
-                                    Type = EventType.UpdateUser
+                                    Type = (int)EventType.UpdateUser
                                 };
 
                                 connection.Insert(log);
@@ -138,7 +138,7 @@ namespace DataControllers
                         // later failure in the loop.
                         UserHistoryController.Add(new UserHistory
                         {
-                            EventType = UserHistory.UserHistoryEventType.UserAccountDeleted,
+                            EventType = UserHistory.UserHistoryEventType.Deleted,
                             UserId = user.Id,
                             User = username,
                             ClientComputer = "-"
@@ -171,10 +171,10 @@ namespace DataControllers
                 using (var connection = ServerDatabase.Instance.Connection)
                 {
                     var sqlQuery = "select * from User where Name != ? and UserRole != ?";
-                    // Non-managers never see the caller or Standard-role users. Managers see
+                    // Non-managers never see the caller or Manager-role users. Managers see
                     // everyone but the caller. A null name becomes the empty string so the
                     // parameter binds.
-                    var parameters = new object[] { currentUser ?? string.Empty, (int)UserRole.Role.Standard };
+                    var parameters = new object[] { currentUser ?? string.Empty, (int)User.EUserRoles.Manager };
 
                     if (isManager)
                     {
@@ -422,7 +422,7 @@ namespace DataControllers
                     UserHistoryController.Add(new UserHistory
                     {
                         UserId = user.Id,
-                        EventType = UserHistory.UserHistoryEventType.StaleUserLogoff,
+                        EventType = UserHistory.UserHistoryEventType.LogonTimedOut,
                         ClientComputer = Environment.MachineName
                     });
                     // Returns only the users still considered logged in, so
@@ -493,7 +493,7 @@ namespace DataControllers
             RemoveStaleLogonStatusFromUsers(usersLockingFolder.Name);
 
 
-            if (null != userToLock && userToLock.EditingStatus == User.Status.Locked
+            if (null != userToLock && userToLock.EditingStatus == User.Status.LockedForEditing
                     && userToLock.Editor != userWhoIsLockingAccount)
             {
                 status = RequestStatus.AccessDenied;
@@ -517,7 +517,7 @@ namespace DataControllers
             // If the row vanished, userToLock is null here and the write throws.
             if (status == RequestStatus.OK)
             {
-                userToLock.EditingStatus = User.Status.Locked;
+                userToLock.EditingStatus = User.Status.LockedForEditing;
                 userToLock.Editor = usersLockingFolder.Id;
                 status = Update(userToLock, usersLockingFolder.Name, EventType.LockUserAccountForEditing);
             }
@@ -533,7 +533,7 @@ namespace DataControllers
 
             if (null != userToUnlock)
             {
-                userToUnlock.EditingStatus = User.Status.Available;
+                userToUnlock.EditingStatus = User.Status.Ready;
                 // Editor 0 means no editor.
                 userToUnlock.Editor = 0;
                 return Update(userToUnlock, username, EventType.UnlockUserAccountForEditing);

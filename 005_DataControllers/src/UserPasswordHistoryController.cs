@@ -1,6 +1,6 @@
 using DataObjects;
 using DataObjects.Model;
-using AlroLio;
+using GVSecurity;
 using SQLite.Net;
 using Utils;
 

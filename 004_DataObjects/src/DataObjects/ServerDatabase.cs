@@ -29,6 +29,7 @@ namespace DataObjects
 
         private ServerDatabase()
         {
+            Version = 1;
             ServerDataBasePath = SystemInfo.SystemInfo.Instance.ServerDatabasePath;
             SetKey();
         }
@@ -133,13 +134,14 @@ namespace DataObjects
                     BusyTimeout = new TimeSpan(0, 0, 10)
                 };
                                 
+                // The key is run as a SQL statement on every new connection, so the encrypted
+                // store can only be read through connections opened by this getter. It goes
+                // first: the engine needs the key before any other statement.
+                conn.CreateCommand(Key).ExecuteNonQuery();
+
                 // SQLite turns foreign key enforcement off by default and keeps the setting per
                 // connection, so it has to be set again on each new connection.
                 conn.Execute("PRAGMA foreign_keys=ON");
-
-                // The key is run as a SQL statement on every new connection, so the encrypted
-                // store can only be read through connections opened by this getter.
-                conn.CreateCommand(Key).ExecuteNonQuery();
 
                 return conn;
             }
@@ -158,7 +160,7 @@ namespace DataObjects
         {
             // The file is passed to the shredder rather than plain-deleted, so its content is
             // overwritten and not just unlinked.
-            FileDestoyer.Instance.Destroy(ServerDataBasePath, FileDestoyer.DestructionType.Default);
+            FileDestoyer.Instance.Destroy(ServerDataBasePath, FileDestoyer.DestructionType.StandardDelete);
         }
 
         public int GetDatabaseVersion()

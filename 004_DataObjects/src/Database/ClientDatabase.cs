@@ -50,6 +50,7 @@ namespace Database
                 connection.CreateTable<Issue>();
                 connection.CreateTable<RecentFile>();
                 connection.CreateTable<Settings>();
+                connection.CreateTable<Favourite>();
                 connection.ExecuteScalar<int>("pragma user_version;");
                 // The stored schema version is set right after the tables are created, so a new
                 // store never shows as needing an upgrade.
@@ -93,7 +94,7 @@ namespace Database
 
         public void Delete()
         {
-            FileDestoyer.Instance.Destroy(ClientDataBasePath, FileDestoyer.DestructionType.Default);
+            FileDestoyer.Instance.Destroy(ClientDataBasePath, FileDestoyer.DestructionType.StandardDelete);
         }
 
         public int GetDatabaseVersion()
