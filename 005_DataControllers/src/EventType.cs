@@ -30,6 +30,7 @@ namespace DataControllers
         ProjectFolderAccessGranted,
         ProjectFolderKeyChanged,
         ProjectFolderAccessRemoved,
-        Moved
+        Moved,
+        LogonPing
     };
 }

@@ -42,7 +42,8 @@ namespace DataObjects.Model
             Transient = 11,
             ClonedToLocal = 12,
             BackedUp = 13,
-            Moved = 14
+            Moved = 14,
+            Unlocked = 15
         }
     }
 }

@@ -14,7 +14,8 @@ namespace DataObjects.Model
         {
             OK=0,
             Locked=1,
-            Deleted=2
+            Deleted=2,
+            ReadOnlyLocked=3
         }
 
         [PrimaryKey, AutoIncrement] public int ID { get; set; }

@@ -10,7 +10,7 @@ namespace EvviTia
     {
         public RequestStatus UpdateAccessRight(AccessRight accessRight, string username)
         {
-            RequestStatus result = RequestStatus.RS_OK;
+            RequestStatus result = RequestStatus.OK;
 
             Log log = new Log("Update access right");
 
@@ -39,7 +39,7 @@ namespace EvviTia
 
         public RequestStatus AddUserAccessRight(AccessRight accessRight, string username)
         {
-            RequestStatus result = RequestStatus.RS_OK;
+            RequestStatus result = RequestStatus.OK;
 
             Log log = new Log("Add user access right");
 

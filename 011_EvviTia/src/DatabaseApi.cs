@@ -27,9 +27,9 @@ namespace EvviTia
             log.Finished();
 
             if (result==false)
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
 
-            return RequestStatus.RS_OK;
+            return RequestStatus.OK;
         }
 
         public void DeleteServerDatabase()

@@ -66,14 +66,14 @@ namespace EvviTia
                     {
                         if (!DirectoryManager.CreateLimitedAccessDirectory(fullPath))
                         {
-                            return RequestStatus.RS_AccessDenied;
+                            return RequestStatus.AccessDenied;
                         }
                     }
                     catch (Exception ex)
                     {
                         Logger.Instance.Log(ex);
                         log.AccessDenied();
-                        return RequestStatus.RS_AccessDenied;
+                        return RequestStatus.AccessDenied;
                     }
                 }
 
@@ -88,13 +88,13 @@ namespace EvviTia
 
                 Logger.Instance.Log(ex);
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
                 log.Failed();
-                return RequestStatus.RS_Error;
+                return RequestStatus.Fail;
             }
         }
 

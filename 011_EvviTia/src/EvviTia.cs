@@ -19,7 +19,6 @@ using DataControllers;
 using DataObjects;
 using DataObjects.Model;
 using FileShredder;
-using FileShredder.ConcreteShredders;
 using DalmeTro;
 using GVSecurity;
 using GVSecurity.Tokens;
@@ -44,6 +43,67 @@ namespace EvviTia
             var l = new Log("Is alive...");
             l.Finished();
             return "dorrinor";
+        }
+
+        #endregion
+
+        #region Notifications
+
+        private static readonly Dictionary<Guid, Tuple<NotificationType, INotificationServiceCallback>> subscribers =
+            new Dictionary<Guid, Tuple<NotificationType, INotificationServiceCallback>>();
+
+        /// <summary>
+        /// Registers the caller under a new client id. The contract names no callback contract, so the
+        /// caller's callback is kept only where its channel carries one.
+        /// </summary>
+        public Guid Subscribe(NotificationType notificationType)
+        {
+            var l = new Log("Subscribe");
+            var clientId = Guid.NewGuid();
+            var callback = OperationContext.Current?.GetCallbackChannel<object>() as INotificationServiceCallback;
+            lock (subscribers)
+            {
+                subscribers[clientId] = Tuple.Create(notificationType, callback);
+            }
+            l.Finished();
+            return clientId;
+        }
+
+        public void Unsubscribe(Guid clientId)
+        {
+            var l = new Log("Unsubscribe");
+            lock (subscribers)
+            {
+                subscribers.Remove(clientId);
+            }
+            l.Finished();
+        }
+
+        /// <summary>
+        /// Hands the message to every other subscriber of the same notification type that has a callback.
+        /// </summary>
+        public void Broadcast(Guid clientId, string message, NotificationType notificationType)
+        {
+            var l = new Log("Broadcast");
+            List<INotificationServiceCallback> callbacks;
+            lock (subscribers)
+            {
+                callbacks = subscribers.Where(s => s.Key != clientId && s.Value.Item1 == notificationType && s.Value.Item2 != null)
+                    .Select(s => s.Value.Item2).ToList();
+            }
+
+            foreach (var callback in callbacks)
+            {
+                try
+                {
+                    callback.HandleMessage(message);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Log(ex);
+                }
+            }
+            l.Finished();
         }
 
         #endregion
@@ -523,7 +583,7 @@ namespace EvviTia
                     }
                     else
                     {
-                        return RequestStatus.RecordNotFound;
+                        return RequestStatus.AssetDoesNotExist;
                     }
                 }
                 else
@@ -539,10 +599,10 @@ namespace EvviTia
             catch (IOException ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.IOException;
+                return RequestStatus.Fail;
             }
 
-            return RequestStatus.Ok;
+            return RequestStatus.OK;
         }
 
         public RequestStatus CanAddExplorerFolder(List<string> folders)
@@ -870,7 +930,7 @@ namespace EvviTia
             var result = GetUserAccessForUser(auditEventsFolder.Authentication.Username, auditEventsFolder.Authentication.Password,
                 out var accessRight);
 
-            if (result != RequestStatus.Ok)
+            if (result != RequestStatus.OK)
             {
                 log.Finished();
                 return result;
@@ -880,7 +940,7 @@ namespace EvviTia
             {
                 folderHistories = DataControllers.FolderHistoryController.GetHistoryForFolderPaged(auditEventsFolder);
                 log.Finished();
-                return RequestStatus.Ok;
+                return RequestStatus.OK;
             }
             log.AccessDenied();
             log.Finished();
@@ -934,7 +994,7 @@ namespace EvviTia
                 return RequestStatus.AccessDenied;
             }
             
-            return RequestStatus.Ok;
+            return RequestStatus.OK;
         }
 
         public RequestStatus GetUserHistoryEventsPaged(Dto.AuditEvents auditEventsUser, out List<UserHistory> userHistories)
@@ -945,7 +1005,7 @@ namespace EvviTia
             var result = GetUserAccessForUser(auditEventsUser.Authentication.Username, auditEventsUser.Authentication.Password,
                 out var accessRight);
 
-            if (result != RequestStatus.Ok)
+            if (result != RequestStatus.OK)
             {
                 log.Finished();
                 return result;
@@ -955,7 +1015,7 @@ namespace EvviTia
             {
                 userHistories = DataControllers.UserHistoryController.GetHistoryPaged(auditEventsUser);
                 log.Finished();
-                return RequestStatus.Ok;
+                return RequestStatus.OK;
             }
             log.AccessDenied();
             log.Finished();
@@ -1140,24 +1200,24 @@ namespace EvviTia
 
                 if (SendEmail( user.Email, title,body))
                 {
-                    if (UpdateUser(user, managerName) != RequestStatus.Ok)
+                    if (UpdateUser(user, managerName) != RequestStatus.OK)
                     {
-                        return RequestStatus.EmailFailed;
+                        return RequestStatus.CouldNotSendEmail;
                     }
                     else
                     {
-                        return RequestStatus.Ok;
+                        return RequestStatus.OK;
                     }
                 }
                 else
                 {
-                    return RequestStatus.ServerError;
+                    return RequestStatus.Fail;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.Exception;
+                return RequestStatus.Fail;
             }
         }
 
@@ -1207,7 +1267,7 @@ namespace EvviTia
                 auditEventsFile.Authentication.Password,
                 out var accessRight);
 
-            if (result != RequestStatus.Ok)
+            if (result != RequestStatus.OK)
             {
                 return result;
             }
@@ -1284,7 +1344,7 @@ namespace EvviTia
             var result = GetUserAccessForUser(username, password,
                 out var accessRight);
 
-            if (result == RequestStatus.Ok)
+            if (result == RequestStatus.OK)
             {
                 var projecFileApi = new ProjectFileApi();
                 return projecFileApi.MarkFilesAsDeleteDFromFolders(folders, shouldDeleteRecords,  username, userId);
@@ -1297,7 +1357,7 @@ namespace EvviTia
             var result = GetUserAccessForUser(username, password,
                 out var accessRight);
 
-            if (result == RequestStatus.Ok)
+            if (result == RequestStatus.OK)
             {
                 if (accessRight.CanViewDeletedFilesAndFolders)
                 {

@@ -51,7 +51,7 @@ namespace EvviTia
 
         public RequestStatus CreateExplorerFolderAndProjectItem(ref FolderItem newFolder, string parentPath, string childPath, string userName)
         {
-            RequestStatus result = RequestStatus.RS_OK;
+            RequestStatus result = RequestStatus.OK;
             try
             {
                 if (!Directory.Exists(newFolder.RelativeSource))
@@ -64,7 +64,7 @@ namespace EvviTia
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                result = RequestStatus.RS_AccessDenied;
+                result = RequestStatus.AccessDenied;
             }
 
             return result;
@@ -72,33 +72,33 @@ namespace EvviTia
 
         public RequestStatus CheckFolderExists(string folder)
         {
-            RequestStatus status = RequestStatus.RS_OK;
+            RequestStatus status = RequestStatus.OK;
             try
             {
                 if (!Directory.Exists(folder))
                 {
-                    status = RequestStatus.RS_FolderDoesNotExist;
+                    status = RequestStatus.RepositoryFolderDoesNotExist;
                 }
             }
             catch (DriveNotFoundException ex)
             {
                 Logger.Instance.Log(ex);
-                status = RequestStatus.RS_FolderDoesNotExist;
+                status = RequestStatus.RepositoryFolderDoesNotExist;
             }
             catch (DirectoryNotFoundException ex)
             {
                 Logger.Instance.Log(ex);
-                status = RequestStatus.RS_FolderDoesNotExist;
+                status = RequestStatus.RepositoryFolderDoesNotExist;
             }
             catch (UnauthorizedAccessException ex)
             {
                 Logger.Instance.Log(ex);
-                status = RequestStatus.RS_FolderAccessDenied;
+                status = RequestStatus.AssessToRepositoryFolderIsDenied;
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                status = RequestStatus.RS_DriveNotReady;
+                status = RequestStatus.RepositoryFolderError;
             }
             return status;
         }
@@ -108,59 +108,59 @@ namespace EvviTia
             UserController userController = new UserController();
             User user = userController.GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
             if (user == null)
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
 
             FolderItemAccessController folderItemAccessController = new FolderItemAccessController();
             if (!folderItemAccessController.UserHasAccess(user.Id, folderId))
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
 
             try
             {
                 if (!File.Exists(fileItem.SecuredFileName))
                 {
-                    return RequestStatus.RS_DoesNotExist;
+                    return RequestStatus.AssetDoesNotExist;
                 }
             }
             catch (UnauthorizedAccessException ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.RS_Error;
+                return RequestStatus.Fail;
             }
 
             FileItemController fileItemController = new FileItemController();
             RequestStatus lockResult = fileItemController.FileIsReadyForDownload(fileItem, fileHistoryEventType);
-            if (lockResult != RequestStatus.RS_OK)
+            if (lockResult != RequestStatus.OK)
                 return lockResult;
 
-            return RequestStatus.RS_OK;
+            return RequestStatus.OK;
         }
 
         public RequestStatus CanUploadFileToServer(string username, string passwordHash, int folderId, FileItem fileItem)
         {
-            RequestStatus result = RequestStatus.RS_OK;
+            RequestStatus result = RequestStatus.OK;
 
             try
             {
                 if (File.Exists(fileItem.SecuredFileName))
                 {
-                    result = RequestStatus.RS_AlreadyExists;
+                    result = RequestStatus.AssetAlreadyExists;
                     return result;
                 }
             }
             catch (UnauthorizedAccessException ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
             catch (Exception ex)
             {
                 Logger.Instance.Log(ex);
-                return RequestStatus.RS_Error;
+                return RequestStatus.Fail;
             }
 
             return result;
@@ -291,10 +291,10 @@ namespace EvviTia
                 UserController userController = new UserController();
                 User user = userController.GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
                 if (user == null)
-                    return RequestStatus.RS_AccessDenied;
+                    return RequestStatus.AccessDenied;
 
                 FileItemController fileItemController = new FileItemController();
-                List<FileItem> fileItems = fileItemController.GetAllFiles();
+                List<FileItem> fileItems = fileItemController.GetAllFiles().ToList();
                 foreach (FileItem fileItem in fileItems)
                 {
                     if (fileItem.Status == FileStatusShredded)
@@ -309,7 +309,7 @@ namespace EvviTia
                 }
             }
 
-            return RequestStatus.RS_OK;
+            return RequestStatus.OK;
         }
     }
 }

@@ -52,7 +52,7 @@ namespace EvviTia
             }
             catch
             {
-                return RequestStatus.ServerError;
+                return RequestStatus.Fail;
             }
         }
         
@@ -75,7 +75,7 @@ namespace EvviTia
                     return RequestStatus.OK;
                 }
 
-                return RequestStatus.SecurityError;
+                return RequestStatus.AccessDenied;
             }
             catch (TurboActivateException e)
             {
@@ -113,9 +113,9 @@ namespace EvviTia
         {
             new Log("Upgrade server licence");
             failureReason = string.Empty;
-            if (new LicenceManager().UpdateProductKey(productCode, ref failureReason) == false)
+            if (new LicenceManager().UpdateProductKey(productCode, out failureReason) == false)
             {
-                return RequestStatus.ServerError;
+                return RequestStatus.Fail;
             }
 
             {
@@ -132,8 +132,8 @@ namespace EvviTia
         {
             new Log("Activate server");
             failureReason = string.Empty;
-            RequestStatus result = RequestStatus.ServerError;
-            if (new LicenceManager().Activate(productCode, ref failureReason) == true)
+            RequestStatus result = RequestStatus.Fail;
+            if (new LicenceManager().Activate(productCode, out failureReason) == true)
             {
                 result = RequestStatus.OK;
             }
@@ -145,29 +145,29 @@ namespace EvviTia
         {
             RequestStatus status = RequestStatus.OK;
              
-            if (ex is PkeyMaxUsedException) { status = RequestStatus.PkeyMaxUsedException; }
-            else if (ex is InternetException) { status = RequestStatus.InternetException; }
-            else if (ex is InvalidProductKeyException) { status = RequestStatus.InvalidProductKeyException; }
-            else if (ex is NotActivatedException) { status = RequestStatus.NotActivatedException; }
-            else if (ex is ProductDetailsException) { status = RequestStatus.ProductDetailsException; }
-            else if (ex is InvalidHandleException) { status = RequestStatus.InvalidHandleException; }
-            else if (ex is TrialExtUsedException) { status = RequestStatus.TrialExtUsedException; }
-            else if (ex is TrialExtExpiredException) { status = RequestStatus.TrialExtExpiredException; }
-            else if (ex is DateTimeException) { status = RequestStatus.DateTimeException; }
-            else if (ex is PermissionException) { status = RequestStatus.PermissionException; }
-            else if (ex is InvalidFlagsException) { status = RequestStatus.InvalidFlagsException; }
-            else if (ex is VirtualMachineException) { status = RequestStatus.VirtualMachineException; }
-            else if (ex is ExtraDataTooLongException) { status = RequestStatus.ExtraDataTooLongException; }
-            else if (ex is InvalidArgsException) { status = RequestStatus.InvalidArgsException; }
-            else if (ex is TurboFloatKeyException) { status = RequestStatus.TurboFloatKeyException; }
-            else if (ex is NoMoreDeactivationsException) { status = RequestStatus.NoMoreDeactivationsException; }
-            else if (ex is EnableNetworkAdaptersException) { status = RequestStatus.EnableNetworkAdaptersException; }
-            else if (ex is AlreadyActivatedException) { status = RequestStatus.AlreadyActivatedException; }
-            else if (ex is AlreadyVerifiedTrialException) { status = RequestStatus.AlreadyVerifiedTrialException; }
-            else if (ex is TrialExpiredException) { status = RequestStatus.TrialExpiredException; }
-            else if (ex is NoMoreTrialsAllowedException) { status = RequestStatus.NoMoreTrialsAllowedException; }
-            else if (ex is MustSpecifyTrialTypeException) { status = RequestStatus.MustSpecifyTrialTypeException; }
-            else if (ex is MustUseTrialException) { status = RequestStatus.MustUseTrialException; }
+            if (ex is PkeyMaxUsedException) { status = RequestStatus.Lime_PkeyMaxUsedException; }
+            else if (ex is InternetException) { status = RequestStatus.Lime_InternetException; }
+            else if (ex is InvalidProductKeyException) { status = RequestStatus.Lime_InvalidProductKeyException; }
+            else if (ex is NotActivatedException) { status = RequestStatus.Lime_NotActivatedException; }
+            else if (ex is ProductDetailsException) { status = RequestStatus.Lime_ProductDetailsException; }
+            else if (ex is InvalidHandleException) { status = RequestStatus.Lime_InvalidHandleException; }
+            else if (ex is TrialExtUsedException) { status = RequestStatus.Lime_TrialExtUsedException; }
+            else if (ex is TrialExtExpiredException) { status = RequestStatus.Lime_TrialExtExpiredException; }
+            else if (ex is DateTimeException) { status = RequestStatus.Lime_DateTimeException; }
+            else if (ex is PermissionException) { status = RequestStatus.Lime_PermissionException; }
+            else if (ex is InvalidFlagsException) { status = RequestStatus.Lime_InvalidFlagsException; }
+            else if (ex is VirtualMachineException) { status = RequestStatus.Lime_VirtualMachineException; }
+            else if (ex is ExtraDataTooLongException) { status = RequestStatus.Lime_ExtraDataTooLongException; }
+            else if (ex is InvalidArgsException) { status = RequestStatus.Lime_InvalidArgsException; }
+            else if (ex is TurboFloatKeyException) { status = RequestStatus.Lime_TurboFloatKeyException; }
+            else if (ex is NoMoreDeactivationsException) { status = RequestStatus.Lime_NoMoreDeactivationsException; }
+            else if (ex is EnableNetworkAdaptersException) { status = RequestStatus.Lime_EnableNetworkAdaptersException; }
+            else if (ex is AlreadyActivatedException) { status = RequestStatus.Lime_AlreadyActivatedException; }
+            else if (ex is AlreadyVerifiedTrialException) { status = RequestStatus.Lime_AlreadyVerifiedTrialException; }
+            else if (ex is TrialExpiredException) { status = RequestStatus.Lime_TrialExpiredException; }
+            else if (ex is NoMoreTrialsAllowedException) { status = RequestStatus.Lime_NoMoreTrialsAllowedException; }
+            else if (ex is MustSpecifyTrialTypeException) { status = RequestStatus.Lime_MustSpecifyTrialTypeException; }
+            else if (ex is MustUseTrialException) { status = RequestStatus.Lime_MustUseTrialException; }
             
             return status;
         }

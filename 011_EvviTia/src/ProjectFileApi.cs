@@ -101,12 +101,12 @@ namespace EvviTia
         {
             var log = new Log($"Remove file lock from file {fileItem.Filename}");
             var fileItemController = new FileItemController();
-            fileItem.Status = (int)FileItem.FileStatus.Available;
+            fileItem.Status = (int)FileItem.FileStatus.Ready;
             fileItem.CurrentUser = string.Empty;
 
             RequestStatus status = fileItemController.UpdateFile(fileItem, username);
             if (status == RequestStatus.OK) {
-                DataControllers.FileHistoryController.Add(new FileHistory() { FileID = fileItem.Id, FileName = fileItem.Filename, User = username, EventType = (int)Audit.EventType.FileUnlockedByUser });
+                DataControllers.FileHistoryController.Add(new FileHistory() { FileID = fileItem.Id, FileName = fileItem.Filename, User = username, EventType = (int)FileHistory.FileHistoryEventType.Unlocked });
             }
             log.Finished();
             return status;
@@ -328,12 +328,12 @@ namespace EvviTia
                 return (FileItem.FileStatus)item.Status;
             }
 
-            return FileItem.FileStatus.SecurityError;
+            return FileItem.FileStatus.Failed;
         }
 
         public RequestStatus DeleteFileFromServer(string filename, string username, string passwordHash)
         {
-            RequestStatus status = RequestStatus.ServerError;
+            RequestStatus status = RequestStatus.Fail;
 
             var log = new Log($"Deleting file {filename}");
 
@@ -341,35 +341,35 @@ namespace EvviTia
             if (user == null)
             {
                 log.AccessDenied();
-                return RequestStatus.SecurityError;
+                return RequestStatus.AccessDenied;
             }
 
             try
             {
                 /* Delete physical document. */
-                var result = FileDestoyer.Instance.Destroy(filename, FileDestoyer.DestructionType.DoD);
+                var result = FileDestoyer.Instance.Destroy(filename, FileDestoyer.DestructionType.DeepShred);
 
-                if (result == FileDestoyer.DestroyResult.Success)
+                if (result == FileDestoyer.DestroyResult.OK)
                 {
                     status = RequestStatus.OK;
                 }
                 else
                 {
                     log.Failed();
-                    return RequestStatus.UnknownFile;
+                    return RequestStatus.AssetDoesNotExist;
                 }
             }
             catch (UnauthorizedAccessException e)
             {
                 Logger.Instance.Log(e);
                 log.AccessDenied();
-                return RequestStatus.SecurityError;
+                return RequestStatus.AccessDenied;
             }
             catch (Exception e)
             {
                 Logger.Instance.Log(e);
                 log.Failed();
-                return RequestStatus.ServerError;
+                return RequestStatus.Fail;
             }
 
             log.Finished();
@@ -395,7 +395,7 @@ namespace EvviTia
                     else
                     {
                         log.Failed();
-                        return RequestStatus.UnknownFile;
+                        return RequestStatus.AssetDoesNotExist;
                     }
                 }
             }
@@ -403,13 +403,13 @@ namespace EvviTia
             {
                 Logger.Instance.Log(e);
                 log.AccessDenied();
-                return RequestStatus.SecurityError;
+                return RequestStatus.AccessDenied;
             }
             catch (Exception e)
             {
                 Logger.Instance.Log(e);
                 log.Failed();
-                return RequestStatus.ServerError;
+                return RequestStatus.Fail;
             }
 
             RequestStatus statusCode = new FileItemController().DeleteFile(fileItem, username, shouldRemoveLockedFiles, true);

@@ -55,30 +55,30 @@ namespace EvviTia
             if (accessRight == null)
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
 
             if (sourceFolder.FolderStatus == FolderItem.Status.ReadOnlyLocked)
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
 
             if (sourceFolder.FolderStatus == FolderItem.Status.Locked || destinationFolder.FolderStatus == FolderItem.Status.Locked)
             {
-                return RequestStatus.RS_LockedByOtherUser;
+                return RequestStatus.AssetIsLocked;
             }
 
             if (accessRight.CanEditProjectFolder)
             {
-                RequestStatus requestStatus = RequestStatus.RS_OK;
+                RequestStatus requestStatus = RequestStatus.OK;
 
                 try
                 {
                     FolderItemController folderItemController = new FolderItemController();
 
                     RequestStatus requestStatusFolders = folderItemController.CanMoveFolder(sourceChildrenFolders);
-                    if (requestStatusFolders != RequestStatus.RS_OK)
+                    if (requestStatusFolders != RequestStatus.OK)
                     {
                         return requestStatusFolders;
                     }
@@ -93,7 +93,7 @@ namespace EvviTia
                     {
                         if (Directory.Exists(newPath))
                         {
-                            requestStatus = RequestStatus.RS_AlreadyExists;
+                            requestStatus = RequestStatus.AssetAlreadyExists;
                         }
                         else
                         {
@@ -105,9 +105,9 @@ namespace EvviTia
 
 
                     #region update folder
-                    if (requestStatus == RequestStatus.RS_OK)
+                    if (requestStatus == RequestStatus.OK)
                     {
-                        requestStatus = folderItemController.UpdateFolder(sourceFolder, username, FolderHistory.FolderHistoryEventType.MoveFolder, $"{oldPath} -> {newPath}");
+                        requestStatus = folderItemController.UpdateFolder(sourceFolder, username, FolderHistory.FolderHistoryEventType.Moved, $"{oldPath} -> {newPath}");
 
                         if (oldPath != newPath)
                         {
@@ -124,12 +124,12 @@ namespace EvviTia
                 {
                     Logger.Instance.Log(ex);
                     log.AccessDenied();
-                    return RequestStatus.RS_AccessDenied;
+                    return RequestStatus.AccessDenied;
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.Log(ex);
-                    return RequestStatus.RS_Error;
+                    return RequestStatus.Fail;
                 }
 
                 log.Finished();
@@ -139,7 +139,7 @@ namespace EvviTia
             else
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
         }
 
@@ -196,7 +196,7 @@ namespace EvviTia
             if (accessRight == null)
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
 
 
@@ -211,7 +211,7 @@ namespace EvviTia
             else
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
         }
 
@@ -224,12 +224,12 @@ namespace EvviTia
             if (accessRight == null)
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
 
             if (accessRight.CanEditProjectFolder)
             {
-                RequestStatus requestStatus = RequestStatus.RS_Error;
+                RequestStatus requestStatus = RequestStatus.Fail;
 
                 #region rename folder directory if there were changes to Name
                 try
@@ -241,7 +241,7 @@ namespace EvviTia
                     {
                         if (Directory.Exists(newPath))
                         {
-                            requestStatus = RequestStatus.RS_AlreadyExists;
+                            requestStatus = RequestStatus.AssetAlreadyExists;
                         }
                         else
                         {
@@ -253,14 +253,14 @@ namespace EvviTia
                         }
                     }
 
-                    if (requestStatus == RequestStatus.RS_AlreadyExists)
+                    if (requestStatus == RequestStatus.AssetAlreadyExists)
                     {
                         log.Finished();
                         return requestStatus;
                     }
 
                     FolderItemController folderItemController = new FolderItemController();
-                    requestStatus = folderItemController.UpdateFolder(folder, username);
+                    requestStatus = folderItemController.UpdateFolder(folder, username, FolderHistory.FolderHistoryEventType.Changed);
                     if (oldPath != newPath)
                     {
                         //update folder children
@@ -274,12 +274,12 @@ namespace EvviTia
                 {
                     Logger.Instance.Log(ex);
                     log.AccessDenied();
-                    return RequestStatus.RS_AccessDenied;
+                    return RequestStatus.AccessDenied;
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.Log(ex);
-                    return RequestStatus.RS_Error;
+                    return RequestStatus.Fail;
                 }
                 #endregion
 
@@ -290,7 +290,7 @@ namespace EvviTia
             else
             {
                 log.AccessDenied();
-                return RequestStatus.RS_AccessDenied;
+                return RequestStatus.AccessDenied;
             }
         }
 
@@ -322,7 +322,7 @@ namespace EvviTia
 
             RequestStatus requestStatus = new FolderItemController().DeleteFolders(items, username, shouldDeleteRecords);
 
-            if (requestStatus == RequestStatus.RS_OK)
+            if (requestStatus == RequestStatus.OK)
             {
                 FolderShareKeyController folderShareKeyController = new FolderShareKeyController();
                 foreach (FolderItem folder in items)

@@ -7,7 +7,7 @@ namespace EvviTia
     {
         public String GetRepoLocationRoot()
         {
-            var log = new Utils.Log("Get repo root location");
+            var log = new Log("Get repo root location");
             var repo = new DataControllers.RepoController().GetOrNull();
             log.Finished();
             if (repo != null)

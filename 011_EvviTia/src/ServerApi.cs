@@ -14,7 +14,7 @@ namespace EvviTia
     {
         public DataControllers.RequestStatus ValidateRepo(bool immediate, string username, string passwordHash, ref List<FileItem> results)
         {
-            var log = new Utils.Log("Starting repo check...");
+            var log = new Log("Starting repo check...");
             var fileManager = new FileManager();
             var requestStatus = fileManager.ValidateRepo(immediate, username, passwordHash, ref results);
             log.Finished();
@@ -23,8 +23,8 @@ namespace EvviTia
 
         public DataControllers.RequestStatus RepositoryExists()
         {
-            var log = new Utils.Log("Checking repo status");
-            var retVal = DataControllers.RequestStatus.Success;
+            var log = new Log("Checking repo status");
+            var retVal = DataControllers.RequestStatus.OK;
             var mgr = new FileManager();
             var repo = new RepoController().GetOrNull();
             if (repo != null)
@@ -34,7 +34,7 @@ namespace EvviTia
             }
             else
             {
-                retVal = DataControllers.RequestStatus.DoesNotExist;
+                retVal = DataControllers.RequestStatus.AssetDoesNotExist;
             }
 
             return retVal;
@@ -53,7 +53,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus CompleteLogon(User user, string username)
         {
-            var log = new Utils.Log($"Completing logon for user {user.Name}");
+            var log = new Log($"Completing logon for user {user.Name}");
             var retVal = new DataControllers.UserController().CompleteLogon(user, username);
             log.Finished();
             return retVal;
@@ -64,12 +64,12 @@ namespace EvviTia
             if (!MakeSureDatabaseIsReady())
             {
                 user = null;
-                return RequestStatus.DatabaseNotReady;
+                return RequestStatus.DatabaseBusy;
             }
 
             var server = new ServerApi();
             var retVal = server.CheckVersionAgainsClient(version);
-            if (retVal != RequestStatus.Success)
+            if (retVal != RequestStatus.OK)
             {
                 user = null;
                 return retVal;
@@ -77,7 +77,7 @@ namespace EvviTia
 
             UpdateDatabaseIfRequired();
 
-            var log = new Utils.Log("Logon");
+            var log = new Log("Logon");
 
 
             try
@@ -85,50 +85,50 @@ namespace EvviTia
                 user = null;
                 var serverStatus = GetServerStatus();
 
-                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.Normal)
+                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.OK)
                 {
                     user = null;
-                    return new DataControllers.UserController().AttemptLogon(username, password, ref user);
+                    return new DataControllers.UserController().AttemptLogon(username, password, out user);
                 }
 
-                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.Maintainence)
+                if(serverStatus == DataObjects.Model.ApplicationInfo.ServerStatus.RotatingKeys)
                 {
-                    return RequestStatus.ServerInMaintenenceMode;
+                    return RequestStatus.ServerBusyRotatingKeys;
                 }
                                 
-                return RequestStatus.GeneralFailure;
+                return RequestStatus.Fail;
             }
             catch (Exception e)
             {
                 Logger.Instance.Log(e);
-                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Invalid logon creds", (int)RequestStatus.InvalidAccess));
+                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Invalid logon creds", (int)RequestStatus.AccessDenied));
             }
         }
 
         public RequestStatus CheckVersionAgainsClient(string clientVersion)
         {
-            RequestStatus retVal = RequestStatus.InvalidVersion;
+            RequestStatus retVal = RequestStatus.ServerVersionIsHigher;
             string verString = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             var clientVersionStr = Version.Parse(clientVersion);
             var serverVersion = Version.Parse(verString);
             if (clientVersionStr == serverVersion)
             {
-                retVal = RequestStatus.Success;
+                retVal = RequestStatus.OK;
             }
             else if (clientVersionStr > serverVersion)
             {
-                retVal = RequestStatus.ServerMustUpdate;
+                retVal = RequestStatus.ServerVersionIsLower;
             }
             else
             {
-                retVal = RequestStatus.InvalidVersion;
+                retVal = RequestStatus.ServerVersionIsHigher;
             }
             return retVal;
         }
 
         public bool IsSetupOnThisServer()
         {
-            var log = new Utils.Log("Is setup on this server");
+            var log = new Log("Is setup on this server");
             var retVal = false;
             //check if db exists
 
@@ -159,14 +159,14 @@ namespace EvviTia
 
         public void SetServerStatus(ApplicationInfo.ServerStatus status)
         {
-            var log = new Utils.Log($"Set server status ({status})");
+            var log = new Log($"Set server status ({status})");
             new DataControllers.ApplicationInfoController().SetServerStatus(status);
             log.Finished();
         }
 
         public ApplicationInfo.ServerStatus GetServerStatus()
         {
-            var log = new Utils.Log($"Get server status");
+            var log = new Log($"Get server status");
             var status = new DataControllers.ApplicationInfoController().GetServerStatus();
             log.Finished();
             return status;

@@ -8,7 +8,7 @@ namespace EvviTia
     {
         public int GetNumberofUsers(bool shouldIncludeDeactivated = true)
         {
-            var log= new Utils.Log($"Get number of users");
+            var log= new Log($"Get number of users");
             var number = new DataControllers.UserController().Count(shouldIncludeDeactivated);
             log.Finished();
             return number;
@@ -16,7 +16,7 @@ namespace EvviTia
 
         public List<User> GetLoggedInUsers(string username)
         {
-            var log = new Utils.Log($"Get all logged in users");
+            var log = new Log($"Get all logged in users");
             var users = new DataControllers.UserController().GetAllLoggedInUsers(username);
             log.Finished();
             return users;
@@ -24,7 +24,7 @@ namespace EvviTia
 
         public int GetNumberOfLoggedInUsers(string username)
         {
-            var log = new Utils.Log($"Get all logged in user count");
+            var log = new Log($"Get all logged in user count");
             var users = new DataControllers.UserController().GetAllLoggedInUserCount(username);
             log.Finished();
             return users;
@@ -32,7 +32,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus LockFileToUser(int fileId, string username)
         {
-            var log = new Utils.Log($"Lock file {fileId} to user {username}");
+            var log = new Log($"Lock file {fileId} to user {username}");
             var retVal = new DataControllers.FileItemController().LockFileToUser(fileId, username);
             log.Finished();
             return retVal;
@@ -40,7 +40,7 @@ namespace EvviTia
 
         public GVSecurity.SecurityResponse.Type UpdateUsersSecurityKeysAndAssets(ref User user, string oldPass)
         {
-            var log = new Utils.Log($"Updating users securoty keys and assets");
+            var log = new Log($"Updating users securoty keys and assets");
             var retVal = new DataControllers.UserController().UpdateUsersSecurityKeysAndAssets(ref user, oldPass);
             log.Finished();
             return retVal;
@@ -48,7 +48,7 @@ namespace EvviTia
 
         public string CreateAndSendManagerEmailValidation(string email, string title, string body)
         {
-            var log = new Utils.Log($"Creating and sending manager email validation");
+            var log = new Log($"Creating and sending manager email validation");
             string pin = GVSecurity.SecurityContext.Instance.GeneratePinNumber(6);
             var newBody = string.Format(body, "DorriNor", pin);
 
@@ -63,7 +63,7 @@ namespace EvviTia
 
         public bool SendUserEmailVerification(User user, string subject, string body)
         {
-            var log = new Utils.Log($"Send user email verification email");
+            var log = new Log($"Send user email verification email");
             var userController = new DataControllers.UserController();
             if (userController.GetUserWithEmailOrNull(user.Email) == null &&
                 userController.GetUserWithUsernameOrNull(user.Name) == null)
@@ -93,7 +93,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus UnlockUserAccountForEditing(User userToUnlock, string username)
         {
-            var log = new Utils.Log($"Attempting to unlock user account: {userToUnlock.Name}");
+            var log = new Log($"Attempting to unlock user account: {userToUnlock.Name}");
             var retVal = new DataControllers.UserController().UnlockAccountForEditing(userToUnlock, username);
             log.Finished();
             return retVal;
@@ -101,7 +101,7 @@ namespace EvviTia
 
         public int GetDaysBeforeUsersMustRefreshPasswords()
         {
-            var log = new Utils.Log("Get number of days before users must refresh their passwords");
+            var log = new Log("Get number of days before users must refresh their passwords");
             var days = new DataControllers.ApplicationInfoController().Get().DaysBeforeUsersMustRefreshPassword;
             log.Finished();
             return days;
@@ -109,7 +109,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus LockUserAccountForEditing(User userToLock, int userWhoWantsLock, ref string owningUser)
         {
-            var log = new Utils.Log($"Attempting to lock user account: {userToLock.Name}");
+            var log = new Log($"Attempting to lock user account: {userToLock.Name}");
             owningUser = null;
             var retVal = new DataControllers.UserController().LockUserAccountForEditing(userToLock, userWhoWantsLock, ref owningUser);
             log.Finished();
@@ -122,9 +122,9 @@ namespace EvviTia
             if (user != null)
             {
 
-                if (user.EditingStatus == User.Status.Normal)
+                if (user.EditingStatus == User.Status.Ready)
                 {
-                    var log = new Utils.Log($"Login ping for user: {user.Name}");
+                    var log = new Log($"Login ping for user: {user.Name}");
                     user.LoggedInPingTimeStamp = DateTime.Now.ToFileTimeUtc();
                     new DataControllers.UserController().Update(user, user.Name,
                         DataControllers.EventType.LogonPing);
@@ -135,7 +135,7 @@ namespace EvviTia
 
         public User GetUserWithEmailOrNull(string email)
         {
-            var log= new Utils.Log("Get user with email address");
+            var log= new Log("Get user with email address");
             var user = new DataControllers.UserController().GetUserWithEmailOrNull(email);
             log.Finished();
             return user;
@@ -143,7 +143,7 @@ namespace EvviTia
 
         public User GetUserWithUsernameOrNull(string username)
         {
-            var log = new Utils.Log("Get user with username");
+            var log = new Log("Get user with username");
             var user = new DataControllers.UserController().GetUserWithUsernameOrNull(username);
             log.Finished();
             return user;
@@ -151,7 +151,7 @@ namespace EvviTia
 
         public User GetUserOrNull(int userID)
         {
-            var log = new Utils.Log("Get user or null");
+            var log = new Log("Get user or null");
             var user = new DataControllers.UserController().GetOrNull(userID);
             log.Finished();
             return user;
@@ -159,7 +159,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus DeleteUsers(List<User> users, string username, out List<User> usersNotRemoved)
         {
-            var log = new Utils.Log("Delete user");
+            var log = new Log("Delete user");
             var userController = new DataControllers.UserController();
             var shareKeyController = new DataControllers.FolderShareKeyController();
             var fValController = new DataControllers.FolderItemAccessController();
@@ -187,12 +187,12 @@ namespace EvviTia
             }
             userController.Delete(usersForDebugLogging, username);
             log.Finished();
-            return DataControllers.RequestStatus.Success;
+            return DataControllers.RequestStatus.OK;
         }
 
         public List<User> GetAllUsers(string currentUser, bool isManager)
         {
-            var log = new Utils.Log($"Getting all users");
+            var log = new Log($"Getting all users");
             var users = new DataControllers.UserController().GetAllUsers(currentUser,isManager);
             log.Finished();
             return users;
@@ -200,7 +200,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus AddUser(ref User u, string username)
         {
-            var log = new Utils.Log("Add user");
+            var log = new Log("Add user");
             var retVal = new DataControllers.UserController().AddUser(u, username);
             log.Finished();
             return retVal;
@@ -208,7 +208,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus UpdateUsers(ref List<User> users, string username)
         {
-            var log = new Utils.Log("Update users");
+            var log = new Log("Update users");
             var retVal = new DataControllers.UserController().Update(users, username, true);
             log.Finished();
             return retVal;
@@ -216,7 +216,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus ForceAllUsersToUpdatePassword(string username, string passwordHash)
         {
-            var log = new Utils.Log("Force all users to update passwords");
+            var log = new Log("Force all users to update passwords");
             var userController = new DataControllers.UserController();
             var user = userController.GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
             if (user == null)
@@ -233,12 +233,12 @@ namespace EvviTia
 
             userController.ForceAllUsersToUpdatePassword(username);
             log.Finished();
-            return DataControllers.RequestStatus.Success;
+            return DataControllers.RequestStatus.OK;
         }
 
         public DataControllers.RequestStatus UpdateUser(User user, string username)
         {
-            var log = new Utils.Log("Update user");
+            var log = new Log("Update user");
             var retVal = new DataControllers.UserController().Update(user, username,
                 DataControllers.EventType.UpdateUser);
             log.Finished();
@@ -247,7 +247,7 @@ namespace EvviTia
 
         public DataControllers.RequestStatus GetUser(string userName, string passwordHash, out User user)
         {
-            var log = new Utils.Log("Get users");
+            var log = new Log("Get users");
             var retVal = new DataControllers.UserController().Get(userName, passwordHash, out user);
             log.Finished();
             return retVal;
@@ -255,7 +255,7 @@ namespace EvviTia
 
         public bool SendEmail(string to, string subject, string body)
         {
-            var log = new Utils.Log("Sending email");
+            var log = new Log("Sending email");
             var emailServer = new EmailServer();
             return emailServer.SendEmail(to, subject, body);
         }
@@ -268,7 +268,7 @@ namespace EvviTia
 
         public bool CanRotateKeys(string userName, string passwordHash)
         {
-            var log = new Utils.Log($"Can user {userName} rotate keys");
+            var log = new Log($"Can user {userName} rotate keys");
             User user;
             var userController = new DataControllers.UserController();
             user = userController.GetUserWithUsernameAndPasswordOrNull(userName, passwordHash);

@@ -8,7 +8,7 @@ namespace EvviTia
     {
         public TokenValidationStatus ValidateUsersEmail(User user, string token)
         {
-            var log = new Utils.Log($"validate users email ({user}) with a token");
+            var log = new Log($"validate users email ({user}) with a token");
             var tokenMgr = new TokenManager();
             var tContcroller = new DataControllers.TokenController();
             var theToken = tContcroller.GetOrNull(token);
@@ -36,7 +36,7 @@ namespace EvviTia
 
         public string CreateUserValidationToken(User user)
         {
-            var log = new Utils.Log("Create user validation token");
+            var log = new Log("Create user validation token");
             var tokenMgr = new TokenManager();
             var tokenController = new DataControllers.TokenController();
             var theToken = new DataObjects.Model.Token()
@@ -47,7 +47,7 @@ namespace EvviTia
                 TheToken = tokenMgr.GenerateToken(user.UID, user.Id, true)
             };
 
-            if (tokenController.Add(theToken) != DataControllers.RequestStatus.Success)
+            if (tokenController.Add(theToken) != DataControllers.RequestStatus.OK)
             {
                 log.Failed();
                 return null;
