@@ -48,12 +48,7 @@ namespace EvviTia
                     MaxNameTableCharCount = 16384
                 };
 
-                remoteBind.ReliableSession = new OptionalReliableSession
-                {
-                    Ordered = true,
-                    InactivityTimeout = TimeSpan.Parse("00:10:00"),
-                    Enabled = false
-                };
+                // Reliable sessions stay at their defaults (off): Mono's NetTcpBinding has none to set.
 
                 ChannelFactory = new ChannelFactory<IEvviTia>(
                     remoteBind,

@@ -241,12 +241,7 @@ namespace EvviTia
                         MaxBytesPerRead = 665600,
                         MaxNameTableCharCount = 16384
                     },
-                    ReliableSession = new OptionalReliableSession
-                    {
-                        Ordered = true,
-                        InactivityTimeout = TimeSpan.Parse("00:10:00"),
-                        Enabled = false
-                    },
+                    // Reliable sessions stay at their defaults (off): Mono's NetTcpBinding has none to set.
                     Security =
                     {
                         Mode = SecurityMode.None,

@@ -30,7 +30,7 @@ namespace EvviTia
                 foreach (string s in filepaths)
                 {
                     string newFilePath = Path.Combine(folder, Path.GetFileNameWithoutExtension(s));
-                    FileShredder.DeleteFile(newFilePath);
+                    GVSecurity.FileShredder.DeleteFile(newFilePath);
                     File.Move(s, newFilePath);
                 }
             }
@@ -44,7 +44,7 @@ namespace EvviTia
                 IEnumerable<string> filepaths = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly).Where(s => s.Contains(extension));
                 foreach (string s in filepaths)
                 {
-                    FileShredder.DeleteFile(s);
+                    GVSecurity.FileShredder.DeleteFile(s);
                 }
             }
         }
@@ -204,7 +204,7 @@ namespace EvviTia
                     {
                         if (File.Exists(path) && File.Exists(tempPath))
                         {
-                            FileShredder.DeleteFile(path);
+                            GVSecurity.FileShredder.DeleteFile(path);
                             File.Move(tempPath, path);
                         }
                     }

@@ -1,7 +1,6 @@
 using System.Threading;
 using DataControllers;
 using DataObjects;
-using DataObjects.BaseClasses;
 using DataObjects.Model;
 using FileShredder;
 using Licencing;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using DataControllers;
 using DataObjects;
-using DataObjects.BaseClasses;
 using DataObjects.Model;
 using Licencing;
 using Utils;

@@ -1,6 +1,5 @@
 using DataControllers;
 using DataObjects;
-using DataObjects.BaseClasses;
 using DataObjects.Model;
 using DalmeTro;
 using System.Configuration.Install;

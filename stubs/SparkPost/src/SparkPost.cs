@@ -1,8 +1,10 @@
 // Stand-in for the SparkPost client library (not served by any registry here): only the members the
 // server's EmailServer calls. A transmission is handed on to System.Net.Mail, which writes it as a message
-// file into the mail pickup folder named by the server's settings (SystemInfo).
+// file into the mail pickup folder named by the server's settings: appSettings "MailPickupFolder", else
+// the folder "Mail" in SystemInfo's application folder.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -65,7 +67,11 @@ namespace SparkPost
             var response = new Response { StatusCode = HttpStatusCode.InternalServerError };
             try
             {
-                var folder = SystemInfo.SystemInfo.Instance.MailPickupFolder;
+                var folder = ConfigurationManager.AppSettings["MailPickupFolder"];
+                if (string.IsNullOrEmpty(folder))
+                {
+                    folder = Path.Combine(SystemInfo.SystemInfo.Instance.ApplicationDirName, "Mail");
+                }
                 Directory.CreateDirectory(folder);
                 using (var message = new MailMessage())
                 using (var smtp = new SmtpClient
