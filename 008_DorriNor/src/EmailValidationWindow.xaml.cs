@@ -1,6 +1,5 @@
 using Application;
 using DataObjects.Model;
-using DorriNor.Resources;
 using DorriNor.Service;
 using DalmeTro;
 using EvviTia;

@@ -1,5 +1,4 @@
 using DorriNor.DataObjectExtensions;
-using DorriNor.Resources;
 using System.Collections.Generic;
 using System.Windows;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using DataObjects.Model;
-using DorriNor.Localize;
 
 namespace DorriNor.Reports
 {
@@ -30,51 +29,51 @@ namespace DorriNor.Reports
             // is added here.
             switch (fileHistoryEventType) {
                 case FileHistory.FileHistoryEventType.Added:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditAdded");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditAdded");
                 break;
                 case FileHistory.FileHistoryEventType.Deleted:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
                 break;
                 case FileHistory.FileHistoryEventType.OpenForView:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForView");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForView");
                 break;
                 case FileHistory.FileHistoryEventType.OpenForEdit:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForEdit");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditOpenForEdit");
                 break;
                 case FileHistory.FileHistoryEventType.Closed:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClosed");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClosed");
                 break;
                 case FileHistory.FileHistoryEventType.Shared:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditShared");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditShared");
                 break;
                 case FileHistory.FileHistoryEventType.CloudShare:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditCloudShare");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditCloudShare");
                 break;
                 case FileHistory.FileHistoryEventType.ManagerClosed:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditManagerClosed");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditManagerClosed");
                 break;
                 case FileHistory.FileHistoryEventType.ChangedWhilstEditing:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditChangedWhilstEditing");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditChangedWhilstEditing");
                 break;
                 case FileHistory.FileHistoryEventType.PasswordChanged:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditPasswordChanged");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditPasswordChanged");
                 break;
                 case FileHistory.FileHistoryEventType.ViewedWhilstPasswordChanged:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("");
                 break;
                 case FileHistory.FileHistoryEventType.ClonedToLocal:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClonedToLocal");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClonedToLocal");
                 break;
                 case FileHistory.FileHistoryEventType.Backup:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditBackup");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditBackup");
                 break;
                 // These two keys ("Download", "Moved") are generic and not "FileAudit"-prefixed.
                 // Folder events also use "Moved", so editing that resource changes both reports.
                 case FileHistory.FileHistoryEventType.FileDownload:
-                    Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("Download");
+                    Event = ResourceStringManager.Instance.ResourceManager.GetString("Download");
                 break;
             case FileHistory.FileHistoryEventType.Moved:
-                    Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("Moved");
+                    Event = ResourceStringManager.Instance.ResourceManager.GetString("Moved");
                 break;
 
             }
@@ -233,34 +232,34 @@ namespace DorriNor.Reports
             String Event = String.Empty;
             switch (folderHistoryEventType) {
                 case FolderHistory.FolderHistoryEventType.Added:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditAdded");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditAdded");
                 break;
                 case FolderHistory.FolderHistoryEventType.Deleted:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditDeleted");
                 break;
                 case FolderHistory.FolderHistoryEventType.ChangedName:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderEventChangedName");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventChangedName");
                 break;
                 case FolderHistory.FolderHistoryEventType.KeyChanged:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderEventKeyChanged");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventKeyChanged");
                 break;
                 case FolderHistory.FolderHistoryEventType.KeyAccessGranted:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessGranted");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessGranted");
                 break;
                 case FolderHistory.FolderHistoryEventType.KeyAccessRemoved:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessRemoved");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyAccessRemoved");
                 break;
                 case FolderHistory.FolderHistoryEventType.FileAdded:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderEventFileAdded");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventFileAdded");
                 break;
                 case FolderHistory.FolderHistoryEventType.FileRemoved:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FolderEventFileRemoved");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FolderEventFileRemoved");
                 break;
                 case FolderHistory.FolderHistoryEventType.FileMoved:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("FileMoved");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileMoved");
                 break;
             case FolderHistory.FolderHistoryEventType.Moved:
-                Event = Localize.ResourceStringManager.Instance.ResourceManager.GetString("Moved");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("Moved");
                 break;
             case FolderHistory.FolderHistoryEventType.Locked:
                     Event = ResourceStringManager.Instance.ResourceManager.GetString("Locked");

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows;
 using DorriNor.MessageWindows;
-using DorriNor.Localize;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 
