@@ -705,7 +705,7 @@ namespace DorriNor
                     // stops the loop and shows one error message.
                     foreach (FileInfo file in di.GetFiles())
                     {
-                        FileShredder.FileDestoyer.Instance.Destroy(file.FullName, FileShredder.FileDestoyer.DestructionType.ThreePassZero);
+                        FileShredder.FileDestoyer.Instance.Destroy(file.FullName, FileShredder.FileDestoyer.DestructionType.DeepShred);
                     }
                     foreach (DirectoryInfo dir in di.GetDirectories())
                     {

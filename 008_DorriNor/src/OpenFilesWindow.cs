@@ -451,7 +451,7 @@ namespace DorriNor
                     {
                         // Save is offered only when the working file can be read, so an editor
                         // holding it exclusively hides the button.
-                        if (!FileManager.IsFileLocked(new FileInfo(item.DataObject.Filepath)))
+                        if (!Utils.FileManager.IsFileLocked(new FileInfo(item.DataObject.Filepath)))
                         {
                             SaveChangesButton.Visibility = Visibility.Visible;
                         }

@@ -247,7 +247,7 @@ namespace DorriNor
                                                                 string body = ResourceStringManager.Instance.ResourceManager.GetString("EmailPasswordResetBody");
                                                                 string newPassword = null;
 
-                                                                passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterkeyP, subject, body, out newPassword);
+                                                                passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterkeyP, subject, body, ref newPassword);
                                                                 if (passwordResetResult == DataControllers.RequestStatus.OK)
                                                                 {
                                                                     // Only a full Success marks the reset. Partial

@@ -45,6 +45,7 @@ namespace DorriNor
 
     using ByteSize = ByteSizeLib.ByteSize;
     using Password = Common.Password;
+    using Application = global::Application;
 
     /// <summary>
     /// Interaction logic for ServerSetupWindow.xaml
@@ -710,7 +711,7 @@ namespace DorriNor
                                           ResetPassword = false,
                                           AccountLocked = false,
                                           Email = this.emailAddress.Text,
-                                          UserRole = (int)UserRoles.GvManager,
+                                          UserRole = (int)User.EUserRoles.Manager,
                                           Password = this.PasswordEdit.Password,
                                           PasswordHint = this.LogonHintEdit.Text,
                                           MasterKey = this.masterPaswordBox.Text,

@@ -142,7 +142,7 @@ namespace DorriNor.Repo
                                 ProgressWindow.OverallProgressMaximum = repoInformation.Files + repoInformation.Folders;
                                 var folders = serverProxy.GetAllProjectFolders(false);
 
-                                var fileManager = new FileManager();
+                                var fileManager = new Model.FileManager();
 
                                 // show the overal progress
                                 ProgressWindow.OverallLabel = ResourceStringManager.Instance.ResourceManager.GetString("CloneToClientProgressLabel");
@@ -274,7 +274,7 @@ namespace DorriNor.Repo
                                     // ZipFileName is set only when zipping ran, so the archive is
                                     // destroyed only in that case.
                                     if (CloneToZipFile)
-                                        FileDestoyer.Instance.Destroy(ZipFileName);
+                                        FileDestoyer.Instance.Destroy(ZipFileName, FileDestoyer.DestructionType.DeepShred);
                                 }
                                 else
                                 {
@@ -452,7 +452,7 @@ namespace DorriNor.Repo
                                     // An existing file at the target is destroyed first because
                                     // File.Move throws when the destination exists.
                                     if (File.Exists(decryptedTarget))
-                                        FileDestoyer.Instance.Destroy(decryptedTarget);
+                                        FileDestoyer.Instance.Destroy(decryptedTarget, FileDestoyer.DestructionType.DeepShred);
 
                                     File.Move(decryptedFilename, decryptedTarget);
                                     retVal = RequestStatus.OK;

@@ -43,7 +43,7 @@ namespace DorriNor.Tours
                     ResourceStringManager.Instance.ResourceManager.GetString("Title"));
 
             SettingsController settingsController = new SettingsController();
-            Settings settings = settingsController.GetOrNew();
+            DataObjects.Model.Client.Settings settings = settingsController.GetOrNew();
             settings.HadTheTour = true;
             settingsController.AddOrUpdate(settings);
         }
@@ -51,7 +51,7 @@ namespace DorriNor.Tours
         private void LaunchTourButton_Click(object sender, RoutedEventArgs e)
         {
             SettingsController settingsController = new SettingsController();
-            Settings settings = settingsController.GetOrNew();
+            DataObjects.Model.Client.Settings settings = settingsController.GetOrNew();
             if (ManageFilesTourCheck.IsChecked == true)
             {
                 TourLaunched = true;

@@ -406,7 +406,7 @@ namespace DorriNor.UserWindows
                         // Rights and folder access are saved only after the user record is
                         // accepted. If the update fails, neither is sent and the window stays
                         // open.
-                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new Password(newPasswordString)) == RequestStatus.OK)
+                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new GVSecurity.Password(newPasswordString)) == RequestStatus.OK)
                         {
                             var accessRights = GetSelectedAccessRights();
                             // Rights are stored against the user's id, so it is set before

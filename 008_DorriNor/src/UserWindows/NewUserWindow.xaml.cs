@@ -165,11 +165,11 @@ namespace DorriNor.UserWindows
             // unchecked and runs the local strength check instead.
             if (LiveBreachCheckbox.IsChecked == true)
             {
-                Password.HaveIBeenPwned(passwordEdit, progressImage, passwordStrengthInfo, LiveBreachCheckbox, false);
+                Common.Password.HaveIBeenPwned(passwordEdit, progressImage, passwordStrengthInfo, LiveBreachCheckbox, false);
             }
             else
             {
-                Password.PasswordStrength(passwordEdit, progressImage, passwordStrengthInfo);
+                Common.Password.PasswordStrength(passwordEdit, progressImage, passwordStrengthInfo);
             }
         }
 
@@ -260,7 +260,7 @@ namespace DorriNor.UserWindows
 
             // The same text box is passed for both arguments, so any match between a password and
             // its confirmation always holds. Only the other rules inside Validate decide.
-            if (Password.Validate(ref passwordEdit, ref passwordEdit))
+            if (Common.Password.Validate(ref passwordEdit, ref passwordEdit))
             {
                 var selecteditem = userRoleCombo.SelectedItem as UserRoleType;
                 var username = userNameEdit.Text;
@@ -390,7 +390,7 @@ namespace DorriNor.UserWindows
                                 }
                             }
 
-                            serverProxy.Close();
+                            ((System.ServiceModel.ICommunicationObject)serverProxy).Close();
                         }
                     }
                     catch (Exception e)

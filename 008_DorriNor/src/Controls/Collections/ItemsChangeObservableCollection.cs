@@ -33,7 +33,7 @@ namespace DorriNor.Controls.Collections
             // call waits on the dispatcher through Invoke. Application.Current must exist.
             if (System.Threading.Thread.CurrentThread != System.Windows.Application.Current.Dispatcher.Thread)
             {
-                Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                System.Windows.Application.Current.Dispatcher.Invoke(new System.Action(() =>
                 {
                     base.OnCollectionChanged(e);
                 }));

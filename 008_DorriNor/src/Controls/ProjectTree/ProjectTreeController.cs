@@ -945,7 +945,7 @@ namespace DorriNor.Controls.ProjectTree
                 if (folder.HasAccess)
                 {
                     FolderItemAccess _fa = new FolderItemAccess();
-                    serverProxy.GetProjectFolderAccessForUser(folder.DataObject.ID, user.Id, ref _fa);
+                    serverProxy.GetProjectFolderAccessForUser(folder.DataObject.ID, user.Id, out _fa);
                     if (_fa != null)
                     {
                         removeReadAccess.Add(_fa);
@@ -954,7 +954,7 @@ namespace DorriNor.Controls.ProjectTree
                 else
                 {
                     FolderItemAccess _fa = new FolderItemAccess();
-                    serverProxy.GetProjectFolderAccessForUser(folder.DataObject.ID, user.Id, ref _fa);
+                    serverProxy.GetProjectFolderAccessForUser(folder.DataObject.ID, user.Id, out _fa);
                     if (_fa == null) // add one if it doesn't exist
                     {
                         grantReadAccess.Add(new FolderItemAccess() { Folder = folder.DataObject.ID, User = user.Id, Denied = true });
