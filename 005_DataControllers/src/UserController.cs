@@ -409,13 +409,11 @@ namespace DataControllers
             foreach (var user in loggedInUsers.ToArray())
             {
                 var lastPingDate = DateTime.FromFileTimeUtc(user.LoggedInPingTimeStamp);
-                var staleness = DateTime.Now - lastPingDate;
+                var staleness = DateTime.UtcNow - lastPingDate;
 
                 var staleTimeOffsetMinutes = 3;
 
-                // Minutes is only the minutes part of the span, 0–59. Example: a 65-minute gap
-                // gives 5, which is stale, while 61 minutes gives 1, which is not.
-                if (staleness.Minutes > staleTimeOffsetMinutes)
+                if (staleness.TotalMinutes > staleTimeOffsetMinutes)
                 {
                     user.LoggedIn = false;
                     Update(user, username, EventType.StaleUserLogoff);

@@ -58,6 +58,23 @@ namespace Data.Tests
         }
 
         [Fact]
+        public void UsersSilentForMoreThanThreeMinutesAreLoggedOff()
+        {
+            Assert.True(ServerDatabase.Instance.Create());
+            var controller = new UserController();
+            var pingedNow = DateTime.UtcNow.AddMinutes(-1).ToFileTimeUtc();
+            var silentAnHour = DateTime.UtcNow.AddMinutes(-61).ToFileTimeUtc();
+            controller.AddUser(new User { Name = "Live", LoggedIn = true, LoggedInPingTimeStamp = pingedNow }, "admin");
+            controller.AddUser(new User { Name = "Gone", LoggedIn = true, LoggedInPingTimeStamp = silentAnHour }, "admin");
+
+            var loggedIn = controller.RemoveStaleLogonStatusFromUsers("admin").Select(u => u.Name).ToList();
+
+            Assert.Contains("Live", loggedIn);
+            Assert.DoesNotContain("Gone", loggedIn);
+            Assert.False(controller.GetUserWithUsernameOrNull("Gone").LoggedIn);
+        }
+
+        [Fact]
         public void OpenFileRecordsRoundTrip()
         {
             Assert.True(ClientDatabase.Instance.Create());
