@@ -112,9 +112,18 @@ namespace EvviTia
         {
             new Log("Upgrade server licence");
             failureReason = string.Empty;
-            if (new LicenceManager().UpdateProductKey(productCode, out failureReason) == false)
+            try
             {
-                return RequestStatus.Fail;
+                if (new LicenceManager().UpdateProductKey(productCode, out failureReason) == false)
+                {
+                    return RequestStatus.Fail;
+                }
+            }
+            catch (TurboActivateException e)
+            {
+                Utils.Logger.Instance.Log(e);
+                failureReason = e.Message;
+                return TurboActivateExceptionToRequestStatus(e);
             }
 
             {
