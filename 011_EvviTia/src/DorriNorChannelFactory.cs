@@ -43,7 +43,8 @@ namespace EvviTia
                 remoteBind.ReaderQuotas = new XmlDictionaryReaderQuotas()
                 {
                     MaxDepth = 32,
-                    MaxStringContentLength = 8192,
+                    // Mono reads a streamed file body as one string, so this bounds the size of a file.
+                    MaxStringContentLength = int.MaxValue,
                     MaxBytesPerRead = 4096,
                     MaxNameTableCharCount = 16384
                 };

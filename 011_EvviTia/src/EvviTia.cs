@@ -237,7 +237,8 @@ namespace EvviTia
                     ReaderQuotas = new XmlDictionaryReaderQuotas
                     {
                         MaxDepth = 32,
-                        MaxStringContentLength = 8192,
+                        // Mono reads a streamed file body as one string, so this bounds the size of a file.
+                        MaxStringContentLength = int.MaxValue,
                         MaxBytesPerRead = 665600,
                         MaxNameTableCharCount = 16384
                     },

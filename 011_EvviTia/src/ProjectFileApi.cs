@@ -411,7 +411,7 @@ namespace EvviTia
                 return RequestStatus.Fail;
             }
 
-            RequestStatus statusCode = new FileItemController().DeleteFile(fileItem, username, shouldRemoveLockedFiles, true);
+            RequestStatus statusCode = new FileItemController().DeleteFile(fileItem, username, shouldRemoveLockedFiles, shouldLogEvent);
             log.Finished();
             return statusCode;
         }
