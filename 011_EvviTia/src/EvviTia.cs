@@ -1197,7 +1197,7 @@ namespace EvviTia
                 {
                     if (UpdateUser(user, managerName) != RequestStatus.OK)
                     {
-                        return RequestStatus.CouldNotSendEmail;
+                        return RequestStatus.Fail;
                     }
                     else
                     {
@@ -1206,7 +1206,7 @@ namespace EvviTia
                 }
                 else
                 {
-                    return RequestStatus.Fail;
+                    return RequestStatus.CouldNotSendEmail;
                 }
             }
             catch (Exception ex)

@@ -170,8 +170,11 @@ namespace EvviTia
             foreach (var userIn in users)
             {
                 User user;
-                var shouldsRetVal = userController.Get(userIn.Name, userIn.Password, out user);
-                if (!user.LoggedIn)
+                if (userController.Get(userIn.Name, userIn.Password, out user) != DataControllers.RequestStatus.OK)
+                {
+                    usersNotRemoved.Add(userIn);
+                }
+                else if (!user.LoggedIn)
                 {
                     shareKeyController.DeleteAllForUser(user.Id);
                     var folderItems = fValController.GetAllForUser(user.Id);
