@@ -184,7 +184,7 @@ namespace BusinessObjects
                     return new BOAccessRight(GetDefaultContributorAccess());
                 case User.EUserRoles.Editor:
                     return new BOAccessRight(GetDefaultEditorAccess());
-                case User.EUserRoles.Admin:
+                case User.EUserRoles.Administrator:
                     return new BOAccessRight(GetDefaultAdminAccess());
                 case User.EUserRoles.Manager:
                     return new BOAccessRight(GetDefaultManagerAccess());

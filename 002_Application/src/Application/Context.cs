@@ -51,10 +51,10 @@ namespace Application
 		{
 			Claim claim;
 			var status = proxy.GetLicenceClaim(out claim);
-			if (status == RequestStatus.SuccessAllOperations)
+			if (status == RequestStatus.OK)
 			{
 				LicenceClaim = claim;
-				return RequestStatus.SuccessAllOperations;
+				return RequestStatus.OK;
 			}
 
 			return status;
@@ -70,13 +70,13 @@ namespace Application
 			return SessionStatus.Active;
 		}
 
-		public void SetApplicationInfo(ref IEvviTia proxy, int registrationStatus, int mode)
+		public void SetApplicationInfo(ref IEvviTia proxy, int registrationStatus = 0, int mode = 0)
 		{
 			var appInfo = new ApplicationInfo
 			{
 				SystemSetup = true,
 				RegistrationStatus = registrationStatus,
-				Status = ApplicationInfo.ServerStatus.NotReady,
+				Status = ApplicationInfo.ServerStatus.OK,
 				LastKeyRotationDate = DateTime.Now.ToFileTimeUtc(),
 				DaysBeforeRotationRequest = 90,
 				DaysBeforeUsersMustRefreshPassword = -1,

@@ -97,7 +97,7 @@ namespace Users
 					if (status == SecurityResponse.Type.SuccessAllChecks)
 					{
 						var result =  serverProxy.AddUser(ref user, CurrentUserName());
-						if (result == RequestStatus.SuccessAllOperations)
+						if (result == RequestStatus.OK)
 						{
 							if (Application.Context.Instance.UserContext.User != null)
 							{
@@ -105,7 +105,7 @@ namespace Users
 								serverProxy.AddUserHistoryEvent(new UserHistory
 								{
 									ClientComputer = Environment.MachineName,
-									EventType = UserHistory.UserHistoryEventType.AddUser,
+									EventType = UserHistory.UserHistoryEventType.CreatedNewUser,
 									UserId = Application.Context.Instance.UserContext.User.Id,
 									User = Application.Context.Instance.UserContext.CurrentUserName()
 								});
@@ -113,7 +113,7 @@ namespace Users
 								serverProxy.AddUserHistoryEvent(new UserHistory
 								{
 									ClientComputer = Environment.MachineName,
-									EventType = UserHistory.UserHistoryEventType.UserCreated,
+									EventType = UserHistory.UserHistoryEventType.Created,
 									UserId = user.Id,
 									User = Application.Context.Instance.UserContext.CurrentUserName()
 								});
@@ -124,7 +124,7 @@ namespace Users
 								serverProxy.AddUserHistoryEvent(new UserHistory
 								{
 									ClientComputer = Environment.MachineName,
-									EventType = UserHistory.UserHistoryEventType.AddUser,
+									EventType = UserHistory.UserHistoryEventType.CreatedNewUser,
 									UserId = user.Id
 								});
 							}
@@ -134,7 +134,7 @@ namespace Users
 						return result;
 					}
 
-					return RequestStatus.UserCreationFailed;
+					return RequestStatus.DBObjectSecureFail;
 				}
 			}
 			catch
@@ -179,7 +179,7 @@ namespace Users
 						proxy.AddUserHistoryEvent(new UserHistory
 						{
 							ClientComputer = Environment.MachineName,
-							EventType = UserHistory.UserHistoryEventType.ChangePassword,
+							EventType = UserHistory.UserHistoryEventType.PasswordChanged,
 							UserId = user.Id,
 							User = string.Empty,
 							Notes = "password changed"
@@ -189,7 +189,7 @@ namespace Users
 					return  proxy.UpdateUser(user, CurrentUserName());
 				}
 				
-				return RequestStatus.ItemUpdateFailure;
+				return RequestStatus.DBObjectSecureFail;
 				
 			}
 			return proxy.UpdateUser(user, CurrentUserName());
@@ -204,11 +204,11 @@ namespace Users
 
 				if (usersThatHaveNotBeenDeleted.Count > 0)
 				{
-					return RequestStatus.OneOrMoreItemsCouldNotBeDeleted;
+					return RequestStatus.UsersAreLoggedIn;
 				}
-				return RequestStatus.SuccessAllOperations;
+				return RequestStatus.OK;
 			}
-			return RequestStatus.YouNeedMgtRights;
+			return RequestStatus.AccessDenied;
 		}
 
 		public bool LoggedInAsManager()
@@ -237,7 +237,7 @@ namespace Users
 						serverProxy.AddUserHistoryEvent(new UserHistory
 						{
 							ClientComputer = Environment.MachineName,
-							EventType = UserHistory.UserHistoryEventType.UserLogoutEvent,
+							EventType = UserHistory.UserHistoryEventType.Logoff,
 							UserId = User.Id
 						});
 					}
@@ -266,21 +266,21 @@ namespace Users
 					User user;
 					RequestStatus status = serverProxy.AttemptLogon(username, pb, uiVersion, out user);
 
-					if (status == RequestStatus.SessionActive || status == RequestStatus.SuccessAllOperations ||
-					    status == RequestStatus.PasswordChangeRequired)
+					if (status == RequestStatus.AlreadyLoggedIn || status == RequestStatus.OK ||
+					    status == RequestStatus.PasswordRefresh)
 					{
-						status = CompleteLogon(ref serverProxy, user, (status == RequestStatus.SessionActive));
+						status = CompleteLogon(ref serverProxy, user, (status == RequestStatus.AlreadyLoggedIn));
 						Password = password;
 					}
 					else
 					{
-						if (status == RequestStatus.UserAccountIsLocked || status == RequestStatus.UserAccountIsSuspended)
+						if (status == RequestStatus.AccessDenied || status == RequestStatus.AccountDeactivated)
 						{
 							if (!user.OnBoarded)
 							{
-								CompleteLogon(ref serverProxy, user, (status == RequestStatus.SessionActive));
+								CompleteLogon(ref serverProxy, user, (status == RequestStatus.AlreadyLoggedIn));
 								Password = password;
-								status = RequestStatus.SuccessAllOperations;
+								status = RequestStatus.OK;
 							}
 							else
 							{
@@ -295,19 +295,19 @@ namespace Users
 			}
 			catch (CommunicationObjectFaultedException)
 			{
-				return RequestStatus.LogonFailed;
+				return RequestStatus.ServerIsFaulted;
 			}
 			catch (EndpointNotFoundException)
 			{
-				return RequestStatus.ServerNotFound;
+				return RequestStatus.EndpointNotFoundException;
 			}
 			catch (TimeoutException)
 			{
-				return RequestStatus.ServerConnectionTimeout;
+				return RequestStatus.ServerRequestTimedOut;
 			}
 			catch
 			{
-				return RequestStatus.NonSpecificError;
+				return RequestStatus.Fail;
 			}
 		}
 
@@ -320,7 +320,7 @@ namespace Users
 			serverProxy.AddUserHistoryEvent(new UserHistory
 			{
 				ClientComputer = Environment.MachineName,
-				EventType = UserHistory.UserHistoryEventType.UserLoginEvent,
+				EventType = UserHistory.UserHistoryEventType.Loggon,
 				UserId = user.Id,
 				User = string.Empty
 			});
@@ -380,7 +380,7 @@ namespace Users
 			return serverProxy.UpdateUsersSecurityKeysAndAssets(ref user, oldPass);
 		}
 
-		public SecurityResponse.Type SecureMasterKey(User user, bool shouldUpdatePassword)
+		public SecurityResponse.Type SecureMasterKey(User user, bool shouldUpdatePassword = false)
 		{
 			SecurityResponse.Type response = SecurityResponse.Type.SuccessAllChecks;
 
