@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using DataControllers;
 using DataObjects.Model;
@@ -21,6 +22,16 @@ namespace DorriNorFileController
             bool isEditing = args[6] == "Edit";
             string fileHash = SecurityContext.Instance.GetFileHash(args[0]);
             Process viewer = Process.Start(new ProcessStartInfo(args[0]) { UseShellExecute = true });
+            string viewerName = string.Empty;
+            try
+            {
+                // A handler that passes the file on to a running instance leaves no process to watch.
+                viewerName = viewer?.ProcessName ?? string.Empty;
+            }
+            catch (InvalidOperationException)
+            {
+                // The viewer has already exited; the record is marked closed below.
+            }
 
             var openFile = new OpenFile
             {
@@ -33,8 +44,7 @@ namespace DorriNorFileController
                 Status = (int)(isEditing ? OpenFileStatus.Status.OpenForEditing : OpenFileStatus.Status.OpenForViewing),
                 ServerName = args[7],
                 ServerPort = args[8],
-                // A handler that passes the file on to a running instance leaves no process to watch.
-                Process = viewer?.ProcessName ?? string.Empty,
+                Process = viewerName,
                 ProcessId = viewer?.Id ?? -1
             };
 

@@ -35,6 +35,11 @@ namespace Client.Tests
             users.Logout();
             users.GetUser(ServerFixture.Manager, new Password(ServerFixture.ManagerPassword), out User user);
             Assert.False(user.LoggedIn);
+
+            // A password the manager expired sends LogonWindow to its password change.
+            user.ShouldChangePassword = true;
+            ServerFixture.Proxy().UpdateUser(user, ServerFixture.Manager);
+            Assert.Equal(RequestStatus.PasswordRefresh, users.Logon(ServerFixture.Manager, new Password(ServerFixture.ManagerPassword)));
         }
 
         [Fact]

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.ServiceModel;
 using Application;
 using DalmeTro;
@@ -18,22 +15,23 @@ using Xunit;
 namespace Client.Tests
 {
     /// <summary>
-    /// A company set up as the first run does it: SystemInfo points at a temp folder, the server
+    /// A company set up as the first run does it: SystemInfo points at the folder App.config names, the server
     /// (011) is hosted in the test on a free localhost port, and the manager account is added.
     /// </summary>
     public class ServerFixture : IDisposable
     {
         public const string Manager = "manager";
         public const string ManagerPassword = "Correct-Horse-42";
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "DorriNorClientTests", Guid.NewGuid().ToString("N"));
+        public readonly string Folder = SystemInfo.SystemInfo.Instance.ApplicationDirName;
         private readonly ServiceHost _host;
 
         public ServerFixture()
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings["ApplicationDirName"] = Folder;
             var info = SystemInfo.SystemInfo.Instance;
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
             info.DatabaseDirName = Path.Combine(Folder, "Server");
             Directory.CreateDirectory(info.DatabaseDirName);
             Directory.CreateDirectory(info.ClientDatabaseFolder);

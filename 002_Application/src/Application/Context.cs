@@ -91,7 +91,7 @@ namespace Application
 			ServerItemManager projectItemConfig = new ServerItemManager();
 
 			//--- Get the Directory Name where the DB is ...
-			SystemInfo.SystemInfo.Instance.DatabaseDirName = Path.GetDirectoryName(projectItemConfig.Projects[0].DatabasePath);
+			SystemInfo.SystemInfo.Instance.DatabaseDirName = Path.GetDirectoryName(projectItemConfig.Projects.Find(x => x.ServerComputerName == serverName).DatabasePath);
 			SystemInfo.SystemInfo.Instance.ServerName = serverName;
 			SystemInfo.SystemInfo.Instance.ServerIpAddress = serverIp;
 		}

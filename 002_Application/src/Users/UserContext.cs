@@ -269,7 +269,9 @@ namespace Users
 					if (status == RequestStatus.AlreadyLoggedIn || status == RequestStatus.OK ||
 					    status == RequestStatus.PasswordRefresh)
 					{
-						status = CompleteLogon(ref serverProxy, user, (status == RequestStatus.AlreadyLoggedIn));
+						var completed = CompleteLogon(ref serverProxy, user, (status == RequestStatus.AlreadyLoggedIn));
+						// A password that must be changed is still reported, so the caller asks for a new one.
+						status = status == RequestStatus.PasswordRefresh ? status : completed;
 						Password = password;
 					}
 					else

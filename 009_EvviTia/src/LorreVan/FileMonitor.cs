@@ -104,10 +104,9 @@ namespace LorreVan
                                     var hasChanged = HandleFileChangedScenario(openFile);
                                     if (hasChanged)
                                     {
-                                        // Leaves the whole tick, not just this file; later files
-                                        // wait for the next tick, and this one keeps its lock and
-                                        // copy for upload.
-                                        return;
+                                        // This file keeps its lock and copy for upload; the
+                                        // tick goes on to the next file.
+                                        continue;
                                     }
                                 }
 
@@ -164,7 +163,7 @@ namespace LorreVan
             if (!openfile.FileHash.SequenceEqual(hash))
             {
                 var openFileController = new OpenFileController();
-                openfile.Status = OpenFilestatus.SaveAndUpload;
+                openfile.Status = (int)OpenFileStatus.Status.EditingUploadToServer;
                 openFileController.Update(openfile);
                 return true;
             }
