@@ -221,7 +221,7 @@ namespace EvviTia
                 var port = SystemInfo.SystemInfo.Instance.ServerPort;
                 var addr = new EndpointAddress(new Uri($"net.tcp://{server}:{port}/EvviTia"), IDS);
 
-                var factory = new ChannelFactory<IEvviTia>(new CustomBinding(new NetTcpBinding
+                var factory = PerCallChannelFactory.Create(new CustomBinding(new NetTcpBinding
                 {
                     TransferMode = TransferMode.Streamed,
                     CloseTimeout = TimeSpan.Parse(closeTimeOut),
