@@ -25,6 +25,7 @@ using DalmeTro;
 
 using GVSecurity;
 using Utils;
+using ByteSizeLib;
 
 namespace DorriNor.Repo
 {
@@ -102,7 +103,7 @@ namespace DorriNor.Repo
             // Cancel or closing the location dialog maps to Cancelled so callers can tell it apart
             // from a failure.
             if (!GetClientLocation(touringTheApp))
-                return RequestStatus.Cancelled;
+                return RequestStatus.Canceled;
 
             var localPath = CloneLocation;
             if (localPath == null)
@@ -141,7 +142,7 @@ namespace DorriNor.Repo
                                 ProgressWindow.OverallProgressMaximum = repoInformation.Files + repoInformation.Folders;
                                 var folders = serverProxy.GetAllProjectFolders(false);
 
-                                var fileManager = new FileManager();
+                                var fileManager = new Model.FileManager();
 
                                 // show the overal progress
                                 ProgressWindow.OverallLabel = ResourceStringManager.Instance.ResourceManager.GetString("CloneToClientProgressLabel");
@@ -188,7 +189,7 @@ namespace DorriNor.Repo
                                             // Every file in a folder shares that folder's share
                                             // key; the history event type follows BackupMode so
                                             // server history records a local backup or a clone.
-                                            if (DownloadFile(ref serverProxy, fileItem, clientFolder, fsk != null ? fsk.Key : null, BackupMode ? FileHistory.FileHistoryEventType.BackupLocal : FileHistory.FileHistoryEventType.Clone) != RequestStatus.Success)
+                                            if (DownloadFile(ref serverProxy, fileItem, clientFolder, fsk != null ? fsk.Key : null, BackupMode ? FileHistory.FileHistoryEventType.BackedUp : FileHistory.FileHistoryEventType.ClonedToLocal) != RequestStatus.OK)
                                             {
                                                 filesThatFailedToClone.Add(fileItem.Filepath);
                                             }
@@ -206,7 +207,7 @@ namespace DorriNor.Repo
                                 // for the completion message.
                                 if (CloneDatabaseFile)
                                 {
-                                    if (CloneServerDatabaseToLocal() != RequestStatus.Success)
+                                    if (CloneServerDatabaseToLocal() != RequestStatus.OK)
                                     {
                                         serverDbWasCloned = false;
                                     }
@@ -224,7 +225,7 @@ namespace DorriNor.Repo
                             serverProxy.AddUserHistoryEvent(new UserHistory
                             {
                                 ClientComputer = System.Environment.MachineName,
-                                EventType = UserHistory.UserHistoryEventType.CreateClone,
+                                EventType = UserHistory.UserHistoryEventType.BackedUpProject,
                                 UserId = Context.Instance.UserContext.User.Id,
                             });
 
@@ -273,7 +274,7 @@ namespace DorriNor.Repo
                                     // ZipFileName is set only when zipping ran, so the archive is
                                     // destroyed only in that case.
                                     if (CloneToZipFile)
-                                        FileDestoyer.Instance.Destroy(ZipFileName);
+                                        FileDestoyer.Instance.Destroy(ZipFileName, FileDestoyer.DestructionType.DeepShred);
                                 }
                                 else
                                 {
@@ -396,7 +397,7 @@ namespace DorriNor.Repo
         /// </summary>
         public RequestStatus DownloadFile(ref IEvviTia serverProxy, FileItem fileItem, DirectoryInfo directoryInfo, string folderShareKey, FileHistory.FileHistoryEventType fileHistoryEventType)
         {
-            var retVal = RequestStatus.FileDownloadFail;
+            var retVal = RequestStatus.CouldNotDownloadFile;
             var clientPath = directoryInfo.FullName;
             var encryptedFileName = Path.GetFileName(fileItem.SecuredFileName);
 
@@ -406,9 +407,9 @@ namespace DorriNor.Repo
             {
                 var fileHistoryNote = string.Empty;
 
-                if (fileHistoryEventType == FileHistory.FileHistoryEventType.BackupLocal)
+                if (fileHistoryEventType == FileHistory.FileHistoryEventType.BackedUp)
                     fileHistoryNote = String.Format(ResourceStringManager.Instance.ResourceManager.GetString("BackedUpTo"), CloneLocation);
-                else if (fileHistoryEventType == FileHistory.FileHistoryEventType.Clone)
+                else if (fileHistoryEventType == FileHistory.FileHistoryEventType.ClonedToLocal)
                     fileHistoryNote = String.Format(ResourceStringManager.Instance.ResourceManager.GetString("ClonedTo"), CloneLocation);
 
 
@@ -419,13 +420,13 @@ namespace DorriNor.Repo
                         System.Environment.MachineName, fileHistoryNote).CopyTo(outStream);
                 }
 
-                retVal = RequestStatus.Success;
+                retVal = RequestStatus.OK;
 
                 if (DecryptRepo)
                 {
                     // Success is reset so any failure in decryption or the move reports
                     // FileDownloadFail even though the encrypted copy exists.
-                    retVal = RequestStatus.FileDownloadFail;
+                    retVal = RequestStatus.CouldNotDownloadFile;
 
                     if (File.Exists(localFile))
                     {
@@ -451,10 +452,10 @@ namespace DorriNor.Repo
                                     // An existing file at the target is destroyed first because
                                     // File.Move throws when the destination exists.
                                     if (File.Exists(decryptedTarget))
-                                        FileDestoyer.Instance.Destroy(decryptedTarget);
+                                        FileDestoyer.Instance.Destroy(decryptedTarget, FileDestoyer.DestructionType.DeepShred);
 
                                     File.Move(decryptedFilename, decryptedTarget);
-                                    retVal = RequestStatus.Success;
+                                    retVal = RequestStatus.OK;
                                 }
                             }
                             catch (Exception ex)
@@ -517,7 +518,7 @@ namespace DorriNor.Repo
 
                 // Returns true only when issues were found and shown; a failed call, or a clean
                 // repo, returns false.
-                if (status == RequestStatus.Success)
+                if (status == RequestStatus.OK)
                 {
                     if (filesWithIssues.Count > 0)
                     {
