@@ -9,8 +9,13 @@ namespace Server.Tests
 {
     /// <summary>
     /// Points the shipped configuration's data folder at a fresh temp folder before anything reads it,
-    /// then makes the server database there.
+    /// then makes the server database there. Shared by every test class in the "Server" collection.
     /// </summary>
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+
     public class ServerFixture : IDisposable
     {
         public ServerFixture()

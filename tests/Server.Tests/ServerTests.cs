@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.ServiceModel;
 using DataControllers;
+using DataObjects;
 using DataObjects.Model;
 using Licencing;
 using Xunit;
@@ -10,7 +12,8 @@ namespace Server.Tests
     /// <summary>
     /// Issue 5's jobs, called on the EvviTia service class as WCF dispatches to it.
     /// </summary>
-    public class ServerTests : IClassFixture<ServerFixture>
+    [Collection("Server")]
+    public class ServerTests
     {
         private readonly EvviTia.EvviTia server;
 
@@ -41,25 +44,40 @@ namespace Server.Tests
         [Fact]
         public void ServerDatabaseIsSetUpStatusedAndDeleted()
         {
-            server.DeleteServerDatabase();
-            Assert.False(server.ServerDatabaseExists());
-            Assert.Equal(RequestStatus.OK, server.CreateServerDatabase());
-            Assert.True(server.ServerDatabaseExists());
-            Assert.False(server.IsSetupOnThisServer());
+            // A database of its own, so that users other tests add don't block its deletion.
+            var shared = SystemInfo.SystemInfo.Instance.DatabaseDirName;
+            SystemInfo.SystemInfo.Instance.DatabaseDirName = Path.Combine(shared, "Setup");
+            Directory.CreateDirectory(SystemInfo.SystemInfo.Instance.DatabaseDirName);
+            ServerDatabase.Instance.ServerDataBasePath = SystemInfo.SystemInfo.Instance.ServerDatabasePath;
+            try
+            {
+                Assert.False(server.ServerDatabaseExists());
+                Assert.Equal(RequestStatus.OK, server.CreateServerDatabase());
+                Assert.True(server.ServerDatabaseExists());
+                Assert.False(server.IsSetupOnThisServer());
 
-            var info = new ApplicationInfo { Id = 1, DaysBeforeRotationRequest = 30, DaysBeforeUsersMustRefreshPassword = -1 };
-            Assert.Equal(RequestStatus.OK, server.AddApplicationInformation(info));
-            Assert.Equal(RequestStatus.AssetAlreadyExists, server.AddApplicationInformation(info));
-            info.DaysBeforeRotationRequest = 60;
-            Assert.Equal(RequestStatus.OK, server.UpdateApplicationInformation(info));
-            Assert.Equal(60, server.GetDaysBeforeRotationRequest());
-            Assert.True(server.HasSufficientDatabaseAccessAccess());
+                var info = new ApplicationInfo { Id = 1, DaysBeforeRotationRequest = 30, DaysBeforeUsersMustRefreshPassword = -1 };
+                Assert.Equal(RequestStatus.OK, server.AddApplicationInformation(info));
+                Assert.Equal(RequestStatus.AssetAlreadyExists, server.AddApplicationInformation(info));
+                info.DaysBeforeRotationRequest = 60;
+                Assert.Equal(RequestStatus.OK, server.UpdateApplicationInformation(info));
+                Assert.Equal(60, server.GetDaysBeforeRotationRequest());
+                Assert.True(server.HasSufficientDatabaseAccessAccess());
 
-            server.SetServerStatus(ApplicationInfo.ServerStatus.RotatingKeys);
-            Assert.Equal(ApplicationInfo.ServerStatus.RotatingKeys, server.GetServerStatus());
-            Assert.Equal(RequestStatus.ServerBusyRotatingKeys, server.AttemptLogon("nobody", "x", "1.4.3.0", out _));
-            server.SetServerStatus(ApplicationInfo.ServerStatus.OK);
-            Assert.Equal(ApplicationInfo.ServerStatus.OK, server.GetServerStatus());
+                server.SetServerStatus(ApplicationInfo.ServerStatus.RotatingKeys);
+                Assert.Equal(ApplicationInfo.ServerStatus.RotatingKeys, server.GetServerStatus());
+                Assert.Equal(RequestStatus.ServerBusyRotatingKeys, server.AttemptLogon("nobody", "x", "1.4.3.0", out _));
+                server.SetServerStatus(ApplicationInfo.ServerStatus.OK);
+                Assert.Equal(ApplicationInfo.ServerStatus.OK, server.GetServerStatus());
+
+                server.DeleteServerDatabase();
+                Assert.False(server.ServerDatabaseExists());
+            }
+            finally
+            {
+                SystemInfo.SystemInfo.Instance.DatabaseDirName = shared;
+                ServerDatabase.Instance.ServerDataBasePath = SystemInfo.SystemInfo.Instance.ServerDatabasePath;
+            }
         }
 
         [Fact]
