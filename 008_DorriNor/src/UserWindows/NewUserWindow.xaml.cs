@@ -68,7 +68,7 @@ namespace DorriNor.UserWindows
             userRoleCombo.ItemsSource = userRoles;
 
             // Set the default selection to Regular
-            var selected = (int)User.EUserRoles.Regular;
+            var selected = (int)User.EUserRoles.Contributor;
             // Setting the selection runs userRoleCombo_SelectionChanged, which applies the Regular
             // role's permissions to the check boxes. If no role has the Regular type, Find returns
             // null and nothing is selected.
@@ -165,11 +165,11 @@ namespace DorriNor.UserWindows
             // unchecked and runs the local strength check instead.
             if (LiveBreachCheckbox.IsChecked == true)
             {
-                Password.HaveIBeenPwned(passwordEdit, progressImage, passwordStrengthInfo, LiveBreachCheckbox, false);
+                Common.Password.HaveIBeenPwned(passwordEdit, progressImage, passwordStrengthInfo, LiveBreachCheckbox, false);
             }
             else
             {
-                Password.PasswordStrength(passwordEdit, progressImage, passwordStrengthInfo);
+                Common.Password.PasswordStrength(passwordEdit, progressImage, passwordStrengthInfo);
             }
         }
 
@@ -260,7 +260,7 @@ namespace DorriNor.UserWindows
 
             // The same text box is passed for both arguments, so any match between a password and
             // its confirmation always holds. Only the other rules inside Validate decide.
-            if (Password.Validate(ref passwordEdit, ref passwordEdit))
+            if (Common.Password.Validate(ref passwordEdit, ref passwordEdit))
             {
                 var selecteditem = userRoleCombo.SelectedItem as UserRoleType;
                 var username = userNameEdit.Text;
@@ -294,7 +294,7 @@ namespace DorriNor.UserWindows
 
                             var newUser = new User
                             {
-                                UserRole = selecteditem != null ? selecteditem.Type : (int) User.EUserRoles.Regular,
+                                UserRole = selecteditem != null ? selecteditem.Type : (int) User.EUserRoles.Contributor,
                                 Name = username,
                                 Password = password,
                                 PasswordHint = String.Empty,
@@ -380,7 +380,7 @@ namespace DorriNor.UserWindows
                             {
                                 hasErrors = true;
 
-                                if (status == RequestStatus.DuplicateEntry)
+                                if (status == RequestStatus.AssetAlreadyExists)
                                 {
                                     MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("DuplicateUserName"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                                 }
@@ -390,7 +390,7 @@ namespace DorriNor.UserWindows
                                 }
                             }
 
-                            serverProxy.Close();
+                            ((System.ServiceModel.ICommunicationObject)serverProxy).Close();
                         }
                     }
                     catch (Exception e)
