@@ -1,6 +1,5 @@
 using Application;
 using DataObjects.Model;
-using DorriNor.Service;
 using DalmeTro;
 using EvviTia;
 using GVSecurity;

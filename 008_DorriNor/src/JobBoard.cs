@@ -1,4 +1,3 @@
-using DorriNor.DataObjectExtensions;
 using System.Collections.Generic;
 using System.Windows;
 

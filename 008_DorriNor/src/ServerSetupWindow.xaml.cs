@@ -43,8 +43,9 @@ namespace DorriNor
 
     using Utils;
 
-    using ByteSize = Utils.ByteSize;
+    using ByteSize = ByteSizeLib.ByteSize;
     using Password = Common.Password;
+    using Application = global::Application;
 
     /// <summary>
     /// Interaction logic for ServerSetupWindow.xaml
@@ -609,11 +610,11 @@ namespace DorriNor
             var requestStatus = proxy.SetWorkingDiskAndPath(
                 diskInformation.DriveInfo.Name,
                 Application.Context.Instance.ProgramInfo.ApplicationName);
-            if (requestStatus != RequestStatus.PROCESSED)
+            if (requestStatus != RequestStatus.OK)
             {
                 string text;
 
-                if (requestStatus == RequestStatus.NO_PERMISSION)
+                if (requestStatus == RequestStatus.AccessDenied)
                 {
                     text = string.Format(
                         this.ResourceManager.GetString("AccessDeniedWhenCrestingFolderOnServer"),
@@ -669,7 +670,7 @@ namespace DorriNor
                     // The server database is created first. Only if it then reports as existing
                     // are the server repository, local client database and manager account
                     // created.
-                    if (proxy.CreateServerDatabase() != RequestStatus.PROCESSED)
+                    if (proxy.CreateServerDatabase() != RequestStatus.OK)
                     {
                         MessageBox.Show(
                             string.Format(
@@ -710,7 +711,7 @@ namespace DorriNor
                                           ResetPassword = false,
                                           AccountLocked = false,
                                           Email = this.emailAddress.Text,
-                                          UserRole = (int)UserRoles.GvManager,
+                                          UserRole = (int)User.EUserRoles.Manager,
                                           Password = this.PasswordEdit.Password,
                                           PasswordHint = this.LogonHintEdit.Text,
                                           MasterKey = this.masterPaswordBox.Text,
@@ -740,9 +741,9 @@ namespace DorriNor
 
                                 ProjectTreeController projectTreeController = new ProjectTreeController();
 
-                                if (requestStatus == RequestStatus.PROCESSED)
+                                if (requestStatus == RequestStatus.OK)
                                 {
-                                    if (requestStatus == RequestStatus.PROCESSED)
+                                    if (requestStatus == RequestStatus.OK)
                                     {
                                         proxy.AddUserAccessRight(accessRight, manager.Name);
 

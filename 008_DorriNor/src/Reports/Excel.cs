@@ -27,8 +27,8 @@ namespace DorriNor.Reports
         /// </summary>
         String GetDocumentFileName() {
             string filename = string.Format("{0}_audit_{1}.xlsx", Path.GetFileNameWithoutExtension(AssetName), DateTime.Now.ToString("yyyyMMddss"));
-            Directory.CreateDirectory(DorriNor.Application.Context.Instance.ProgramInfo.ClientReportFolder);
-            return Path.Combine(DorriNor.Application.Context.Instance.ProgramInfo.ClientReportFolder, filename);
+            Directory.CreateDirectory(Application.Context.Instance.ProgramInfo.ClientReportFolder);
+            return Path.Combine(Application.Context.Instance.ProgramInfo.ClientReportFolder, filename);
         }
 
         /// <summary>
