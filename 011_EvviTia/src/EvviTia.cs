@@ -221,7 +221,7 @@ namespace EvviTia
                 var port = SystemInfo.SystemInfo.Instance.ServerPort;
                 var addr = new EndpointAddress(new Uri($"net.tcp://{server}:{port}/EvviTia"), IDS);
 
-                var factory = new ChannelFactory<IEvviTia>(new CustomBinding(new NetTcpBinding
+                var factory = PerCallChannelFactory.Create(new CustomBinding(new NetTcpBinding
                 {
                     TransferMode = TransferMode.Streamed,
                     CloseTimeout = TimeSpan.Parse(closeTimeOut),
@@ -1198,7 +1198,7 @@ namespace EvviTia
                 {
                     if (UpdateUser(user, managerName) != RequestStatus.OK)
                     {
-                        return RequestStatus.CouldNotSendEmail;
+                        return RequestStatus.Fail;
                     }
                     else
                     {
@@ -1207,7 +1207,7 @@ namespace EvviTia
                 }
                 else
                 {
-                    return RequestStatus.Fail;
+                    return RequestStatus.CouldNotSendEmail;
                 }
             }
             catch (Exception ex)

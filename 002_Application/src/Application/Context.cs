@@ -51,10 +51,10 @@ namespace Application
 		{
 			Claim claim;
 			var status = proxy.GetLicenceClaim(out claim);
-			if (status == RequestStatus.SuccessAllOperations)
+			if (status == RequestStatus.OK)
 			{
 				LicenceClaim = claim;
-				return RequestStatus.SuccessAllOperations;
+				return RequestStatus.OK;
 			}
 
 			return status;
@@ -70,13 +70,13 @@ namespace Application
 			return SessionStatus.Active;
 		}
 
-		public void SetApplicationInfo(ref IEvviTia proxy, int registrationStatus, int mode)
+		public void SetApplicationInfo(ref IEvviTia proxy, int registrationStatus = 0, int mode = 0)
 		{
 			var appInfo = new ApplicationInfo
 			{
 				SystemSetup = true,
 				RegistrationStatus = registrationStatus,
-				Status = ApplicationInfo.ServerStatus.NotReady,
+				Status = ApplicationInfo.ServerStatus.OK,
 				LastKeyRotationDate = DateTime.Now.ToFileTimeUtc(),
 				DaysBeforeRotationRequest = 90,
 				DaysBeforeUsersMustRefreshPassword = -1,
@@ -91,7 +91,7 @@ namespace Application
 			ServerItemManager projectItemConfig = new ServerItemManager();
 
 			//--- Get the Directory Name where the DB is ...
-			SystemInfo.SystemInfo.Instance.DatabaseDirName = Path.GetDirectoryName(projectItemConfig.Projects[0].DatabasePath);
+			SystemInfo.SystemInfo.Instance.DatabaseDirName = Path.GetDirectoryName(projectItemConfig.Projects.Find(x => x.ServerComputerName == serverName).DatabasePath);
 			SystemInfo.SystemInfo.Instance.ServerName = serverName;
 			SystemInfo.SystemInfo.Instance.ServerIpAddress = serverIp;
 		}
