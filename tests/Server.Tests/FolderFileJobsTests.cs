@@ -18,7 +18,8 @@ namespace Server.Tests
     /// Issue 7's jobs (folders, access, files, transfer, rotation, backups, history, repository) on the EvviTia
     /// service class as WCF dispatches to it.
     /// </summary>
-    public class FolderFileJobsTests : IClassFixture<ServerFixture>
+    [Collection("Server")]
+    public class FolderFileJobsTests
     {
         private const FileHistory.FileHistoryEventType Downloaded = FileHistory.FileHistoryEventType.Downloaded;
         private readonly EvviTia.EvviTia server;
@@ -83,7 +84,8 @@ namespace Server.Tests
             var b = NewFolder("J8b");
             var file = NewFile(b, "inside");
             Assert.Equal(AssetAlreadyExists, server.CanAddProjectFolder(0, "J8a", alice.Name));
-            Assert.Equal(count + 2, server.GetAllProjectFolders(false).Count);
+            Assert.Equal(count + 2, server.GetProjectFolderCount(alice.Name));
+            Assert.Contains(server.GetAllProjectFolders(false), p => p.ID == b.ID);
 
             string owner = null;
             Assert.Equal(OK, server.LockProjectFolder(a, alice.Id, ref owner));
@@ -100,7 +102,7 @@ namespace Server.Tests
             Assert.True(Directory.Exists(Path.Combine(repo, "J8a2", "J8b")));
             a.FolderKey = "key";
             Assert.Equal(OK, server.UpdateProjectFoldersKey(new List<FolderItem> { a }, alice.Name));
-            Assert.Equal("J8a2", Assert.Single(server.GetAllFolderKeys(alice.Name, alice.Password)).Name);
+            Assert.Contains(server.GetAllFolderKeys(alice.Name, alice.Password), k => k.Name == "J8a2");
 
             Assert.Equal(OK, server.DeleteProjectFolders(new List<FolderItem> { b }, alice.Name, false));
             Assert.Contains(server.GetAllDeletedProjectFolders(), d => d.ID == b.ID);
@@ -263,6 +265,7 @@ namespace Server.Tests
             Assert.False(server.ShouldAskUserToRotateKeys(out int days));
             server.SetDaysBeforeRotationRequest(0);
             Assert.True(server.ShouldAskUserToRotateKeys(out days));
+            server.SetDaysBeforeRotationRequest(30);
         }
 
         [Fact]
