@@ -218,17 +218,18 @@ namespace DorriNor.Controls.ProjectTree
 
         /// <summary>
         /// The save runs on a foreground thread, so the process waits for it to finish before
-        /// exiting. It reads TreeView.Items off the UI thread.
+        /// exiting. The tree's roots are taken on the calling (UI) thread, which owns TreeView.Items.
         /// </summary>
         public void SaveTreeViewState()
         {
+            List<object> roots = TreeView.Items.Cast<object>().ToList();
             new Thread(() =>
             {
                 List<FolderItemView> itemsToSave = new List<FolderItemView>();
                 Thread.CurrentThread.IsBackground = false;
                 FolderItemViewController folderItemViewController = new FolderItemViewController();
 
-                foreach (var item in TreeView.Items)
+                foreach (var item in roots)
                 {
                     foreach (ProjectTreeFolderItem child in item as List<ProjectTreeFolderItem>)
                     {
