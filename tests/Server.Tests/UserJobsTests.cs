@@ -61,7 +61,7 @@ namespace Server.Tests
 
         private string MailTo(string address)
         {
-            return Directory.GetFiles(Path.Combine(SystemInfo.SystemInfo.Instance.ApplicationDirName, "Mail")).Select(File.ReadAllText)
+            return Directory.GetFiles(Path.Combine(SystemInfo.SystemInfo.Instance.ApplicationDirName, "Mail")).OrderBy(File.GetLastWriteTimeUtc).Select(File.ReadAllText)
                 .Last(m => m.Contains(address));
         }
 
