@@ -25,6 +25,15 @@ using DorriNor.Repo;
 using Microsoft.Win32;
 using DorriNor.Tours;
 using DorriNor.Licencing;
+using DorriNor.Model;
+using DorriNor.Reports;
+using DorriNor.UserWindows;
+using DorriNor.MessageWindows;
+using DorriNor.BackupAndRestore;
+using DorriNor.ProjectTree.UI;
+using DalmeTro;
+using DataControllers;
+using Application;
 
 namespace DorriNor
 {
@@ -111,8 +120,11 @@ namespace DorriNor
                 SaveAndUnlockChangesButton = SaveAndUnlockChangesButton,
                 InformationPanel = OpenFilesInformationPanel
             };
+            OpenFilesListView.SelectionChanged += OpenFilesWindow.SelectionChanged;
 
-            ProjectFolderController = new ProjectTreeController(projectTree) { ToastManager = ToastManager };
+            // Deleted folders are shown with deleted files, which the file list shows by default
+            // (the Show deleted button starts pressed).
+            ProjectFolderController = new ProjectTreeController(projectTree) { ToastManager = ToastManager, ShoudIncludeDeletedRecords = true };
             ProjectFileController = new ProjectListController(projectListView, PrimaryProgress) { ToastManager = ToastManager };
         }
 
@@ -120,16 +132,33 @@ namespace DorriNor
 
         #region Window
 
+        /// <summary>
+        /// A user who has not finished onboarding (checked e-mail address, own password) is
+        /// welcomed first.
+        /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             MakeEdition();
+            if (!Application.Context.Instance.UserContext.User.OnBoarded)
+            {
+                new Welcome.WelcomeWindow(Application.Context.Instance.UserContext.User) { Owner = this }.ShowDialog();
+            }
             ArrangeWindowForCurrentUser();
             OpenFilesWindow.Populate();
+        }
+
+        /// <summary>
+        /// The window stays open while jobs run; CanShutDown tells the user so.
+        /// </summary>
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            e.Cancel = !JobBoard.CanShutDown();
         }
 
         private void Window_Closed(object sender, EventArgs e)
         {
             ProjectFolderController.SaveTreeViewState();
+            Application.Context.Instance.UserContext.Logout();
             Dispose();
         }
 
@@ -227,6 +256,7 @@ namespace DorriNor
             if (projectListView.SelectedItems.Count == 1)
             {
                 var item = projectListView.SelectedItem;          
+                FavouriteController.Toggle(((ProjectListFileItem)item).DataObject.Id);
             }
         }
          
@@ -277,17 +307,12 @@ namespace DorriNor
                 // The clone runs synchronously, so the CloneRepoToLocal job stays posted for its
                 // whole run.
                 var rm = new RepoManager(){ProgressWindow = ProgressWindow, ToastManager = ToastManager, BackupMode = false, Owner = this, CloneDatabaseFile = false};
-                rm.CloneToLoacal(false);
+                rm.CloneToLoacal(CurrentlyTouringTheApp);
                 JobBoard.Remove(JobId);
             }
         }
 
 
-
-        private void MoveRepoButton_Click(object sender, RoutedEventArgs e)
-        {
-
-        }
 
         private void RepoDetailsButton_Click(object sender, RoutedEventArgs e)
         {
@@ -804,5 +829,684 @@ namespace DorriNor
 
 
         #endregion Methods
+
+        #region Licence and tours
+
+        /// <summary>
+        /// Asks the licence whether area may be used, and tells the user why not where it may
+        /// not. An expired trial or a licence that needs re-authorising opens the activation
+        /// window; a lapsed subscription opens the expiry window, which only warns in its first
+        /// week.
+        /// </summary>
+        private bool HasEntitlement(FunctionalEntitlement.Area area)
+        {
+            switch (FunctionalEntitlement.Instance.HasFunctionalEntitlement(area))
+            {
+                case FunctionalEntitlement.Status.OK:
+                    return true;
+                case FunctionalEntitlement.Status.HigherEdition:
+                    MessageBox.Show(string.Format(StringManager.GetString("NoAccessToFeatureUpgrade"), StringManager.GetString("Title"), StringManager.GetString("WebSiteUpgrade")), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return false;
+                case FunctionalEntitlement.Status.TrialExpired:
+                    new ActivationWindow(ActivationWindow.Mode.TrialExired) { Owner = this }.ShowDialog();
+                    MakeEdition();
+                    return false;
+                case FunctionalEntitlement.Status.RequiresReAuth:
+                    new ActivationWindow(ActivationWindow.Mode.NeedsReauth) { Owner = this }.ShowDialog();
+                    MakeEdition();
+                    return false;
+                case FunctionalEntitlement.Status.SubscriptionExpired:
+                    new SubscriptionExpiredWindow(true) { Owner = this }.ShowDialog();
+                    return true;
+                case FunctionalEntitlement.Status.SubscriptionExpiredStop:
+                    new SubscriptionExpiredWindow(false) { Owner = this }.ShowDialog();
+                    return false;
+                default:
+                    MessageBox.Show(StringManager.GetString("NoAccessToFeature"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Moves a running tour on when it waits at step, the control the user has just used. The
+        /// windows these buttons open are built before they learn of the tour, so the step is
+        /// passed here.
+        /// </summary>
+        private void TourGoNext(string step)
+        {
+            if (CurrentlyTouringTheApp)
+            {
+                ThinkSharp.FeatureTouring.Navigation.FeatureTour.GetNavigator().IfCurrentStepEquals(step).GoNext();
+            }
+        }
+
+        #endregion Licence and tours
+
+        #region Files
+
+        /// <summary>
+        /// The selected rows of the file list: the deleted ones when deleted is true, the others
+        /// otherwise.
+        /// </summary>
+        private List<ProjectListFileItem> SelectedFiles(bool deleted = false)
+        {
+            return projectListView.SelectedItems.Cast<ProjectListFileItem>().Where(x => x.IsDeleted == deleted).ToList();
+        }
+
+        private bool ConfirmDelete(string what)
+        {
+            return MessageBox.Show(string.Format(StringManager.GetString("ConfirmDelete"), what), StringManager.GetString("Title"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
+        /// <summary>
+        /// Files go into the folder shown, which must be the repository or a folder under it. A
+        /// worker encrypts and uploads them while the progress panel follows; the files that could
+        /// not be added are listed at the end.
+        /// </summary>
+        private void AddFilesButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("AddFilesButton");
+            var folder = CurrentProjectFolder;
+            var dialog = new OpenFileDialog { Multiselect = true };
+            if (folder == null || !folder.CanDropFiles() || !HasEntitlement(FunctionalEntitlement.Area.AddFiles)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.AddingFiles, Zone = JobBoard.JobZone.ProjectFiles, AssetId = folder.DataObject.ID })
+                || dialog.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            var filepaths = dialog.FileNames.ToList();
+            var issues = new List<string>();
+            var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            ProgressWindow.Reset();
+            ProgressWindow.OverallProgressMaximum = filepaths.Count;
+            ProgressWindow.CurrentProcessProgressBarMaximum = filepaths.Count;
+            ProgressWindow.Show();
+
+            worker.DoWork += (s, ee) =>
+            {
+                using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                {
+                    IEvviTia proxy = channelFactory.CreateChannel();
+                    if (ProjectFileController.CanAddFileToFolder(ref proxy, ref issues, folder))
+                    {
+                        issues.AddRange(ProjectFileController.AddFiles(ref worker, ProgressWindow, ref proxy, filepaths, folder));
+                    }
+                    ((IClientChannel)proxy).Close();
+                }
+            };
+            worker.ProgressChanged += (s, ee) => ProgressWindow.Update();
+            worker.RunWorkerCompleted += (s, ee) =>
+            {
+                ProgressWindow.Complete = true;
+                ProgressWindow.Hide();
+                if (ee.Error != null)
+                {
+                    throw new GhostServiceException();
+                }
+                if (issues.Count > 0)
+                {
+                    new IssueReportWindow(issues, StringManager.GetString("NotAllFilesCouldBeAdded")) { Owner = this }.ShowDialog();
+                }
+                UpdateFolderCount();
+            };
+            worker.RunWorkerAsync();
+        }
+
+        private void OpenButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenSelectedFile(FileHistory.FileHistoryEventType.Viewed, FunctionalEntitlement.Area.OpenFiles, JobBoard.JobType.ViewingFile);
+        }
+
+        private void EditButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenSelectedFile(FileHistory.FileHistoryEventType.Edited, FunctionalEntitlement.Area.EditFiles, JobBoard.JobType.EditingFile);
+        }
+
+        /// <summary>
+        /// Opens the selected file through the file-controller program. A file this computer has
+        /// open already is opened again from its local copy; any other is downloaded and
+        /// decrypted first.
+        /// </summary>
+        private void OpenSelectedFile(FileHistory.FileHistoryEventType mode, FunctionalEntitlement.Area area, JobBoard.JobType jobType)
+        {
+            var file = projectListView.SelectedItem as ProjectListFileItem;
+            if (CurrentProjectFolder == null || file == null || file.IsDeleted || !HasEntitlement(area)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = jobType, AssetId = file.DataObject.Id }))
+            {
+                return;
+            }
+
+            int jobId = JobBoard.Post(new JobBoard.Job { Type = jobType, AssetId = file.DataObject.Id });
+            var fileController = new FileController();
+            var status = fileController.OpenAlreadyMarkedAsOpenFileInEditMode(ref file, mode == FileHistory.FileHistoryEventType.Edited);
+            if (status == RequestStatus.Fail)
+            {
+                var projectFileController = ProjectFileController;
+                fileController.DownloadAndOpenFile(ref projectFileController, CurrentProjectFolder, file, mode, this);
+            }
+            else if (status == RequestStatus.AccessDenied)
+            {
+                MessageBox.Show(StringManager.GetString("NoAccessToSelectedFile"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            else
+            {
+                ProjectFileController.UpdateProjectFileItem(CurrentProjectFolder.DataObject.ID, file);
+            }
+            JobBoard.Remove(jobId);
+            OpenFilesWindow.Populate();
+        }
+
+        /// <summary>
+        /// Decrypted copies of the selected files go to a folder the user picks.
+        /// </summary>
+        private void DownloadFileButton_Click(object sender, RoutedEventArgs e)
+        {
+            var files = SelectedFiles();
+            if (files.Count == 0 || !HasEntitlement(FunctionalEntitlement.Area.DownloadFiles)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.DownloadFile }))
+            {
+                return;
+            }
+
+            var window = new DownloadAndDecryptFileWindow { Owner = this };
+            if (window.ShowDialog() != true)
+            {
+                return;
+            }
+
+            int jobId = JobBoard.Post(new JobBoard.Job { Type = JobBoard.JobType.DownloadFile, Zone = JobBoard.JobZone.ProjectFiles });
+            var failures = new List<string>();
+            var status = new FileController().DownloadFilesToLocal(window.Location, files, this, ref failures);
+            JobBoard.Remove(jobId);
+
+            if (failures.Count > 0)
+            {
+                new IssueReportWindow(failures, StringManager.GetString("NotAllFilesCouldBeDownloaded")) { Owner = this }.ShowDialog();
+            }
+            else if (status == RequestStatus.OK)
+            {
+                ToastManager.ShowSuccess(StringManager.GetString("Title"), string.Format(StringManager.GetString("DownlloadedTo"), window.Location));
+            }
+        }
+
+        /// <summary>
+        /// Password-protected copies of the selected files, with the reader program if wanted.
+        /// </summary>
+        private void SendToDeviceButton_Click(object sender, RoutedEventArgs e)
+        {
+            var files = SelectedFiles();
+            if (CurrentProjectFolder == null || files.Count == 0 || !HasEntitlement(FunctionalEntitlement.Area.ShareFiles)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.SharingFiles }))
+            {
+                return;
+            }
+
+            new FileShareManager { FilesToShare = files, FolderItem = CurrentProjectFolder.DataObject, ProgressWindow = ProgressWindow, ToastManager = ToastManager, JobBoard = JobBoard }.ShareFiles(this);
+        }
+
+        /// <summary>
+        /// Marks the selected files as deleted.
+        /// </summary>
+        private void RemoveFilesButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("RemoveFilesButton");
+            var folder = CurrentProjectFolder;
+            var files = SelectedFiles();
+            if (folder == null || files.Count == 0 || !HasEntitlement(FunctionalEntitlement.Area.RemoveFiles)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.RemovingFiles, AssetId = folder.DataObject.ID })
+                || !ConfirmDelete(string.Join(", ", files.Select(x => x.DataObject.Filename))))
+            {
+                return;
+            }
+
+            ProjectFileController.RemoveFiles(this, files, folder);
+            UpdateFolderCount();
+        }
+
+        /// <summary>
+        /// Deletes the records of the selected files that are marked as deleted.
+        /// </summary>
+        private void PurgeFileRecord_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("PurgeFileRecord");
+            var folder = CurrentProjectFolder;
+            var files = SelectedFiles(true);
+            if (folder == null || files.Count == 0 || !HasEntitlement(FunctionalEntitlement.Area.RemoveFileDatabaseRecord)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.RemovingFiles, AssetId = folder.DataObject.ID })
+                || !ConfirmDelete(string.Join(", ", files.Select(x => x.DataObject.Filename))))
+            {
+                return;
+            }
+
+            ProjectFileController.RemoveFileRecord(files, folder);
+            UpdateFolderCount();
+        }
+
+        /// <summary>
+        /// Shows or hides deleted files and folders, and loads the tree and list again.
+        /// </summary>
+        private void ShowDeletedFilesButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("ShowDeletedFilesButton");
+            ProjectFileController.ShowFilesMarkedAsDeleted = ShowDeletedFilesButton.IsChecked == true;
+            ProjectFolderController.ShoudIncludeDeletedRecords = ProjectFileController.ShowFilesMarkedAsDeleted;
+            RefreshProjectFoldersButton_Click(null, null);
+        }
+
+        private void FileHistoryButton_Click(object sender, RoutedEventArgs e)
+        {
+            var file = projectListView.SelectedItem as ProjectListFileItem;
+            if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileHistoryReport))
+            {
+                new FileHistoryUserAccessWindow(file.DataObject.Id, file.DataObject.Filename) { Owner = this }.ShowDialog();
+            }
+        }
+
+        private void FileReportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var file = projectListView.SelectedItem as ProjectListFileItem;
+            if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileAuditReport))
+            {
+                new AuditReportWindow(file.DataObject.Id, file.DataObject.Filename, AuditMode.File) { Owner = this }.ShowDialog();
+            }
+        }
+
+        #endregion Files
+
+        #region Open files panel
+
+        private void ShowOpenFileWindowButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFilesWindow.WindowIsShowing = !OpenFilesWindow.WindowIsShowing;
+            OpenFilesPanel.Visibility = OpenFilesWindow.WindowIsShowing ? Visibility.Visible : Visibility.Collapsed;
+            if (OpenFilesWindow.WindowIsShowing)
+            {
+                OpenFilesWindow.Populate();
+                TourGoNext("ShowOpenFileWindowButton");
+            }
+            else
+            {
+                TourGoNext("CentreTourWidget");
+            }
+        }
+
+        /// <summary>
+        /// Uploads the changes and keeps the lock, so editing goes on.
+        /// </summary>
+        private void SaveChangesButton_Click(object sender, RoutedEventArgs e)
+        {
+            var projectFileController = ProjectFileController;
+            OpenFilesWindow.AcceptChanges(ref projectFileController, false, false);
+        }
+
+        /// <summary>
+        /// Uploads the changes, unlocks the file and removes the local copy; the Accept button
+        /// does the same for a file whose program has gone.
+        /// </summary>
+        private void SaveAndUnlockChangesButton_Click(object sender, RoutedEventArgs e)
+        {
+            var projectFileController = ProjectFileController;
+            OpenFilesWindow.AcceptChanges(ref projectFileController, true, false);
+        }
+
+        private void AcceptChangesButton_Click(object sender, RoutedEventArgs e)
+        {
+            SaveAndUnlockChangesButton_Click(sender, e);
+        }
+
+        private void DiscardChangesButton_Click(object sender, RoutedEventArgs e)
+        {
+            var projectFileController = ProjectFileController;
+            OpenFilesWindow.DiscardChanges(ref projectFileController);
+        }
+
+        #endregion Open files panel
+
+        #region Folders
+
+        private void AddProjectFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("addProjectFolderButton");
+            var folder = CurrentProjectFolder;
+            if (folder != null && folder.CanDropFolders() && HasEntitlement(FunctionalEntitlement.Area.AddProjectFolder))
+            {
+                new NewProjectFolderWindow(folder, ProjectFolderController, CurrentlyTouringTheApp) { Owner = this }.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// The folder is locked on the server while it is renamed, so no one else changes it
+        /// meanwhile.
+        /// </summary>
+        private void EditProjectFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            var folder = CurrentProjectFolder;
+            if (folder != null && folder.CanEditOrDelete() && HasEntitlement(FunctionalEntitlement.Area.EditProjectFolder) && ProjectFolderController.LockFolder(folder))
+            {
+                new EditProjectFolderWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog();
+                ProjectFolderController.UnlockFolder(folder);
+            }
+        }
+
+        private void InviteUserButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("InviteUserButton");
+            var folder = CurrentProjectFolder;
+            if (folder != null && folder.CanEditOrDelete() && HasEntitlement(FunctionalEntitlement.Area.EditProjectFolder))
+            {
+                new InviteUserWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// Deletes the folder shown and everything under it; a folder already deleted has its
+        /// records purged.
+        /// </summary>
+        private void RemoveProjectFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            var folder = CurrentProjectFolder;
+            if (folder == null || !(folder.IsDeleted() || folder.CanEditOrDelete()) || !HasEntitlement(FunctionalEntitlement.Area.RemoveProjectFolder)
+                || !JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.RemovingFolders, AssetId = folder.DataObject.ID })
+                || !ConfirmDelete(folder.DataObject.Name))
+            {
+                return;
+            }
+
+            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+            {
+                IEvviTia proxy = channelFactory.CreateChannel();
+                var status = ProjectFolderController.DeleteFolder(ref proxy, folder, folder.IsDeleted());
+                ((IClientChannel)proxy).Close();
+
+                if (status == RequestStatus.AssetIsLocked)
+                {
+                    MessageBox.Show(StringManager.GetString("CantDeleteFolderFileLocked"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else if (status != RequestStatus.OK)
+                {
+                    MessageBox.Show(string.Format(StringManager.GetString("FolderEditUnexpectedError"), StringManager.GetString("Title")), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
+            RefreshProjectFoldersButton_Click(null, null);
+        }
+
+        private void FolderReportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var folder = CurrentProjectFolder;
+            if (folder != null && HasEntitlement(FunctionalEntitlement.Area.FolderAuditReport))
+            {
+                new AuditReportWindow(folder.DataObject.ID, folder.DataObject.Name, AuditMode.Folders) { Owner = this }.ShowDialog();
+            }
+        }
+
+        #endregion Folders
+
+        #region Users
+
+        /// <summary>
+        /// The users tab shows the team in place of the file list.
+        /// </summary>
+        private void RibbonWin_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource != RibbonWin || UserView == null)
+            {
+                return;
+            }
+
+            UserView.Visibility = UsersRibbonTab.IsSelected ? Visibility.Visible : Visibility.Collapsed;
+            if (UsersRibbonTab.IsSelected)
+            {
+                LoadUsers();
+            }
+        }
+
+        private void LoadUsers()
+        {
+            UserView.ItemsSource = Application.Context.Instance.UserContext.GetAllUsers(Application.Context.Instance.UserContext.User.IsManager()).Select(x => new UserCollectionItem(x)).ToList();
+        }
+
+        private User SelectedUser()
+        {
+            return (UserView.SelectedItem as UserCollectionItem)?.DataObject;
+        }
+
+        /// <summary>
+        /// A new user takes one of the users the licence allows.
+        /// </summary>
+        private void NewUserButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("NewUserButton");
+            if (!HasEntitlement(FunctionalEntitlement.Area.AddUser))
+            {
+                return;
+            }
+
+            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+            {
+                IEvviTia proxy = channelFactory.CreateChannel();
+                bool canAddUser = Application.Context.Instance.LicenceClaim.CanAddUser(proxy.GetNumberofUsers(false));
+                ((IClientChannel)proxy).Close();
+                if (!canAddUser)
+                {
+                    MessageBox.Show(string.Format(StringManager.GetString("CannotAddUserExceeded"), StringManager.GetString("Title")), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+            }
+
+            if (new NewUserWindow(CurrentlyTouringTheApp) { Owner = this, ToastManager = ToastManager }.ShowDialog() == true)
+            {
+                LoadUsers();
+            }
+        }
+
+        private void EditUserButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user != null && HasEntitlement(FunctionalEntitlement.Area.EditUser))
+            {
+                new ManagerEditsUserWindow(user) { Owner = this, ToastManager = ToastManager }.ShowDialog();
+                LoadUsers();
+            }
+        }
+
+        /// <summary>
+        /// A user who is logged on is not deleted.
+        /// </summary>
+        private void DeleteUserButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user == null || !HasEntitlement(FunctionalEntitlement.Area.DeleteUser) || !ConfirmDelete(user.Name))
+            {
+                return;
+            }
+
+            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+            {
+                IEvviTia proxy = channelFactory.CreateChannel();
+                var status = Application.Context.Instance.UserContext.DeleteUsers(ref proxy, new List<User> { user });
+                if (status == RequestStatus.OK)
+                {
+                    proxy.AddUserHistoryEvent(new UserHistory { ClientComputer = Environment.MachineName, EventType = UserHistory.UserHistoryEventType.Deleted, UserId = user.Id, User = Application.Context.Instance.UserContext.CurrentUserName() });
+                }
+                else
+                {
+                    MessageBox.Show(status == RequestStatus.UsersAreLoggedIn ? string.Format(StringManager.GetString("UserIsLoggedOnCannotDelete"), user.Name) : StringManager.GetString("NoAccessToFeature"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                ((IClientChannel)proxy).Close();
+            }
+            LoadUsers();
+        }
+
+        /// <summary>
+        /// Blocks the selected user from logging on, or lets a blocked user log on again.
+        /// </summary>
+        private void BlockUserButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user != null && HasEntitlement(FunctionalEntitlement.Area.BlockUser))
+            {
+                user.AccountLocked = !user.AccountLocked;
+                UpdateUser(user, user.AccountLocked ? UserHistory.UserHistoryEventType.Locked : UserHistory.UserHistoryEventType.Unlocked);
+            }
+        }
+
+        /// <summary>
+        /// Makes the selected user change password at the next logon, or lifts that.
+        /// </summary>
+        private void ForcePasswordChangeButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user != null && HasEntitlement(FunctionalEntitlement.Area.ForceUserPasswordChange))
+            {
+                user.ShouldChangePassword = !user.ShouldChangePassword;
+                UpdateUser(user, user.ShouldChangePassword ? UserHistory.UserHistoryEventType.PasswordExpired : UserHistory.UserHistoryEventType.PasswordUnExpired);
+            }
+        }
+
+        /// <summary>
+        /// Saves a change the manager made to user and records it in the user's history.
+        /// </summary>
+        private void UpdateUser(User user, UserHistory.UserHistoryEventType eventType)
+        {
+            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+            {
+                IEvviTia proxy = channelFactory.CreateChannel();
+                if (proxy.UpdateUser(user, Application.Context.Instance.UserContext.CurrentUserName()) == RequestStatus.OK)
+                {
+                    proxy.AddUserHistoryEvent(new UserHistory { ClientComputer = Environment.MachineName, EventType = eventType, UserId = user.Id, User = Application.Context.Instance.UserContext.CurrentUserName() });
+                    ToastManager.ShowSuccess(StringManager.GetString("Title"), StringManager.GetString("UserHasBeenUpdated"));
+                }
+                else
+                {
+                    MessageBox.Show(StringManager.GetString("CouldNotUpdateUser"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+                ((IClientChannel)proxy).Close();
+            }
+            LoadUsers();
+        }
+
+        /// <summary>
+        /// The server makes the user a new password with the master key and e-mails it.
+        /// </summary>
+        private void ResetPasswordButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user == null || !HasEntitlement(FunctionalEntitlement.Area.ResetUserPassword)
+                || MessageBox.Show(string.Format(StringManager.GetString("ResetAccountQuestion"), user.Email), StringManager.GetString("Title"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+            {
+                IEvviTia proxy = channelFactory.CreateChannel();
+                string newPassword = null;
+                var status = proxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), Application.Context.Instance.UserContext.MasterKey.Plaintext, StringManager.GetString("EmailPasswordResetSubject"), StringManager.GetString("EmailPasswordResetBody"), ref newPassword);
+                if (status == RequestStatus.OK)
+                {
+                    proxy.AddUserHistoryEvent(new UserHistory { ClientComputer = Environment.MachineName, EventType = UserHistory.UserHistoryEventType.PasswordManagerReset, UserId = user.Id, User = Application.Context.Instance.UserContext.CurrentUserName() });
+                    MessageBox.Show(string.Format(StringManager.GetString("ManagerAccountPasswordSChangedAndSent"), user.Email), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                else if (status == RequestStatus.CouldNotSendEmail)
+                {
+                    MessageBox.Show(string.Format(StringManager.GetString("ManagerAccountPasswordChangedEmailFail"), user.Email), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else
+                {
+                    MessageBox.Show(StringManager.GetString("CouldNotUpdateUser"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+                ((IClientChannel)proxy).Close();
+            }
+            LoadUsers();
+        }
+
+        private void UserAuditReportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = SelectedUser();
+            if (user != null && HasEntitlement(FunctionalEntitlement.Area.UserReports))
+            {
+                new AuditReportWindow(user.Id, user.Name, AuditMode.Users) { Owner = this }.ShowDialog();
+            }
+        }
+
+        #endregion Users
+
+        #region Manager
+
+        private void ChangeMasterPasswordButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("ChangeMasterPasswordButton");
+            if (HasEntitlement(FunctionalEntitlement.Area.MasterPassword))
+            {
+                new MasterPasswordWindow(CurrentlyTouringTheApp) { Owner = this }.ShowDialog();
+            }
+        }
+
+        private void BackupKeysButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (HasEntitlement(FunctionalEntitlement.Area.BackupKeys))
+            {
+                new BackupKeysWindow(CurrentlyTouringTheApp) { Owner = this }.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// The kit holds the manager's own logon details and the master key.
+        /// </summary>
+        private void EmergencyKeyButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (HasEntitlement(FunctionalEntitlement.Area.BackupKeys))
+            {
+                var user = Application.Context.Instance.UserContext.User;
+                new EmergencyKitWindow { Owner = this, Username = user.Name, Email = user.Email, MasterKey = Application.Context.Instance.UserContext.MasterKey.Plaintext, Server = Application.Context.Instance.ProgramInfo.ServerName }.ShowDialog();
+            }
+        }
+
+        private void ManagerSettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            TourGoNext("ManagerSettingsButton");
+            if (HasEntitlement(FunctionalEntitlement.Area.Settings))
+            {
+                new ManagerSettings(CurrentlyTouringTheApp) { Owner = this }.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// Backs up the repository and the server database into a zip file.
+        /// </summary>
+        private void BackupDatabaseButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (HasEntitlement(FunctionalEntitlement.Area.Repo) && JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.BackingUpDatabase, Zone = JobBoard.JobZone.Database }))
+            {
+                var jobId = JobBoard.Post(new JobBoard.Job { Type = JobBoard.JobType.BackingUpDatabase, Zone = JobBoard.JobZone.Database });
+                new RepoManager { ProgressWindow = ProgressWindow, ToastManager = ToastManager, BackupMode = true, Owner = this, CloneDatabaseFile = true }.CloneToLoacal();
+                JobBoard.Remove(jobId);
+            }
+        }
+
+        #endregion Manager
+
+        #region Help
+
+        private void HelpButton_Click(object sender, RoutedEventArgs e)
+        {
+            Help.ContextHelp.Show(Help.ContextHelp.eFeature.GettingStartedHelp);
+        }
+
+        private void AboutButton_Click(object sender, RoutedEventArgs e)
+        {
+            new AboutWindow { Owner = this }.ShowDialog();
+        }
+
+        private void MyAccountButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (HasEntitlement(FunctionalEntitlement.Area.EditCurrentUser))
+            {
+                new UserEditWindow { Owner = this }.ShowDialog();
+            }
+        }
+
+        #endregion Help
     }
 }

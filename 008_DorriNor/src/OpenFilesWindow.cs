@@ -77,6 +77,11 @@ namespace DorriNor
         /// </summary>
         private ObservableCollection<OpenFilesWindowItem> _openFiles = new ObservableCollection<OpenFilesWindowItem>();
 
+        /// <summary>
+        /// The list view's height from the layout, which the information panel shares.
+        /// </summary>
+        private readonly double _listHeight;
+
         public OpenFilesWindow(Label placeholderLabel, ListView openfileListView)
         {
             EmptyPlaceholderLabel = placeholderLabel;
@@ -84,6 +89,7 @@ namespace DorriNor
             // The list view binds to this collection once, so Populate clears and refills it
             // rather than replacing it, which would leave the view bound to the old collection.
             OpenFilesListView.ItemsSource = _openFiles;
+            _listHeight = OpenFilesListView.Height;
 
             WindowIsShowing = false;
         }
@@ -165,13 +171,8 @@ namespace DorriNor
                 .Where(x => x.DataObject.IsBereaved() || x.DataObject.HasNoProcess())
                 .FirstOrDefault() == null ? Visibility.Collapsed : Visibility.Visible;
 
-            // When the panel is collapsed, the list view takes 32 units of height. This runs on
-            // every Populate, so each refresh with no action items adds another 32; for example,
-            // three refreshes add 96.
-            if (InformationPanel.Visibility == Visibility.Collapsed)
-            {
-                OpenFilesListView.Height += 32;
-            }
+            // When the panel is collapsed, the list view takes its 32 units of height.
+            OpenFilesListView.Height = InformationPanel.Visibility == Visibility.Collapsed ? _listHeight + 32 : _listHeight;
         }
 
         /// <summary>

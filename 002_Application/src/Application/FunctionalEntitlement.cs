@@ -117,8 +117,7 @@ namespace Application
 					ret = Status.TrialExpired;
 				else if (Context.Instance.LicenceClaim.ReAuthRequired)
 					ret = Status.RequiresReAuth;
-				else if (subscriptionTimeRemaining.Days < 0 && subscriptionTimeRemaining.Days < -7 &&
-				         subscriptionTimeRemaining.Days > -8)
+				else if (subscriptionTimeRemaining.Days < 0 && subscriptionTimeRemaining.Days > -8)
 					ret = Status.SubscriptionExpired;
 				else if (subscriptionTimeRemaining.Days < 0 && subscriptionTimeRemaining.Days <= -8)
 					ret = Status.SubscriptionExpiredStop;

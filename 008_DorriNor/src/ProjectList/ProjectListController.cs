@@ -393,10 +393,16 @@ namespace DorriNor.ProjectList
         }
 
         /// <summary>
-        /// This is the same as the overload above, but it takes the server's FileItem directly.
+        /// This is the same as the overload above, but it takes the server's FileItem directly,
+        /// for a folder that may not have been loaded in this session (the open-files panel lists
+        /// files opened earlier); such a folder has no item to update.
         /// </summary>
         public void UpdateProjectFileItem(int folderId, FileItem fileitem)
         {
+            if (!_projectItems.ContainsKey(folderId))
+            {
+                return;
+            }
             ProjectListFileItem item = _projectItems[folderId].Where(x => x.DataObject.Id == fileitem.Id).FirstOrDefault();
             if (item != null)
             {
