@@ -299,6 +299,7 @@ namespace DorriNor
 
         private void CloneRepoToLocalButton_Click(object sender, RoutedEventArgs e)
         {
+            TourGoNext("RepositoryButton");
             // The job board must allow a clone in the Repo zone before the job is posted.
             if (JobBoard.Instance.CanStartJob(new JobBoard.JobQuery() { Type = JobBoard.JobType.CloneRepoToLocal, Zone = JobBoard.JobZone.Repo }))
             {
