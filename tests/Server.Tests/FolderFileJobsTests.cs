@@ -100,7 +100,7 @@ namespace Server.Tests
             a.Name = "J8a2";
             Assert.Equal(OK, server.UpdateProjectFolder(ref a, alice.Name));
             Assert.True(Directory.Exists(Path.Combine(repo, "J8a2", "J8b")));
-            a.FolderKey = "key";
+            a.FolderKey = GVSecurity.SecurityContext.Instance.EncryptString("key", new GVSecurity.Password(ServerFixture.MasterKey));
             Assert.Equal(OK, server.UpdateProjectFoldersKey(new List<FolderItem> { a }, alice.Name));
             Assert.Contains(server.GetAllFolderKeys(alice.Name, alice.Password), k => k.Name == "J8a2");
 

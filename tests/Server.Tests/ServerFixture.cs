@@ -18,6 +18,11 @@ namespace Server.Tests
 
     public class ServerFixture : IDisposable
     {
+        /// <summary>
+        /// The company master key; every folder key in the shared store is encrypted under it.
+        /// </summary>
+        public const string MasterKey = "Master-key-of-the-tests-1";
+
         public ServerFixture()
         {
             Folder = Path.Combine(Path.GetTempPath(), "DorriNorServerTests" + Guid.NewGuid().ToString("N"));

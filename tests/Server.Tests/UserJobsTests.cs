@@ -15,9 +15,10 @@ namespace Server.Tests
     /// Issue 6's jobs (logon, users, keys and passwords, email verification, access rights), called on
     /// the EvviTia service class as WCF dispatches to it, with the client's own hashing and keys.
     /// </summary>
-    public class UserJobsTests : IClassFixture<ServerFixture>
+    [Collection("Server")]
+    public class UserJobsTests
     {
-        private const string MasterKey = "Master-key-of-the-tests-1";
+        private const string MasterKey = ServerFixture.MasterKey;
         private static readonly string Version = typeof(EvviTia.EvviTia).Assembly.GetName().Version.ToString();
         private readonly EvviTia.EvviTia server;
 
