@@ -132,17 +132,9 @@ namespace DorriNor
 
         #region Window
 
-        /// <summary>
-        /// A user who has not finished onboarding (checked e-mail address, own password) is
-        /// welcomed first.
-        /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             MakeEdition();
-            if (!Application.Context.Instance.UserContext.User.OnBoarded)
-            {
-                new Welcome.WelcomeWindow(Application.Context.Instance.UserContext.User) { Owner = this }.ShowDialog();
-            }
             ArrangeWindowForCurrentUser();
             OpenFilesWindow.Populate();
         }
