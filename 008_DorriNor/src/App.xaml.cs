@@ -70,21 +70,26 @@ namespace DorriNor
 					{
 						if (setupWindow.CompanyType == ServerSetupWindow.TypeOfCompany.New)
 						{
+							// A new company skips logon and database setup (the wizard signed the
+							// manager on), so the licence claim a logon loads is loaded here.
+							context.StartUpChecks();
+
 							MainWindow window = new MainWindow();
 
 							Current.MainWindow = window;
 
 							window.ShowDialog();
 
-							// A new company skips logon and database setup; if setup is cancelled
-							// or returns another type, neither branch runs and the process stays
-							// alive with no window.
 							Shutdown();
 						}
 						else if (setupWindow.CompanyType == ServerSetupWindow.TypeOfCompany.Existing)
 						{
 							showLogon = true;
 						}
+					}
+					else
+					{
+						Shutdown();
 					}
 				}
 				else
@@ -108,6 +113,10 @@ namespace DorriNor
 
 					if (output == true)
 					{
+						// A user who has not finished onboarding is welcomed before the main window.
+						if (!context.UserContext.User.OnBoarded)
+							new Welcome.WelcomeWindow(context.UserContext.User).ShowDialog();
+
 						bringToMain = true;
 					}
 

@@ -37,6 +37,7 @@ namespace DorriNor
         {
             InitializeComponent();
             CurrentlyTouringTheApp = touringTheApp;
+            BackupNameEdit.Text = CreateUniqueFilename();
             // DpiAware is called after InitializeComponent because it sets the Source of
             // PasswordInfoImage, which exists only once the XAML has loaded.
             DpiAware();

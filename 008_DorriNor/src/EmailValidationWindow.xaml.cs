@@ -112,8 +112,9 @@ namespace DorriNor
                         User.ShouldValidateEmail = false;
 
                         // The second argument is the name of the user signed in to the context,
-                        // which may not be the user being verified.
-                        proxy.UpdateUser( User, Context.Instance.UserContext.User.Name );
+                        // which may not be the user being verified; at logon nobody is signed in
+                        // yet.
+                        proxy.UpdateUser( User, Context.Instance.UserContext.CurrentUserName() );
 
                         this.DialogResult = true;
                         this.Close();

@@ -405,7 +405,7 @@ namespace DorriNor
             // Refused while any job uses this asset or while a repository clone is running.
             if( Jobs.Find( j => j.AssetId == jobQuery.AssetId || j.Type == JobType.CloneRepoToLocal ) != null )
             {
-                System.Windows.Forms.MessageBox.Show( ResourceStringManager.Instance.ResourceManager.GetString( "SelectedProjectFolderIsBusy" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
+                System.Windows.Forms.MessageBox.Show( string.Format( ResourceStringManager.Instance.ResourceManager.GetString( "SelectedProjectFolderIsBusy" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ) ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
                 return false;
             }
 
@@ -448,7 +448,7 @@ namespace DorriNor
                j.Type == JobType.SharingFiles ) == null )
                 return true;
 
-            System.Windows.Forms.MessageBox.Show( ResourceStringManager.Instance.ResourceManager.GetString( "SelectedProjectFolderIsBusy" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
+            System.Windows.Forms.MessageBox.Show( string.Format( ResourceStringManager.Instance.ResourceManager.GetString( "SelectedProjectFolderIsBusy" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ) ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
             return false;
         }
 

@@ -172,7 +172,11 @@ namespace DorriNor
             {
                 if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(uerb.passwordEdit.Password))== DataControllers.RequestStatus.OK)
                 {
-                    this.DialogResult = true;
+                    // The same checks as a plain logon; they also load the licence claim.
+                    bool passed = StartupChecks();
+                    if (!passed)
+                        Context.Instance.UserContext.Logout();
+                    this.DialogResult = passed;
                 }
                 else
                 {
@@ -357,6 +361,7 @@ namespace DorriNor
             }
             else if (logonResult == DataControllers.RequestStatus.ValidateEmailRequired)
             {
+                ValidateUsersEmailAddress();
             }
             else
             {

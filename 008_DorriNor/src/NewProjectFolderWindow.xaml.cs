@@ -196,7 +196,7 @@ namespace DorriNor
         // Display a progress meter while background job is going on
         //
         //***********************************************************
-        private bool AddUserAccessToNewFolder(ref IEvviTia serverProxy, FolderItem folder)
+        private void AddUserAccessToNewFolder(ref IEvviTia serverProxy, FolderItem folder)
         {
             var asyncRequest = new BackgroundWorker { WorkerReportsProgress = true };
             createButton.IsEnabled = false;
@@ -278,15 +278,23 @@ namespace DorriNor
             {
                 // must be on UI thread to perform GUI changes
 
-                status = TreeController.AddUserAccessToNewFolder(usersWithNoAccess, folder);
+                // A share key the worker could not store leaves the grant incomplete.
+                status = e2.Error != null ? RequestStatus.Fail : TreeController.AddUserAccessToNewFolder(usersWithNoAccess, folder);
                 createButton.IsEnabled = true;
                 NewFolderProgress.Visibility = Visibility.Collapsed;
+
+                // The outcome is known only once the background work has finished.
+                if (status == RequestStatus.OK)
+                {
+                    ToastManager.ShowSuccess(ResourceStringManager.Instance.ResourceManager.GetString("Title"), _resourceManager.GetString("ProjectFolderCreated"));
+                }
+                else
+                {
+                    MessageBox.Show(_resourceManager.GetString("ProjectFolderCreatedNoAcessRights"), _resourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Information);
+                }
             };
 
             asyncRequest.RunWorkerAsync();
-            // RunWorkerAsync returns immediately, so this line reads status before the completion
-            // handler has run.
-            return status == RequestStatus.OK;
 
 
         }
@@ -337,14 +345,7 @@ namespace DorriNor
                 ParentItem.Items.Add(newFolder);
                 created = true;
 
-                if(AddUserAccessToNewFolder(ref serverProxy, newFolder.DataObject))
-                {
-                    ToastManager.ShowSuccess(ResourceStringManager.Instance.ResourceManager.GetString("Title"), _resourceManager.GetString("ProjectFolderCreated"));
-                }
-                else
-                {
-                    MessageBox.Show(_resourceManager.GetString("ProjectFolderCreatedNoAcessRights"), _resourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Information);
-                }
+                AddUserAccessToNewFolder(ref serverProxy, newFolder.DataObject);
                 
             }
 

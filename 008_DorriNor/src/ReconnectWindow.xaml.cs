@@ -255,6 +255,7 @@ namespace DorriNor
                                                                     // stays in input mode.
                                                                     PasswordHasBeenReset = true;
                                                                     Username = username;
+                                                                    Password = newPassword;
                                                                 }
                                                             }
                                                         }
@@ -278,7 +279,8 @@ namespace DorriNor
                 {
                     MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ManagerAccountPasswordSChangedAndSent"), user.Email),
                                      ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                    Close();
+                    // The logon window takes the username and new password from a true result.
+                    DialogResult = true;
                 }
                 else if (passwordResetResult == DataControllers.RequestStatus.CouldNotSendEmail)
                 {

@@ -36,7 +36,7 @@ namespace DorriNor.Verification_Windows
             {
                 IsValid = true;
                 Close();
-                MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("EmailAddressValidatedMessage"),
+                MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("EmailAddressValidatedMessage"), EmailAddress),
                     ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK,
                     MessageBoxImage.Asterisk);
                 return;

@@ -458,7 +458,7 @@ namespace DorriNor.Controls.ProjectTree
         /// </summary>
         private void AddItemToFolderCollection(ProjectTreeFolderItem pa, int userId, ref IEvviTia proxy)
         {
-            string path = @"../Resources/Images/projecttree/" + DpiPath + pa.DataObject.Icon;
+            string path = @"/Resources/Images/projecttree/" + DpiPath + pa.DataObject.Icon;
             pa.IconPath = path;
             pa.HasAccess = true;
 
@@ -478,7 +478,7 @@ namespace DorriNor.Controls.ProjectTree
                 else
                 {
                     pa.DataObject.Enabled = false;
-                    pa.IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Disabled);
+                    pa.IconPath = @"/Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Disabled);
                     pa.DataObject.Expanded = false;
                 }
 
@@ -486,7 +486,7 @@ namespace DorriNor.Controls.ProjectTree
                 // icon even when it is also locked.
                 if (pa.DataObject.FolderStatus == FolderItem.Status.Deleted)
                 {
-                    pa.IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Deleted);
+                    pa.IconPath = @"/Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Deleted);
                 }
             }
 
@@ -604,7 +604,7 @@ namespace DorriNor.Controls.ProjectTree
                     {
                         newProjectFolder = new ProjectTreeFolderItem(newItem)
                         {
-                            IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(folderType),
+                            IconPath = @"/Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(folderType),
                             Parent = parent
                         };
 
@@ -696,7 +696,7 @@ namespace DorriNor.Controls.ProjectTree
                                 // the collection with the deleted icon. A purge always removes it.
                                 if (ShoudIncludeDeletedRecords && !shouldDeleteRecords)
                                 {
-                                    item.IconPath = @"Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Deleted);
+                                    item.IconPath = @"/Resources/Images/projecttree/" + DpiPath + FolderType.ToIcon(FolderType.Type.Deleted);
                                 }
                                 else
                                 {
