@@ -215,7 +215,7 @@ namespace DorriNor
                                 status = httpChannel.ActivateServer(CurrentProductCode, out errorValue);
                                 if (status != RequestStatus.OK)
                                 {
-                                    MessageBox.Show(error, ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    MessageBox.Show(errorValue, ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                                 }
                             }
                         }

@@ -193,10 +193,8 @@ namespace DorriNor.Model
                 {
                     Logger.Instance.Log(e);
 
-                    // An exception after the access check is logged and returns the status already
-                    // set. That status is still Success when the failure happens while writing, so
-                    // the caller gets Success even without a complete file.
-                    return stat;
+                    // A download broken off part way leaves no usable file.
+                    return RequestStatus.CouldNotDownloadFile;
                 }
             }
             else
