@@ -700,7 +700,7 @@ namespace DorriNor
         /// <summary>
         /// Every left press resets the drag state. A folder drag is recorded only when folder moves
         /// are enabled and the press lands inside a TreeViewItem. The children list is filled from
-        /// the tree's selected item at the time of the press.
+        /// the pressed item, the folder that is dragged.
         /// </summary>
         private void ProjectTree_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -725,7 +725,7 @@ namespace DorriNor
                     var item = ((dependencyObject as TreeViewItem).Header as ProjectTreeFolderItem);
                     SelectedFoldersDragItem.Add(item);
                     projectListView.PerformingDragOperation = PerformingDragOperation;
-                    ProjectFolderController.CollectAllChildren(ref SelectedDragFolderChildren, projectTree.SelectedItem as ProjectTreeFolderItem);                
+                    ProjectFolderController.CollectAllChildren(ref SelectedDragFolderChildren, item);                
                 }
             }
 
