@@ -67,12 +67,16 @@ namespace DorriNor
             // Read before Name is assigned, so UpdateFolder gets the source from before the
             // rename.
             string originalSource = ParentItem.DataObject.RelativeSource;
-            // The item is renamed before the server call. It keeps the new name whatever the
-            // result is.
+            string originalName = ParentItem.DataObject.Name;
+            // The item is renamed before the server call, which sends it.
             ParentItem.DataObject.Name = name;
 
             ProjectTreeController fc = new ProjectTreeController();
             DataControllers.RequestStatus result = fc.UpdateFolder(ParentItem, nameHasChanged, originalSource);
+
+            // A refused rename leaves the folder as it was.
+            if (result != DataControllers.RequestStatus.OK)
+                ParentItem.DataObject.Name = originalName;
 
             if (result == DataControllers.RequestStatus.OK)
             {
