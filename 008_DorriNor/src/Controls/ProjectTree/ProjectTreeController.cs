@@ -1367,7 +1367,9 @@ namespace DorriNor.Controls.ProjectTree
 
                     ((ICommunicationObject)proxy).Close();
 
-                    if (rs == RequestStatus.AssetIsLocked)
+                    // The server refuses with AccessDenied while another user who is logged on
+                    // holds the lock.
+                    if (rs == RequestStatus.AccessDenied)
                     {
                         MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FolderCanNotBeEditedLocked"), lockOwner),
                                         ResourceStringManager.Instance.ResourceManager.GetString("Title"),
