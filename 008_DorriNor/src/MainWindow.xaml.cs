@@ -295,13 +295,10 @@ namespace DorriNor
             // The job board must allow a clone in the Repo zone before the job is posted.
             if (JobBoard.Instance.CanStartJob(new JobBoard.JobQuery() { Type = JobBoard.JobType.CloneRepoToLocal, Zone = JobBoard.JobZone.Repo }))
             {
-                var JobId = JobBoard.Post(new JobBoard.Job() { Type = JobBoard.JobType.CloneRepoToLocal });
-
-                // The clone runs synchronously, so the CloneRepoToLocal job stays posted for its
-                // whole run.
+                // The clone runs on a worker, and RepoManager keeps the CloneRepoToLocal job
+                // posted for its whole run.
                 var rm = new RepoManager(){ProgressWindow = ProgressWindow, ToastManager = ToastManager, BackupMode = false, Owner = this, CloneDatabaseFile = false};
                 rm.CloneToLoacal(CurrentlyTouringTheApp);
-                JobBoard.Remove(JobId);
             }
         }
 
@@ -1472,9 +1469,7 @@ namespace DorriNor
         {
             if (HasEntitlement(FunctionalEntitlement.Area.Repo) && JobBoard.CanStartJob(new JobBoard.JobQuery { Type = JobBoard.JobType.BackingUpDatabase, Zone = JobBoard.JobZone.Database }))
             {
-                var jobId = JobBoard.Post(new JobBoard.Job { Type = JobBoard.JobType.BackingUpDatabase, Zone = JobBoard.JobZone.Database });
                 new RepoManager { ProgressWindow = ProgressWindow, ToastManager = ToastManager, BackupMode = true, Owner = this, CloneDatabaseFile = true }.CloneToLoacal();
-                JobBoard.Remove(jobId);
             }
         }
 

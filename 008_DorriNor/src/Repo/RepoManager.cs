@@ -119,6 +119,9 @@ namespace DorriNor.Repo
             try
             {
                 var bw = new BackgroundWorker { WorkerReportsProgress = true };
+                // The job stays posted until the worker completes, so the job board sees the
+                // clone or backup for its whole run.
+                int jobId = JobBoard.Instance.Post(new JobBoard.Job { Type = BackupMode ? JobBoard.JobType.BackingUpDatabase : JobBoard.JobType.CloneRepoToLocal, Zone = JobBoard.JobZone.Repo });
                 bw.DoWork += new DoWorkEventHandler(
                     delegate (object s, DoWorkEventArgs ee)
                     {
@@ -244,6 +247,7 @@ namespace DorriNor.Repo
                 bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
                     delegate (object s, RunWorkerCompletedEventArgs ee)
                     {
+                        JobBoard.Instance.Remove(jobId);
                         ProgressWindow.Complete = true;
                         ProgressWindow.Hide();
 
