@@ -265,7 +265,7 @@ namespace DorriNor
             // The context is pointed at the chosen server before the sign-in call.
             Context.Instance.SetDatabaseAndServerDetails(serverComputerName, item.IpAddress);
 
-            // COMMSERROR stays the result if the delegate never assigns it. It then falls through
+            // Fail stays the result if the delegate never assigns it. It then falls through
             // to the final branch and counts as a failed attempt.
             DataControllers.RequestStatus logonResult = RequestStatus.Fail;
 

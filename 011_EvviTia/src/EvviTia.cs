@@ -1194,16 +1194,15 @@ namespace EvviTia
                 var title = string.Format(emailTitle, "DorriNor");
                 var body = string.Format(emailBody, "DorriNor",newPassword);
 
-                if (SendEmail( user.Email, title,body))
+                // The user's new keys are saved before the mail goes, so the folder keys just
+                // re-encrypted for them stay readable even when the mail fails.
+                if (UpdateUser(user, managerName) != RequestStatus.OK)
                 {
-                    if (UpdateUser(user, managerName) != RequestStatus.OK)
-                    {
-                        return RequestStatus.Fail;
-                    }
-                    else
-                    {
-                        return RequestStatus.OK;
-                    }
+                    return RequestStatus.Fail;
+                }
+                else if (SendEmail( user.Email, title,body))
+                {
+                    return RequestStatus.OK;
                 }
                 else
                 {

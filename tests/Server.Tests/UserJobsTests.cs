@@ -150,9 +150,10 @@ namespace Server.Tests
             Assert.Contains("Password: " + newPassword, MailTo("carl@example.com"));
             Assert.Equal(RequestStatus.PasswordRefresh, server.AttemptLogon("carl", Hash(newPassword), Version, out user));
 
-            // A mail that cannot be sent and a user row that cannot be written each report their own failure.
+            // A mail that cannot be sent (the new keys are kept all the same) and a user row that cannot be written each report their own failure.
             var noMail = AddUser("nomail", User.EUserRoles.Reader, "not an address");
             Assert.Equal(RequestStatus.CouldNotSendEmail, server.ResetUserAccount(noMail, "mgr", MasterKey, "{0}", "{1}", ref newPassword));
+            Assert.Equal(RequestStatus.PasswordRefresh, server.AttemptLogon("nomail", Hash(newPassword), Version, out _));
             var ghost = new User { Id = 999, Name = "ghost", Email = "ghost@example.com" };
             Assert.Equal(RequestStatus.Fail, server.ResetUserAccount(ghost, "mgr", MasterKey, "{0}", "{1}", ref newPassword));
         }

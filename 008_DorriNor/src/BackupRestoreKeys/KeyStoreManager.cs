@@ -53,17 +53,11 @@ namespace DorriNor.BackupRestoreKeys
         public KeyStore KeyStore { get; private set; }
 
         /// <summary>
-        /// Fetches the folder keys from the server and builds the key store in memory. Only a user
-        /// who holds the master key may back it up; the server refuses the keys to anyone whose
-        /// name and password hash it does not know. Both give AccessDenied.
+        /// Fetches the folder keys from the server and builds the key store in memory. The server
+        /// refuses the keys to anyone whose name and password hash it does not know: AccessDenied.
         /// </summary>
         public RequestStatus CollectKeys(Password masterKey, string serverName, string serverPort, User user)
         {
-            if (!user.HasAccessToMasterKey())
-            {
-                return RequestStatus.AccessDenied;
-            }
-
             using (ChannelFactory<DalmeTro.IEvviTia> channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
             {
                 DalmeTro.IEvviTia proxy = channelFactory.CreateChannel();

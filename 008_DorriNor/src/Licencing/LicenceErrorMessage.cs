@@ -54,7 +54,7 @@ namespace DorriNor.Licencing
                     break;
 
                 case RequestStatus.Lime_TrialExtExpiredException:
-                    // LicenceHasExpired shows the same text as TrialHasExpired.
+                    // An expired trial extension shows the same text as an expired trial.
                     message = "Your DorriNor trial has now expired. To continue using DorriNor you must purchase a valid activation code.";
                     break;
 

@@ -14,7 +14,6 @@ namespace SparkPost
 {
     public enum SendingModes
     {
-        Async,
         Sync
     }
 

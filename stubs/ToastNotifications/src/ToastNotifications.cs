@@ -111,10 +111,7 @@ namespace ToastNotifications.Position
 
     public enum Corner
     {
-        TopRight,
-        TopLeft,
-        BottomRight,
-        BottomLeft
+        BottomRight
     }
 
     /// <summary>

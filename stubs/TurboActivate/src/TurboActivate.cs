@@ -8,9 +8,9 @@ namespace Licencing
         /// <summary>
         /// Keeps the version GUID; never throws, so LicenceManager always has an instance.
         /// </summary>
-        public TurboActivate(string vGUID, string pdetsFilename = null)
+        public TurboActivate(string versionGuid, string productDetails = null)
         {
-            VersionGuid = vGUID;
+            VersionGuid = versionGuid;
         }
 
         public string VersionGuid { get; }
@@ -20,7 +20,7 @@ namespace Licencing
             return false;
         }
 
-        public IsGenuineResult IsGenuine(uint daysBetweenChecks, uint graceDaysOnInetErr, bool skipOffline, bool offlineShowInetErr)
+        public IsGenuineResult IsGenuine(uint days, uint graceDays, bool offlineAllowed, bool showOfflineError)
         {
             return IsGenuineResult.NotGenuine;
         }
