@@ -227,7 +227,7 @@ namespace EvviTia
         {
             try
             {
-                Stream file = File.OpenRead(filePath);
+                Stream file = new MemoryStream(File.ReadAllBytes(filePath));
                 return file;
             }
             catch (Exception ex)

@@ -184,6 +184,8 @@ namespace Server.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, Download(two));
             Assert.Equal((int)Downloaded, Assert.Single(server.GetHistoryForFile(one.Id)).EventType);
 
+            // Under Mono, WCF never closes a download's stream: it must not hold the file open.
+            server.GetFileFromServer(two.Id, two.SecuredFileName, alice.Name, Downloaded, "pc", "").CopyTo(Stream.Null);
             server.UpdateFileToServer(new UploadFileRequest { Path = two.SecuredFileName, Stream = new MemoryStream(new byte[] { 4 }) });
             Assert.Equal(new byte[] { 4 }, Download(two));
             Assert.Single(Directory.GetFiles(f.RelativeSource, "small*"));
