@@ -243,8 +243,8 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Only a Download event checks lock state and readiness. Any other event type gets OK as
-        /// soon as the record exists, deleted records included.
+        /// Only a Download or Edit event checks lock state and readiness. Any other event type gets
+        /// OK as soon as the record exists, deleted records included.
         /// </summary>
         public RequestStatus FileIsReadyForDownload(FileItem fi, FileHistory.FileHistoryEventType fileHistoryEventType)
         {
@@ -256,7 +256,7 @@ namespace DataControllers
             }
             else
             {
-                if (fileHistoryEventType == FileHistory.FileHistoryEventType.Downloaded)
+                if (fileHistoryEventType == FileHistory.FileHistoryEventType.Downloaded || fileHistoryEventType == FileHistory.FileHistoryEventType.Edited)
                 {
                     // The Locked property is checked before Status. A locked file therefore
                     // reports AssetIsLocked, not AssetIsNotReady.

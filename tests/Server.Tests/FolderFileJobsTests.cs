@@ -233,6 +233,9 @@ namespace Server.Tests
             var locked = NewFile(f, "locked", new byte[] { 1 });
             server.LockFileToUser(locked.Id, bob.Name);
             Assert.Equal(AssetIsLocked, server.CanDownloadFile(alice.Name, alice.Password, f.ID, locked, Downloaded));
+            Assert.Equal(AssetIsLocked, server.CanDownloadFile(alice.Name, alice.Password, f.ID, locked, FileHistory.FileHistoryEventType.Edited));
+            Assert.Equal(OK, server.RemoveFileLockFromFile(server.GetFileItemOrNull(locked), bob.Name));
+            Assert.Equal(OK, server.CanDownloadFile(alice.Name, alice.Password, f.ID, locked, FileHistory.FileHistoryEventType.Edited));
         }
 
         [Fact]
