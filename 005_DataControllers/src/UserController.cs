@@ -568,6 +568,10 @@ namespace DataControllers
                 // every existing secret.
                 var decryptedOldPrivateKey = SecurityContext.Instance.DecryptString(user.PrivateKey,
                     new Password(oldPass));
+                if (decryptedOldPrivateKey == null)
+                {
+                    return SecurityResponse.Type.DecryptionFailed;
+                }
 
                 string decryptedMasterKeyPassword = null;
                 if (user.HasAccessToMasterKey() && !string.IsNullOrEmpty(encryptedMasterKey))

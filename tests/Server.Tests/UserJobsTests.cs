@@ -159,6 +159,16 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void PasswordChangeWithAWrongOldPasswordIsRefusedForAUserWithoutKeys()
+        {
+            AddUser("rita", User.EUserRoles.Reader);
+            Assert.Equal(RequestStatus.OK, server.GetUser("rita", Hash("rita-pass"), out var user));
+            user.Password = "rita-new";
+            Assert.Equal(SecurityResponse.Type.DecryptionFailed, server.UpdateUsersSecurityKeysAndAssets(ref user, "wrong-old"));
+            Assert.Equal(RequestStatus.OK, server.AttemptLogon("rita", Hash("rita-pass"), Version, out _));
+        }
+
+        [Fact]
         public void EmailTokenValidatesOnceAndManagerPinIsMailed()
         {
             var dora = AddUser("dora", User.EUserRoles.Contributor);
