@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using DataControllers;
 using DataObjects.Model;
@@ -20,19 +21,6 @@ namespace DorriNorFileController
         public static void Main(string[] args)
         {
             bool isEditing = args[6] == "Edit";
-            string fileHash = SecurityContext.Instance.GetFileHash(args[0]);
-            Process viewer = Process.Start(new ProcessStartInfo(args[0]) { UseShellExecute = true });
-            string viewerName = string.Empty;
-            try
-            {
-                // A handler that passes the file on to a running instance leaves no process to watch.
-                viewerName = viewer?.ProcessName ?? string.Empty;
-            }
-            catch (InvalidOperationException)
-            {
-                // The viewer has already exited; the record is marked closed below.
-            }
-
             var openFile = new OpenFile
             {
                 Filepath = args[0],
@@ -40,18 +28,41 @@ namespace DorriNorFileController
                 FolderId = int.Parse(args[2]),
                 UserName = args[3],
                 UserId = int.Parse(args[4]),
-                FileHash = fileHash,
+                FileHash = SecurityContext.Instance.GetFileHash(args[0]),
                 Status = (int)(isEditing ? OpenFileStatus.Status.OpenForEditing : OpenFileStatus.Status.OpenForViewing),
                 ServerName = args[7],
                 ServerPort = args[8],
-                Process = viewerName,
-                ProcessId = viewer?.Id ?? -1
+                Process = string.Empty,
+                ProcessId = -1
             };
 
+            // Recorded before the viewer starts, so that LorreVan cleans up even when it cannot start.
             var openFileController = new OpenFileController();
             openFileController.Add(ref openFile);
 
-            viewer?.WaitForExit();
+            try
+            {
+                Process viewer = Process.Start(new ProcessStartInfo(args[0]) { UseShellExecute = true });
+                if (viewer == null)
+                {
+                    // The file went to a program already running: no process to watch, so the record
+                    // is kept for the Open files panel (Accept or Discard).
+                    openFile.Status = (int)(isEditing ? OpenFileStatus.Status.OpenForEditingNoParentProcess : OpenFileStatus.Status.OpenForViewingNoParentProcess);
+                    openFileController.Update(openFile);
+                    return;
+                }
+
+                openFile.ProcessId = viewer.Id;
+                openFile.Process = viewer.ProcessName;
+                openFileController.Update(openFile);
+                viewer.WaitForExit();
+            }
+            catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
+            {
+                // No program could open the file, or the viewer has already exited; the record is
+                // marked closed below.
+            }
+
             openFile.Status = (int)(isEditing ? OpenFileStatus.Status.EditingClosed : OpenFileStatus.Status.ViewingClosed);
             openFileController.Update(openFile);
         }
