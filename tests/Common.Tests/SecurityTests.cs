@@ -36,6 +36,28 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void ReaderOpensASharedFileOnlyWithTheSharePassword()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            string plain = Path.Combine(folder, "plan.pdf");
+            byte[] content = { 0, 1, 2, 255, 37 };
+            File.WriteAllBytes(plain, content);
+            // As FileShareManager shares it: plan.pdf.gv under the share password.
+            Security.EncryptFile(new Password("share pw"), plain, out string shared);
+            File.Delete(plain);
+
+            System.Console.SetIn(new StringReader("wrong pw\n"));
+            DorriNorReader.Program.Main(new[] { shared });
+            Assert.False(File.Exists(plain));
+
+            System.Console.SetIn(new StringReader("share pw\n"));
+            DorriNorReader.Program.Main(new[] { shared });
+            Assert.Equal(content, File.ReadAllBytes(plain));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void MasterKeyOpensThroughKeyPairOnlyWithUserPassword()
         {
             var password = new Password("user password");
