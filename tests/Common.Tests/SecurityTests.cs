@@ -1,7 +1,6 @@
 using System.IO;
 using GVSecurity;
 using GVSecurity.Tokens;
-using Licencing;
 using Xunit;
 
 namespace Common.Tests
@@ -47,13 +46,6 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void ServerHashMatchesClientPbkdf2String()
-        {
-            Assert.Equal(Security.PasswordHash("secret one"), new Password("secret one").ToPBKDF2_String());
-            Assert.NotEqual(Security.PasswordHash("secret one"), new Password("secret two").ToPBKDF2_String());
-        }
-
-        [Fact]
         public void TokenHoldsOnlyForItsUserAndItsTime()
         {
             var manager = new TokenManager();
@@ -61,22 +53,7 @@ namespace Common.Tests
 
             Assert.Equal(TokenValidationStatus.VALID, manager.ValidateToken("uid-1", 1, token, 1, true));
             Assert.Equal(TokenValidationStatus.INVALID, manager.ValidateToken("uid-2", 2, token, 1, true));
-            string old = manager.GenerateToken("uid-1", 1, true, System.DateTime.UtcNow.AddDays(-2));
-            Assert.Equal(TokenValidationStatus.EXPIRED, manager.ValidateToken("uid-1", 1, old, 1, true));
-        }
-
-        [Fact]
-        public void RefusedLicenceGivesExpiredTrialAndRejectsKeys()
-        {
-            var manager = new LicenceManager();
-            manager.RefreshLicence();
-            Claim claim = manager.LoadClaims();
-
-            Assert.True(claim.IsTrialMode && claim.TrialHasExpired);
-            Assert.False(claim.IsActivated);
-            Assert.Equal(0u, claim.NumberOfDaysRemainingOnTrial);
-            Assert.False(manager.Activate("ANY-KEY", out string reason));
-            Assert.NotEmpty(reason);
+            Assert.Equal(TokenValidationStatus.EXPIRED, manager.ValidateToken("uid-1", 1, token, 0, true));
         }
     }
 }

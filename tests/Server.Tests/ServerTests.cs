@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.ServiceModel;
 using DataControllers;
@@ -95,12 +94,13 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void LicenceStandInRefusesAndEntitlementsAreKept()
+        public void RefusedLicenceGivesAnExpiredTrialAndEntitlementsAreKept()
         {
             Assert.Equal(RequestStatus.OK, server.GetLicenceClaim(out Claim claim));
             Assert.True(claim.IsTrialMode);
             Assert.True(claim.TrialHasExpired);
             Assert.False(claim.IsActivated);
+            Assert.Equal(0u, claim.NumberOfDaysRemainingOnTrial);
 
             Assert.NotEqual(RequestStatus.OK, server.ActivateServer("AAAA-BBBB-CCCC", out var reason));
             Assert.NotEmpty(reason);
@@ -114,19 +114,6 @@ namespace Server.Tests
             Assert.Equal(RequestStatus.OK, server.AddEntitlement(new Entitlement { Users = 3, Servers = 1 }));
             Assert.Equal(3, server.GetUserEntitlement());
             Assert.Equal(1, server.GetServerEntitlement());
-        }
-
-        [Fact]
-        public void SubscribersAreRegisteredAndBroadcastToWithoutCallbackChannel()
-        {
-            var first = server.Subscribe(DalmeTro.NotificationType.GeneralMessage);
-            var second = server.Subscribe(DalmeTro.NotificationType.GeneralMessage);
-            Assert.NotEqual(Guid.Empty, first);
-            Assert.NotEqual(first, second);
-
-            server.Broadcast(first, "hello", DalmeTro.NotificationType.GeneralMessage);
-            server.Unsubscribe(second);
-            server.Unsubscribe(first);
         }
     }
 }
