@@ -52,7 +52,7 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Refuses the move if any folder has a direct child file in the Saved status. Only
+        /// Refuses the move if any folder has a direct child file in the Locked status. Only
         /// immediate children are checked, because the query matches on ParentFolder, which is not
         /// recursive. An empty list returns OK.
         /// </summary>

@@ -154,8 +154,9 @@ namespace DorriNor
         }
 
         /// <summary>
-        /// A cancelled password change closes the window with false. After a change the user signs
-        /// in again with the new password through Logon, which closes the window on success.
+        /// This always closes the window. DialogResult is true only when signing in again with the
+        /// new password from UserEditWindow succeeds and passes the start-up checks, which also load
+        /// the licence claim.
         /// </summary>
         private void PasswordRefresh()
         {
@@ -170,11 +171,19 @@ namespace DorriNor
             bool? result = uerb.ShowDialog();
             if (result == true)
             {
-                // The whole logon path: its start-up checks load the licence claim, and an e-mail
-                // address still to be validated is asked for before the sign-in completes.
-                PasswordEdit.Password = uerb.passwordEdit.Password;
-                Logon();
-                return;
+                if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(uerb.passwordEdit.Password))== DataControllers.RequestStatus.OK)
+                {
+                    // The same checks as a plain logon; they also load the licence claim.
+                    bool passed = StartupChecks();
+                    if (!passed)
+                        Context.Instance.UserContext.Logout();
+                    this.DialogResult = passed;
+                }
+                else
+                {
+                    this.DialogResult = false;
+                    MessageBox.Show(DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("CouldNotUpdateUserPassword"), DorriNor.ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             else
             {
@@ -290,7 +299,7 @@ namespace DorriNor
                 return;
             }
 
-            // Success and both two-factor outcomes all accept the sign-in the same way.
+            // OK accepts the sign-in; the two later OK branches are never reached.
             if (logonResult == DataControllers.RequestStatus.OK)
             {
                 DialogResult = true;

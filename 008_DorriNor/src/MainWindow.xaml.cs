@@ -173,7 +173,7 @@ namespace DorriNor
 
         /// <summary>
         /// Shows the users and manager tabs to managers only, sets who may move folders
-        /// (administrators) and files (everyone but readers), and loads the folder tree afresh.
+        /// (administrators) and files (everyone but readers), and loads the folder tree.
         /// </summary>
         private void ArrangeWindowForCurrentUser()
         {
@@ -304,6 +304,11 @@ namespace DorriNor
 
 
 
+        private void MoveRepoButton_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+
         private void RepoDetailsButton_Click(object sender, RoutedEventArgs e)
         {
             RepoInformation repo = null;
@@ -354,7 +359,7 @@ namespace DorriNor
                     {
                         var proxy = serviceClient.CreateChannel();
 
-                        // Starts as Failed, so if the call throws inside the dialog, the catch
+                        // Starts as Fail, so if the call throws inside the dialog, the catch
                         // shows the error and nothing is treated as deactivated.
                         var serverWasDeactivated = DataControllers.RequestStatus.Fail;
 

@@ -34,9 +34,9 @@ namespace DorriNor
             
 
         /// <summary>
-        /// After a successful reset every input, help and alternative-action control collapses.
-        /// Only the unlock button stays visible, and a further click on it closes the window with
-        /// DialogResult true.
+        /// With PasswordHasBeenReset every input, help and alternative-action control collapses.
+        /// It runs only from the constructor, before any reset: a successful reset closes the
+        /// window at once with DialogResult true, so the unlock button's reset branch is not reached.
         /// </summary>
         private void ArangeWindowForState()
         {
@@ -234,7 +234,7 @@ namespace DorriNor
                                                             // The reset goes ahead only after the user confirms
                                                             // the e-mail address that the new password will be
                                                             // sent to. Answering No leaves passwordResetResult
-                                                            // as Failed.
+                                                            // as Fail.
                                                             if (MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ResetAccountQuestion"),
                                                                                  user.Email),
                                                                                  ResourceStringManager.Instance.ResourceManager.GetString("Title"),
@@ -250,7 +250,7 @@ namespace DorriNor
                                                                 passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterkeyP, subject, body, ref newPassword);
                                                                 if (passwordResetResult == DataControllers.RequestStatus.OK)
                                                                 {
-                                                                    // Only a full Success marks the reset. Partial
+                                                                    // Only OK marks the reset. CouldNotSendEmail
                                                                     // leaves PasswordHasBeenReset false, so the window
                                                                     // stays in input mode.
                                                                     PasswordHasBeenReset = true;
@@ -272,8 +272,8 @@ namespace DorriNor
                                            Controls.ProgressBars.ProgressDialogSettings.WithSubLabel
                                         );
 
-                // Success closes the window. Partial means the password changed but the e-mail
-                // failed, and the window stays open. Failed shows nothing more, because any
+                // OK closes the window. CouldNotSendEmail means the password changed but the e-mail
+                // failed, and the window stays open. Fail shows nothing more, because any
                 // validation message was already shown inside the work.
                 if (passwordResetResult == DataControllers.RequestStatus.OK)
                 {

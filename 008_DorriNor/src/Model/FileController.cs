@@ -62,8 +62,8 @@ namespace DorriNor.Model
         /// <summary>
         /// Moves a file by downloading it, decrypting it with the source folder key, encrypting it
         /// with the destination key, uploading it, then removing the old server copy. Both keys are
-        /// expected in plaintext. Each failed stage maps to its own status: DownloadFailed,
-        /// DecryptionFailed, UploadFailed, or CantAccessRemoteServer on an exception.
+        /// expected in plaintext. Each failed stage maps to its own status: CouldNotDownloadFile,
+        /// CouldNotDecryptFile, CouldNotUploadFile, or EndpointNotFoundException on an exception.
         /// </summary>
         public RequestStatus MoveFile(ref IEvviTia proxyServer, FolderItem sourceFolder, FolderItem destinationFolder, FileItem file, string sourceFolderKey, string destinationFolderKey)
         {
@@ -83,7 +83,7 @@ namespace DorriNor.Model
 
                             bool isError = true;
                             // If the target path already exists, the user is asked. Answering No
-                            // skips the upload, and result stays ReturnFailure. Answering Yes
+                            // skips the upload, and result stays Fail. Answering Yes
                             // overwrites the existing file.
                             if (proxyServer.DoesFileExist(destinationPath))
                             {
@@ -245,8 +245,8 @@ namespace DorriNor.Model
         /// <summary>
         /// Encrypts a locally opened file with its folder key, which is recovered through the
         /// user's private key. If no share key exists for the folder and user, nothing is
-        /// encrypted, the result stays ReturnSuccessfully and cipherFilename stays null. Any
-        /// failure shows a warning and returns UploadFailed.
+        /// encrypted, the result stays OK and cipherFilename stays null. Any
+        /// failure shows a warning and returns CouldNotUploadFile.
         /// </summary>
         public RequestStatus EncryptFile(ref IEvviTia proxy, OpenFile openFile, out string cipherFilename)
         {
@@ -300,7 +300,7 @@ namespace DorriNor.Model
         /// Reopens a file that already has a local open-file record. Pending local edits are
         /// uploaded first, then the file is marked for edit or view on both sides and launched.
         /// Returns AccessDenied if the server has no record of the file, or if another user holds
-        /// it in edit. Returns ReturnFailure if there is no local record.
+        /// it in edit. Returns Fail if there is no local record.
         /// </summary>
         public RequestStatus OpenAlreadyMarkedAsOpenFileInEditMode(ref ProjectList.ProjectListFileItem selectedFile, bool isEditing)
         {

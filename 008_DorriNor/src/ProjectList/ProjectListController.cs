@@ -311,7 +311,7 @@ namespace DorriNor.ProjectList
         }
 
         /// <summary>
-        /// This turns a failed delete status into a message. For NOEXIST the user is offered the
+        /// This turns a failed delete status into a message. For AssetDoesNotExist the user is offered the
         /// chance to drop the orphaned record instead, and a successful drop adds no message and
         /// removes the list item.
         /// </summary>
@@ -511,7 +511,7 @@ namespace DorriNor.ProjectList
 
                     RequestStatus result = serverProxy.AddFileToDatabase(ref fi, username);
 
-                    // AddFileToDatabase reports FileRecordExists when a record already exists.
+                    // AddFileToDatabase reports AssetAlreadyExists when a record already exists.
                     // Both collision flags are set before any dialog so that the branches below
                     // know the record predates this upload. That means the file is not added to
                     // the list again, and no issue message is added if the user declines.
@@ -583,7 +583,7 @@ namespace DorriNor.ProjectList
                         else
                         {
                             // A failed encrypt or upload removes the record so that the database
-                            // does not keep a NotStaged entry with no encrypted file behind it.
+                            // does not keep an Uploading entry with no encrypted file behind it.
                             serverProxy.DeleteFileRecord(fi, username);
                         }
 
@@ -1181,8 +1181,8 @@ namespace DorriNor.ProjectList
                 }
 
                 // This is deliberately not an else. The overwrite case above may have turned
-                // FileRecordExists into OK, and the encryption step may have turned OK into
-                // SecurityIssue, so the final value of result decides which message is reported.
+                // AssetAlreadyExists into OK, and the encryption step may have turned OK into
+                // CouldNotEncryptFile, so the final value of result decides which message is reported.
                 if (result != RequestStatus.OK) //not else - result might have been updated above to ok.
                 {
                     string message = string.Empty;
@@ -1217,7 +1217,7 @@ namespace DorriNor.ProjectList
         /// <summary>
         /// This encrypts the file with the folder key. On success the cached item and the server
         /// record are marked Ready with no current user; any encryption failure becomes
-        /// SecurityIssue.
+        /// CouldNotEncryptFile.
         /// </summary>
         private RequestStatus SecureFileAndUpdateFileStatus(ref IEvviTia proxy, ref Password userShareKey, ref FolderShareKey folderKey, 
             ProjectListFileItem fileToSecure,

@@ -54,7 +54,7 @@ namespace DorriNor.Controls.ProjectTree
         /// <summary>
         /// Creates the home folder, then, for administrators only, creates the Recent and
         /// Repository children and stores the repository key RSA-encrypted for the creating user.
-        /// For other users it returns HandledError after the home folder has already been added.
+        /// For other users it returns Fail after the home folder has already been added.
         /// </summary>
         public RequestStatus InitialSetup()
         {
@@ -549,9 +549,9 @@ namespace DorriNor.Controls.ProjectTree
         }
 
         /// <summary>
-        /// Creates a Group folder under parent. Status stays HandledError unless the server both
-        /// allows the name and creates it, and becomes AlreadyExists only when CanAddProjectFolder
-        /// refuses. A null parent RelativeSource returns null with HandledError.
+        /// Creates a Group folder under parent. Status stays Fail unless the server both
+        /// allows the name and creates it, and becomes AssetAlreadyExists only when CanAddProjectFolder
+        /// refuses. A null parent RelativeSource returns null with Fail.
         /// </summary>
         public ProjectTreeFolderItem AddFolder(ref IEvviTia serverProxy, string name, ProjectTreeFolderItem parent, out RequestStatus status, string relativeSource = "")
         {
@@ -629,7 +629,7 @@ namespace DorriNor.Controls.ProjectTree
         /// Deletes a folder and its subtree. It checks locks on the whole subtree first, then
         /// removes it from disk, then the records, then marks the files as deleted. Any failing
         /// step stops the later ones, but earlier steps are not undone. A lock failure returns
-        /// FileLocked.
+        /// AssetIsLocked.
         /// </summary>
         public RequestStatus DeleteFolder(ref IEvviTia serverProxy, ProjectTreeFolderItem folder, bool shouldDeleteRecords)
         {
