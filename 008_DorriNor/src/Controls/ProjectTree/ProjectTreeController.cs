@@ -502,9 +502,11 @@ namespace DorriNor.Controls.ProjectTree
         private void LoadFromDatabase(string dpiPath, int userId, bool setProjectAsRoot = false)
         {
             DpiPath = dpiPath;
-            // The tree is cleared before the fetch. If the service call fails, the view stays
+            // The tree and the folder collection are cleared before the fetch, so a reload does
+            // not add every folder a second time. If the service call fails, the view stays
             // empty and a GhostServiceException is thrown.
             TreeView.Items.Clear();
+            ProjectFolderCollection.Clear();
             try
             {
                 using (ChannelFactory<IEvviTia> _serverChannefactory = global::EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
