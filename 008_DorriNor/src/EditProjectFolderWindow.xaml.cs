@@ -85,7 +85,9 @@ namespace DorriNor
                 // name.
                 ParentItem.OnPropertyChanged(new PropertyChangedEventArgs("Name"));
 
-                this.Close();
+                // The true result tells the opener the rename went ahead; setting it closes the
+                // window.
+                DialogResult = true;
             }
             else if (result == DataControllers.RequestStatus.AccessDenied)
             {

@@ -1174,7 +1174,14 @@ namespace DorriNor
             var folder = CurrentProjectFolder;
             if (folder != null && folder.CanEditOrDelete() && HasEntitlement(FunctionalEntitlement.Area.EditProjectFolder) && ProjectFolderController.LockFolder(folder))
             {
-                new EditProjectFolderWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog();
+                // A rename the server accepted moved the sub-folders and files with the folder, so
+                // they are read again with their new paths.
+                if (new EditProjectFolderWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog() == true)
+                {
+                    ProjectFolderController.RefreshItemsChildren(ref folder);
+                    ProjectFileController.ResetFiles();
+                    ProjectFolderWasChanged(folder, true);
+                }
                 ProjectFolderController.UnlockFolder(folder);
             }
         }
