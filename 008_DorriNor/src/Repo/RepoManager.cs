@@ -223,6 +223,13 @@ namespace DorriNor.Repo
                                 {
                                     MoveClonedFilesIntoZip(ref bw);
                                 }
+
+                                // A backup that copied every file and the database is recorded as
+                                // the server's last backup.
+                                if (BackupMode && serverDbWasCloned && filesThatFailedToClone.Count == 0)
+                                {
+                                    serverProxy.SetlastServerBackupBackupDate();
+                                }
                             }
 
                             serverProxy.AddUserHistoryEvent(new UserHistory
