@@ -333,12 +333,14 @@ namespace DorriNor
                     NumberOfPages = (long)Math.Ceiling((decimal)TotalNumberOfAuditRecords / (decimal)PageSize);
 
 
-                    // An access-denied status only shows a message. The method still returns true,
-                    // so the caller goes on to build rows from whatever list the service returned.
+                    // An access-denied status shows its message and closes the window. The method
+                    // returns false, so no rows are built, as the service returned no list.
                     if (status == DataControllers.RequestStatus.AccessDenied)
                     {
                         MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("ReportingAccessDenied"),
                             ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        Close();
+                        return false;
                     }
 
                     ((System.ServiceModel.ICommunicationObject)serviceChannel).Close();

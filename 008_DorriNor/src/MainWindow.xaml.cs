@@ -816,6 +816,18 @@ namespace DorriNor
             ValidateRepo(true);
         }
 
+        /// <summary>
+        /// Shows window unless its constructor has already closed it (server unreachable, report
+        /// refused): a closed window has left the application's windows and cannot be shown.
+        /// </summary>
+        private static void ShowDialogIfOpen(Window window)
+        {
+            if (System.Windows.Application.Current.Windows.OfType<Window>().Contains(window))
+            {
+                window.ShowDialog();
+            }
+        }
+
 
 
         #endregion Methods
@@ -1089,7 +1101,7 @@ namespace DorriNor
             var file = projectListView.SelectedItem as ProjectListFileItem;
             if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileHistoryReport))
             {
-                new FileHistoryUserAccessWindow(file.DataObject.Id, file.DataObject.Filename) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new FileHistoryUserAccessWindow(file.DataObject.Id, file.DataObject.Filename) { Owner = this });
             }
         }
 
@@ -1098,7 +1110,7 @@ namespace DorriNor
             var file = projectListView.SelectedItem as ProjectListFileItem;
             if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileAuditReport))
             {
-                new AuditReportWindow(file.DataObject.Id, file.DataObject.Filename, AuditMode.File) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(file.DataObject.Id, file.DataObject.Filename, AuditMode.File) { Owner = this });
             }
         }
 
@@ -1233,7 +1245,7 @@ namespace DorriNor
             var folder = CurrentProjectFolder;
             if (folder != null && HasEntitlement(FunctionalEntitlement.Area.FolderAuditReport))
             {
-                new AuditReportWindow(folder.DataObject.ID, folder.DataObject.Name, AuditMode.Folders) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(folder.DataObject.ID, folder.DataObject.Name, AuditMode.Folders) { Owner = this });
             }
         }
 
@@ -1423,7 +1435,7 @@ namespace DorriNor
             var user = SelectedUser();
             if (user != null && HasEntitlement(FunctionalEntitlement.Area.UserReports))
             {
-                new AuditReportWindow(user.Id, user.Name, AuditMode.Users) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(user.Id, user.Name, AuditMode.Users) { Owner = this });
             }
         }
 
