@@ -821,6 +821,18 @@ namespace DorriNor
             ValidateRepo(true);
         }
 
+        /// <summary>
+        /// Shows window unless its constructor has already closed it (server unreachable, report
+        /// refused): a closed window has left the application's windows and cannot be shown.
+        /// </summary>
+        private static void ShowDialogIfOpen(Window window)
+        {
+            if (System.Windows.Application.Current.Windows.OfType<Window>().Contains(window))
+            {
+                window.ShowDialog();
+            }
+        }
+
 
 
         #endregion Methods
@@ -1094,7 +1106,7 @@ namespace DorriNor
             var file = projectListView.SelectedItem as ProjectListFileItem;
             if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileHistoryReport))
             {
-                new FileHistoryUserAccessWindow(file.DataObject.Id, file.DataObject.Filename) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new FileHistoryUserAccessWindow(file.DataObject.Id, file.DataObject.Filename) { Owner = this });
             }
         }
 
@@ -1103,7 +1115,7 @@ namespace DorriNor
             var file = projectListView.SelectedItem as ProjectListFileItem;
             if (file != null && HasEntitlement(FunctionalEntitlement.Area.FileAuditReport))
             {
-                new AuditReportWindow(file.DataObject.Id, file.DataObject.Filename, AuditMode.File) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(file.DataObject.Id, file.DataObject.Filename, AuditMode.File) { Owner = this });
             }
         }
 
@@ -1179,7 +1191,14 @@ namespace DorriNor
             var folder = CurrentProjectFolder;
             if (folder != null && folder.CanEditOrDelete() && HasEntitlement(FunctionalEntitlement.Area.EditProjectFolder) && ProjectFolderController.LockFolder(folder))
             {
-                new EditProjectFolderWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog();
+                // A rename the server accepted moved the sub-folders and files with the folder, so
+                // they are read again with their new paths.
+                if (new EditProjectFolderWindow(folder) { Owner = this, ToastManager = ToastManager }.ShowDialog() == true)
+                {
+                    ProjectFolderController.RefreshItemsChildren(ref folder);
+                    ProjectFileController.ResetFiles();
+                    ProjectFolderWasChanged(folder, true);
+                }
                 ProjectFolderController.UnlockFolder(folder);
             }
         }
@@ -1231,7 +1250,7 @@ namespace DorriNor
             var folder = CurrentProjectFolder;
             if (folder != null && HasEntitlement(FunctionalEntitlement.Area.FolderAuditReport))
             {
-                new AuditReportWindow(folder.DataObject.ID, folder.DataObject.Name, AuditMode.Folders) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(folder.DataObject.ID, folder.DataObject.Name, AuditMode.Folders) { Owner = this });
             }
         }
 
@@ -1421,7 +1440,7 @@ namespace DorriNor
             var user = SelectedUser();
             if (user != null && HasEntitlement(FunctionalEntitlement.Area.UserReports))
             {
-                new AuditReportWindow(user.Id, user.Name, AuditMode.Users) { Owner = this }.ShowDialog();
+                ShowDialogIfOpen(new AuditReportWindow(user.Id, user.Name, AuditMode.Users) { Owner = this });
             }
         }
 
