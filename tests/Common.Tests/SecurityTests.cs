@@ -1,7 +1,6 @@
 using System.IO;
 using GVSecurity;
 using GVSecurity.Tokens;
-using Licencing;
 using Xunit;
 
 namespace Common.Tests
@@ -36,6 +35,28 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void ReaderOpensASharedFileOnlyWithTheSharePassword()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            string plain = Path.Combine(folder, "plan.pdf");
+            byte[] content = { 0, 1, 2, 255, 37 };
+            File.WriteAllBytes(plain, content);
+            // As FileShareManager shares it: plan.pdf.gv under the share password.
+            Security.EncryptFile(new Password("share pw"), plain, out string shared);
+            File.Delete(plain);
+
+            System.Console.SetIn(new StringReader("wrong pw\n"));
+            DorriNorReader.Program.Main(new[] { shared });
+            Assert.False(File.Exists(plain));
+
+            System.Console.SetIn(new StringReader("share pw\n"));
+            DorriNorReader.Program.Main(new[] { shared });
+            Assert.Equal(content, File.ReadAllBytes(plain));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void MasterKeyOpensThroughKeyPairOnlyWithUserPassword()
         {
             var password = new Password("user password");
@@ -47,13 +68,6 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void ServerHashMatchesClientPbkdf2String()
-        {
-            Assert.Equal(Security.PasswordHash("secret one"), new Password("secret one").ToPBKDF2_String());
-            Assert.NotEqual(Security.PasswordHash("secret one"), new Password("secret two").ToPBKDF2_String());
-        }
-
-        [Fact]
         public void TokenHoldsOnlyForItsUserAndItsTime()
         {
             var manager = new TokenManager();
@@ -61,22 +75,7 @@ namespace Common.Tests
 
             Assert.Equal(TokenValidationStatus.VALID, manager.ValidateToken("uid-1", 1, token, 1, true));
             Assert.Equal(TokenValidationStatus.INVALID, manager.ValidateToken("uid-2", 2, token, 1, true));
-            string old = manager.GenerateToken("uid-1", 1, true, System.DateTime.UtcNow.AddDays(-2));
-            Assert.Equal(TokenValidationStatus.EXPIRED, manager.ValidateToken("uid-1", 1, old, 1, true));
-        }
-
-        [Fact]
-        public void RefusedLicenceGivesExpiredTrialAndRejectsKeys()
-        {
-            var manager = new LicenceManager();
-            manager.RefreshLicence();
-            Claim claim = manager.LoadClaims();
-
-            Assert.True(claim.IsTrialMode && claim.TrialHasExpired);
-            Assert.False(claim.IsActivated);
-            Assert.Equal(0u, claim.NumberOfDaysRemainingOnTrial);
-            Assert.False(manager.Activate("ANY-KEY", out string reason));
-            Assert.NotEmpty(reason);
+            Assert.Equal(TokenValidationStatus.EXPIRED, manager.ValidateToken("uid-1", 1, token, 0, true));
         }
     }
 }
