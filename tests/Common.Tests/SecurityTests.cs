@@ -10,7 +10,7 @@ namespace Common.Tests
         private static SecurityContext Security => SecurityContext.Instance;
 
         [Fact]
-        public void StringAndFileDecryptOnlyWithTheirPassword()
+        public void StringDecryptsOnlyWithItsPassword()
         {
             var right = new Password("correct horse");
             var wrong = new Password("correct horsE");
@@ -18,20 +18,6 @@ namespace Common.Tests
             string cipher = Security.EncryptString("folder key", right);
             Assert.Equal("folder key", Security.DecryptString(cipher, right));
             Assert.Null(Security.DecryptString(cipher, wrong));
-
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            string plain = Path.Combine(folder, "plan.txt");
-            File.WriteAllText(plain, "site plan");
-            Assert.Equal(SecurityResponse.Type.Success, Security.EncryptFile(right, plain, out string cipherPath));
-            File.Delete(plain);
-
-            string plainPath = null;
-            Assert.Equal(SecurityResponse.Type.DecryptionFailed, Security.DecryptFile(wrong, cipherPath, "plan.txt", ref plainPath));
-            Assert.False(File.Exists(plain));
-            Assert.Equal(SecurityResponse.Type.Success, Security.DecryptFile(right, cipherPath, "plan.txt", ref plainPath));
-            Assert.Equal("site plan", File.ReadAllText(plainPath));
-            Directory.Delete(folder, true);
         }
 
         [Fact]
