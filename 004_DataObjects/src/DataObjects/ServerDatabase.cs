@@ -107,6 +107,10 @@ namespace DataObjects
                 connection.DropTable<Token>();
                 connection.DropTable<Repo>();
                 connection.DropTable<FileHistory>();
+                connection.DropTable<SystemSettings>();
+                connection.DropTable<UserPasswordHistory>();
+                connection.DropTable<FolderHistory>();
+                connection.DropTable<UserHistory>();
             }
         }
 
