@@ -140,6 +140,8 @@ namespace DataControllers
         public void SetlastRotationDate()
         {
             var app = Get();
+            if (app == null)
+                return;
             // Stored as UTC file time, a count of 100-nanosecond ticks, which is how the Get and
             // Should methods read it back.
             app.LastKeyRotationDate = DateTime.Now.ToFileTimeUtc();
@@ -215,6 +217,8 @@ namespace DataControllers
         public void SetlastEncryptionKeyBackupDate()
         {
             var app = Get();
+            if (app == null)
+                return;
             app.LastKeyBackupDate = DateTime.Now.ToFileTimeUtc();
             Update(app);
         }
@@ -230,6 +234,8 @@ namespace DataControllers
         public void SetlastServerBackupBackupDate()
         {
             var app = Get();
+            if (app == null)
+                return;
             app.LastServerBackupBackupDate = DateTime.Now.ToFileTimeUtc();
             Update(app);
         }
@@ -245,6 +251,8 @@ namespace DataControllers
         public void SetlastRepoValidationDate()
         {
             var app = Get();
+            if (app == null)
+                return;
             app.LastRepoValidationDate = DateTime.Now.ToFileTimeUtc();
             Update(app);
         }
