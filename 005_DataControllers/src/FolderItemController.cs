@@ -382,12 +382,12 @@ namespace DataControllers
 
                                 // Skips rows that already sit at or under newPath, so running this
                                 // a second time does not rewrite them again.
-                                if(!f.RelativeSource.ToLower().Contains(newPath.ToLower() + @"\") && f.RelativeSource.ToLower() != newPath.ToLower())
+                                if((orig == oldPath || orig.StartsWith(oldPath + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal)) && !f.RelativeSource.ToLower().Contains(newPath.ToLower() + @"\") && f.RelativeSource.ToLower() != newPath.ToLower())
                                 {
-                                    // Replace is case-sensitive and replaces every occurrence, not
-                                    // just the prefix. Rows that matched only by case are
+                                    // Only the leading oldPath is replaced, and the match is
+                                    // case-sensitive. Rows that matched only by case are
                                     // therefore left unchanged.
-                                    f.RelativeSource = orig.Replace(oldPath, newPath);
+                                    f.RelativeSource = newPath + orig.Substring(oldPath.Length);
                                     connection.Update(f);
                                 }                                
                             }
