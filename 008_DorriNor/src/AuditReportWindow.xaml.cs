@@ -775,6 +775,7 @@ namespace DorriNor
                 if(AuditEventsFileFeatureManager.AuditEventsFileFeatures.AuditEventsFilter.Where( c => c.Enabled == true).Count() > 0 )
                 {
                     //Change in filter so trigger and update
+                    CurrentPage = 1;
                     if (DownloadAssets())
                     {
                         CreateAuditHistory();
