@@ -79,9 +79,9 @@ namespace DorriNor.Controls.Collections
 
 		private void Item_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-			// This calls the base directly, so no handlers are attached or detached, and the Reset
-			// is raised on the thread where the item changed.
-			base.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+			// A Reset attaches or detaches no handlers in the override, and the override raises it
+			// on the UI dispatcher thread.
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
     }
 }
