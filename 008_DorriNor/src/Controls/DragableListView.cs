@@ -127,7 +127,10 @@ namespace DorriNor.Controls
                 if (PerformingDragOperation)
                 {
                     SelectedFilesDragItem.Clear();
-                    SelectedFilesDragItem.AddRange(SelectedItems.Cast<ProjectListFileItem>());
+                    if (((ListViewItem)visual).IsSelected)
+                    {
+                        SelectedFilesDragItem.AddRange(SelectedItems.Cast<ProjectListFileItem>());
+                    }
                 }
             }
             else
