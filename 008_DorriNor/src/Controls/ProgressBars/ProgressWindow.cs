@@ -143,13 +143,14 @@ namespace DorriNor.Controls.ProgressBars
 
         public void Hide()
         {
+            bool wasMinimized = IsMinimized;
             Reset();
             // All parts are made visible again so the next Show starts from the full layout.
             OverallProgressLabel.Visibility = Visibility.Visible;
             CurrentProcessProgressBar.Visibility = Visibility.Visible;
             CurrentProcessProgressLabel.Visibility = Visibility.Visible;
             LongRunningProgressBar.Visibility = Visibility.Visible;
-            if (IsMinimized == true)
+            if (wasMinimized == true)
             {
                 Storyboard storyboardHide = Resources["StoryboardHideProgressWindowWhenMinimized"] as Storyboard;
                 storyboardHide.Begin(ProgressPanel);
