@@ -158,7 +158,10 @@ namespace DorriNor
                                         }
                                     }
                                     else
+                                    {
+                                        GVSecurity.FileShredder.DeleteFile(decryptedFile, GVSecurity.FileShredder.ShredType.Safe);
                                         AddError(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("FileShareUnexpectedCrypto"), item.DataObject.Filename));
+                                    }
 
 
                                 }
@@ -189,6 +192,11 @@ namespace DorriNor
                 {
                     ProgressWindow.Complete = true;
                     ProgressWindow.Hide();
+                    if (ee.Error != null)
+                    {
+                        Utils.Logger.Instance.Log(ee.Error);
+                        AddError(ee.Error.Message);
+                    }
                     if (ShouldShowErrorWindow() == false)
                     {
                         ToastManager.ShowSuccess(ResourceStringManager.Instance.ResourceManager.GetString("Title"), ResourceStringManager.Instance.ResourceManager.GetString("FilesShareOK"));
