@@ -78,7 +78,7 @@ namespace DorriNor
                 Close();
             }
             else
-                DialogResult = false;
+                return;
         }
 
 
