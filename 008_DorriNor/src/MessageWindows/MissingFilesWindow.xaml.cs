@@ -122,6 +122,7 @@ namespace DorriNor.MessageWindows
                             FileList.ItemsSource = FilesWithIssues;
                             FileList.SelectedIndex = selectIndex - 1 < 0 ? 0 : selectIndex - 1;
                             FileList.ScrollIntoView(FileList.SelectedItem);
+                            FilesWereUpdated = true;
 
                             // History is written only after the delete succeeds, on the same
                             // channel.
