@@ -368,6 +368,7 @@ namespace DorriNor.Model
                                     catch (Exception ex)
                                     {
                                         Utils.Logger.Instance.Log(ex);
+                                        return RequestStatus.CouldNotUploadFile;
                                     }
                                 }
                             }
@@ -375,7 +376,7 @@ namespace DorriNor.Model
                     }
 
                     // Status is written locally before the server record changes, and the file is
-                    // started regardless of whether the upload happened.
+                    // started unless an attempted upload threw.
                     existingOpenFile.Status = isEditing ? (int)OpenFileStatus.Status.OpenForEditing : (int)OpenFileStatus.Status.OpenForViewing;
                     openFileController.Update(existingOpenFile);
 
