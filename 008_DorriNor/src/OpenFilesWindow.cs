@@ -412,10 +412,9 @@ namespace DorriNor
                     MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ErrorWhilstUploadingChanges"), ResourceStringManager.Instance.ResourceManager.GetString("Title")), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 }         
 
-                // This runs even when the upload failed. With unlock requested, the local lock
-                // record and the temp file are removed whatever the outcome, so unsaved edits can
-                // be lost.
-                if (shouldUnlockFile)
+                // This runs only when the upload succeeded. With unlock requested, the local lock
+                // record and the temp file are then removed, so unsaved edits are kept on failure.
+                if (shouldUnlockFile && success)
                 {
                     // Remove the file status from the folder listing.
                     var openfileController = new OpenFileController();
@@ -450,6 +449,8 @@ namespace DorriNor
 
                     if (!isBereaved && !hasNoProcess && item.DataObject.IsOpenForEdit())
                     {
+                        SaveChangesButton.Visibility = Visibility.Collapsed;
+                        SaveAndUnlockChangesButton.Visibility = Visibility.Collapsed;
                         // Save is offered only when the working file can be read, so an editor
                         // holding it exclusively hides the button.
                         if (!Utils.FileManager.IsFileLocked(new FileInfo(item.DataObject.Filepath)))
