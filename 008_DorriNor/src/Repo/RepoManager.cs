@@ -258,6 +258,14 @@ namespace DorriNor.Repo
                         ProgressWindow.Complete = true;
                         ProgressWindow.Hide();
 
+                        if (ee.Error != null)
+                        {
+                            Logger.Instance.Log(ee.Error);
+                            System.Windows.MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("NotAllFilesCouldBeCloned"),
+                                ResourceStringManager.Instance.ResourceManager.GetString("Title"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                            return;
+                        }
+
                         if (clientHasEnoughDiskSpace)
                         {
                             // Non-short-circuit & is used, but both operands are plain bools so
