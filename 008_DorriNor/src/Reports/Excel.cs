@@ -26,7 +26,7 @@ namespace DorriNor.Reports
         /// The name is the asset name without extension plus a timestamp suffix.
         /// </summary>
         String GetDocumentFileName() {
-            string filename = string.Format("{0}_audit_{1}.xlsx", Path.GetFileNameWithoutExtension(AssetName), DateTime.Now.ToString("yyyyMMddss"));
+            string filename = string.Format("{0}_audit_{1}.xlsx", Path.GetFileNameWithoutExtension(AssetName), DateTime.Now.ToString("yyyyMMddHHmmss"));
             Directory.CreateDirectory(Application.Context.Instance.ProgramInfo.ClientReportFolder);
             return Path.Combine(Application.Context.Instance.ProgramInfo.ClientReportFolder, filename);
         }
@@ -86,7 +86,7 @@ namespace DorriNor.Reports
                 }
 
                 sheet.Cells.AutoFitColumns();
-                sheet.Cells["A1:E4"].AutoFilter = true;
+                sheet.Cells[1, 1, row - 1, isOwnRecords ? 4 : 5].AutoFilter = true;
                 // It saves before opening and logging, so the log entry is only written once the
                 // file exists on disk.
                 string reportFileName = GetDocumentFileName();
