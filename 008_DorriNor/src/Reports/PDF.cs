@@ -208,9 +208,9 @@ namespace DorriNor.Reports
         
         public void Print()
         {
-            // The stamp has only year, month, day and seconds, for example 2024031507; two reports
-            // run at the same second of different minutes on one day get the same name.
-            var DocumentName = $"{Path.GetFileNameWithoutExtension(AssetName)}_audit_{DateTime.Now.ToString("yyyyMMddss")}.pdf";
+            // The stamp has year, month, day, hours, minutes and seconds, for example
+            // 20240315143007.
+            var DocumentName = $"{Path.GetFileNameWithoutExtension(AssetName)}_audit_{DateTime.Now.ToString("yyyyMMddHHmmss")}.pdf";
             // Creates the reports folder if needed, so the first report succeeds on a fresh
             // install.
             Directory.CreateDirectory(Application.Context.Instance.ProgramInfo.ClientReportFolder);
