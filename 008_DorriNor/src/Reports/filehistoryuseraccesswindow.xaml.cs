@@ -326,10 +326,9 @@ namespace DorriNor.Reports
             // copy all details from the ChartData Dictionary to the UserUsageData List, so we can paginate the result
             ResetChartData();
 
-            // This overwrites the rounded-up count set by ResetChartData with a rounded-down one.
-            // For example, 30 users at 29 per page gives 1 here but 2 there. CurrentPage is
-            // zero-based, and Next lets it reach NumberOfPages itself.
-            NumberOfPages = (UserUsageData.Count / UsersPerPage);
+            // Rounded up, the same as in ResetChartData. For example, 30 users at 29 per page
+            // gives 2. CurrentPage is zero-based, and Next lets it reach NumberOfPages itself.
+            NumberOfPages = (int)System.Math.Ceiling((Decimal)UserUsageData.Count / (Decimal)UsersPerPage);
             CurrentPage = 0;
         }
 
@@ -440,8 +439,7 @@ namespace DorriNor.Reports
                 }
             }
 
-            // The total shown falls back to 1 when NumberOfPages is 0, for instance with fewer
-            // than 29 users after a rounded-down count.
+            // The total shown falls back to 1 when NumberOfPages is 0.
             NaviagtionInfoEdit.Text = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NavigationLabel"), (CurrentPage + 1), (NumberOfPages == 0 ? 1 : NumberOfPages));
             NumberOfUsersLabel.Content = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NumberOfUsers"), UserUsageData.Count);
         }
@@ -565,8 +563,8 @@ namespace DorriNor.Reports
                 }
 
                 CurrentPage = 0; // reset current page when search is changed
-                // Rounded down, the same as in ConstructUsageData.
-                NumberOfPages = (UserUsageData.Count / UsersPerPage);
+                // Rounded up, the same as in ResetChartData.
+                NumberOfPages = (int)System.Math.Ceiling((Decimal)UserUsageData.Count / (Decimal)UsersPerPage);
                 ShowPage();
             }
         }
