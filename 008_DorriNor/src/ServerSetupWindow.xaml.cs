@@ -783,6 +783,7 @@ namespace DorriNor
                                 }
                                 else
                                 {
+                                    proxy.DeleteServerDatabase();
                                     MessageBox.Show(
                                         this.ResourceManager.GetString("CouldNotCreateManager"),
                                         this.ResourceManager.GetString("Title"),
@@ -1129,13 +1130,14 @@ namespace DorriNor
                 }
             }
 
-            // ItemsSource is set but SelectedItem is not. The first drive is shown in the chart
-            // and labels, but the combo itself may start with no selection.
+            // ItemsSource is set and the first drive is selected in the combo, shown in the chart
+            // and labels.
             this.DriveSelectionCombo.ItemsSource = this._diskInformation;
 
             // This assumes at least one ready drive was reported. If the list is empty, indexing
             // element 0 throws.
             DiskInformation preSelectedItem = this._diskInformation[0];
+            this.DriveSelectionCombo.SelectedItem = preSelectedItem;
             this.FreeDiskSpace = preSelectedItem.DriveInfo.TotalFreeSpace;
             this.UsedDiskSpace = preSelectedItem.DriveInfo.TotalSize - preSelectedItem.DriveInfo.TotalFreeSpace;
 
