@@ -16,8 +16,8 @@ namespace DorriNor.UserWindows
 
         /// <summary>
         /// Opens the dialog for a named user after loading that user with the given password. If
-        /// the lookup fails, the dialog result is set to false and the window closes before it is
-        /// shown.
+        /// the lookup fails, the dialog result is set to false and the window closes as soon as it
+        /// has loaded.
         /// </summary>
         public UserEditWindow(String userName, GVSecurity.Password userPassword, Boolean forceRefresh = false)
         {
@@ -35,8 +35,11 @@ namespace DorriNor.UserWindows
             }
             else
             {
-                DialogResult = false;
-                Close();
+                this.Loaded += (sender, e) =>
+                {
+                    DialogResult = false;
+                    Close();
+                };
             }
         }
 
