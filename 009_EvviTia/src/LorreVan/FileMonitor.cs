@@ -27,9 +27,9 @@ namespace LorreVan
         public void WatchAndWait()
         {
             // Interval is in milliseconds: 10 * 1000 = 10 seconds. Elapsed fires on a thread-pool
-            // thread, so ticks can overlap if one runs longer than that.
+            // thread; a tick that arrives while another is still running is skipped.
             this.Trigger = new Timer(10 * 1000);
-            this.Trigger.Elapsed += new ElapsedEventHandler(TimerCallback);
+            this.Trigger.Elapsed += new ElapsedEventHandler(GuardedTimerCallback);
             this.Trigger.Start();
         }
 
@@ -37,6 +37,25 @@ namespace LorreVan
         {
             this.Trigger.Stop();
             Console.WriteLine("Stopping file watcher...");
+        }
+
+        private static int tickRunning;
+
+        private static void GuardedTimerCallback(object sender, ElapsedEventArgs e)
+        {
+            if (System.Threading.Interlocked.CompareExchange(ref tickRunning, 1, 0) != 0)
+            {
+                return;
+            }
+
+            try
+            {
+                TimerCallback(sender, e);
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref tickRunning, 0);
+            }
         }
 
         private static void TimerCallback(object sender, ElapsedEventArgs e)
