@@ -17,8 +17,15 @@ namespace EvviTia
             var log = new Log(string.Format("Promote rotated files from folder ({0}) to live", folder));
             new Thread(() =>
             {
-                FileManager fileManager = new FileManager();
-                fileManager.PromoteRotatedFilesToLive(folder);
+                try
+                {
+                    FileManager fileManager = new FileManager();
+                    fileManager.PromoteRotatedFilesToLive(folder);
+                }
+                catch (System.IO.IOException ex)
+                {
+                    Logger.Instance.Log(ex);
+                }
             }).Start();
             
             log.Finished();
