@@ -810,8 +810,8 @@ namespace DataControllers
 
         /// <summary>
         /// Rewrites the SecuredFileName prefix of every matching file after a folder is renamed.
-        /// The LIKE match is ASCII case-insensitive in SQLite, but Replace below is case-sensitive.
-        /// For example, "A\x" with old "A" and new "B" becomes "B\x".
+        /// The LIKE match is ASCII case-insensitive in SQLite, but the prefix check below is
+        /// case-sensitive. For example, "A\x" with old "A" and new "B" becomes "B\x".
         /// </summary>
         public RequestStatus UpdateFolderRelativePaths(string oldPath, string newPath, string username)
         {
@@ -822,7 +822,7 @@ namespace DataControllers
                 {
                     string sql = "SELECT * FROM FileItem WHERE SecuredFileName LIKE ?";
                     // oldPath goes in unescaped, so % or _ in the path act as wildcards. "A" also
-                    // matches "AB\file", and Replace then changes it as well.
+                    // matches "AB\file", which the prefix check below then leaves alone.
                     var results = connection.Query<FileItem>(sql, oldPath + "%");
                     if (results.Count > 0)
                     {
@@ -833,11 +833,11 @@ namespace DataControllers
                                 var originalPath = item.SecuredFileName;
                                 // Skips paths already under newPath, or equal to it, so that
                                 // running the method twice does not add the new segment again.
-                                if (!item.SecuredFileName.ToLower().Contains(newPath.ToLower() + @"\") && item.SecuredFileName.ToLower() != newPath.ToLower())
+                                if (originalPath.StartsWith(oldPath + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal) && !item.SecuredFileName.ToLower().Contains(newPath.ToLower() + @"\") && item.SecuredFileName.ToLower() != newPath.ToLower())
                                 {
-                                    // Replace changes every occurrence of oldPath, not just the
-                                    // prefix. "A\A\f" renamed from A to B becomes "B\B\f".
-                                    item.SecuredFileName = originalPath.Replace(oldPath, newPath);
+                                    // Only the leading oldPath is replaced. "A\A\f" renamed from A
+                                    // to B becomes "B\A\f".
+                                    item.SecuredFileName = newPath + originalPath.Substring(oldPath.Length);
                                     var hist = new FileHistory
                                     {
                                         Timestamp = string.Format("{0:f}", DateTime.Now),
