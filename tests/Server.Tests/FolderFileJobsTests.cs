@@ -97,9 +97,16 @@ namespace Server.Tests
             Assert.Equal(a.ID, b.Parent);
             Assert.StartsWith(Path.Combine(a.RelativeSource, "J8b"), server.GetFileItemOrNull(file).SecuredFileName);
 
+            var sibling = NewFolder("J8aZ");
+            var besideFile = NewFile(sibling, "beside");
             a.Name = "J8a2";
             Assert.Equal(OK, server.UpdateProjectFolder(ref a, alice.Name));
             Assert.True(Directory.Exists(Path.Combine(repo, "J8a2", "J8b")));
+            server.RefreshFolderItem(ref b);
+            server.RefreshFolderItem(ref sibling);
+            Assert.Equal(Path.Combine(repo, "J8a2", "J8b"), b.RelativeSource);
+            Assert.Equal(Path.Combine(repo, "J8aZ"), sibling.RelativeSource);
+            Assert.Equal(Path.Combine(repo, "J8aZ", "beside.dat"), server.GetFileItemOrNull(besideFile).SecuredFileName);
             a.FolderKey = GVSecurity.SecurityContext.Instance.EncryptString("key", new GVSecurity.Password(ServerFixture.MasterKey));
             Assert.Equal(OK, server.UpdateProjectFoldersKey(new List<FolderItem> { a }, alice.Name));
             Assert.Contains(server.GetAllFolderKeys(alice.Name, alice.Password), k => k.Name == "J8a2");
