@@ -15,8 +15,8 @@ using static DataObjects.Model.FileItem;
 namespace Server.Tests
 {
     /// <summary>
-    /// Issue 7's jobs (folders, access, files, transfer, rotation, backups, history, repository) on the EvviTia
-    /// service class as WCF dispatches to it.
+    /// The folder, access, file, transfer, rotation, backup, history and repository jobs, called on
+    /// the EvviTia service class as WCF dispatches to it.
     /// </summary>
     [Collection("Server")]
     public class FolderFileJobsTests

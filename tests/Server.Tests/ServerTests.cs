@@ -9,7 +9,7 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// Issue 5's jobs, called on the EvviTia service class as WCF dispatches to it.
+    /// The server's start, database, settings and licence jobs, called on the EvviTia service class as WCF dispatches to it.
     /// </summary>
     [Collection("Server")]
     public class ServerTests

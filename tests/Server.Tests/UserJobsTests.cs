@@ -12,7 +12,7 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// Issue 6's jobs (logon, users, keys and passwords, email verification, access rights), called on
+    /// The logon, user, key and password, email verification and access right jobs, called on
     /// the EvviTia service class as WCF dispatches to it, with the client's own hashing and keys.
     /// </summary>
     [Collection("Server")]
