@@ -17,8 +17,8 @@ namespace EvviTia
 {
     public class FileManager
     {
-        private const int FileStatusShredded = 8;
-        private const int FileStatusMissingFromHardDisk = 9;
+        private const int FileStatusShredded = (int)FileItem.FileStatus.Deleted;
+        private const int FileStatusMissingFromHardDisk = (int)FileItem.FileStatus.Missing;
         private const double RepoValidationPeriodInHours = 2;
 
         public void PromoteRotatedFilesToLive(string folder)
