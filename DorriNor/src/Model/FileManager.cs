@@ -124,7 +124,7 @@ namespace DorriNor.Model
                 // With the access check on, the server decides from the user name, the PBKDF2
                 // string of the password and the folder id. Any status other than Success is
                 // returned as it stands, with no download.
-                stat = serverProxy.CanDownloadFile(Context.Instance.UserContext.User.Name, ((SecureItem)Context.Instance.UserContext.Password).ToPBKDF2_String(), folder.ID, projectListFileItem, fileHistoryEventType);
+                stat = serverProxy.CanDownloadFile(Context.Instance.UserContext.User.Name, Context.Instance.UserContext.Password.ToPBKDF2_String(), folder.ID, projectListFileItem, fileHistoryEventType);
 
             }
             else

@@ -51,7 +51,7 @@ namespace DorriNor.Welcome
         {
             emailAddress.Text = User.Email;
 
-            var p = (SecureItem)Application.Context.Instance.UserContext.Password;
+            var p = Application.Context.Instance.UserContext.Password;
             passwordEdit.Text = p.Plaintext;
 
             try
