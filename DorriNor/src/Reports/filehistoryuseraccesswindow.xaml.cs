@@ -294,7 +294,7 @@ namespace DorriNor.Reports
                             ChartData[history.User] = new UsageData() { Username = history.User };
                         }
 
-                        if (history.EventType == 3) // Edit
+                        if (history.EventType == (int)FileHistory.FileHistoryEventType.Edited) // Edit
                         {
                             ChartData[history.User].Edits = ChartData[history.User].Edits + 1;
                             // ChartHasValidData is only ever set to true after construction. Once
@@ -303,17 +303,17 @@ namespace DorriNor.Reports
                             // the no-history panel.
                             ChartHasValidData = true;
                         }
-                        else if (history.EventType == 2) // View
+                        else if (history.EventType == (int)FileHistory.FileHistoryEventType.Viewed) // View
                         {
                             ChartData[history.User].Views = ChartData[history.User].Views + 1;
                             ChartHasValidData = true;
                         }
-                        else if (history.EventType == 7) // Share
+                        else if (history.EventType == (int)FileHistory.FileHistoryEventType.SentToDevice) // Share
                         {
                             ChartData[history.User].Shared = ChartData[history.User].Shared + 1;
                             ChartHasValidData = true;
                         }
-                        else if(history.EventType == 0) // Create
+                        else if(history.EventType == (int)FileHistory.FileHistoryEventType.Added) // Create
                         {
                             // Create events add no counts; only the timestamp of the last one in
                             // range is kept.
