@@ -150,7 +150,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new GhostServiceException();
             }
         }
@@ -207,7 +207,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new GhostServiceException();
             }
         }
@@ -305,7 +305,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new GhostServiceException();
             }
         }
@@ -738,7 +738,7 @@ namespace DorriNor.ProjectList
                 }
                 catch (Exception ex)
                 {
-                    Utils.Logger.Instance.Log(ex, true, 0);
+                    Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                     throw new GhostServiceException();
                 }
             }
@@ -821,7 +821,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new GhostServiceException();
             }
         }
@@ -1076,7 +1076,7 @@ namespace DorriNor.ProjectList
                     }
                     catch (Exception ex)
                     {
-                        Utils.Logger.Instance.Log(ex, true, 0);
+                        Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                         throw new GhostServiceException();
                     }
                 }
@@ -1208,7 +1208,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 return RequestStatus.Fail;
             }
             return result;
@@ -1268,7 +1268,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 cipherFilename = null;
                 return SecurityResponse.Type.BadDataLength;
             }
@@ -1387,7 +1387,7 @@ namespace DorriNor.ProjectList
             }
             catch (Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new GhostServiceException();
             }
             return filesThatWereMoved;

@@ -261,7 +261,7 @@ namespace DorriNor.Reports
             catch (Exception exception)
             {
                 // something bad happened, we can't connect to the host
-                Utils.Logger.Instance.Log(exception, true, 0);
+                Utils.Logger.Instance.Log(exception, true, Utils.Logger.Level.Error);
                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("UnexpectedErrorDownloadingFiles"), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Hand);
                 Close();
             }
