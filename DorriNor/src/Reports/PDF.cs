@@ -34,8 +34,8 @@ namespace DorriNor.Reports
         {
             // Column positions for the client computer and details values; they shift left by one
             // when the third column is dropped.
-            int UserIndex = 3;
-            int ClientIndex = 4;
+            int ClientComputerIndex = 3;
+            int DetailsIndex = 4;
             
             Page = new PdfPage(Document);
             Contents = new PdfContents(Page);
@@ -68,8 +68,8 @@ namespace DorriNor.Reports
                     // Widths total 6.9 inches, the same as the five-column layout (1.2 + 1.6 + 0.7
                     // + 1.0 + 2.5), so the table keeps its width.
                     AuditTable.SetColumnWidth(new double[] { 1.2, 1.6, 1.0, 3.1 });
-                    UserIndex = 2;
-                    ClientIndex = 3;
+                    ClientComputerIndex = 2;
+                    DetailsIndex = 3;
                 } 
                 else
                 {
@@ -120,10 +120,10 @@ namespace DorriNor.Reports
             {
                 AuditTable.Header[2].Value = ResourceStringManager.Instance.ResourceManager.GetString("User");
             }
-            // In the four-column layout UserIndex is 2, so this overwrites nothing set above
-            // because header 2 was skipped.
-            AuditTable.Header[UserIndex].Value = ResourceStringManager.Instance.ResourceManager.GetString("ClientComputer");
-            AuditTable.Header[ClientIndex].Value = ResourceStringManager.Instance.ResourceManager.GetString("Details");
+            // In the four-column layout ClientComputerIndex is 2, so this overwrites nothing set
+            // above because header 2 was skipped.
+            AuditTable.Header[ClientComputerIndex].Value = ResourceStringManager.Instance.ResourceManager.GetString("ClientComputer");
+            AuditTable.Header[DetailsIndex].Value = ResourceStringManager.Instance.ResourceManager.GetString("Details");
             
             // Set cell alignment
             AuditTable.DefaultCellStyle.Alignment = ContentAlignment.MiddleLeft;
@@ -133,7 +133,7 @@ namespace DorriNor.Reports
             AuditTable.Cell[0].Style.Format = null;
             // Only the details column wraps, so long notes grow the row height instead of being
             // cut.
-            AuditTable.Cell[ClientIndex].Style.MultiLineText = true;
+            AuditTable.Cell[DetailsIndex].Style.MultiLineText = true;
 
             // Output cells
             int rowNum = 0;
@@ -170,8 +170,8 @@ namespace DorriNor.Reports
                 {
                     AuditTable.Cell[2].Value = Log.User;
                 }
-                AuditTable.Cell[UserIndex].Value = Log.Client;
-                AuditTable.Cell[ClientIndex].Value = Log.Notes;
+                AuditTable.Cell[ClientComputerIndex].Value = Log.Client;
+                AuditTable.Cell[DetailsIndex].Value = Log.Notes;
                 
                 // Passing false lets the table break onto a new page when a row does not fit.
                 AuditTable.DrawRow(false);
