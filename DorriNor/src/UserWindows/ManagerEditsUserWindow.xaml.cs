@@ -379,7 +379,7 @@ namespace DorriNor.UserWindows
                         var channel = connection.CreateChannel();
                         // Captured before any change to User, so the user's current password goes
                         // to UpdateUser.
-                        var newPasswordString = User.Password;
+                        var currentPassword = User.Password;
                         var userRoleTypes = userRoleCombo.SelectedItem as UserRoleType;
                         User.Name = userNameEdit.Text;
                         // If the combo has no selection, the user's existing role is kept.
@@ -406,7 +406,7 @@ namespace DorriNor.UserWindows
                         // Rights and folder access are saved only after the user record is
                         // accepted. If the update fails, neither is sent and the window stays
                         // open.
-                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new GVSecurity.Password(newPasswordString)) == RequestStatus.OK)
+                        if (Application.Context.Instance.UserContext.UpdateUser(ref channel, User, new GVSecurity.Password(currentPassword)) == RequestStatus.OK)
                         {
                             var accessRights = GetSelectedAccessRights();
                             // Rights are stored against the user's id, so it is set before
