@@ -81,17 +81,17 @@ namespace DorriNor.Model
                             string filename = Path.GetFileName(file.SecuredFileName);
                             string destinationPath = Path.Combine(destinationFolder.RelativeSource, filename);
 
-                            bool isError = true;
+                            bool shouldUpload = true;
                             // If the target path already exists, the user is asked. Answering No
                             // skips the upload, and result stays Fail. Answering Yes
                             // overwrites the existing file.
                             if (proxyServer.DoesFileExist(destinationPath))
                             {
                                 if (MessageBox.Show(string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DestinationFileAlreadyExists"), file.Filename), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
-                                    isError = false;
+                                    shouldUpload = false;
                             }
 
-                            if (isError)
+                            if (shouldUpload)
                             {
                                 // The re-keyed file is uploaded under the same file name inside
                                 // the destination folder's relative path.
@@ -436,9 +436,9 @@ namespace DorriNor.Model
                     // downloadFailures.
                     foreach (var item in selectedFiles)
                     {
-                        string destination = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DownlloadedTo"), destinationFolder);
+                        string downloadNote = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("DownlloadedTo"), destinationFolder);
                         string destinationPath = string.Empty;
-                        Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("DownloadingFile"), () => { status = FileManager.DownloadFileToLocalFolder(ref proxy, item.DataObject.ParentFolder, item.DataObject, FileHistory.FileHistoryEventType.Downloaded, destination, destinationFolder, out destinationPath); }, new Controls.ProgressBars.ProgressDialogSettings(true, false, false, 100));
+                        Controls.ProgressBars.ProgressDialog.Execute(parent, ResourceStringManager.Instance.ResourceManager.GetString("DownloadingFile"), () => { status = FileManager.DownloadFileToLocalFolder(ref proxy, item.DataObject.ParentFolder, item.DataObject, FileHistory.FileHistoryEventType.Downloaded, downloadNote, destinationFolder, out destinationPath); }, new Controls.ProgressBars.ProgressDialogSettings(true, false, false, 100));
 
                         if (status == RequestStatus.OK)
                         {
@@ -629,14 +629,14 @@ namespace DorriNor.Model
         /// The out value is the encrypted file's name. Exceptions are reported as DecryptionFailed,
         /// and callers only compare the result with Success.
         /// </summary>
-        private SecurityResponse.Type EncryptFileWithFolderKey(string folderKey, string filename, out string plaintextFilename)
+        private SecurityResponse.Type EncryptFileWithFolderKey(string folderKey, string filename, out string encryptedFilename)
         {
             SecurityResponse.Type encryptedStatus;
-            plaintextFilename = null;
+            encryptedFilename = null;
             try
             {
                 // Folder key is plaintext
-                encryptedStatus = SecurityContext.Instance.EncryptFile(new Password(folderKey), filename, out plaintextFilename);
+                encryptedStatus = SecurityContext.Instance.EncryptFile(new Password(folderKey), filename, out encryptedFilename);
             }
             catch
             {
