@@ -850,11 +850,11 @@ namespace DorriNor.ProjectList
         /// Rows are matched by file id against the current view items. This is quadratic, which is
         /// acceptable for list-sized selections.
         /// </summary>
-        private void SelectItems(List<int> folderIds)
+        private void SelectItems(List<int> fileIds)
         {
             ProjectFileView.SelectedItems.Clear();
 
-            foreach (var id in folderIds)
+            foreach (var id in fileIds)
             {
                 foreach (var item in ProjectFileView.Items)
                 {
