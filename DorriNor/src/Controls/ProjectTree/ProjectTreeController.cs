@@ -118,14 +118,13 @@ namespace DorriNor.Controls.ProjectTree
 
                         proxy.AddProjectFolders(defaultFolders, String.Empty, false);
                         publicKey = user.PublicKey;
-                        int idOfRepo = user.Id;
+                        int administratorId = user.Id;
 
                         // FolderID is set to the Repo enum value, not the new folder's ID. User is
-                        // set to the administrator's own ID, even though the variable is named
-                        // idOfRepo.
+                        // set to the administrator's own ID.
                         proxy.AddFolderShareKey(new FolderShareKey()
                         {
-                            User = idOfRepo,
+                            User = administratorId,
                             FolderID = (int)FolderType.Type.ProjectRoot,
                             Key = SecurityContext.Instance.EncryptStringRSA(rawFolderKey, publicKey)
                         });
@@ -1137,7 +1136,7 @@ namespace DorriNor.Controls.ProjectTree
                     IEvviTia proxy = _serverChannefactory.CreateChannel();
                     foreach (var folderItem in folderItems)
                     {
-                        var tempFolderItem = folderItem.DataObject.Enabled;
+                        var wasEnabled = folderItem.DataObject.Enabled;
                         FolderItem newFolderItem = folderItem.DataObject;
                         // DataObject is passed by ref through a local, so the refreshed object is
                         // written back on purpose into the matching collection entry.
@@ -1148,7 +1147,7 @@ namespace DorriNor.Controls.ProjectTree
                             if (_folderItem != null)
                             {
                                 _folderItem.DataObject = newFolderItem;
-                                _folderItem.DataObject.Enabled = tempFolderItem;
+                                _folderItem.DataObject.Enabled = wasEnabled;
                             }
                         }
                     }
@@ -1169,16 +1168,16 @@ namespace DorriNor.Controls.ProjectTree
                 {
                     IEvviTia proxy = _serverChannefactory.CreateChannel();
 
-                    var tempFolderItem = projectTreeFolderItem.DataObject.Enabled;
+                    var wasEnabled = projectTreeFolderItem.DataObject.Enabled;
                     FolderItem newFolderItem = projectTreeFolderItem.DataObject;
                     if (proxy.RefreshFolderItem(ref newFolderItem) == RequestStatus.OK)
                     {
                         var id = projectTreeFolderItem.DataObject.ID;
-                        ProjectTreeFolderItem _parentFolderItem = ProjectFolderCollection.Where(x => x.DataObject.ID == id).FirstOrDefault();
-                        if (_parentFolderItem != null)
+                        ProjectTreeFolderItem _folderItem = ProjectFolderCollection.Where(x => x.DataObject.ID == id).FirstOrDefault();
+                        if (_folderItem != null)
                         {
-                            _parentFolderItem.DataObject = newFolderItem;
-                            _parentFolderItem.DataObject.Enabled = tempFolderItem;
+                            _folderItem.DataObject = newFolderItem;
+                            _folderItem.DataObject.Enabled = wasEnabled;
                         }
                     }
 
