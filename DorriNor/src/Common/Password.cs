@@ -37,18 +37,12 @@ namespace DorriNor.Common
         /// </summary>
         public static bool Validate(ref TextBox lhs, ref TextBox rhs)
         {
-            var p1 = lhs.Text;
-            var p2 = rhs.Text;
-
-            return Validate(p1, p2);
+            return Validate(lhs.Text, rhs.Text);
         }
 
         public static bool Validate(ref PasswordBox lhs, ref PasswordBox rhs)
         {
-            var p1 = lhs.Password;
-            var p2 = rhs.Password;
-
-            return Validate(p1, p2);
+            return Validate(lhs.Password, rhs.Password);
         }
 
         public static bool Validate(string p1, string p2)

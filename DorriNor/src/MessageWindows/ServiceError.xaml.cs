@@ -35,9 +35,8 @@ namespace DorriNor.MessageWindows
             ErrorType = errorType;
             InitializeComponent();
 
-            string message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("CouldNotConnectToServerMessaage"),
+            MessageBodyText.Text = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("CouldNotConnectToServerMessaage"),
                     ResourceStringManager.Instance.ResourceManager.GetString("Title"), Context.Instance.ProgramInfo.ServerName, ErrorType);
-            MessageBodyText.Text = message;
             DpiAware();
         }
 

@@ -10,9 +10,8 @@ namespace DorriNor.MessageWindows
         {
             InitializeComponent();
 
-            var message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ServerHigherVersionThanClientMessage"),
+            MessageBodyText.Text = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ServerHigherVersionThanClientMessage"),
                 ResourceStringManager.Instance.ResourceManager.GetString("Title"));
-            MessageBodyText.Text = message;
             // Runs after InitializeComponent so InformationIcon exists; the stop icon comes from
             // the folder matching the current DPI.
             DpiAware();

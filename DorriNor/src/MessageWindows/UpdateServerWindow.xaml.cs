@@ -11,10 +11,9 @@ namespace DorriNor.MessageWindows
 
             // Besides the title, only the server name is inserted; this window offers no update
             // action, just Close.
-            var message = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ServerLowerVersionThanClientMessage"),
+            MessageBodyText.Text = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("ServerLowerVersionThanClientMessage"),
                 ResourceStringManager.Instance.ResourceManager.GetString("Title"),
                 Application.Context.Instance.ProgramInfo.ServerName);
-            MessageBodyText.Text = message;
             // Needs the loaded XAML for InformationIcon, hence after InitializeComponent.
             DpiAware();
         }

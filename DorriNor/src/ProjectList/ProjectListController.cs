@@ -1260,11 +1260,10 @@ namespace DorriNor.ProjectList
 
             try
             {
-                SecurityResponse.Type result = SecurityContext.Instance.EncryptFile(
+                return SecurityContext.Instance.EncryptFile(
                    folderShareKey,
                    fileToSecure.DataObject.Filepath,
                    out cipherFilename);
-                return result;
             }
             catch (Exception ex)
             {

@@ -329,8 +329,7 @@ namespace DorriNor.Repo
             var newBackupDirectory = Directory.CreateDirectory(serverDbPath);
 
             string actualBackupFileLocation; // not sure we care about this here
-            var ret = serverDbController.BackupServerDatabaseToLocal(Context.Instance.UserContext.User, serverDbPath, out actualBackupFileLocation);
-            return ret;
+            return serverDbController.BackupServerDatabaseToLocal(Context.Instance.UserContext.User, serverDbPath, out actualBackupFileLocation);
         }
 
         bool ClientHasEnoughSpaceForRepo(ref RepoInformation repoInformation, string localPath)

@@ -23,8 +23,7 @@ namespace DorriNor.Reports
                 using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                 {
                     DalmeTro.IEvviTia wcfClient = channelFactory.CreateChannel();
-                    string mod = mode.ToString();
-                    var note = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("RanReportFor"), mod, assetName);
+                    var note = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("RanReportFor"), mode.ToString(), assetName);
                     wcfClient.AddUserHistoryEvent(new DataObjects.Model.UserHistory
                     {
                         UserId = Application.Context.Instance.UserContext.User.Id,

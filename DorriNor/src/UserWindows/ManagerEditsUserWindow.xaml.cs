@@ -173,7 +173,7 @@ namespace DorriNor.UserWindows
         /// </summary>
         private AccessRight GetSelectedAccessRights()
         {
-            AccessRight accessRight = new AccessRight
+            return new AccessRight
             {
                 CanAddUsers = canAddNewUserCheck.IsChecked.Value,
                 CanEditUsers = canEditUserCheck.IsChecked.Value,
@@ -202,8 +202,6 @@ namespace DorriNor.UserWindows
                 CanManageRepo = canManageRepo.IsChecked.Value,
                 CanManageDatabase = canManageDatabaseCheck.IsChecked.Value
             };
-
-            return accessRight;
         }
 
         /// <summary>

@@ -508,7 +508,7 @@ namespace DorriNor.UserWindows
         /// </summary>
         private AccessRight GetSelectedAccessRights(UserRoleType selecteditem)
         {
-            var accessRight = new AccessRight()
+            return new AccessRight()
             {
                 CanAddUsers = canAddNewUserCheck.IsChecked.Value,
                 CanEditUsers = canEditUserCheck.IsChecked.Value,
@@ -539,8 +539,6 @@ namespace DorriNor.UserWindows
                 CanManageRepo = canManageRepo.IsChecked.Value,
                 CanManageDatabase = canManageDatabaseCheck.IsChecked.Value
             };
-
-            return accessRight;
         }
 
         private void Image_MouseRightButtonDown(object sender, MouseButtonEventArgs e)

@@ -51,8 +51,7 @@ namespace DorriNor.Welcome
         {
             emailAddress.Text = User.Email;
 
-            var p = Application.Context.Instance.UserContext.Password;
-            passwordEdit.Text = p.Plaintext;
+            passwordEdit.Text = Application.Context.Instance.UserContext.Password.Plaintext;
 
             try
             {

@@ -763,11 +763,9 @@ namespace DorriNor.Controls.ProjectTree
                 folders.Add(item.DataObject);
             
 
-            RequestStatus requestStatus = serverProxy.MarkFilesAsDeleteDFromFolders(folders, shouldDeleteRecords, Application.Context.Instance.UserContext.User.Name,
+            return serverProxy.MarkFilesAsDeleteDFromFolders(folders, shouldDeleteRecords, Application.Context.Instance.UserContext.User.Name,
                                                       Application.Context.Instance.UserContext.User.Password,
                                                       Application.Context.Instance.UserContext.User.Id);
-
-            return requestStatus;
         }
 
         private bool CanRemoveFolders(ref IEvviTia serverProxy, ref List<ProjectTreeFolderItem> foldersToRemove)
