@@ -23,11 +23,11 @@ namespace DorriNor.Model
         /// directory part of that name is dropped. Any exception is logged and turned into Error,
         /// and destinationPath is set even then.
         /// </summary>
-        public RequestStatus DownloadFileToLocalFolder(ref IEvviTia serverProxy, int folderId, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, string destinationFolder, out string destinationPath)
+        public RequestStatus DownloadFileToLocalFolder(ref IEvviTia serverProxy, int folderId, FileItem fileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, string destinationFolder, out string destinationPath)
         {
             RequestStatus stat = RequestStatus.Fail;
 
-            destinationPath = Path.Combine(destinationFolder, Path.GetFileName(projectListFileItem.SecuredFileName));
+            destinationPath = Path.Combine(destinationFolder, Path.GetFileName(fileItem.SecuredFileName));
 
             try
             {
@@ -36,8 +36,8 @@ namespace DorriNor.Model
                 // failed download can leave a partial or empty file behind.
                 using (var fs = new FileStream(destinationPath, FileMode.Create))
                 {
-                    var source = serverProxy.GetFileFromServer(projectListFileItem.Id,
-                                                               projectListFileItem.SecuredFileName,
+                    var source = serverProxy.GetFileFromServer(fileItem.Id,
+                                                               fileItem.SecuredFileName,
                                                                Context.Instance.UserContext.User.Name,
                                                                fileHistoryEventType, Environment.MachineName,
                                                                eventHistory);
@@ -60,12 +60,12 @@ namespace DorriNor.Model
 
                         // Files of 1024 bytes or less show no progress. The check also keeps a
                         // Filesize of zero from being used as a divisor below.
-                        if (projectListFileItem.Filesize <= 1024) continue;
+                        if (fileItem.Filesize <= 1024) continue;
 
                         // Worked example: after 32768 of 65536 bytes, progress is 0.5 and the
                         // report is 50. If Filesize is smaller than the bytes actually sent, the
                         // percentage can go above 100.
-                        double progress = (byteswritten / projectListFileItem.Filesize);
+                        double progress = (byteswritten / fileItem.Filesize);
 
                         var perc = Convert.ToInt32(100.0 * progress);
 
@@ -84,7 +84,7 @@ namespace DorriNor.Model
                                                             EventType =
                                                                 UserHistory.UserHistoryEventType.DownloadedFileToLocal,
                                                             UserId = Context.Instance.UserContext.User.Id,
-                                                            Notes = projectListFileItem.Filepath
+                                                            Notes = fileItem.Filepath
                                                         });
 
                     return RequestStatus.OK;
@@ -105,7 +105,7 @@ namespace DorriNor.Model
         /// repository, so each call gets its own folder. The folder is created before the access
         /// check and is left in place when the check fails.
         /// </summary>
-        public RequestStatus DownloadFile(ref IEvviTia serverProxy, FolderItem folder, FileItem projectListFileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, bool shouldCheckAccess, out string destinationPath)
+        public RequestStatus DownloadFile(ref IEvviTia serverProxy, FolderItem folder, FileItem fileItem, FileHistory.FileHistoryEventType fileHistoryEventType, string eventHistory, bool shouldCheckAccess, out string destinationPath)
         {
             var stat = RequestStatus.Fail;
 
@@ -117,14 +117,14 @@ namespace DorriNor.Model
 
             File.SetAttributes(tempInputFolder, FileAttributes.Hidden | FileAttributes.System);
 
-            destinationPath = Path.Combine(tempInputFolder, Path.GetFileName(projectListFileItem.SecuredFileName));
+            destinationPath = Path.Combine(tempInputFolder, Path.GetFileName(fileItem.SecuredFileName));
 
             if (shouldCheckAccess)
             {
                 // With the access check on, the server decides from the user name, the PBKDF2
                 // string of the password and the folder id. Any status other than Success is
                 // returned as it stands, with no download.
-                stat = serverProxy.CanDownloadFile(Context.Instance.UserContext.User.Name, Context.Instance.UserContext.Password.ToPBKDF2_String(), folder.ID, projectListFileItem, fileHistoryEventType);
+                stat = serverProxy.CanDownloadFile(Context.Instance.UserContext.User.Name, Context.Instance.UserContext.Password.ToPBKDF2_String(), folder.ID, fileItem, fileHistoryEventType);
 
             }
             else
@@ -142,8 +142,8 @@ namespace DorriNor.Model
                 {
                     using (var fs = new FileStream(destinationPath, FileMode.Create))
                     {
-                        var source = serverProxy.GetFileFromServer(projectListFileItem.Id,
-                                                                   projectListFileItem.SecuredFileName,
+                        var source = serverProxy.GetFileFromServer(fileItem.Id,
+                                                                   fileItem.SecuredFileName,
                                                                    Context.Instance.UserContext.User.Name, fileHistoryEventType,
                                                                    Environment.MachineName, eventHistory);
 
@@ -162,9 +162,9 @@ namespace DorriNor.Model
 
                             // update progress bar
 
-                            if (projectListFileItem.Filesize > bufferSize)
+                            if (fileItem.Filesize > bufferSize)
                             {
-                                double progress = (bytesread / projectListFileItem.Filesize);
+                                double progress = (bytesread / fileItem.Filesize);
 
                                 var perc = Convert.ToInt32(100.0 * progress);
 
@@ -184,7 +184,7 @@ namespace DorriNor.Model
                         if (fileHistoryEventType == FileHistory.FileHistoryEventType.Moved ||
                             fileHistoryEventType == FileHistory.FileHistoryEventType.Edited)
                         {
-                            serverProxy.LockFileToUser(projectListFileItem.Id,
+                            serverProxy.LockFileToUser(fileItem.Id,
                                                        Context.Instance.UserContext.User.Name);
                         }
                     }
