@@ -133,7 +133,7 @@ namespace DorriNor
             {
                 // Any failure, including a non-VALID reply path that throws while closing the
                 // channel, is logged and rethrown as GhostServiceException.
-                Utils.Logger.Instance.Log( ex, true, 0 );
+                Utils.Logger.Instance.Log( ex, true, Utils.Logger.Level.Error );
                 throw new DalmeTro.GhostServiceException();
             }
         }
@@ -175,7 +175,7 @@ namespace DorriNor
                 }
                 catch( Exception ex )
                 {
-                    Utils.Logger.Instance.Log( ex, true, 0 );
+                    Utils.Logger.Instance.Log( ex, true, Utils.Logger.Level.Error );
                     // An exception thrown inside DoWork goes to RunWorkerCompleted through
                     // e2.Error, which is not read. The user then sees the sending-error message.
                     throw new DalmeTro.GhostServiceException();

@@ -88,7 +88,7 @@ namespace DorriNor
             }
             catch (System.Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new DalmeTro.GhostServiceException();
             }
         }
@@ -301,7 +301,7 @@ namespace DorriNor
             }
             catch (System.Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 throw new DalmeTro.GhostServiceException();
             }         
         }

@@ -182,7 +182,7 @@ namespace DorriNor
             }
             catch (System.Exception ex)
             {
-                Utils.Logger.Instance.Log(ex, true, 0);
+                Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                 // Any failure, including one raised while showing a message box, is logged and
                 // rethrown as GhostServiceException.
                 throw new GhostServiceException();
@@ -265,7 +265,7 @@ namespace DorriNor
                                                 }
                                                 catch (System.Exception ex)
                                                 {
-                                                    Utils.Logger.Instance.Log(ex, true, 0);
+                                                    Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
                                                     throw new GhostServiceException();
                                                 }
                                             },
