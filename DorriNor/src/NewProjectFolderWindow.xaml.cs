@@ -382,8 +382,8 @@ namespace DorriNor
         void PopulateUsers(ProjectTreeFolderItem parentFolderItem)
         {
             // home folder does not have acess table, so cannot have user list
-            if(parentFolderItem.DataObject.Type == 6 ||
-                parentFolderItem.DataObject.Type == 5)
+            if(parentFolderItem.DataObject.Type == (int)FolderType.Type.Personal ||
+                parentFolderItem.DataObject.Type == (int)FolderType.Type.PersonalRoot)
             {
                 userListView.IsEnabled = false;
                 return;
