@@ -300,9 +300,9 @@ namespace DorriNor
         {
             try
             {
-                using (var proxy = EvviTia.EvviTia.GetServerChannelFactory())
+                using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory())
                 {
-                    var serviceChannel                = proxy.CreateChannel();
+                    var serviceChannel                = channelFactory.CreateChannel();
                     DataControllers.RequestStatus status = DataControllers.RequestStatus.OK;
 
                     Dto.AuditEvents auditEventsDto    = CreateAuditEvents();

@@ -140,9 +140,9 @@ namespace DorriNor
                         {
                             // Both time spans are one minute, so a slow or unreachable server
                             // delays the dialog by up to about that long before the catch runs.
-                            using (var db = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                             {
-                                var proxy = db.CreateChannel();
+                                var proxy = channelFactory.CreateChannel();
 
                                 proxy.AddUserHistoryEvent(new UserHistory
                                 {

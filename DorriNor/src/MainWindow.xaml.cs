@@ -316,9 +316,9 @@ namespace DorriNor
             try
             {
                 // Both time-span arguments are one minute.
-                using (var serviceClient = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                 {
-                     var proxy = serviceClient.CreateChannel();
+                     var proxy = channelFactory.CreateChannel();
 
                     // repo is assigned inside the dialog's action and read only after Execute
                     // returns. A null result and any exception, including one from creating the
@@ -355,9 +355,9 @@ namespace DorriNor
             {
                 try
                 {
-                    using (var serviceClient = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                    using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                     {
-                        var proxy = serviceClient.CreateChannel();
+                        var proxy = channelFactory.CreateChannel();
 
                         // Starts as Fail, so if the call throws inside the dialog, the catch
                         // shows the error and nothing is treated as deactivated.

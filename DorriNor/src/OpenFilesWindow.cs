@@ -206,9 +206,9 @@ namespace DorriNor
                         try
                         {
                             // Both timeout arguments are one minute.
-                            using (var channel = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                            using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                             {
-                                var proxy = channel.CreateChannel();
+                                var proxy = channelFactory.CreateChannel();
                                 var fileItem = proxy.GetFileItemOrNull(new FileItem()
                                 {
                                     Id = openFile.DataObject.FileId
@@ -308,9 +308,9 @@ namespace DorriNor
                     }
 
                     // Both timeout arguments are one minute.
-                    using (var channel = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                    using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                     {
-                        var proxy = channel.CreateChannel();
+                        var proxy = channelFactory.CreateChannel();
                         var fileItem = proxy.GetFileItemOrNull(new FileItem()
                         {
                             Id = openFile.DataObject.FileId

@@ -806,11 +806,11 @@ namespace DorriNor
                 }
                 catch (Exception ex)
                 {
-                    using (var serverDatabase = EvviTia.GetServerChannelFactory())
+                    using (var cleanupChannelFactory = EvviTia.GetServerChannelFactory())
                     {
                         try
                         {
-                            var proxy2 = serverDatabase.CreateChannel();
+                            var proxy2 = cleanupChannelFactory.CreateChannel();
                             proxy2.DeleteServerDatabase();
                         }
                         catch
@@ -939,9 +939,9 @@ namespace DorriNor
                     {
                         try
                         {
-                            using (var network = EvviTia.GetServerChannelFactory())
+                            using (var channelFactory = EvviTia.GetServerChannelFactory())
                             {
-                                var proxy = network.CreateChannel();
+                                var proxy = channelFactory.CreateChannel();
 
                                 proxy.IsAlive();
 
