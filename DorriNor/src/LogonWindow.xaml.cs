@@ -166,12 +166,12 @@ namespace DorriNor
             // UserEditWindow.
             GVSecurity.Password oldPassword = new GVSecurity.Password(PasswordEdit.Password);
             Context.Instance.UserContext.Password = oldPassword;
-            UserEditWindow uerb = new UserEditWindow(UserNameEdit.Text, oldPassword, true);
-            uerb.Owner = this;
-            bool? result = uerb.ShowDialog();
+            UserEditWindow userEditWindow = new UserEditWindow(UserNameEdit.Text, oldPassword, true);
+            userEditWindow.Owner = this;
+            bool? result = userEditWindow.ShowDialog();
             if (result == true)
             {
-                if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(uerb.passwordEdit.Password))== DataControllers.RequestStatus.OK)
+                if(Context.Instance.UserContext.Logon(UserNameEdit.Text, new GVSecurity.Password(userEditWindow.passwordEdit.Password))== DataControllers.RequestStatus.OK)
                 {
                     // The same checks as a plain logon; they also load the licence claim.
                     bool passed = StartupChecks();

@@ -462,17 +462,17 @@ namespace DorriNor
                 tab = TourLaunchWindow.MainTab.Admin;
             }
 
-            var API = new TourLaunchWindow(tab);
-            API.Owner = this;
-            var result = API.ShowDialog();
+            var tourLaunchWindow = new TourLaunchWindow(tab);
+            tourLaunchWindow.Owner = this;
+            var result = tourLaunchWindow.ShowDialog();
             // ShowDialog returns a nullable bool. Only true updates the tour state, so cancelling
             // keeps the earlier values.
             if (result == true)
             {
 
-                CurrentlyTouringTheApp = API.TourLaunched;
+                CurrentlyTouringTheApp = tourLaunchWindow.TourLaunched;
 
-                WhatTour = API.WhatTour;
+                WhatTour = tourLaunchWindow.WhatTour;
             }
         }
 
