@@ -657,10 +657,10 @@ namespace DorriNor
 
         private void ReportLocationRibbonButton_Click(object sender, RoutedEventArgs e)
         {
-            string solutionPath     = Application.Context.Instance.ProgramInfo.ClientReportFolder;
-            solutionPath            = Path.GetFullPath(solutionPath);
+            string reportFolderPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
+            reportFolderPath        = Path.GetFullPath(reportFolderPath);
 
-            if (!Directory.Exists(solutionPath))
+            if (!Directory.Exists(reportFolderPath))
             {
                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("ReportFolderDoesNotExist"),
                     ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -668,7 +668,7 @@ namespace DorriNor
             else
             {
                 // The path is quoted so that folders with spaces open as a single argument.
-                Process.Start("explorer.exe", "\"" + solutionPath + "\"");
+                Process.Start("explorer.exe", "\"" + reportFolderPath + "\"");
             }
         }
 
@@ -690,18 +690,18 @@ namespace DorriNor
 
         private void CleanupReportsRibbonButton_Click(object sender, RoutedEventArgs e)
         {
-            string solutionPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
-            solutionPath        = Path.GetFullPath(solutionPath);
+            string reportFolderPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
+            reportFolderPath        = Path.GetFullPath(reportFolderPath);
 
             // The full path is shown in the confirmation so the user sees exactly which folder
             // will be emptied.
             if ( MessageBox.Show(string.Format( ResourceStringManager.Instance.ResourceManager.GetString("CleanupReportsMessage"), 
-                solutionPath), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, 
+                reportFolderPath), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, 
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 try
                 {
-                    var di = new DirectoryInfo(solutionPath);
+                    var di = new DirectoryInfo(reportFolderPath);
                     // Files directly in the report folder are shredded with three zero passes.
                     // Subfolders are deleted recursively without shredding. The first failure
                     // stops the loop and shows one error message.
