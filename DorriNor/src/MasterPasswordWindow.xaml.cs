@@ -539,15 +539,15 @@ namespace DorriNor
 
                         var mpw = Context.Instance.UserContext.MasterKey;
 
-                        foreach (var u in foldersToUpdate)
+                        foreach (var folder in foldersToUpdate)
                         {
                             proxy.AddFolderEvent(new FolderHistory()
                             {
                                 EventType = FolderHistory.FolderHistoryEventType.FolderKeyChanged,
-                                FolderName = u.Name,
+                                FolderName = folder.Name,
                                 User = Context.Instance.UserContext.CurrentUserName(),
                                 ClientComputer = Environment.MachineName,
-                                FolderId = u.ID,
+                                FolderId = folder.ID,
                                 Notes = ResourceStringManager.Instance.ResourceManager.GetString("FolderKeyRotated")
                             });
                         }
