@@ -85,7 +85,7 @@ namespace DorriNor
         /// message and returns false. The server is queried only after the local checks pass, and
         /// user stays null on every failing path.
         /// </summary>
-        private bool ValidateUserNameAndKey(ref IEvviTia serverProxy, string username, string masterkey, out DataObjects.Model.User user)
+        private bool ValidateUserNameAndKey(ref IEvviTia serverProxy, string username, string masterKeyHash, out DataObjects.Model.User user)
         {
             bool validInput = true;
             user = null;
@@ -99,7 +99,7 @@ namespace DorriNor
 
                 validInput = false;
             }
-            else if (masterkey.Length < 15)
+            else if (masterKeyHash.Length < 15)
             {
                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("MasterKeyIsInvalid"),
                                 ResourceStringManager.Instance.ResourceManager.GetString("Title"),
@@ -107,7 +107,7 @@ namespace DorriNor
 
                 validInput = false;
             }
-            else if (serverProxy.MasterKeyIsValid(masterkey) == false)
+            else if (serverProxy.MasterKeyIsValid(masterKeyHash) == false)
             {
                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("MasterKeyIsInvalid"),
                                 ResourceStringManager.Instance.ResourceManager.GetString("Title"),
@@ -206,12 +206,12 @@ namespace DorriNor
                 // Control values are captured into locals before the progress dialog runs the
                 // work, and only those locals are used inside it.
                 string username = usernameEdit.Text;
-                // The hashed form is used for validation, while the raw text in masterkeyP is what
+                // The hashed form is used for validation, while the raw text in masterKeyPlaintext is what
                 // ResetUserAccount receives.
-                string masterkey = GVSecurity.SecurityContext.Instance.PasswordHash(masterKeyEdit.Text);
+                string masterKeyHash = GVSecurity.SecurityContext.Instance.PasswordHash(masterKeyEdit.Text);
                 DataObjects.Model.User user = null;
                 DataControllers.RequestStatus passwordResetResult = DataControllers.RequestStatus.Fail;
-                string masterkeyP = masterKeyEdit.Text;
+                string masterKeyPlaintext = masterKeyEdit.Text;
 
 
                 Controls.ProgressBars.ProgressDialog.Execute(this,
@@ -229,7 +229,7 @@ namespace DorriNor
 
                                                         Controls.ProgressBars.ProgressDialog.Current.Report(ResourceStringManager.Instance.ResourceManager.GetString("ProgressStatusTextValidateData"));
 
-                                                        if (ValidateUserNameAndKey(ref serverProxy, username, masterkey, out user))
+                                                        if (ValidateUserNameAndKey(ref serverProxy, username, masterKeyHash, out user))
                                                         {
                                                             // The reset goes ahead only after the user confirms
                                                             // the e-mail address that the new password will be
@@ -247,7 +247,7 @@ namespace DorriNor
                                                                 string body = ResourceStringManager.Instance.ResourceManager.GetString("EmailPasswordResetBody");
                                                                 string newPassword = null;
 
-                                                                passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterkeyP, subject, body, ref newPassword);
+                                                                passwordResetResult = serverProxy.ResetUserAccount(user, Application.Context.Instance.UserContext.CurrentUserName(), masterKeyPlaintext, subject, body, ref newPassword);
                                                                 if (passwordResetResult == DataControllers.RequestStatus.OK)
                                                                 {
                                                                     // Only OK marks the reset. CouldNotSendEmail
