@@ -63,8 +63,8 @@ namespace DorriNor
         private bool CurrentlyTouringTheApp { get; set; }
 
         // Used for column sorting
-        private GridViewColumnHeader _projectlistViewSortCol;
-        private SortAdorner _projectlistViewSortAdorner;
+        private GridViewColumnHeader _userListViewSortCol;
+        private SortAdorner _userListViewSortAdorner;
         private ObservableCollection<UserListItem> _userCollection = new ObservableCollection<UserListItem>();
 
 
@@ -435,9 +435,9 @@ namespace DorriNor
             // The header's Tag must hold the UserListItem property path to sort by. A header
             // without a Tag throws here.
             string sortBy = column.Tag.ToString();
-            if (_projectlistViewSortCol != null)
+            if (_userListViewSortCol != null)
             {
-                AdornerLayer.GetAdornerLayer(_projectlistViewSortCol).Remove(_projectlistViewSortAdorner);
+                AdornerLayer.GetAdornerLayer(_userListViewSortCol).Remove(_userListViewSortAdorner);
                 userListView.Items.SortDescriptions.Clear();
             }
 
@@ -445,14 +445,14 @@ namespace DorriNor
 
             // Clicking the same column again flips the direction from ascending to descending. Any
             // other click starts at ascending.
-            if (_projectlistViewSortCol == column && _projectlistViewSortAdorner.Direction == newDir)
+            if (_userListViewSortCol == column && _userListViewSortAdorner.Direction == newDir)
             {
                 newDir = ListSortDirection.Descending;
             }
 
-            _projectlistViewSortCol = column;
-            _projectlistViewSortAdorner = new SortAdorner(_projectlistViewSortCol, newDir);
-            AdornerLayer.GetAdornerLayer(_projectlistViewSortCol).Add(_projectlistViewSortAdorner);
+            _userListViewSortCol = column;
+            _userListViewSortAdorner = new SortAdorner(_userListViewSortCol, newDir);
+            AdornerLayer.GetAdornerLayer(_userListViewSortCol).Add(_userListViewSortAdorner);
 
             userListView.Items.SortDescriptions.Add(new SortDescription(sortBy, newDir));
 
