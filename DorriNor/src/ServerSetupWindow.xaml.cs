@@ -81,7 +81,7 @@ namespace DorriNor
 
             {
                 this.ShowPage();
-                this.Loaded += TestWindow_Loaded;
+                this.Loaded += ServerSetupWindow_Loaded;
                 this.IsNewServerMode = isNewServerMode;
 
                 // A random key is generated up front and rated once the labels are set, so the
@@ -184,7 +184,7 @@ namespace DorriNor
 
         #region Other methods
 
-        private void TestWindow_Loaded(object sender, RoutedEventArgs e)
+        private void ServerSetupWindow_Loaded(object sender, RoutedEventArgs e)
         {
             this.managersNameEdit.Focus();
         }
@@ -1100,7 +1100,7 @@ namespace DorriNor
 
         private bool StartingUp { get; set; }
 
-        private double MaxfileAllocationInGb { get; set; }
+        private double FreeDiskSpaceInGb { get; set; }
 
         private void DriveSelectionCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -1191,9 +1191,8 @@ namespace DorriNor
             this.FreeDiskSpaceChartValue.Value = this.FreeDiskSpace;
 
             var freeSpaceInGb = ByteSize.FromBytes(this.FreeDiskSpace);
-            // Despite its name, this holds the drive's free space in gigabytes. The value is only
-            // stored here.
-            this.MaxfileAllocationInGb = freeSpaceInGb.GigaBytes;
+            // This holds the drive's free space in gigabytes. The value is only stored here.
+            this.FreeDiskSpaceInGb = freeSpaceInGb.GigaBytes;
 
             this.DriveSizeLabel.Content = string.Format(this.ResourceManager.GetString("DriveSize"), BytesToString(selectedDisk.DriveInfo.TotalSize));
             this.DriveTypeLabel.Content = string.Format(this.ResourceManager.GetString("DriveType"), (DriveType)selectedDisk.DriveInfo.DriveType);
