@@ -261,7 +261,7 @@ namespace DorriNor
             // The server is sent a zero-based record offset in the Page field, not a page number.
             // With PageSize 1000, page 1 gives 0, page 3 gives 2000.
             int pageFromRecordIndex = Convert.ToInt32(((PageSize * CurrentPage) - PageSize)); 
-            var auditEvents = new AuditEvents()
+            return new AuditEvents()
             {
                 Authentication = new Authentication()
                 {
@@ -278,8 +278,6 @@ namespace DorriNor
                 },
                AuditEventsFeatures     = AuditEventsFileFeatureManager.AuditEventsFileFeatures.AuditEventsFilter
             };
-
-            return auditEvents;
         }
 
         private Dto.AuditEventsCount GetAuditEventCountDto()
@@ -360,10 +358,8 @@ namespace DorriNor
 
         private void ShowPageInfo()
         {
-            string navigationLabel = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NavigationLabel"), CurrentPage,
+            NaviagtionInfoEdit.Text         = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NavigationLabel"), CurrentPage,
                 NumberOfPages == 0?1:NumberOfPages);
-
-            NaviagtionInfoEdit.Text         = navigationLabel;
             AuditRecordCountLabel.Content   = string.Format( ResourceStringManager.Instance.ResourceManager.GetString("NumberOfRecords"),
                 TotalNumberOfAuditRecords );
            
@@ -592,8 +588,7 @@ namespace DorriNor
                         {
                             // For ranges of several days, the start is the end date minus the
                             // given days. For example, 30 days before 10 March gives 8 February.
-                            var val     = ToDate.AddDays( (selectedItem.Days *-1) );
-                            FromDate    = val;
+                            FromDate    = ToDate.AddDays( (selectedItem.Days *-1) );
                         }
                     } 
                 }

@@ -247,8 +247,7 @@ namespace DorriNor
         {
             if (projectListView.SelectedItems.Count == 1)
             {
-                var item = projectListView.SelectedItem;          
-                FavouriteController.Toggle(((ProjectListFileItem)item).DataObject.Id);
+                FavouriteController.Toggle(((ProjectListFileItem)projectListView.SelectedItem).DataObject.Id);
             }
         }
          

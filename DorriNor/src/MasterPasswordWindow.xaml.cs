@@ -217,10 +217,8 @@ namespace DorriNor
                 var screenWorkingArea = SystemParameters.WorkArea;
                 // The compact progress window is pinned to the bottom-right corner of the work
                 // area.
-                double left = screenWorkingArea.Right - Width;
-                Left = left;
-                double top = screenWorkingArea.Bottom - Height;
-                Top = top;
+                Left = screenWorkingArea.Right - Width;
+                Top = screenWorkingArea.Bottom - Height;
                 ShowInTaskbar = true;
             }
             else
@@ -471,11 +469,10 @@ namespace DorriNor
                         // re-encrypted. Every user still counts one progress step.
                         if (user.HasAccessToMasterKey() && !string.IsNullOrEmpty(user.MasterKey))
                         {
-                            var usersToUpdateRollback = user;
                             // The User object itself is cached and then mutated on the next line.
                             // The rollback list therefore holds the same instances that carry the
                             // new key.
-                            userRollbackCache.Add(usersToUpdateRollback);
+                            userRollbackCache.Add(user);
                             user.MasterKey =
                                 SecurityContext.Instance.EncryptStringRSA(NewMasterPassword.Plaintext, user.PublicKey);
                             lock (usersToUpdate)
@@ -512,8 +509,7 @@ namespace DorriNor
                             // is left untouched.
                             if (currentFolderKey != null)
                             {
-                                var folderToUpdateRollback = folder;
-                                folderRollbackCache.Add(folderToUpdateRollback);
+                                folderRollbackCache.Add(folder);
                                 folder.FolderKey = SecurityContext.Instance.EncryptString(currentFolderKey, NewMasterPassword);
                                 lock (foldersToUpdate)
                                 {
@@ -581,8 +577,7 @@ namespace DorriNor
             var settings = proxy.GetManagerSettingsOrNull();
             if (settings != null)
             {
-                var newKeyHash = (SecurityContext.Instance.PasswordHash(newMasterPassword.Plaintext));
-                settings.MasterKeyHash = newKeyHash;
+                settings.MasterKeyHash = SecurityContext.Instance.PasswordHash(newMasterPassword.Plaintext);
 
                 if (proxy.AddOrUpdateManagerSettings(settings) == RequestStatus.OK)
                 {

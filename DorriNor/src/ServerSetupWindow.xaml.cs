@@ -750,10 +750,9 @@ namespace DorriNor
                                         // Only a hash of the master key goes into the system
                                         // settings, while the manager record built above carries
                                         // the plaintext key in its MasterKey field.
-                                        var masterKey = SecurityContext.Instance.PasswordHash(masterKeyPlaintext);
                                         var systemSettings = new SystemSettings
                                         {
-                                            MasterKeyHash = masterKey,
+                                            MasterKeyHash = SecurityContext.Instance.PasswordHash(masterKeyPlaintext),
                                             UsersShouldValidateEmailAddress = true,
                                             InactivityTimeout = 2,
                                         };
