@@ -309,12 +309,10 @@ namespace DorriNor
         /// </summary>
         private bool CanViewFile( JobQuery jobQuery )
         {
-            bool canView = false;
-
             if( Jobs.Find( j => j.AssetId == jobQuery.AssetId ) != null )
             {
                 System.Windows.Forms.MessageBox.Show( ResourceStringManager.Instance.ResourceManager.GetString( "FileAlreadyOpenForViewing" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
-                return canView;
+                return false;
             }
 
             return true;
@@ -388,13 +386,11 @@ namespace DorriNor
 
         private bool CanAddNewUser( JobQuery jobQuery )
         {
-            bool canAdd = false;
-
             // Refused while another user is being added or while folders are being added.
             if( Jobs.Find( j => j.Type == jobQuery.Type || j.Type == JobType.AddingFolders ) != null )
             {
                 System.Windows.Forms.MessageBox.Show( string.Format( ResourceStringManager.Instance.ResourceManager.GetString( "ServerIsAddingNewUser" ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ) ), ResourceStringManager.Instance.ResourceManager.GetString( "Title" ), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information );
-                return canAdd;
+                return false;
             }
 
             return true;

@@ -66,8 +66,6 @@ namespace DorriNor
         /// </summary>
         private bool Validate()
         {
-            bool ok = true;
-
             CloneLocation = CloneLocationEdit.Text;
 
             if (string.IsNullOrEmpty(CloneLocation) || !Directory.Exists(CloneLocation))
@@ -92,7 +90,7 @@ namespace DorriNor
                     return false;
             }
 
-            return ok;
+            return true;
         }
 
 
