@@ -328,7 +328,7 @@ namespace DorriNor
 
                     // The page count rounds up so a partial last page still counts. For example,
                     // 2500 records give 3 pages, and 0 records give 0 pages.
-                    NumberOfPages = (long)Math.Ceiling((decimal)TotalNumberOfAuditRecords / (decimal)PageSize);
+                    NumberOfPages = (long)Math.Ceiling((decimal)TotalNumberOfAuditRecords / PageSize);
 
 
                     // An access-denied status shows its message and closes the window. The method

@@ -14,7 +14,7 @@ namespace DorriNor
         {
             string returnValue = string.Empty;
 
-            switch ((OpenFileStatus.Status)me)
+            switch (me)
             {
                 case OpenFileStatus.Status.OpenForEditing:
                     returnValue = ResourceStringManager.Instance.ResourceManager.GetString("Editing");
