@@ -10,7 +10,7 @@ namespace DataControllers
     /// </summary>
     public class RepoController
     {
-        public RequestStatus AddOrUpdate(Repo virtualHardDisk)
+        public RequestStatus AddOrUpdate(Repo repo)
         {
             try
             {
@@ -20,17 +20,17 @@ namespace DataControllers
                     // object.
                     var queryString = string.Format("SELECT * from Repo limit 1");
 
-                    var currentHardDisk = connection.Query<Repo>(queryString);
+                    var storedRepos = connection.Query<Repo>(queryString);
 
-                    if (currentHardDisk.Count() == 0)
+                    if (storedRepos.Count() == 0)
                     {
-                        connection.Insert(virtualHardDisk);
+                        connection.Insert(repo);
                         return RequestStatus.OK;
                     }
 
                     // The update matches by primary key, so the passed Repo needs the stored Id to
                     // change anything.
-                    connection.Update(virtualHardDisk);
+                    connection.Update(repo);
                     return RequestStatus.OK;
                 }
             }
@@ -49,11 +49,11 @@ namespace DataControllers
                 {
                     var queryString = string.Format("SELECT * from Repo limit 1");
 
-                    var currentHardDisk = connection.Query<Repo>(queryString);
+                    var storedRepos = connection.Query<Repo>(queryString);
 
-                    if (currentHardDisk.Count()>0)
+                    if (storedRepos.Count()>0)
                     {
-                        return currentHardDisk.FirstOrDefault();
+                        return storedRepos.FirstOrDefault();
                     }
                 }
             }

@@ -13,7 +13,7 @@ namespace DataControllers.Client
     /// </summary>
     public class SettingsController
     {
-        public RequestStatus AddOrUpdate(Settings systemSettings)
+        public RequestStatus AddOrUpdate(Settings settings)
         {
             try
             {
@@ -23,18 +23,18 @@ namespace DataControllers.Client
                 {
                     var queryString = string.Format("SELECT * from Settings limit 1");
 
-                    var currentHardDisk = connection.Query<Settings>(queryString);
+                    var storedSettings = connection.Query<Settings>(queryString);
 
                     // Decides only between insert and update. Updating needs the passed object to
                     // carry the stored row's key.
-                    if (currentHardDisk.Count() == 0)
+                    if (storedSettings.Count() == 0)
                     {
-                        connection.Insert(systemSettings);
+                        connection.Insert(settings);
                         result = RequestStatus.OK;
                     }
                     else
                     {
-                        connection.Update(systemSettings);
+                        connection.Update(settings);
                         result = RequestStatus.OK;
                     }
                 }
@@ -57,11 +57,11 @@ namespace DataControllers.Client
                 {
                     var queryString = string.Format("SELECT * from Settings limit 1");
 
-                    var currentHardDisk = connection.Query<Settings>(queryString);
+                    var storedSettings = connection.Query<Settings>(queryString);
 
-                    if (currentHardDisk.Count > 0)
+                    if (storedSettings.Count > 0)
                     {
-                        return currentHardDisk.FirstOrDefault();
+                        return storedSettings.FirstOrDefault();
                     }
                 }
             }
