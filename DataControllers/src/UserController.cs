@@ -482,13 +482,13 @@ namespace DataControllers
             //make sure everything is up to date first
             userToLock = GetOrNull(userToLock.Id);
 
-            var usersLockingFolder = GetOrNull(userWhoIsLockingAccount);
-            if (usersLockingFolder == null)
+            var lockingUser = GetOrNull(userWhoIsLockingAccount);
+            if (lockingUser == null)
             {
                 return RequestStatus.Fail;
             }
             //remove stale logins.  Do it this way to avoid which user is passed in.
-            RemoveStaleLogonStatusFromUsers(usersLockingFolder.Name);
+            RemoveStaleLogonStatusFromUsers(lockingUser.Name);
 
 
             if (null != userToLock && userToLock.EditingStatus == User.Status.LockedForEditing
@@ -516,8 +516,8 @@ namespace DataControllers
             if (status == RequestStatus.OK)
             {
                 userToLock.EditingStatus = User.Status.LockedForEditing;
-                userToLock.Editor = usersLockingFolder.Id;
-                status = Update(userToLock, usersLockingFolder.Name, EventType.LockUserAccountForEditing);
+                userToLock.Editor = lockingUser.Id;
+                status = Update(userToLock, lockingUser.Name, EventType.LockUserAccountForEditing);
             }
 
             return status;
