@@ -164,10 +164,9 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Matches on FileId, despite the parameter's name. Returns null when the file ID has no
-        /// rows or more than one.
+        /// Matches on FileId. Returns null when the file ID has no rows or more than one.
         /// </summary>
-        public OpenFile GetOrNullFromFileId(int openFileId)
+        public OpenFile GetOrNullFromFileId(int fileId)
         {
             try
             {
@@ -175,7 +174,7 @@ namespace DataControllers
 
                 using (var connection = ClientDatabase.Instance.Connection)
                 {
-                    var openFiles = connection.Table<OpenFile>().Where(v => v.FileId == openFileId);
+                    var openFiles = connection.Table<OpenFile>().Where(v => v.FileId == fileId);
                     if (openFiles.Count() == 1)
                     {
                         file = openFiles.ElementAt(0);
