@@ -586,7 +586,7 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Deletion is allowed only when no file in the folders has status 0. Any exception answers
+        /// Deletion is allowed only when no file in the folders is Locked. Any exception answers
         /// false, so deletion is refused.
         /// </summary>
         public bool CanDeleteFilesFromFolders(List<FolderItem> folders)
@@ -600,7 +600,7 @@ namespace DataControllers
                 {
                     // The status condition sits outside the bracket and applies to the whole OR
                     // group.
-                    sql += string.Format("ParentFolder = {0}) and Status == 0", folder.ID);
+                    sql += string.Format("ParentFolder = {0}) and Status == {1}", folder.ID, (int)FileItem.FileStatus.Locked);
                 }
                 else
                 {
