@@ -611,8 +611,8 @@ namespace DataControllers
             {
                 using (var connection = DataObjects.ServerDatabase.Instance.Connection)
                 {
-                    var delCount = connection.Query<FileItem>(sql);
-                    if (delCount.Count == 0)
+                    var lockedFiles = connection.Query<FileItem>(sql);
+                    if (lockedFiles.Count == 0)
                     {
                         canDelete = true;
                     }
