@@ -151,8 +151,8 @@ namespace Users
 				{
 					IEvviTia serverProxy = serverChannelFactory.CreateChannel();
 
-					 string pb = password.ToPBKDF2_String();
-					RequestStatus result = serverProxy.GetUser(username, pb, out user);
+					 string passwordHash = password.ToPBKDF2_String();
+					RequestStatus result = serverProxy.GetUser(username, passwordHash, out user);
 
 					((IClientChannel) serverProxy).Close();
 					return result;
@@ -260,11 +260,11 @@ namespace Users
 				{
 					IEvviTia serverProxy = serverChannelFactory.CreateChannel();
 
-					string pb = password.ToPBKDF2_String();
+					string passwordHash = password.ToPBKDF2_String();
 					string uiVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
 					User user;
-					RequestStatus status = serverProxy.AttemptLogon(username, pb, uiVersion, out user);
+					RequestStatus status = serverProxy.AttemptLogon(username, passwordHash, uiVersion, out user);
 
 					if (status == RequestStatus.AlreadyLoggedIn || status == RequestStatus.OK ||
 					    status == RequestStatus.PasswordRefresh)
