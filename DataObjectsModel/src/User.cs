@@ -26,13 +26,13 @@ namespace DataObjects.Model
         public static bool IsAdministrator(int type)
         {
             // Example: 3 and 4 return true, while 2 returns false.
-            return (int)type == (int)EUserRoles.Administrator || (int)type == (int)EUserRoles.Manager;
+            return type == (int)EUserRoles.Administrator || type == (int)EUserRoles.Manager;
         }
 
         public static bool IsReader(int type)
         {
 
-            return (int)type == (int)EUserRoles.Reader;
+            return type == (int)EUserRoles.Reader;
         }
 
 
