@@ -45,7 +45,7 @@ namespace BusinessObjects
         /// </summary>
         public static AccessRight GetDefaultManagerAccess()
         {
-            var accessRights = new AccessRight
+            return new AccessRight
             {
                 CanAddUsers = true,
                 CanEditUsers = true,
@@ -72,8 +72,6 @@ namespace BusinessObjects
                 CanManageRepo = true,
                 CanSendToDevice = true,
             };
-
-            return accessRights;
         }
 
         /// <summary>
@@ -82,13 +80,11 @@ namespace BusinessObjects
         /// </summary>
         public static AccessRight GetDefaultReaderAccess()
         {
-            var accessRights = new AccessRight()
+            return new AccessRight()
             {
                 CanViewFiles = true,
                 CanSendToCloud = true
             };
-
-            return accessRights;
         }
 
         /// <summary>
@@ -97,7 +93,7 @@ namespace BusinessObjects
         /// </summary>
         public static AccessRight GetDefaultContributorAccess()
         {
-            var accessRights = new AccessRight()
+            return new AccessRight()
             {
                 CanViewFiles = true,
                 CanEditFiles = true,
@@ -107,8 +103,6 @@ namespace BusinessObjects
                 CanSendToCloud = true,
                 CanSendToDevice = true
             };
-
-            return accessRights;
         }
 
         /// <summary>
@@ -117,7 +111,7 @@ namespace BusinessObjects
         /// </summary>
         public static AccessRight GetDefaultEditorAccess()
         {
-            var accessRights = new AccessRight()
+            return new AccessRight()
             {
                 CanViewFiles = true,
                 CanEditFiles = true,
@@ -132,8 +126,6 @@ namespace BusinessObjects
                 CanAddProjectFolder = true,
                 CanRemoveProjectFolder = true
             };
-
-            return accessRights;
         }
 
         /// <summary>
@@ -142,7 +134,7 @@ namespace BusinessObjects
         /// </summary>
         public static AccessRight GetDefaultAdminAccess()
         {
-            var accessRights = new AccessRight
+            return new AccessRight
             {
                 CanAddUsers = true,
                 CanEditUsers = true,
@@ -166,8 +158,6 @@ namespace BusinessObjects
                 CanManageRepo = true,
                 CanSendToDevice = true
             };
-
-            return accessRights;
         }
 
         /// <summary>

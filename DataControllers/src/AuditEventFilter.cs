@@ -26,8 +26,7 @@ namespace DataControllers
                     {
                         if (auditEventsUserFeature.Enabled)
                         {
-                            int item = auditEventsUserFeature.EventType;
-                            sqlFilter += Convert.ToString(item) + ",";
+                            sqlFilter += Convert.ToString(auditEventsUserFeature.EventType) + ",";
                         }
                     }
                     // Drops the comma after the last id, e.g. "AND EventType IN (3,7" becomes "AND
