@@ -656,11 +656,10 @@ namespace DataControllers
 
         /// <summary>
         /// All updates share one transaction. When logging is on, each item logs an Add event with
-        /// the same wording as AddFile. result stays OK unless an exception occurs.
+        /// the same wording as AddFile. OK is returned unless an exception occurs.
         /// </summary>
         public RequestStatus UpdateFiles(List<FileItem> items, string username, bool shouldLogEvent = true)
         {
-            var result = RequestStatus.OK;
             try
             {
                 using (var connection = DataObjects.ServerDatabase.Instance.Connection)
@@ -690,7 +689,7 @@ namespace DataControllers
                 Utils.Logger.Instance.Log(e);
                 return RequestStatus.DatabaseBusy;
             }
-            return result;
+            return RequestStatus.OK;
         }
 
         /// <summary>
@@ -817,7 +816,6 @@ namespace DataControllers
         {
             try
             {
-                var result = RequestStatus.OK;
                 using (var connection = DataObjects.ServerDatabase.Instance.Connection)
                 {
                     string sql = "SELECT * FROM FileItem WHERE SecuredFileName LIKE ?";
@@ -855,7 +853,7 @@ namespace DataControllers
                         connection.Commit();
                     }
                 }
-                return result;
+                return RequestStatus.OK;
             }
             catch (Exception e)
             {

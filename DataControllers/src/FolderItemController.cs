@@ -97,8 +97,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus Add(List<FolderItem> items, string username, bool shouldLogEvent = true)
         {
-            RequestStatus result = RequestStatus.OK;
-
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -133,7 +131,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.OK;
         }
 
         /// <summary>
@@ -143,8 +141,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus CanAddFolder(int parent, string folderName)
         {
-            RequestStatus result = RequestStatus.AssetAlreadyExists;
-
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -162,7 +158,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.AssetAlreadyExists;
         }
 
         /// <summary>
@@ -295,7 +291,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus UpdateFolders(List<FolderItem> folders, string username)
         {
-            RequestStatus result = RequestStatus.OK;
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -326,7 +321,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.OK;
         }
 
         /// <summary>
@@ -364,7 +359,6 @@ namespace DataControllers
         {
             try
             {
-                RequestStatus result = RequestStatus.OK;
                 using (var connection = ServerDatabase.Instance.Connection)
                 {
                     string query = "SELECT * FROM FolderItem WHERE RelativeSource LIKE ?";
@@ -397,7 +391,7 @@ namespace DataControllers
                     }
                 }
 
-                return result;
+                return RequestStatus.OK;
             }
             catch (Exception ex)
             {
@@ -450,8 +444,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus DeleteFolders(List<FolderItem> items, string username, bool shouldPergeRecord)
         {
-            RequestStatus result = RequestStatus.OK;
-
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -487,7 +479,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.OK;
         }
 
         /// <summary>

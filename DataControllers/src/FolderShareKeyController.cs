@@ -17,13 +17,12 @@ namespace DataControllers
         {
             try
             {
-                RequestStatus result = RequestStatus.OK;
                 using (var connection = ServerDatabase.Instance.Connection)
                 {
                     connection.Insert(folderKey);
                 }
 
-                return result;
+                return RequestStatus.OK;
             }
             catch (Exception ex)
             {
@@ -37,8 +36,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus Add(List<FolderShareKey> keys)
         {
-            RequestStatus result = RequestStatus.OK;
-
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -60,7 +57,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.OK;
         }
 
         public List<FolderShareKey> GetKeysForFolder(int folderId)
@@ -165,7 +162,6 @@ namespace DataControllers
         /// </summary>
         public RequestStatus UpdateShareKeys(List<FolderShareKey> keys)
         {
-            RequestStatus result = RequestStatus.OK;
             try
             {
                 using (var connection = ServerDatabase.Instance.Connection)
@@ -187,7 +183,7 @@ namespace DataControllers
                 return RequestStatus.DatabaseBusy;
             }
 
-            return result;
+            return RequestStatus.OK;
         }
 
         /// <summary>

@@ -44,7 +44,6 @@ namespace DataControllers
         {
             try
             {
-                var status = RequestStatus.OK;
                 // The caller's object is marked used before the write. If the write throws, the
                 // object in memory stays marked while the stored row may not be.
                 token.Used = true;
@@ -56,7 +55,7 @@ namespace DataControllers
                     connection.Update(token);
                 }
 
-                return status;
+                return RequestStatus.OK;
             }
             catch (Exception ex)
             {
