@@ -25,9 +25,9 @@ namespace EvviTia
         public int GetNumberOfLoggedInUsers(string username)
         {
             var log = new Log($"Get all logged in user count");
-            var users = new DataControllers.UserController().GetAllLoggedInUserCount(username);
+            var count = new DataControllers.UserController().GetAllLoggedInUserCount(username);
             log.Finished();
-            return users;
+            return count;
         }
 
         public DataControllers.RequestStatus LockFileToUser(int fileId, string username)
@@ -162,11 +162,11 @@ namespace EvviTia
             var log = new Log("Delete user");
             var userController = new DataControllers.UserController();
             var shareKeyController = new DataControllers.FolderShareKeyController();
-            var fValController = new DataControllers.FolderItemAccessController();
+            var folderItemAccessController = new DataControllers.FolderItemAccessController();
             var accessController = new DataControllers.AccessController();
             usersNotRemoved = new List<User>();
 
-            var usersForDebugLogging = new List<User>();
+            var usersToDelete = new List<User>();
             foreach (var userIn in users)
             {
                 User user;
@@ -177,10 +177,10 @@ namespace EvviTia
                 else if (!user.LoggedIn)
                 {
                     shareKeyController.DeleteAllForUser(user.Id);
-                    var folderItems = fValController.GetAllForUser(user.Id);
-                    fValController.Delete(folderItems, username);
+                    var folderItems = folderItemAccessController.GetAllForUser(user.Id);
+                    folderItemAccessController.Delete(folderItems, username);
                     accessController.Delete(user.Id, username);
-                    usersForDebugLogging.Add(user);
+                    usersToDelete.Add(user);
                 }
                 else
                 {
@@ -188,7 +188,7 @@ namespace EvviTia
                 }
 
             }
-            userController.Delete(usersForDebugLogging, username);
+            userController.Delete(usersToDelete, username);
             log.Finished();
             return DataControllers.RequestStatus.OK;
         }
@@ -265,8 +265,8 @@ namespace EvviTia
 
         private string CreateUserValidationToken(User user)
         {
-            var tokenManager = new UserTokenApi();
-            return tokenManager.CreateUserValidationToken(user);
+            var userTokenApi = new UserTokenApi();
+            return userTokenApi.CreateUserValidationToken(user);
         }
 
         public bool CanRotateKeys(string userName, string passwordHash)
