@@ -215,11 +215,11 @@ namespace EvviTia
         {
             try
             {
-                var IDS = System.ServiceModel.EndpointIdentity.CreateDnsIdentity("DorriNorCert");
+                var identity = System.ServiceModel.EndpointIdentity.CreateDnsIdentity("DorriNorCert");
 
                 var server = SystemInfo.SystemInfo.Instance.ServerName;
                 var port = SystemInfo.SystemInfo.Instance.ServerPort;
-                var addr = new EndpointAddress(new Uri($"net.tcp://{server}:{port}/EvviTia"), IDS);
+                var addr = new EndpointAddress(new Uri($"net.tcp://{server}:{port}/EvviTia"), identity);
 
                 var factory = PerCallChannelFactory.Create(new CustomBinding(new NetTcpBinding
                 {

@@ -146,9 +146,9 @@ namespace EvviTia
                 return status;
             }
 
-            var s = controller.MarkFilesAsDeleteDFromFolders(folders, username, userId);
+            var result = controller.MarkFilesAsDeleteDFromFolders(folders, username, userId);
             log.Finished();
-            return s;
+            return result;
         }
 
         /// <summary>

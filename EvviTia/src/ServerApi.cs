@@ -109,13 +109,13 @@ namespace EvviTia
         {
             RequestStatus retVal = RequestStatus.ServerVersionIsHigher;
             string verString = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            var clientVersionStr = Version.Parse(clientVersion);
+            var clientVersionNumber = Version.Parse(clientVersion);
             var serverVersion = Version.Parse(verString);
-            if (clientVersionStr == serverVersion)
+            if (clientVersionNumber == serverVersion)
             {
                 retVal = RequestStatus.OK;
             }
-            else if (clientVersionStr > serverVersion)
+            else if (clientVersionNumber > serverVersion)
             {
                 retVal = RequestStatus.ServerVersionIsLower;
             }

@@ -10,8 +10,8 @@ namespace EvviTia
         {
             var log = new Log($"validate users email ({user}) with a token");
             var tokenMgr = new TokenManager();
-            var tContcroller = new DataControllers.TokenController();
-            var theToken = tContcroller.GetOrNull(token);
+            var tokenController = new DataControllers.TokenController();
+            var theToken = tokenController.GetOrNull(token);
             new TokenValidation();
             if (theToken == null)
             {
@@ -29,7 +29,7 @@ namespace EvviTia
             {
                 //invalidate the token
                 theToken.Used = true;
-                tContcroller.Expire(theToken);
+                tokenController.Expire(theToken);
             }
             return validationStatus;
         }
