@@ -22,8 +22,7 @@ namespace EvviTia
             {
                 if (d.IsReady)
                 {
-                    ServerDriveInfo serverDriveInfo = new ServerDriveInfo(d); ;
-                    drives.Add(serverDriveInfo);
+                    drives.Add(new ServerDriveInfo(d));
                 }
             }
 

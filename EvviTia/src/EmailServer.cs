@@ -39,8 +39,7 @@ namespace EvviTia
 
                 var response = sparkpost.Transmissions.Send(transmission);
 
-                Response r = response.Result;
-                if (r.StatusCode == HttpStatusCode.OK)
+                if (response.Result.StatusCode == HttpStatusCode.OK)
                 {
                     emailSentSuccessfully = true;
                 }

@@ -221,7 +221,7 @@ namespace EvviTia
                 var port = SystemInfo.SystemInfo.Instance.ServerPort;
                 var addr = new EndpointAddress(new Uri($"net.tcp://{server}:{port}/EvviTia"), identity);
 
-                var factory = PerCallChannelFactory.Create(new CustomBinding(new NetTcpBinding
+                return PerCallChannelFactory.Create(new CustomBinding(new NetTcpBinding
                 {
                     TransferMode = TransferMode.Streamed,
                     CloseTimeout = TimeSpan.Parse(closeTimeOut),
@@ -252,8 +252,6 @@ namespace EvviTia
                         }
                     }
                 }), addr);
-
-                return factory;
             }
             catch (Exception ex)
             {
@@ -1357,8 +1355,7 @@ namespace EvviTia
                 if (accessRight.CanViewDeletedFilesAndFolders)
                 {
                     var projecFileApi = new ProjectFileApi();
-                    result = projecFileApi.DeleteFileRecords(fileItems, username);
-                    return result;
+                    return projecFileApi.DeleteFileRecords(fileItems, username);
                 }
                 else
                 {

@@ -148,8 +148,7 @@ namespace EvviTia
             {
                 if (File.Exists(fileItem.SecuredFileName))
                 {
-                    result = RequestStatus.AssetAlreadyExists;
-                    return result;
+                    return RequestStatus.AssetAlreadyExists;
                 }
             }
             catch (UnauthorizedAccessException ex)
@@ -227,8 +226,7 @@ namespace EvviTia
         {
             try
             {
-                Stream file = new MemoryStream(File.ReadAllBytes(filePath));
-                return file;
+                return new MemoryStream(File.ReadAllBytes(filePath));
             }
             catch (Exception ex)
             {
@@ -241,7 +239,7 @@ namespace EvviTia
         {
             DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(repoRoot));
 
-            RepoInformation repoInformation = new RepoInformation
+            return new RepoInformation
             {
                 Path = repoRoot,
                 Folders = Directory.GetDirectories(repoRoot, "*", SearchOption.AllDirectories).Length,
@@ -249,8 +247,6 @@ namespace EvviTia
                 Size = DirSize(new DirectoryInfo(repoRoot)),
                 Available = driveInfo.AvailableFreeSpace
             };
-
-            return repoInformation;
         }
 
         public long DirSize(DirectoryInfo d)

@@ -29,8 +29,7 @@ namespace EvviTia
             var repo = new RepoController().GetOrNull();
             if (repo != null)
             {
-                var rootStr = repo.Path;
-                retVal = mgr.CheckFolderExists(rootStr);
+                retVal = mgr.CheckFolderExists(repo.Path);
             }
             else
             {
