@@ -42,7 +42,7 @@ namespace EvviTia
             var theToken = new DataObjects.Model.Token()
             {
                 Used = false,
-                Type = 0,
+                Type = (int)DataObjects.Model.Token.eType.UserValidation,
                 User = user.Id,
                 TheToken = tokenMgr.GenerateToken(user.UID, user.Id, true)
             };
