@@ -29,8 +29,7 @@ namespace EvviTia
             var repo = new RepoController().GetOrNull();
             if (repo != null)
             {
-                var rootStr = repo.Path;
-                retVal = mgr.CheckFolderExists(rootStr);
+                retVal = mgr.CheckFolderExists(repo.Path);
             }
             else
             {
@@ -109,13 +108,13 @@ namespace EvviTia
         {
             RequestStatus retVal = RequestStatus.ServerVersionIsHigher;
             string verString = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            var clientVersionStr = Version.Parse(clientVersion);
+            var clientVersionNumber = Version.Parse(clientVersion);
             var serverVersion = Version.Parse(verString);
-            if (clientVersionStr == serverVersion)
+            if (clientVersionNumber == serverVersion)
             {
                 retVal = RequestStatus.OK;
             }
-            else if (clientVersionStr > serverVersion)
+            else if (clientVersionNumber > serverVersion)
             {
                 retVal = RequestStatus.ServerVersionIsLower;
             }
