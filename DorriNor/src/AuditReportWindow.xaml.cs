@@ -261,7 +261,7 @@ namespace DorriNor
             // The server is sent a zero-based record offset in the Page field, not a page number.
             // With PageSize 1000, page 1 gives 0, page 3 gives 2000.
             int pageFromRecordIndex = Convert.ToInt32(((PageSize * CurrentPage) - PageSize)); 
-            var auditEvents = new AuditEvents()
+            return new AuditEvents()
             {
                 Authentication = new Authentication()
                 {
@@ -278,8 +278,6 @@ namespace DorriNor
                 },
                AuditEventsFeatures     = AuditEventsFileFeatureManager.AuditEventsFileFeatures.AuditEventsFilter
             };
-
-            return auditEvents;
         }
 
         private Dto.AuditEventsCount GetAuditEventCountDto()
@@ -300,9 +298,9 @@ namespace DorriNor
         {
             try
             {
-                using (var proxy = EvviTia.EvviTia.GetServerChannelFactory())
+                using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory())
                 {
-                    var serviceChannel                = proxy.CreateChannel();
+                    var serviceChannel                = channelFactory.CreateChannel();
                     DataControllers.RequestStatus status = DataControllers.RequestStatus.OK;
 
                     Dto.AuditEvents auditEventsDto    = CreateAuditEvents();
@@ -330,7 +328,7 @@ namespace DorriNor
 
                     // The page count rounds up so a partial last page still counts. For example,
                     // 2500 records give 3 pages, and 0 records give 0 pages.
-                    NumberOfPages = (long)Math.Ceiling((decimal)TotalNumberOfAuditRecords / (decimal)PageSize);
+                    NumberOfPages = (long)Math.Ceiling((decimal)TotalNumberOfAuditRecords / PageSize);
 
 
                     // An access-denied status shows its message and closes the window. The method
@@ -360,10 +358,8 @@ namespace DorriNor
 
         private void ShowPageInfo()
         {
-            string navigationLabel = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NavigationLabel"), CurrentPage,
+            NaviagtionInfoEdit.Text         = string.Format(ResourceStringManager.Instance.ResourceManager.GetString("NavigationLabel"), CurrentPage,
                 NumberOfPages == 0?1:NumberOfPages);
-
-            NaviagtionInfoEdit.Text         = navigationLabel;
             AuditRecordCountLabel.Content   = string.Format( ResourceStringManager.Instance.ResourceManager.GetString("NumberOfRecords"),
                 TotalNumberOfAuditRecords );
            
@@ -592,8 +588,7 @@ namespace DorriNor
                         {
                             // For ranges of several days, the start is the end date minus the
                             // given days. For example, 30 days before 10 March gives 8 February.
-                            var val     = ToDate.AddDays( (selectedItem.Days *-1) );
-                            FromDate    = val;
+                            FromDate    = ToDate.AddDays( (selectedItem.Days *-1) );
                         }
                     } 
                 }
@@ -657,10 +652,10 @@ namespace DorriNor
 
         private void ReportLocationRibbonButton_Click(object sender, RoutedEventArgs e)
         {
-            string solutionPath     = Application.Context.Instance.ProgramInfo.ClientReportFolder;
-            solutionPath            = Path.GetFullPath(solutionPath);
+            string reportFolderPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
+            reportFolderPath        = Path.GetFullPath(reportFolderPath);
 
-            if (!Directory.Exists(solutionPath))
+            if (!Directory.Exists(reportFolderPath))
             {
                 MessageBox.Show(ResourceStringManager.Instance.ResourceManager.GetString("ReportFolderDoesNotExist"),
                     ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -668,7 +663,7 @@ namespace DorriNor
             else
             {
                 // The path is quoted so that folders with spaces open as a single argument.
-                Process.Start("explorer.exe", "\"" + solutionPath + "\"");
+                Process.Start("explorer.exe", "\"" + reportFolderPath + "\"");
             }
         }
 
@@ -690,18 +685,18 @@ namespace DorriNor
 
         private void CleanupReportsRibbonButton_Click(object sender, RoutedEventArgs e)
         {
-            string solutionPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
-            solutionPath        = Path.GetFullPath(solutionPath);
+            string reportFolderPath = Application.Context.Instance.ProgramInfo.ClientReportFolder;
+            reportFolderPath        = Path.GetFullPath(reportFolderPath);
 
             // The full path is shown in the confirmation so the user sees exactly which folder
             // will be emptied.
             if ( MessageBox.Show(string.Format( ResourceStringManager.Instance.ResourceManager.GetString("CleanupReportsMessage"), 
-                solutionPath), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, 
+                reportFolderPath), ResourceStringManager.Instance.ResourceManager.GetString("Title"), MessageBoxButton.YesNo, 
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 try
                 {
-                    var di = new DirectoryInfo(solutionPath);
+                    var di = new DirectoryInfo(reportFolderPath);
                     // Files directly in the report folder are shredded with three zero passes.
                     // Subfolders are deleted recursively without shredding. The first failure
                     // stops the loop and shows one error message.

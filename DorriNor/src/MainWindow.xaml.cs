@@ -247,8 +247,7 @@ namespace DorriNor
         {
             if (projectListView.SelectedItems.Count == 1)
             {
-                var item = projectListView.SelectedItem;          
-                FavouriteController.Toggle(((ProjectListFileItem)item).DataObject.Id);
+                FavouriteController.Toggle(((ProjectListFileItem)projectListView.SelectedItem).DataObject.Id);
             }
         }
          
@@ -316,9 +315,9 @@ namespace DorriNor
             try
             {
                 // Both time-span arguments are one minute.
-                using (var serviceClient = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                 {
-                     var proxy = serviceClient.CreateChannel();
+                     var proxy = channelFactory.CreateChannel();
 
                     // repo is assigned inside the dialog's action and read only after Execute
                     // returns. A null result and any exception, including one from creating the
@@ -355,9 +354,9 @@ namespace DorriNor
             {
                 try
                 {
-                    using (var serviceClient = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
+                    using (var channelFactory = EvviTia.EvviTia.GetServerChannelFactory("00:01:00", "00:01:00"))
                     {
-                        var proxy = serviceClient.CreateChannel();
+                        var proxy = channelFactory.CreateChannel();
 
                         // Starts as Fail, so if the call throws inside the dialog, the catch
                         // shows the error and nothing is treated as deactivated.
@@ -462,17 +461,17 @@ namespace DorriNor
                 tab = TourLaunchWindow.MainTab.Admin;
             }
 
-            var API = new TourLaunchWindow(tab);
-            API.Owner = this;
-            var result = API.ShowDialog();
+            var tourLaunchWindow = new TourLaunchWindow(tab);
+            tourLaunchWindow.Owner = this;
+            var result = tourLaunchWindow.ShowDialog();
             // ShowDialog returns a nullable bool. Only true updates the tour state, so cancelling
             // keeps the earlier values.
             if (result == true)
             {
 
-                CurrentlyTouringTheApp = API.TourLaunched;
+                CurrentlyTouringTheApp = tourLaunchWindow.TourLaunched;
 
-                WhatTour = API.WhatTour;
+                WhatTour = tourLaunchWindow.WhatTour;
             }
         }
 
