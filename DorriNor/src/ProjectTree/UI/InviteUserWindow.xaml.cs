@@ -25,8 +25,8 @@ namespace DorriNor.ProjectTree.UI
     {
         #region Class Members
 
-        private GridViewColumnHeader _projectlistViewSortCol;
-        private SortAdorner _projectlistViewSortAdorner;
+        private GridViewColumnHeader _userListViewSortCol;
+        private SortAdorner _userListViewSortAdorner;
         private readonly ObservableCollection<UserListItem> _userCollection = new ObservableCollection<UserListItem>();
 
         #endregion Class Members
@@ -220,9 +220,9 @@ namespace DorriNor.ProjectTree.UI
             string header = headerClicked.Tag.ToString();
 
             // first make sure to remove sort arrow on last sorted column
-            if (_projectlistViewSortCol != null)
+            if (_userListViewSortCol != null)
             {
-                AdornerLayer.GetAdornerLayer(_projectlistViewSortCol).Remove(_projectlistViewSortAdorner);
+                AdornerLayer.GetAdornerLayer(_userListViewSortCol).Remove(_userListViewSortAdorner);
                 userListView.Items.SortDescriptions.Clear();
             }
 
@@ -230,15 +230,15 @@ namespace DorriNor.ProjectTree.UI
 
             // check to see whether the sort-adorner already showing up on same column,
             // and toggle between ascending & descending sort direction
-            if (_projectlistViewSortCol == headerClicked && _projectlistViewSortAdorner.Direction == sortDirection)
+            if (_userListViewSortCol == headerClicked && _userListViewSortAdorner.Direction == sortDirection)
             {
                 sortDirection = ListSortDirection.Descending;
             }
 
             // show arrow on current sorting column
-            _projectlistViewSortCol = headerClicked;
-            _projectlistViewSortAdorner = new SortAdorner(_projectlistViewSortCol, sortDirection);
-            AdornerLayer.GetAdornerLayer(_projectlistViewSortCol).Add(_projectlistViewSortAdorner);
+            _userListViewSortCol = headerClicked;
+            _userListViewSortAdorner = new SortAdorner(_userListViewSortCol, sortDirection);
+            AdornerLayer.GetAdornerLayer(_userListViewSortCol).Add(_userListViewSortAdorner);
             //and finally sort the control
             userListView.Items.SortDescriptions.Add(new SortDescription(header, sortDirection));
         }
