@@ -16,7 +16,7 @@ namespace Client.Tests
 {
     /// <summary>
     /// A company set up as the first run does it: SystemInfo points at the folder App.config names, the server
-    /// (011) is hosted in the test on a free localhost port, and the manager account is added.
+    /// (EvviTia) is hosted in the test on a free localhost port, and the manager account is added.
     /// </summary>
     public class ServerFixture : IDisposable
     {

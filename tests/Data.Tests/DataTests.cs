@@ -9,7 +9,7 @@ using Xunit;
 namespace Data.Tests
 {
     /// <summary>
-    /// The server and client stores through 004/005, in the fresh folder that App.config names
+    /// The server and client stores through DataObjects/DataControllers, in the fresh folder that App.config names
     /// as ApplicationDirName.
     /// </summary>
     public class DataTests
