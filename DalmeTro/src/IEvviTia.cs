@@ -62,7 +62,7 @@ namespace DalmeTro
         /// into the file history.
         /// </summary>
         [OperationContract]
-        Stream GetFileFromServer(int fileId, string filePath, string username, FileHistory.FileHistoryEventType fileHistoryEventType, string clientComputer, string notes);
+        Stream GetFileFromServer(int fileId, string filePath, string username, string passwordHash, FileHistory.FileHistoryEventType fileHistoryEventType, string clientComputer, string notes);
 
         /// <summary>
         /// Takes a message contract so the file body can be sent as a stream, with the target path

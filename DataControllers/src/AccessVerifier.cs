@@ -15,8 +15,8 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Reads the application info and writes it back unchanged; only a SQLiteException, such as
-        /// a read-only or locked file, yields false, and other exceptions propagate.
+        /// Reads the application info and writes it back unchanged; a write that fails, such as on
+        /// a read-only or locked file, yields false.
         /// </summary>
         public bool HasSufficientAccess()
         {
@@ -24,8 +24,7 @@ namespace DataControllers
             {
                 ApplicationInfoController applicationInfoController = new ApplicationInfoController();
                 DataObjects.Model.ApplicationInfo applicationInfo = applicationInfoController.Get();
-                applicationInfoController.Update(applicationInfo);
-                return true;
+                return applicationInfoController.Update(applicationInfo) == RequestStatus.OK;
             }
             catch (SQLiteException)
             {

@@ -205,9 +205,8 @@ namespace DataControllers
         }
 
         /// <summary>
-        /// Returns OK once the record is found, even if UpdateFile fails, because its result is
-        /// discarded. The file is not checked for being already locked, so it can be locked again
-        /// to a different user.
+        /// Returns what UpdateFile reports once the record is found. The file is not checked for
+        /// being already locked, so it can be locked again to a different user.
         /// </summary>
         public RequestStatus LockFileToUser(int fileId, string username)
         {
@@ -217,8 +216,7 @@ namespace DataControllers
             {
                 asset.Status = (int)FileItem.FileStatus.Locked;
                 asset.CurrentUser = username;
-                UpdateFile(asset, username);
-                result = RequestStatus.OK;
+                result = UpdateFile(asset, username);
             }
             return result;
         }

@@ -23,9 +23,8 @@ namespace DataControllers
 
                 using (var connection = ServerDatabase.Instance.Connection)
                 {
-                    // The duplicate check compares Name exactly, while the lookups compare it
-                    // case-insensitively.
-                    if (connection.Table<User>().Where(v => v.Name == u.Name).Count() == 0)
+                    // The duplicate check compares Name case-insensitively, as the lookups do.
+                    if (connection.Table<User>().Where(v => v.Name.ToLower() == u.Name.ToLower()).Count() == 0)
                     {
                         connection.Insert(u);
                     }

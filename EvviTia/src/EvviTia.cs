@@ -168,11 +168,11 @@ namespace EvviTia
             return fileApi.GetDatabaseFromServer(databasePath, user);
         }
 
-        public Stream GetFileFromServer(int fileId, string filePath, string username,
+        public Stream GetFileFromServer(int fileId, string filePath, string username, string passwordHash,
             FileHistory.FileHistoryEventType fileHistoryEventType, string clientComputer, string notes)
         {
             FileApi fileApi = new FileApi();
-            return fileApi.GetFileFromServer(fileId,filePath, username, fileHistoryEventType, clientComputer, notes);
+            return fileApi.GetFileFromServer(fileId,filePath, username, passwordHash, fileHistoryEventType, clientComputer, notes);
         }
 
         #endregion

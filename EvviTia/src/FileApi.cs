@@ -67,7 +67,7 @@ namespace EvviTia
             Log log = new Log("Get database file from server");
 
             UserController userController = new UserController();
-            User queryUser = userController.GetOrNull(user.Id);
+            User queryUser = userController.GetUserWithUsernameAndPasswordOrNull(user.Name, user.Password);
             
             try
             {
@@ -93,12 +93,12 @@ namespace EvviTia
             }
         }
 
-        public Stream GetFileFromServer(int fileId, string filePath, string username, FileHistory.FileHistoryEventType fileHistoryEventType,
+        public Stream GetFileFromServer(int fileId, string filePath, string username, string passwordHash, FileHistory.FileHistoryEventType fileHistoryEventType,
             string clientComputer, string notes)
         {
             Log log = new Log($"Get file from server: {filePath}");
 
-            if (!IsInsideRepo(filePath))
+            if (new UserController().GetUserWithUsernameAndPasswordOrNull(username, passwordHash) == null || !IsInsideRepo(filePath))
             {
                 log.AccessDenied();
                 throw new FaultException<EvviTiaFault>(new EvviTiaFault("Error", 1));
@@ -123,7 +123,7 @@ namespace EvviTia
             return result;
         }
 
-        private static bool IsInsideRepo(string filePath)
+        internal static bool IsInsideRepo(string filePath)
         {
             try
             {

@@ -337,7 +337,7 @@ namespace EvviTia
             var log = new Log($"Deleting file {filename}");
 
             var user = new UserController().GetUserWithUsernameAndPasswordOrNull(username, passwordHash);
-            if (user == null)
+            if (user == null || !FileApi.IsInsideRepo(filename))
             {
                 log.AccessDenied();
                 return RequestStatus.AccessDenied;

@@ -68,7 +68,7 @@ namespace Server.Tests
         private byte[] Download(FileItem file)
         {
             var copy = new MemoryStream();
-            using (var stream = server.GetFileFromServer(file.Id, file.SecuredFileName, alice.Name, Downloaded, "pc", ""))
+            using (var stream = server.GetFileFromServer(file.Id, file.SecuredFileName, alice.Name, alice.Password, Downloaded, "pc", ""))
             {
                 stream.CopyTo(copy);
             }
@@ -153,6 +153,15 @@ namespace Server.Tests
             Assert.Equal(two.Id, Assert.Single(server.GetAllFilesForFolderWithFilter(f.ID, "two", alice.Name, false)).Id);
             Assert.Equal(one.Id, Assert.Single(server.GetRecentFiles(new List<RecentFile> { new RecentFile { FileItem = one.Id } })).Id);
 
+            // A lock that another writer keeps from being stored is not reported as taken.
+            using (var holder = DataObjects.ServerDatabase.Instance.Connection)
+            {
+                holder.RunInTransaction(() =>
+                {
+                    holder.Execute("update FileItem set Status = Status");
+                    Assert.Equal(DatabaseBusy, server.LockFileToUser(one.Id, alice.Name));
+                });
+            }
             Assert.Equal(OK, server.LockFileToUser(one.Id, alice.Name));
             Assert.Equal(FileStatus.Locked, server.GetFileStatus(one));
             Assert.Equal(one.Id, Assert.Single(server.GetAllLockedFilesForFolder(f.ID, alice.Name)).Id);
@@ -192,16 +201,23 @@ namespace Server.Tests
             Assert.Equal((int)Downloaded, Assert.Single(server.GetHistoryForFile(one.Id)).EventType);
 
             // Under Mono, WCF never closes a download's stream: it must not hold the file open.
-            server.GetFileFromServer(two.Id, two.SecuredFileName, alice.Name, Downloaded, "pc", "").CopyTo(Stream.Null);
+            server.GetFileFromServer(two.Id, two.SecuredFileName, alice.Name, alice.Password, Downloaded, "pc", "").CopyTo(Stream.Null);
             server.UpdateFileToServer(new UploadFileRequest { Path = two.SecuredFileName, Stream = new MemoryStream(new byte[] { 4 }) });
             Assert.Equal(new byte[] { 4 }, Download(two));
             Assert.Single(Directory.GetFiles(f.RelativeSource, "small*"));
             server.GetDatabaseFromServer(SystemInfo.SystemInfo.Instance.ServerDatabasePath, alice).Dispose();
+            // An administrator's id alone, or a name without its password, gets no file.
+            Assert.Null(server.GetDatabaseFromServer(SystemInfo.SystemInfo.Instance.ServerDatabasePath, new User { Id = alice.Id }));
+            Assert.Throws<FaultException<EvviTiaFault>>(() => server.GetFileFromServer(two.Id, two.SecuredFileName, alice.Name, "", Downloaded, "pc", ""));
 
             Assert.Equal(OK, server.DeleteFile(two, alice.Name, true));
             Assert.False(server.DoesFileExist(two.SecuredFileName));
             Assert.Equal(OK, server.DeleteFileFromServer(one.SecuredFileName, alice.Name, alice.Password));
             Assert.False(server.DoesFileExist(one.SecuredFileName));
+            string outside = Path.Combine(folder, "outside.dat");
+            File.WriteAllBytes(outside, new byte[] { 1 });
+            Assert.Equal(AccessDenied, server.DeleteFileFromServer(outside, alice.Name, alice.Password));
+            Assert.True(File.Exists(outside));
         }
 
         [Fact]
@@ -217,7 +233,7 @@ namespace Server.Tests
                 var factory = EvviTia.EvviTia.GetServerChannelFactory();
                 factory.CreateChannel().AddFileToServer(new UploadFileRequest { Path = file.SecuredFileName, Stream = new MemoryStream(data) });
                 var copy = new MemoryStream();
-                factory.CreateChannel().GetFileFromServer(file.Id, file.SecuredFileName, alice.Name, Downloaded, "pc", "").CopyTo(copy);
+                factory.CreateChannel().GetFileFromServer(file.Id, file.SecuredFileName, alice.Name, alice.Password, Downloaded, "pc", "").CopyTo(copy);
                 factory.Abort();
                 Assert.Equal(data, copy.ToArray());
             }

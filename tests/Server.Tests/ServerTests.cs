@@ -54,6 +54,8 @@ namespace Server.Tests
                 Assert.Equal(RequestStatus.OK, server.CreateServerDatabase());
                 Assert.True(server.ServerDatabaseExists());
                 Assert.False(server.IsSetupOnThisServer());
+                // With no application row to write back, the probe fails.
+                Assert.False(server.HasSufficientDatabaseAccessAccess());
 
                 var info = new ApplicationInfo { Id = 1, DaysBeforeRotationRequest = 30, DaysBeforeUsersMustRefreshPassword = -1 };
                 Assert.Equal(RequestStatus.OK, server.AddApplicationInformation(info));

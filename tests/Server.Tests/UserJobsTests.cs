@@ -94,6 +94,8 @@ namespace Server.Tests
             var bob = AddUser("bob", User.EUserRoles.Reader);
             var copy = bob;
             Assert.Equal(RequestStatus.AssetAlreadyExists, server.AddUser(ref copy, "mona"));
+            var upper = new User { Name = "BOB", Password = bob.Password };
+            Assert.Equal(RequestStatus.AssetAlreadyExists, server.AddUser(ref upper, "mona"));
 
             Assert.Contains(server.GetAllUsers("mona", true), u => u.Name == "bob");
             Assert.DoesNotContain(server.GetAllUsers("bob", false), u => u.Name == "mona");

@@ -39,6 +39,7 @@ namespace DorriNor.Model
                     var source = serverProxy.GetFileFromServer(fileItem.Id,
                                                                fileItem.SecuredFileName,
                                                                Context.Instance.UserContext.User.Name,
+                                                               Context.Instance.UserContext.Password.ToPBKDF2_String(),
                                                                fileHistoryEventType, Environment.MachineName,
                                                                eventHistory);
 
@@ -144,7 +145,7 @@ namespace DorriNor.Model
                     {
                         var source = serverProxy.GetFileFromServer(fileItem.Id,
                                                                    fileItem.SecuredFileName,
-                                                                   Context.Instance.UserContext.User.Name, fileHistoryEventType,
+                                                                   Context.Instance.UserContext.User.Name, Context.Instance.UserContext.Password.ToPBKDF2_String(), fileHistoryEventType,
                                                                    Environment.MachineName, eventHistory);
 
                         long bufferSize = (128 * 1024);

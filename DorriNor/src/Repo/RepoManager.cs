@@ -434,7 +434,7 @@ namespace DorriNor.Repo
                 // FileMode.Create overwrites an earlier copy with the same secured name.
                 using (var outStream = new System.IO.FileStream(localFile, FileMode.Create))
                 {
-                    serverProxy.GetFileFromServer(fileItem.Id, fileItem.SecuredFileName, Context.Instance.UserContext.User.Name, fileHistoryEventType,
+                    serverProxy.GetFileFromServer(fileItem.Id, fileItem.SecuredFileName, Context.Instance.UserContext.User.Name, Context.Instance.UserContext.Password.ToPBKDF2_String(), fileHistoryEventType,
                         System.Environment.MachineName, fileHistoryNote).CopyTo(outStream);
                 }
 
