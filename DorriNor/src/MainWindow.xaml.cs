@@ -517,9 +517,15 @@ namespace DorriNor
                     // current folder to the folder under the drop point.
                     var JobId = JobBoard.Post(new JobBoard.Job() { Zone = JobBoard.JobZone.ProjectFiles, Type = JobBoard.JobType.MovingFiles });
 
-                    var movedFiles = ProjectFileController.Move(this, filesToMove, CurrentProjectFolder, folder);
-
-                    JobBoard.Remove(JobId);
+                    List<ProjectListFileItem> movedFiles;
+                    try
+                    {
+                        movedFiles = ProjectFileController.Move(this, filesToMove, CurrentProjectFolder, folder);
+                    }
+                    finally
+                    {
+                        JobBoard.Remove(JobId);
+                    }
 
                     if (movedFiles.Count > 0)
                         {
@@ -556,12 +562,17 @@ namespace DorriNor
                 var JobId = JobBoard.Post(new JobBoard.Job() { Zone = JobBoard.JobZone.ProjectFolders, Type = JobBoard.JobType.MovingFolders });
 
                 var folderToMove = folders.ElementAt(0);
-                if (ProjectFolderController.MoveFolderToNewDestination(folderToMove, folder, ref SelectedDragFolderChildren) != DataControllers.RequestStatus.OK)
+                try
                 {
-                    MessageBox.Show(string.Format(StringManager.GetString("CouldNotMoveFolderDuplicate"), folderToMove.DataObject.Name, folder.DataObject.Name), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    if (ProjectFolderController.MoveFolderToNewDestination(folderToMove, folder, ref SelectedDragFolderChildren) != DataControllers.RequestStatus.OK)
+                    {
+                        MessageBox.Show(string.Format(StringManager.GetString("CouldNotMoveFolderDuplicate"), folderToMove.DataObject.Name, folder.DataObject.Name), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
-
-                JobBoard.Remove(JobId);
+                finally
+                {
+                    JobBoard.Remove(JobId);
+                }
             }
         }
 
@@ -579,7 +590,7 @@ namespace DorriNor
                 return;
 
             // The file payload is checked before the folder payload. A cast or move failure is
-            // caught and leaves the drop with no effect.
+            // logged and reported.
             if (e.Data.GetDataPresent("DragFromFilesToTree"))
             {
                 try
@@ -587,8 +598,10 @@ namespace DorriNor
                     var dataObject = (ProjectListFileItem[])e.Data.GetData("DragFromFilesToTree");
                     MoveFilesAfterDrop(ref dataObject, ref treeViewItem);
                 }
-                catch
-                {                    
+                catch (Exception ex)
+                {
+                    Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
+                    MessageBox.Show(StringManager.GetString("NotAllFilesCouldBeMoved"), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             else if (e.Data.GetDataPresent("DragFromTreeToTree"))
@@ -600,8 +613,10 @@ namespace DorriNor
 
                     MoveFolderAfterDrag(ref folders, ref folder);
                 }
-                catch
-                {                    
+                catch (Exception ex)
+                {
+                    Utils.Logger.Instance.Log(ex, true, Utils.Logger.Level.Error);
+                    MessageBox.Show(string.Format(StringManager.GetString("FolderEditUnexpectedError"), StringManager.GetString("Title")), StringManager.GetString("Title"), MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

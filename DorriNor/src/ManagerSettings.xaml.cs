@@ -18,8 +18,9 @@ namespace DorriNor
         /// </summary>
         public ManagerSettings(bool takingATour = false)
         {
-            InitializeComponent();
+            // Set first: Window_Initialized runs inside InitializeComponent.
             CurrentlyTouringTheApp = takingATour;
+            InitializeComponent();
             SetupTimeoutCombo();
             SetupKeyRotationCombo();
             SetupKeyPasswordResetCombo();

@@ -75,8 +75,9 @@ namespace DorriNor
         /// </summary>
         public NewProjectFolderWindow(ProjectTreeFolderItem item, ProjectTreeController treeController, bool touringTheApp = false)
         {
-            InitializeComponent();
+            // Set first: Window_Initialized runs inside InitializeComponent.
             CurrentlyTouringTheApp = touringTheApp;
+            InitializeComponent();
             _resourceManager = new ResourceManager("DorriNor.Properties.Resources", System.Reflection.Assembly.GetExecutingAssembly());
 
             ParentItem = item;

@@ -29,8 +29,9 @@ namespace DorriNor
         /// </summary>
         public RepoCloneWindow(bool backupMode, bool touringTheApp = false)
         {
-            InitializeComponent();
+            // Set first: Window_Initialized runs inside InitializeComponent.
             CurrentlyTouringTheApp = touringTheApp;
+            InitializeComponent();
             DecryptRepo = false;
             CloneToZipFile = false;
             BackupMode = backupMode;

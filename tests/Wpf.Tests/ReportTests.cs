@@ -27,6 +27,10 @@ namespace Wpf.Tests
             {
                 Assert.True(AuditEventToString.GetFolderHistoryFromEventType(type) != null, type.ToString());
             }
+            foreach (FileHistory.FileHistoryEventType type in Enum.GetValues(typeof(FileHistory.FileHistoryEventType)))
+            {
+                Assert.True(AuditEventToString.GetFileHistoryEventFromType(type) != null, type.ToString());
+            }
         }
     }
 }

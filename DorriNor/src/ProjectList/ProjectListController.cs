@@ -520,11 +520,11 @@ namespace DorriNor.ProjectList
                         serverCollision = true;
                         databaseCollision = true;
                         // Once the user ticks "do this for all conflicts", the answer is reused
-                        // for every later duplicate in this batch. Only a remembered "yes" turns
-                        // the result into OK.
+                        // for every later duplicate in this batch. A remembered "yes" still goes
+                        // through CanOverwriteFile's checks, without the dialog.
                         if (suppressMoreOverwriteDialogs)
                         {
-                            doOverwrite = overwriteAllDuplicates;
+                            doOverwrite = overwriteAllDuplicates && CanOverwriteFile(ref fi, ref serverProxy, username, ref suppressMoreOverwriteDialogs, ref overwriteAllDuplicates);
                             if (doOverwrite) { result = RequestStatus.OK; }
                         }
                         else if (CanOverwriteFile(ref fi, ref serverProxy, username, ref suppressMoreOverwriteDialogs, ref overwriteAllDuplicates))
@@ -580,11 +580,18 @@ namespace DorriNor.ProjectList
                                 GVSecurity.FileShredder.DeleteFile(pfi.DataObject.Filepath, GVSecurity.FileShredder.ShredType.Once);
                             }
                         }
-                        else
+                        else if (!databaseCollision)
                         {
                             // A failed encrypt or upload removes the record so that the database
                             // does not keep an Uploading entry with no encrypted file behind it.
                             serverProxy.DeleteFileRecord(fi, username);
+                        }
+                        else
+                        {
+                            // The record predates this upload: it is released, not removed.
+                            fi.Status = (int)FileItem.FileStatus.Ready;
+                            fi.CurrentUser = string.Empty;
+                            serverProxy.UpdateFile(fi, username);
                         }
 
                         //increment the number of bytes we've uploaded
@@ -622,9 +629,10 @@ namespace DorriNor.ProjectList
         }
 
         /// <summary>
-        /// This asks whether to replace an existing file. It returns true only when the user says
-        /// yes, the server record is Ready, and updating it succeeds. The suppressMore and
-        /// overwriteAllDuplicates values it sets are reused by the caller for later conflicts.
+        /// This asks whether to replace an existing file, unless suppressMore already holds a "yes".
+        /// It returns true only when the answer is yes, the server record is Ready, and updating it
+        /// succeeds. The suppressMore and overwriteAllDuplicates values it sets are reused by the
+        /// caller for later conflicts.
         /// </summary>
         private bool CanOverwriteFile(ref FileItem fi, ref IEvviTia serverProxy, string username, ref bool suppressMore, ref bool overwriteAllDuplicates)
         {
@@ -643,11 +651,12 @@ namespace DorriNor.ProjectList
                 dialog.Buttons.Add(yesButton);
                 dialog.Buttons.Add(noButton);
 
-                var response = dialog.ShowDialog(null);
+                // A remembered "yes" answers without showing the dialog again.
+                var response = suppressMore ? yesButton : dialog.ShowDialog(null);
 
                 // The verification tick is recorded whatever button was pressed, so a "no" with
                 // the box ticked skips all later duplicates.
-                suppressMore = dialog.IsVerificationChecked;
+                suppressMore = suppressMore || dialog.IsVerificationChecked;
 
                 if (response == yesButton)
                 {

@@ -59,7 +59,7 @@ namespace DorriNor.Reports
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditPasswordChanged");
                 break;
                 case FileHistory.FileHistoryEventType.Transient:
-                Event = ResourceStringManager.Instance.ResourceManager.GetString("");
+                Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditTransient");
                 break;
                 case FileHistory.FileHistoryEventType.ClonedToLocal:
                 Event = ResourceStringManager.Instance.ResourceManager.GetString("FileAuditClonedToLocal");

@@ -356,9 +356,8 @@ namespace DorriNor.UserWindows
                                 if (sendEmail)
                                 {
                                     ProgressDialog.Current.Report(ResourceStringManager.Instance.ResourceManager.GetString("ProgressStatusTextSendingInvitationEmail"));
-                                    // If the invitation fails, the new account is deleted again.
-                                    // UserWasCreated is still set below, so the window stays open
-                                    // and shows the invite-failed message.
+                                    // If the invitation fails, the new account is deleted again, so
+                                    // UserWasCreated stays false and the window stays open to try again.
                                     if (SendInvitationEmail(password, ref serverProxy, ref newUser))
                                     {
                                         UserWasInvited = true;
@@ -374,7 +373,7 @@ namespace DorriNor.UserWindows
                                 }
 
                                 // Flag the fact that we actually created a new user, so we can close out if everything is done when we chose to send the email
-                                UserWasCreated = true;
+                                UserWasCreated = !sendEmail || UserWasInvited;
                             }
                             else
                             {

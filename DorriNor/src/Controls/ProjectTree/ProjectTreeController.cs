@@ -120,12 +120,12 @@ namespace DorriNor.Controls.ProjectTree
                         publicKey = user.PublicKey;
                         int administratorId = user.Id;
 
-                        // FolderID is set to the Repo enum value, not the new folder's ID. User is
-                        // set to the administrator's own ID.
+                        // The share key belongs to the repository folder just added; User is the
+                        // administrator's own ID.
                         proxy.AddFolderShareKey(new FolderShareKey()
                         {
                             User = administratorId,
-                            FolderID = (int)FolderType.Type.ProjectRoot,
+                            FolderID = proxy.GetAllProjectFolders(false).Single(f => f.Type == (int)FolderType.Type.ProjectRoot).ID,
                             Key = SecurityContext.Instance.EncryptStringRSA(rawFolderKey, publicKey)
                         });
 
@@ -560,8 +560,8 @@ namespace DorriNor.Controls.ProjectTree
             ProjectTreeFolderItem newProjectFolder = null;
             string folderKey = string.Empty;
             newProjectFolder = null;
-            // A key is generated even if the server later refuses the folder. The plain key
-            // travels in EncryptionKeyPT next to its encrypted form.
+            // A key is generated even if the server later refuses the folder. The plain key is
+            // put in EncryptionKeyPT only once the server has created the folder, so it is never sent.
             string encryptedKey = CreateFolderEncryptionKey(out folderKey);
 
             FolderItem newItem = new FolderItem()
@@ -572,9 +572,8 @@ namespace DorriNor.Controls.ProjectTree
                 Name = name,
                 Parent = parent.DataObject.ID,
                 Icon = FolderType.ToIcon(folderType),
-                RelativeSource = System.IO.Path.Combine(parent.DataObject.RelativeSource, name),
-                FolderKey = encryptedKey,
-                EncryptionKeyPT = folderKey
+                RelativeSource = System.IO.Path.Combine(parent.DataObject.RelativeSource ?? string.Empty, name),
+                FolderKey = encryptedKey
             };
 
             status = RequestStatus.Fail;
@@ -586,6 +585,7 @@ namespace DorriNor.Controls.ProjectTree
                 {
                 if (serverProxy.CreateExplorerFolderAndProjectItem(ref newItem, root, name, UserContext.CurrentUserName()) == RequestStatus.OK)
                 {
+                    newItem.EncryptionKeyPT = folderKey;
                     serverProxy.AddFolderEvent(new FolderHistory()
                     {
                         EventType = FolderHistory.FolderHistoryEventType.Added,
@@ -1441,9 +1441,9 @@ namespace DorriNor.Controls.ProjectTree
         public RequestStatus MoveFolderToNewDestination(ProjectTreeFolderItem sourceFolder, ProjectTreeFolderItem destinationFolder, ref List<ProjectTreeFolderItem> SelectedDragFolderChildren)
         {
             RequestStatus requestStatus = RequestStatus.Fail;
-            // The guard stops the move only when the destination refuses drops and the source is
-            // editable. Every other combination goes on to the server.
-            if (!destinationFolder.CanDropFolders() && sourceFolder.CanEditOrDelete())
+            // The move goes to the server only when the destination takes drops and the source is
+            // editable.
+            if (!destinationFolder.CanDropFolders() || !sourceFolder.CanEditOrDelete())
                 return RequestStatus.Fail;
 
             try
