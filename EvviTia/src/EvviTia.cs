@@ -569,7 +569,7 @@ namespace EvviTia
                     return RequestStatus.AccessDenied;
                 }
 
-                if (accessRight.CanRemoveProjectFolder)
+                if (accessRight.CanRemoveProjectFolder && FileApi.IsInsideRepo(folder))
                 {
                     if (Directory.Exists(folder))
                     {

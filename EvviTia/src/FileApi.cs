@@ -39,6 +39,12 @@ namespace EvviTia
         {
             Log log = new Log("Add file to server");
 
+            if (!IsInsideRepo(uploadData.Path))
+            {
+                log.AccessDenied();
+                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Error", 1));
+            }
+
             FileManager fileManager = new FileManager();
             fileManager.AddFileToServer(uploadData);
 
@@ -48,6 +54,12 @@ namespace EvviTia
         public void UpdateFileToServer(UploadFileRequest uploadData)
         {
             Log log = new Log("Update file to server");
+
+            if (!IsInsideRepo(uploadData.Path))
+            {
+                log.AccessDenied();
+                throw new FaultException<EvviTiaFault>(new EvviTiaFault("Error", 1));
+            }
 
             FileManager fileManager = new FileManager();
             fileManager.UpdateFileToServer(uploadData);

@@ -386,6 +386,12 @@ namespace EvviTia
             {
                 if (shouldRemoveFromFileSystem)
                 {
+                    if (!FileApi.IsInsideRepo(fileItem.SecuredFileName))
+                    {
+                        log.AccessDenied();
+                        return RequestStatus.AccessDenied;
+                    }
+
                     /* Delete physical document. */
                     if (File.Exists(fileItem.SecuredFileName))
                     {

@@ -217,7 +217,11 @@ namespace Server.Tests
             string outside = Path.Combine(folder, "outside.dat");
             File.WriteAllBytes(outside, new byte[] { 1 });
             Assert.Equal(AccessDenied, server.DeleteFileFromServer(outside, alice.Name, alice.Password));
-            Assert.True(File.Exists(outside));
+            Assert.Equal(AccessDenied, server.DeleteFile(new FileItem { SecuredFileName = outside }, alice.Name, true));
+            Assert.Throws<FaultException<EvviTiaFault>>(() => server.AddFileToServer(new UploadFileRequest { Path = outside, Stream = new MemoryStream() }));
+            Assert.Equal(AccessDenied, server.DeleteDirectoryAndAllChildAssets(Directory.CreateDirectory(outside + "-dir").FullName, alice.Name));
+            Assert.True(Directory.Exists(outside + "-dir"));
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(outside));
         }
 
         [Fact]
