@@ -102,8 +102,9 @@ namespace DorriNor
 
         public MasterPasswordWindow(bool touringTheApp = false)
         {
-            InitializeComponent();
+            // Set first: Window_Initialized runs inside InitializeComponent.
             CurrentlyTouringTheApp = touringTheApp;
+            InitializeComponent();
 
             Loaded += (sender, e) =>
                       {

@@ -51,6 +51,8 @@ namespace DorriNor.UserWindows
         /// </summary>
         public NewUserWindow(bool touringTheApp = false)
         {
+            // Set first: OnPasswordKey runs on Initialized, inside InitializeComponent.
+            CurrentlyTouringTheApp = touringTheApp;
             InitializeComponent();
 
             DpiAware();
@@ -110,8 +112,8 @@ namespace DorriNor.UserWindows
         }
 
         /// <summary>
-        /// Wired to the window's Initialized event. CurrentlyTouringTheApp is never set in this
-        /// class, so the tour step only advances if it is set some other way.
+        /// Wired to the window's Initialized event. During the tour it moves the tour on from the
+        /// NewUserButton step.
         /// </summary>
         private void OnPasswordKey(object sender, EventArgs e)
         {
