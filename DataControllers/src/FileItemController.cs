@@ -84,11 +84,9 @@ namespace DataControllers
                     foreach (var fileItem in items)
                     {
                         // There is not yet an entry in the database for this asset
-                        var sql_check = "select * from FileItem where Filepath = ?";
-                        // This check matches Filepath alone, in any folder and in any status,
-                        // deleted included. A path that exists anywhere is rejected, which is
-                        // stricter than AddFile.
-                        var results = connection.Query<FileItem>(sql_check, fileItem.Filepath);
+                        var sql_check = "select * from FileItem where Filepath = ? and Status != ? and ParentFolder == ?";
+                        // As in AddFile, only a non-deleted record in the same folder is a duplicate.
+                        var results = connection.Query<FileItem>(sql_check, fileItem.Filepath, (int)FileItem.FileStatus.Deleted, fileItem.ParentFolder);
                         var addFile = false;
                         if (results.Count == 0)
                         {
@@ -223,7 +221,7 @@ namespace DataControllers
 
         /// <summary>
         /// Found by path and not by id. Sets Ready and clears CurrentUser whoever holds the lock,
-        /// and returns OK whatever UpdateFile reports.
+        /// and returns what UpdateFile reports.
         /// </summary>
         public RequestStatus UnlockFile(string filePath, string username)
         {
@@ -234,8 +232,7 @@ namespace DataControllers
             {
                 asset.Status = (int)FileItem.FileStatus.Ready;
                 asset.CurrentUser = string.Empty;
-                UpdateFile(asset, username);
-                result = RequestStatus.OK;
+                result = UpdateFile(asset, username);
             }
             return result;
         }

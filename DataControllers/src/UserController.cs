@@ -580,6 +580,7 @@ namespace DataControllers
                 }
 
                 var allSharedKeys = GetAllFolderShareKeysForUser(user.Id);
+                var oldSharedKeys = allSharedKeys.Select(k => k.Key).ToList();
 
                 //all encrypting keys are just regenerated on server as encrypted with user's public key
                 var newKeys = SecurityContext.Instance.CreateKeyPair(new Password(user.Password));
@@ -593,10 +594,10 @@ namespace DataControllers
                     sharedKeysToUpdateOnServer.Add(key);
                 }
 
-                // A failed share-key update is reported, but the user row is still written below.
+                // A failed share-key update writes no key, so the user row keeps its old key pair.
                 if (UpdateUserShareKeys(sharedKeysToUpdateOnServer) != RequestStatus.OK)
                 {
-                    result = SecurityResponse.Type.Failed;
+                    return SecurityResponse.Type.Failed;
                 }
 
                 //if user is allow to share, re-encrypt master key with user's public key
@@ -609,7 +610,14 @@ namespace DataControllers
                 // Hashed last, after the key pair has been built from the plain value.
                 user.Password = SecurityContext.Instance.PasswordHash(user.Password);
 
-                Update(user, user.Name, EventType.UpdateUser);
+                // A user row that is not written keeps the old key pair, so the share keys go back.
+                if (Update(user, user.Name, EventType.UpdateUser) != RequestStatus.OK)
+                {
+                    for (var i = 0; i < allSharedKeys.Count; i++)
+                        allSharedKeys[i].Key = oldSharedKeys[i];
+                    UpdateUserShareKeys(allSharedKeys);
+                    result = SecurityResponse.Type.Failed;
+                }
             }
             catch (SecurityException ex)
             {

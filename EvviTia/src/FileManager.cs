@@ -211,6 +211,7 @@ namespace EvviTia
                     {
                         Logger.Instance.Log(ex);
                         Logger.Instance.Warning(string.Format("An attempt to update file {0} failed during a move operation.", path));
+                        throw;
                     }
                 }
             }

@@ -160,6 +160,7 @@ namespace Server.Tests
                 {
                     holder.Execute("update FileItem set Status = Status");
                     Assert.Equal(DatabaseBusy, server.LockFileToUser(one.Id, alice.Name));
+                    Assert.Equal(DatabaseBusy, new FileItemController().UnlockFile(one.Filepath, alice.Name));
                 });
             }
             Assert.Equal(OK, server.LockFileToUser(one.Id, alice.Name));
@@ -178,6 +179,9 @@ namespace Server.Tests
             Assert.Equal(OK, server.DeleteFile(two, alice.Name, true, false, false));
             Assert.Equal(FileStatus.Deleted, server.GetFileStatus(two));
             Assert.Empty(server.GetHistoryForFile(two.Id));
+            // A deleted path can be added again in bulk, as one by one.
+            Assert.Equal(OK, server.AddFiles(new List<FileItem> { new FileItem { Filename = "two", Filepath = "J10/two", ParentFolder = f.ID, Status = (int)FileStatus.Ready } }, alice.Name, out added, out _));
+            Assert.Single(added);
 
             Assert.Equal(OK, server.MarkFilesAsDeleteDFromFolders(new List<FolderItem> { f }, false, alice.Name, alice.Password, alice.Id));
             Assert.Equal(FileStatus.Deleted, server.GetFileStatus(one));
@@ -205,6 +209,10 @@ namespace Server.Tests
             server.UpdateFileToServer(new UploadFileRequest { Path = two.SecuredFileName, Stream = new MemoryStream(new byte[] { 4 }) });
             Assert.Equal(new byte[] { 4 }, Download(two));
             Assert.Single(Directory.GetFiles(f.RelativeSource, "small*"));
+            // An update that cannot replace a file held open elsewhere reports its failure.
+            using (File.Open(two.SecuredFileName, FileMode.Open, System.IO.FileAccess.Read, FileShare.None))
+                Assert.ThrowsAny<IOException>(() => server.UpdateFileToServer(new UploadFileRequest { Path = two.SecuredFileName, Stream = new MemoryStream(new byte[] { 5 }) }));
+            Assert.Equal(new byte[] { 4 }, Download(two));
             server.GetDatabaseFromServer(SystemInfo.SystemInfo.Instance.ServerDatabasePath, alice).Dispose();
             // An administrator's id alone, or a name without its password, gets no file.
             Assert.Null(server.GetDatabaseFromServer(SystemInfo.SystemInfo.Instance.ServerDatabasePath, new User { Id = alice.Id }));
