@@ -1329,8 +1329,15 @@ namespace DorriNor.ProjectList
                                         {
                                             // The record is re-read from the server so the status
                                             // check below sees the current lock state, not the
-                                            // cached one.
-                                            file.DataObject = proxy.GetFileItemOrNull(file.DataObject);
+                                            // cached one. A file deleted by another client is reported
+                                            // and skipped.
+                                            FileItem currentFile = proxy.GetFileItemOrNull(file.DataObject);
+                                            if (currentFile == null)
+                                            {
+                                                filesThatCanNotBeMoved.Add(file.DataObject.Filename + ": " + ResourceStringManager.Instance.ResourceManager.GetString("FileDoesNotExist"));
+                                                continue;
+                                            }
+                                            file.DataObject = currentFile;
                                             // Only Ready files are moved. Locked or in-process
                                             // files are reported as not ready.
                                             if (file.DataObject.Status == (int)FileItem.FileStatus.Ready)

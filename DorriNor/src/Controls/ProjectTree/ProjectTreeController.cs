@@ -1483,10 +1483,12 @@ namespace DorriNor.Controls.ProjectTree
                         });
                         // The lookups assume both parents are in the collection. If either is
                         // missing, FirstOrDefault returns null and the exception is rethrown as
-                        // GhostServiceException. The source's DataObject.Parent is not updated
-                        // locally until it is refreshed.
+                        // GhostServiceException. The source node's Parent moves with it; its
+                        // DataObject.Parent is updated by the refresh below.
                         ProjectFolderCollection.Where(x => x.DataObject.ID == sourceFolder.DataObject.Parent).FirstOrDefault().Items.Remove(sourceFolder);
-                        ProjectFolderCollection.Where(x => x.DataObject.ID == destinationFolder.DataObject.ID).FirstOrDefault().Items.Add(sourceFolder);
+                        ProjectTreeFolderItem newParent = ProjectFolderCollection.Where(x => x.DataObject.ID == destinationFolder.DataObject.ID).FirstOrDefault();
+                        newParent.Items.Add(sourceFolder);
+                        sourceFolder.Parent = newParent;
 
                         //update children items because of cascading
                         RefreshItemsChildren(ref destinationFolder);
